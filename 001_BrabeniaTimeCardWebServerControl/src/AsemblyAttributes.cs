@@ -1,0 +1,3 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion("26.2.8.0")]
