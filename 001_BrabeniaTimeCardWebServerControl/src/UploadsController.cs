@@ -1,8 +1,3 @@
-using Brabenia.TimeCard.WebServer.Infrastructure.Uploads;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Web.Http;
-using Brabenia.TimeCard.WebServer.Infrastructure.Storage;
 using System;
 
 namespace Brabenia.TimeCard.WebServer.Controllers

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Brabenia.TimeCard.WebServer.MvcApplication" Language="C#" %>
