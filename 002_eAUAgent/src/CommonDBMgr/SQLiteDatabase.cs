@@ -1,0 +1,49 @@
+using System.Data.SQLite;
+using System.IO;
+
+namespace CommonDBMgr
+{
+    /// <summary>
+    /// Opens SQLite database files, creating a missing one from the schema file that ships with the
+    /// program.
+    /// </summary>
+    public static class SQLiteDatabase
+    {
+        private static readonly object sync = new object();
+
+        /// <summary>
+        /// The connection string for the database file; the file is created from the schema
+        /// script first when it does not exist.
+        /// </summary>
+        public static string Open(string databaseFile, string schemaFile)
+        {
+            lock (sync)
+            {
+                if (!File.Exists(databaseFile))
+                {
+                    string folder = Path.GetDirectoryName(Path.GetFullPath(databaseFile));
+                    Directory.CreateDirectory(folder);
+                    string creating = databaseFile + ".new";
+                    File.Delete(creating);
+                    using (var connection = new SQLiteConnection(ConnectionString(creating)))
+                    {
+                        connection.Open();
+                        using (var command = connection.CreateCommand())
+                        {
+                            command.CommandText = File.ReadAllText(schemaFile);
+                            command.ExecuteNonQuery();
+                        }
+                    }
+                    SQLiteConnection.ClearAllPools();
+                    File.Move(creating, databaseFile);
+                }
+            }
+            return ConnectionString(databaseFile);
+        }
+
+        public static string ConnectionString(string databaseFile)
+        {
+            return new SQLiteConnectionStringBuilder { DataSource = databaseFile, ForeignKeys = true, BusyTimeout = 5000 }.ConnectionString;
+        }
+    }
+}
