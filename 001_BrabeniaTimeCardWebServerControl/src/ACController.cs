@@ -2,7 +2,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 {
     using DevExtreme.AspNet.Data;
     using DevExtreme.AspNet.Mvc;
-    using DevExtreme.AspNet.Mvc.Formatters;
     using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;

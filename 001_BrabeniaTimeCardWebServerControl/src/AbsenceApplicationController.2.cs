@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
 using Newtonsoft.Json;
-using DevExtreme.AspNet.Data;
-using DevExtreme.AspNet.Mvc;
 using TCCommon;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;

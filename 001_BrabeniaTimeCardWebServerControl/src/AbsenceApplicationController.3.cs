@@ -11,7 +11,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
   using Brabenia.TimeCard.WebServer.Models;
   using eAU_DbMgr;
   using System.Collections.Generic;
-  using DevExpress.Web.Mvc;
   using Brabenia.TimeCard.AbsenceApplication;
   using Newtonsoft.Json;
 

@@ -1,4 +1,3 @@
-using DevExpress.Xpo.Logger.Transport;
 using Brabenia.TimeCard.AbsenceApplication.Entities;
 using Brabenia.TimeCard.Bono;
 using Brabenia.TimeCard.EntityFramework;

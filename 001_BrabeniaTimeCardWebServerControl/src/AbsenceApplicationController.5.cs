@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Http;
-using DevExpress.Web.Mvc;
 using Common.Logging.Configuration;
 
 using Newtonsoft.Json;

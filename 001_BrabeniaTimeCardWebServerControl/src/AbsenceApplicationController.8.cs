@@ -1,4 +1,3 @@
-using DevExtreme.AspNet.Mvc;
 using Brabenia.TimeCard.AbsenceApplication;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Models.AbsenceApplication;

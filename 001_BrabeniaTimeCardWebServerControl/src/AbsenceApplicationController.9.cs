@@ -1,4 +1,3 @@
-using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.AbsenceApplication;

@@ -19,7 +19,6 @@ using System.Data.SqlClient;
 using System.Dynamic;
 using System.IO.Compression;
 using System.Linq;
-using DevExpress.XtraReports.UI;
 using System.Web.Mvc;
 
 namespace Brabenia.TimeCard.WebServer.Controllers

@@ -1,5 +1,4 @@
 using Common.Logging;
-using DevExpress.Data.Filtering;
 using Microsoft.Ajax.Utilities;
 using Microsoft.Owin.Security;
 using Newtonsoft.Json;

@@ -1,5 +1,3 @@
-using DevExtreme.AspNet.Data;
-using DevExtreme.AspNet.Data.ResponseModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;

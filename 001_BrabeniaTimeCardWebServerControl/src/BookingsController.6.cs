@@ -2,7 +2,6 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Mvc;
-using DevExpress.Xpo;
 using Newtonsoft.Json;
 using Brabenia.Common.Const;
 using Brabenia.TimeCard.DbMgr;

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Web.Mvc;
 using Newtonsoft.Json;
-using DevExpress.XtraReports.UI;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Timerecording;
 using Brabenia.TimeCard.WebServer.Models;

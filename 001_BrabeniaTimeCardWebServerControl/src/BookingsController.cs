@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
-using DevExpress.XtraReports.Web;
 using Brabenia.TimeCard.BonoCalculation;
 using Brabenia.TimeCard.Timerecording;
 using Microsoft.Kiota.Abstractions.Authentication;

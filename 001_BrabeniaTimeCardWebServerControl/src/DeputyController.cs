@@ -5,7 +5,6 @@ using System.Linq;
 using System.Web.Mvc;
 using DevExtreme.AspNet.Mvc;
 using DevExtreme.AspNet.Data;
-using DevExpress.XtraReports.UI;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer;
 using Brabenia.TimeCard.WebServer.Filter;

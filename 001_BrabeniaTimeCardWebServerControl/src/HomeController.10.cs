@@ -7,7 +7,6 @@ using System.Threading;
 using System.Web.Mvc;
 using System.Web.Security;
 using System.Web.UI;
-using DevExpress.XtraReports.UI;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.AbsenceApplication;
 using Brabenia.TimeCard.Administration;

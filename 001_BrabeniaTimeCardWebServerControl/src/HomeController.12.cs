@@ -1,6 +1,4 @@
 using Common.Logging;
-using DevExpress.Web.Mvc;
-using DevExtreme.AspNet.Mvc;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;

@@ -20,8 +20,6 @@ using Brabenia.TimeCard.WebServer.Controllers;
 using Brabenia.TimeCard.EntityFramework.ApplicationInsights;
 using Brabenia.TimeCard.WebServer.Hub;
 using Brabenia.TimeCard.WebServer.Security;
-using DevExpress.Web.Mvc;
-using DevExpress.Xpo;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Microsoft.Graph;

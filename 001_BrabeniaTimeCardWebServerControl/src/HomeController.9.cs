@@ -8,7 +8,6 @@ using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
-using DevExpress.Web.Mvc;
 using Newtonsoft.Json;
 using System.Net.Http;
 using Brabenia.TimeCard.Core.Totp;

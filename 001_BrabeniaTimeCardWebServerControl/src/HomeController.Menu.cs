@@ -1,8 +1,3 @@
-using DevExpress.Utils.Html;
-using DevExpress.Web.Internal;
-using DevExpress.XtraPrinting.Caching.Native;
-using DevExpress.XtraReports.Serialization;
-using DevExpress.XtraReports.Serialization.Json;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.BusinessLogic.Logic;
 using Brabenia.TimeCard.Core.Encryption;

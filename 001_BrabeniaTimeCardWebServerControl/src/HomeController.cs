@@ -23,7 +23,6 @@ using Microsoft.Kiota.Abstractions;
 using WebTerminal.Models;
 using Brabenia.TimeCard.WebServer.Models.Terminal;
 using Brabenia.TimeCard.Web.Controller.Helper;
-using DevExpress.XtraReports.UI;
 
 
 namespace Brabenia.TimeCard.WebServer.Controllers

@@ -1,5 +1,3 @@
-using DevExpress.DataAccess.Sql;
-using DevExpress.XtraReports.Web.Extensions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -31,7 +29,6 @@ using static Brabenia.Common.Code.TcLanguageReferences.TcInterfaceStrings;
 using static Brabenia.TimeCard.Constants.WorkingProfileConstants;
 using A = DocumentFormat.OpenXml.Drawing;
 using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
-using Field = DevExpress.DataAccess.Sql.Field;
 using Row = DocumentFormat.OpenXml.Spreadsheet.Row;
 using Task = System.Threading.Tasks.Task;
 

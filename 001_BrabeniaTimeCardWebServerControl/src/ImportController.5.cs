@@ -9,13 +9,8 @@ using System.Text.Json;
 using System.Runtime.CompilerServices;
 using System.Web.Mvc;
 using System.Linq;
-using DevExpress.Web.Mvc;
-using DevExpress.Data;
-using DevExpress.Data.Filtering;
 using Newtonsoft.Json.Linq;
 
-using DevExpress.Web;
-using DevExpress.Web.Data;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Extensions;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Web;
 using System.Web.Mvc;
-using DevExpress.XtraPrinting.Native;
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using DocumentFormat.OpenXml;

@@ -1,7 +1,6 @@
 using System.Web;
 using DevExpress.Web.Mvc;
 using Brabenia.TimeCard.Helpers;
-using DevExpress.Web;
 using System.Web.Mvc;
 
 namespace Brabenia.TimeCard.WebServer.Controllers

@@ -1,4 +1,3 @@
-using DevExpress.Web.Mvc;
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using Newtonsoft.Json;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Data.Entity;
 using Brabenia.Dev.Log;
 using Brabenia.TimeCard.EntityFramework;
-using DevExpress.Web.Mvc;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.Generated;
 using static Brabenia.DbMgr.DataAccess.DBM_Sys;

@@ -1,5 +1,4 @@
 using Common.Logging;
-using DevExpress.XtraRichEdit.InternalMouseHandlers;
 using DevExtreme.AspNet.Mvc;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Ajax.Utilities;

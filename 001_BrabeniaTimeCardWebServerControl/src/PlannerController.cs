@@ -1,6 +1,3 @@
-using DevExpress.Web;
-using DevExpress.Web.Mvc;
-using DevExtreme.AspNet.Data;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Communication;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Web.Mvc;
 using System.Text;
 using DevExpress.XtraReports.UI;
-using DevExpress.XtraPrinting;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.Core;
 using Brabenia.TimeCard.WebServer.Data.Models;

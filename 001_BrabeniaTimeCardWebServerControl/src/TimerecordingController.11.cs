@@ -22,8 +22,6 @@ using Brabenia.TimeCard.WebServer.Models.Calendar;
 using Brabenia.TimeCard.WebServer.Models.Dialog;
 using Brabenia.TimeCard.WebServer.Models.Join;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using DevExpress.DataAccess.Json;
-using DevExpress.Web.Mvc;
 using Brabenia.TimeCard.WebClient.Models;
 using System.Web.Mvc.Html;
 using Brabenia.TimeCard.UsageAgreement;

@@ -1,4 +1,3 @@
-using DevExpress.Web.Mvc;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.General;
@@ -23,7 +22,6 @@ using Newtonsoft.Json.Linq;
 using Brabenia.TimeCard.Import;
 using Brabenia.TimeCard.WebServer.Exceptions;
 using FileInfo = System.IO.FileInfo;
-using DevExpress.Xpo.DB;
 using Brabenia.TimeCard.Utilities;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models.DataSources;

@@ -1,4 +1,3 @@
-using DevExpress.Xpo;
 using Microsoft.AspNet.SignalR;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.Entity;

@@ -16,7 +16,6 @@ using Common.Logging;
 using Brabenia.TimeCard.WebServer.Hubs;
 using System.Web;
 using System.Web.Mvc;
-using DevExpress.Xpo;
 using System.Web.Hosting;
 
 namespace Brabenia.TimeCard.WebServer.Controllers

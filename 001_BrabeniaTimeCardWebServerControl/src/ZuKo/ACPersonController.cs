@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Web.Mvc;
-using DevExtreme.AspNet.Data;
-using DevExtreme.AspNet.Mvc;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Models;

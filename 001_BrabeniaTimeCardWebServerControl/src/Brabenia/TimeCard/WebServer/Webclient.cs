@@ -1,4 +1,3 @@
-using DevExpress.XtraPrinting.Export.Web;
 using Microsoft.Graph;
 using NLog;
 using NLog.Config;

@@ -1,5 +1,4 @@
 using Duende.IdentityModel;
-using DevExpress.DataAccess;
 using DevExpress.DataAccess.ConnectionParameters;
 using DevExpress.DataAccess.Native;
 using DevExpress.DataAccess.Web;
