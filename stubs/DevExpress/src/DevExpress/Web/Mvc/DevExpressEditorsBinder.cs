@@ -19,11 +19,15 @@ namespace DevExpress.Web.Mvc
                 return base.BindModel(controllerContext, bindingContext);
 
             long maxSize = UploadControlBinderSettings.ValidationSettings.MaxFileSize;
+            var posted = controllerContext.HttpContext.Request.Files;
             var files = new List<UploadedFile>();
-            // A file input left empty posts a part without a name.
-            foreach (var posted in controllerContext.HttpContext.Request.Files.GetMultiple(bindingContext.ModelName).Where(f => !string.IsNullOrEmpty(f.FileName)))
+            // By index: Mono's file collection has no GetMultiple. A file input left empty posts a
+            // part without a file name.
+            for (int i = 0; i < posted.Count; i++)
             {
-                var file = new UploadedFile(posted, maxSize == 0 || posted.ContentLength <= maxSize);
+                if (posted.GetKey(i) != bindingContext.ModelName || string.IsNullOrEmpty(posted[i].FileName))
+                    continue;
+                var file = new UploadedFile(posted[i], maxSize == 0 || posted[i].ContentLength <= maxSize);
                 UploadControlBinderSettings.FileUploadCompleteHandler?.Invoke(this, new FileUploadCompleteEventArgs(file));
                 files.Add(file);
             }
