@@ -14,6 +14,14 @@ namespace Brabenia.TimeCard.WebServer
             RegisterRoutes(RouteTable.Routes);
         }
 
+        /// <summary>
+        /// Every browser session gets its client object, which signs in later.
+        /// </summary>
+        protected void Session_Start()
+        {
+            Session["Webclient"] = new Webclient();
+        }
+
         public static void RegisterRoutes(RouteCollection routes)
         {
             routes.IgnoreRoute("{resource}.axd/{*pathInfo}");

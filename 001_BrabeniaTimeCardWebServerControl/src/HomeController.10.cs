@@ -9,25 +9,13 @@ using System.Web.Security;
 using System.Web.UI;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.AbsenceApplication;
-using Brabenia.TimeCard.Administration;
 using Brabenia.TimeCard.Core;
 using Brabenia.TimeCard.Core.Totp;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.Home;
-using Brabenia.TimeCard.Balance;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.Report;
-using Brabenia.TimeCard.Translation;
-using Brabenia.TimeCard.TS;
-using Brabenia.TimeCard.WebGui;
-using Brabenia.TimeCard.WebServer.Controllers.Utility;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Data.Models.Administration;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.WebServer.Models.Common;
-using Brabenia.TimeCard.WebServer.Report;
-using Brabenia.TimeCard.WebServer.Translation;
-using Brabenia.TimeCard.WebServer.Models.Support;
 
 
 namespace Brabenia.TimeCard.WebServer.Controllers

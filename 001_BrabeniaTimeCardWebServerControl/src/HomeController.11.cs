@@ -1,8 +1,5 @@
 using Common.Logging;
 using Newtonsoft.Json;
-using Brabenia.TimeCard.Contingent;
-using Brabenia.TimeCard.Core.Language;
-using Brabenia.TimeCard.Core.Language.Local;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Home;
@@ -14,15 +11,12 @@ using System.Security.Principal;
 using System.Threading;
 using System.Web;
 using System.Web.Mvc;
-using TcCore.Configuration;
-using TcCore.Service;
-using static Brabenia.TimeCard.Core.MainWebClient;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
 	using Home = Brabenia.TimeCard.Home.Home;
 
-	public partial class HomeController : Brabenia.TimeCard.Core.TcDbController
+	public partial class HomeController : TcDbController
 	{
 		/// <summary>
 		/// Login settings as JSON. When tC_TOTP, Login_Type, OIDC_URL or OIDC_ClientID is null,

@@ -10,23 +10,9 @@ using System.Web.Security;
 using Common.Logging;
 using DevExpress.XtraReports.Web.Extensions;
 using Newtonsoft.Json;
-using Brabenia.TimeCard.Core.Common;
-using Brabenia.TimeCard.Core.Factory;
-using Brabenia.TimeCard.Core.Language;
-using Brabenia.TimeCard.Core.Logging;
-using Brabenia.TimeCard.Core.Storages;
 using Brabenia.TimeCard.DbMgr;
-using Brabenia.TimeCard.DbMgr.Access;
-using Brabenia.TimeCard.DbMgr.Helper;
-using Brabenia.TimeCard.DbMgr.Helper.Mapping;
-using Brabenia.TimeCard.DbMgr.Language;
-using Brabenia.TimeCard.DbMgr.Security;
-using Brabenia.TimeCard.DbMgr.Web;
-using Brabenia.TimeCard.WebServer.Classes;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Filters;
-using Brabenia.TimeCard.WebServer.Helpers;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.ReportDesigner;
 using Brabenia.TimeCard.WebServer.Security;
@@ -221,8 +207,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                                 line = "***";
                             log.Info(m => m("Header: " + header.ToString() + ": " + line));
                         }
-                        log.Info(m => m("UserAgent.IsBot(): " + userAgent.IsBot()));
-                        log.Info(m => m("UserAgent.IsMobileDevice(): " + userAgent.IsMobileDevice()));
+                        log.Info(m => m("UserAgent.IsBot(): " + userAgent.Crawler));
+                        log.Info(m => m("UserAgent.IsMobileDevice(): " + userAgent.IsMobileDevice));
 
                         var personId = DbHelper.GetCurrentPersonId(timecardDB);
                         log.Info(m => m("personId: " + personId));

@@ -2,28 +2,12 @@ using Newtonsoft.Json;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Home;
-using Brabenia.TimeCard.Utils;
-using Brabenia.TimeCard.Web.Data;
-using Brabenia.TimeCard.Web.Extension;
-using Brabenia.TimeCard.WebServer.Controllers.Account;
-using Brabenia.TimeCard.WebServer.Controllers.OData;
-using Brabenia.TimeCard.WebServer.Controllers.OData.Helper;
-using Brabenia.TimeCard.WebServer.CrossDomain;
-using Brabenia.TimeCard.WebServer.Data.Entity;
-using Brabenia.TimeCard.WebServer.Data.Helper;
-using Brabenia.TimeCard.WebServer.Data.Helper.CalendarDay;
-using Brabenia.TimeCard.WebServer.Data.Helper.CalendarMonth;
-using Brabenia.TimeCard.WebServer.Data.Helper.TimeCalculation;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
 
 
-using Brabenia.TimeCard.WebServer.Models.Entity;
-using Brabenia.TimeCard.WebServer.Models.ViewData;
-using Brabenia.TimeCard.WebServer.Models.ViewData.Person;
 using Brabenia.TimeCard.WebServer.Security;
-using Brabenia.TimeCard.WebServer.Utility;
 using System;
 using System.Data.Entity;
 using System.Linq;
@@ -39,8 +23,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
     /// <summary>
     /// Controller for handling requests for the home-page
     /// </summary>
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
     public partial class HomeController : TcDbController
     {
 

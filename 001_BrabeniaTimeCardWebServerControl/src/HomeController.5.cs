@@ -5,24 +5,13 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
 using System.Web.SessionState;
-using ClassLibrary;
 using Brabenia.TimeCard.Home;
-using Brabenia.TimeCard.Models;
 using Brabenia.TimeCard.WebServer.Models;
-using Microsoft.Graph;
-using Microsoft.Graph.Groups;
-using Microsoft.Graph.Me;
-using Azure.Identity;
-using Microsoft.Graph.Models.Security;
-using Microsoft.Graph.Users;
-using Microsoft.Graph.Models;
 using System.Web.Hosting;
-using System.DirectoryServices.Protocols;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
 using System.Security.Cryptography;
 using Microsoft.Kiota.Abstractions;
-using Brabenia.Tools.TimeCard.DbMgr;
 
 
 

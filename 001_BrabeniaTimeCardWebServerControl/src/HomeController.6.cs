@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Home;
-using Brabenia.TimeCard.WebServer.Areas.Base;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Models;
 using System;

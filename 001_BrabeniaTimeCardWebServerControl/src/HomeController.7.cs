@@ -1,17 +1,11 @@
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.Globalization;
 using Brabenia.TimeCard.Home;
-using Brabenia.TimeCard.MJuniorPublic.Telemetry;
-using Brabenia.TimeCard.WebServer.Business;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Identity;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.WebServer.PerformanceTest;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.Http;
 using System.Web.Mvc;
 
 namespace Brabenia.TimeCard.WebServer.Controllers

@@ -10,22 +10,14 @@ using Duende.IdentityModel.Client;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Home;
-using Brabenia.TimeCard.Logger;
-using Brabenia.TimeCard.WebServer.Caches;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Filters;
-using Brabenia.TimeCard.WebServer.Common;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Controllers;
-using Brabenia.TimeCard.EntityFramework.ApplicationInsights;
-using Brabenia.TimeCard.WebServer.Hub;
 using Brabenia.TimeCard.WebServer.Security;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using Microsoft.Graph;
 using Microsoft.Kiota.Abstractions.Authentication;
 using Microsoft.Kiota.Abstractions.Serialization;
-using SessionWrapper = Brabenia.TimeCard.WebServer.Common.SessionWrapper;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

@@ -238,7 +238,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
 			// Home-page favourites and settings use separate key prefixes, so the same Id can be
 			// hidden in each place independently. Hiding stores false and never deletes the row.
-			string key = (IsHomepage? "Favorite." : "Setting.") + Id.ToString() + ".Visible";
+			string key = (IsHomepage? "Favorite." : "Setting.") + Id.ToString() + ".Info";
 
 			int person_id = DbHelper.GetCurrentPersonId(timecardDB);
 			tblUSERSETTINGS deleteSetting = timecardDB.tblUSERSETTINGS.Where(t => t.refPerson == person_id && t.Key == key).FirstOrDefault();
@@ -251,7 +251,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 				};
 				timecardDB.tblUSERSETTINGS.Add(deleteSetting);
 			}
-			deleteSetting.BooleanValue = false;
+			deleteSetting.IntValue = 0;
 
 			DbHelper.SaveChanges(timecardDB, errorResult, Home.Home.ErrorDeleteFavorite, true);
 

@@ -1,14 +1,7 @@
 using Newtonsoft.Json;
-using Brabenia.TimeCard.BusinessLogic.Logic;
-using Brabenia.TimeCard.Core.Encryption;
-using Brabenia.TimeCard.Core.Models;
-using Brabenia.TimeCard.DbMgr.Business;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.WebServer.Areas.WebClient.Controllers;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Helpers.Login;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.WebServer.Reporting;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -18,20 +11,12 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Web.Http;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
 using System.Web.Security;
 using System.Xml.Serialization;
 using TcCore.utils;
-using TcDatabase.ef;
-using TcLanguage.Business.Models;
-using TcLanguage.Data.Models;
-using TcLanguage.Models;
-using WebTerminal.Models;
-using static Brabenia.TimeCard.DbMgr.Business.Property;
 using Core = Brabenia.TimeCard.Core;
-using Globalization = Brabenia.TimeCard.WebServer.Security.Globalization;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

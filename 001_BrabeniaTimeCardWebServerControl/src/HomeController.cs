@@ -7,22 +7,13 @@ using System.Web.Security;
 using Brabenia.TimeCard.WebServer.Filter;
 using Newtonsoft.Json;
 using TcCore.utils;
-using TcDbMgr;
 using Brabenia.TimeCard.WebServer.Models;
 using System.Diagnostics;
-using Brabenia.TimeCard.Environment;
-using Brabenia.TimeCard.Web.Controller;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Core.Totp;
-using Brabenia.TimeCard.Core.Security;
-using Brabenia.TimeCard.Core.OpenID;
 using Duende.IdentityModel.OidcClient;
 using Brabenia.TimeCard.DbMgr;
-using Brabenia.TimeCard.WebServer.Tools.NetInfos;
 using Microsoft.Kiota.Abstractions;
-using WebTerminal.Models;
-using Brabenia.TimeCard.WebServer.Models.Terminal;
-using Brabenia.TimeCard.Web.Controller.Helper;
 
 
 namespace Brabenia.TimeCard.WebServer.Controllers

@@ -1,19 +1,12 @@
-using Microsoft.Graph;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
-using Brabenia.TIMECARD.General;
-using Brabenia.TIMECARD.ReportGeneratorDesigner;
 using Brabenia.TimeCard.Core;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.General;
 using Brabenia.TimeCard.Home;
-using Brabenia.TimeCard.MailMgr;
-using Brabenia.TimeCard.Security;
-using Brabenia.TimeCard.ServiceCalculation;
 using Brabenia.TimeCard.WebServer.Security;
-using Brabenia.TimeCard.WebServer.Timecard;
 using System;
 using System.Data.Entity.Core;
 using System.Linq;
@@ -24,9 +17,7 @@ using Duende.IdentityModel.OidcClient;
 using System.Net.Http;
 using Brabenia.TimeCard.WebServer.Helper;
 using TcCore.ExchangeSync;
-using Brabenia.TimeCard.WebServer.ExchangeWebService;
 using Microsoft.Kiota.Abstractions;
-using MailWriter;
 
 namespace Brabenia.TimeCard.WebServer
 {

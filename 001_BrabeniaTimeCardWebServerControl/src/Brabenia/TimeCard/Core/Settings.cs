@@ -1,0 +1,19 @@
+namespace Brabenia.TimeCard.Core
+{
+    /// <summary>
+    /// The settings of an installation (appSettings of the configuration file, by name).
+    /// </summary>
+    public enum Settings
+    {
+        TcBOBVersion,
+        TcServerAddress,
+        TcDatabase,
+        TcUserName,
+        TcInitialDb,
+        EAUDbName,
+        LohnInterfaceUsageId,
+        UseAlternativeDesign,
+        LogDir,
+        LogLevel,
+    }
+}

@@ -1,0 +1,51 @@
+using System;
+
+namespace Brabenia.TimeCard.WebServer.Security
+{
+    /// <summary>
+    /// What a right allows on a function, as bits. The pages name the same bit in several ways
+    /// (READ, Read, Show, View); the combined names hold every bit they list, and a request for a
+    /// combination is allowed only when every bit in it is held.
+    /// </summary>
+    [Flags]
+    public enum Operation
+    {
+        NONE = 0,
+
+        READ = 1,
+        Read = READ,
+        Show = READ,
+
+        UPDATE = 1 << 1,
+        MODIFY = UPDATE,
+        Write = UPDATE,
+
+        CREATE = 1 << 2,
+        Create = CREATE,
+
+        DELETE = 1 << 3,
+        Delete = DELETE,
+
+        Execute = 1 << 4,
+        Confirmation = 1 << 5,
+        Rights = 1 << 6,
+        Assign = 1 << 7,
+        Assignment = Assign,
+        ChangeStandardSetting = 1 << 8,
+        ShowTasks = 1 << 9,
+        Contact = 1 << 10,
+        ExecuteSet = 1 << 11,
+        ExecuteAdmin = 1 << 12,
+        ExecutePartial = 1 << 13,
+        ExecuteReverse = 1 << 14,
+        Recalc = 1 << 15,
+
+        Add_Edit = CREATE | UPDATE,
+        Edit_Add_Delete = UPDATE | CREATE | DELETE,
+        Edit_Add_Delete_Execute = Edit_Add_Delete | Execute,
+        Edit_Add_Delete_Confirmation = Edit_Add_Delete | Confirmation,
+        Show_Edit_Add_Delete = READ | Edit_Add_Delete,
+        Show_Edit_Add_Delete_Confirmation = Show_Edit_Add_Delete | Confirmation,
+        Recalc_Execute = Recalc | Execute,
+    }
+}
