@@ -84,6 +84,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         // the code, reuse the password from the first post.
                         if (String.IsNullOrEmpty(user.Password) == false || String.IsNullOrEmpty(user.Token))
                             password = user.Password;
+                        webclient._password = password;
 
                         webclient._timeCardUsername = user.Username;
                         webclient._LoginUsername = user.Username;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Web.Hosting;
 using Brabenia.TimeCard.EntityFramework;
 
 namespace Brabenia.TimeCard.DbMgr
@@ -47,15 +46,13 @@ namespace Brabenia.TimeCard.DbMgr
         }
 
         /// <summary>
-        /// A path of the settings: "~/" is the web application's folder.
+        /// A path of the settings: "~/" is the program's folder (for the web application, its
+        /// application folder).
         /// </summary>
         public static string MapPath(string path)
         {
             if (path.StartsWith("~"))
-            {
-                string root = HostingEnvironment.IsHosted ? HostingEnvironment.ApplicationPhysicalPath : AppDomain.CurrentDomain.BaseDirectory;
-                path = Path.Combine(root, path.TrimStart('~', '/'));
-            }
+                path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.TrimStart('~', '/'));
             return Path.GetFullPath(path);
         }
 

@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+
+namespace BrabeniaTimeCardWebServerControl.Tests
+{
+    /// <summary>
+    /// A browser of the web application: it keeps the cookies the application sets.
+    /// </summary>
+    internal sealed class Browser
+    {
+        private readonly Dictionary<string, string> cookies = new Dictionary<string, string>();
+        private readonly string userAgent;
+
+        /// <param name="userAgent">A desktop browser unless given; the app names itself "timeCard 10".</param>
+        public Browser(string userAgent = "Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0.0.0 Safari/537.36")
+        {
+            this.userAgent = userAgent;
+        }
+
+        public Response Get(string url, bool ajax = false) => Send("GET", url, null, ajax);
+
+        public Response Post(string url, object form, bool ajax = false)
+        {
+            string body = string.Join("&", form.GetType().GetProperties().Select(p => p.Name + "=" + HttpUtility.UrlEncode(p.GetValue(form)?.ToString() ?? string.Empty)));
+            return Send("POST", url, body, ajax);
+        }
+
+        private Response Send(string method, string url, string body, bool ajax)
+        {
+            var response = WebApplication.Instance.Send(method, url, body, string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value)), ajax, userAgent);
+            foreach (string cookie in response.SetCookies.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries))
+            {
+                string pair = cookie.Split(';')[0];
+                string name = pair.Substring(0, pair.IndexOf('='));
+                string value = pair.Substring(pair.IndexOf('=') + 1);
+                if (string.IsNullOrEmpty(value))
+                    cookies.Remove(name);
+                else
+                    cookies[name] = value;
+            }
+            return response;
+        }
+
+        public bool SignedIn => cookies.Keys.Any(k => k.Contains("AUTH"));
+
+        /// <summary>
+        /// Signs in with the form of the sign-in page.
+        /// </summary>
+        public Response SignIn(string user, string password)
+        {
+            Get("/");
+            return Post("/Home/Login", new { Username = user, Password = password });
+        }
+
+        public T Json<T>(Response response) => Newtonsoft.Json.JsonConvert.DeserializeObject<T>(response.Body);
+    }
+}
