@@ -142,5 +142,42 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             next.Get("/");
             Assert.Equal("/Home/About", next.Post("/Home/Login?ReturnUrl=%2FHome%2FAbout", new { Username = "admin", Password = "Neu-Geheim1" }).Location);
         }
+
+        [Fact]
+        public void WindowsPasswordIsCheckedByTheDirectory()
+        {
+            var browser = new Browser();
+            browser.Get("/");
+            app.Execute("UPDATE tblSETTINGS SET IntValue = 2 WHERE Key = 'LoginMode'");
+            app.Execute("UPDATE tblUSER SET DomainUserName = 'mmeier', PasswordReseted = 0 WHERE UserName = 'admin'");
+
+            Assert.Contains("/Home/CheckLoginLDAPPassword", browser.Post("/Home/CheckLoginByUsername", new { Username = "mmeier" }).Text);
+            Assert.Contains(Home.PasswordWrong, browser.Post("/Home/CheckLoginLDAPPassword", new { Username = "mmeier", Password = "falsch" }).Text);
+            Assert.False(browser.SignedIn);
+            Assert.Equal("/Home/Homepage", browser.Post("/Home/CheckLoginLDAPPassword", new { Username = "mmeier", Password = LdapServer.UserPassword }).Location);
+            Assert.True(browser.SignedIn);
+        }
+
+        [Fact]
+        public void EntraSignInGoesToItsServiceAndAcceptsOnlyItsKey()
+        {
+            var browser = new Browser();
+            browser.Get("/");
+            app.Execute("UPDATE tblSETTINGS SET IntValue = 3 WHERE Key = 'LoginMode'");
+            app.Execute("UPDATE tblUSER SET EntraUserName = 'admin@firma.example', PasswordReseted = 0 WHERE UserName = 'admin'");
+            Assert.Contains("http://127.0.0.1:4449?ReturnUrl=Timerecording", browser.Post("/Home/CheckLoginByUsername", new { Username = "admin@firma.example" }).Text);
+
+            // The sign-in service leaves a one-time secret and its moment in the user's settings,
+            // and sends the browser back with the key made from them.
+            string secret = Base32.Random(20);
+            var moment = DateTime.UtcNow;
+            app.Execute("INSERT INTO tblUSERSETTINGS (refPerson, Key, StringValue, TimestampValue) VALUES (2, 'SecretWinAuth', @p0, @p1)", secret, moment.ToString("yyyy-MM-dd HH:mm:ss"));
+            string key = new Totp(secret, "timeCard", 1, Digest.Sha256, 6).At(new DateTime(moment.Year, moment.Month, moment.Day, moment.Hour, moment.Minute, moment.Second));
+            string wrongKey = key == "123456" ? "654321" : "123456";
+            Assert.Contains("Windows oder Entra ID Authentifizierung ist fehlgeschlagen", browser.Get("/Home/LoginFromWinAuth?key=" + wrongKey + "&username=admin@firma.example&loginMode=3").Text);
+            Assert.False(browser.SignedIn);
+            Assert.Equal(302, browser.Get("/Home/LoginFromWinAuth?key=" + key.TrimStart('0') + "&username=admin@firma.example&loginMode=3").Status);
+            Assert.True(browser.SignedIn);
+        }
     }
 }

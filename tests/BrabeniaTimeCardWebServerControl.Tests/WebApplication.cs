@@ -21,6 +21,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
         public string DataFolder { get; }
 
+        public LdapServer Ldap { get; } = new LdapServer();
+
         private WebApplication()
         {
             string project = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../001_BrabeniaTimeCardWebServerControl"));
@@ -32,7 +34,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             DataFolder = Path.Combine(folder, "data");
             File.WriteAllText(Path.Combine(folder, "Web.config"), File.ReadAllText(Path.Combine(project, "Web.config"))
                 .Replace("value=\"~/../.run/data\"", "value=\"~/data\"")
-                .Replace("value=\"~/../.run/logs\"", "value=\"~/data/logs\""));
+                .Replace("value=\"~/../.run/logs\"", "value=\"~/data/logs\"")
+                .Replace("LDAP://127.0.0.1:389/", "LDAP://127.0.0.1:" + Ldap.Port + "/"));
             host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", folder);
             AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
             {
