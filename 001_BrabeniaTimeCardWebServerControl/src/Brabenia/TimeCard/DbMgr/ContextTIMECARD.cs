@@ -87,10 +87,7 @@ namespace Brabenia.TimeCard.DbMgr
 
             if (!UserPassword.Verify(password, user.PasswordHash))
             {
-                user.FailedLogins++;
-                if (user.FailedLogins >= MaxLoginFailures())
-                    user.Locked = true;
-                SaveChanges();
+                uspSetLoginFailure(user.UserName, user.FailedLogins + 1);
                 throw new InvalidPasswordException();
             }
 

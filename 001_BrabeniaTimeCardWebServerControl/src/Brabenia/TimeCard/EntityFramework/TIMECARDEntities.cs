@@ -126,7 +126,7 @@ namespace Brabenia.TimeCard.EntityFramework
             SaveChanges();
         }
 
-        protected int MaxLoginFailures()
+        private int MaxLoginFailures()
         {
             string key = viewSettingsKeyname.Select(t => t.KeyMaxLoginFailures).FirstOrDefault();
             return tblSETTINGS.Where(t => t.Key == key).Select(t => t.IntValue).FirstOrDefault() ?? 5;
