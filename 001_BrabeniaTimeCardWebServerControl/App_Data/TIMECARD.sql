@@ -1,39 +1,78 @@
--- The time-recording database in SQLite's dialect. Run once, when the database file is missing.
--- It holds what a first sign-in needs: the program's own person, one administrator whose
--- profile holds every right (user "admin", password "admin", to be changed at the first sign-in),
--- and the settings the sign-in reads.
+-- The time-recording database in SQLite's dialect. Run once, when the database file is missing;
+-- @DataFolder is the folder of the database file. It holds what a first sign-in needs: the
+-- program's own person, one administrator whose profile holds every right (user "admin",
+-- password "admin", to be changed at the first sign-in), the settings the pages read, the
+-- system's message profiles, and the profiles and calculation templates new persons start with.
+-- Rights: tblFUNCTION holds one row per number of a Security.Function (1000 on), and
+-- ltblUSERPROFILE_FUNCTION what a profile may do with it.
 
 CREATE TABLE tblREGION (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT NOT NULL,
-    LCID INTEGER NOT NULL
+    Name TEXT,
+    LCID INTEGER NOT NULL,
+    Active BIT NOT NULL DEFAULT 1
 );
 
 CREATE TABLE tblPERSON (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Title TEXT,
     Firstname TEXT,
     Surname TEXT,
-    PersonalNo TEXT,
-    refRegion INTEGER NOT NULL REFERENCES tblREGION (Id)
+    NamePrefix TEXT,
+    NameAffix TEXT,
+    Birthname TEXT,
+    Birthday DATETIME,
+    Sex INTEGER,
+    PersonalNo INTEGER,
+    PersonalNoAlpha TEXT,
+    PersonalFile TEXT,
+    refRegion INTEGER NOT NULL REFERENCES tblREGION (Id),
+    Deleted BIT NOT NULL DEFAULT 0,
+    Hidden BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblEMPLOYEE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    RecordingBegin DATETIME NOT NULL,
+    DateOfEntry DATETIME NOT NULL,
+    DateOfTermination DATETIME,
+    UseEmployeeLicense BIT NOT NULL DEFAULT 0,
+    UseEAULicense BIT NOT NULL DEFAULT 0,
+    UseWageLicence BIT NOT NULL DEFAULT 0,
+    UseESCalendarLicense BIT NOT NULL DEFAULT 0,
+    UseESARLicense BIT NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblUSERPROFILE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT NOT NULL
+    Name TEXT,
+    Description TEXT
 );
 
--- Function: the number of a Security.Function; Operations: Security.Operation bits (-1 = all).
-CREATE TABLE tblUSERPROFILE_RIGHTS (
+CREATE TABLE tblFUNCTION (
+    No INTEGER PRIMARY KEY,
+    LicenceType INTEGER NOT NULL DEFAULT 0,
+    UseType INTEGER NOT NULL DEFAULT 0,
+    ClassType INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblUSERPROFILE_FUNCTION (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refUserProfile INTEGER NOT NULL REFERENCES tblUSERPROFILE (Id),
-    Function INTEGER NOT NULL,
-    Operations INTEGER NOT NULL
+    refUserProfile INTEGER NOT NULL REFERENCES tblUSERPROFILE (Id) ON DELETE CASCADE,
+    refFunction INTEGER NOT NULL REFERENCES tblFUNCTION (No) ON DELETE CASCADE,
+    CanSelect BIT,
+    CanInsert BIT,
+    CanUpdate BIT,
+    CanDelete BIT,
+    OnlySelfEntries BIT NOT NULL DEFAULT 0,
+    OnlyInferiorEntries BIT NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblUSER (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    UserName TEXT NOT NULL UNIQUE,
-    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id),
+    UserName TEXT NOT NULL COLLATE NOCASE UNIQUE,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
     DomainUserName TEXT,
     EntraUserName TEXT,
     PasswordHash TEXT,
@@ -46,55 +85,31 @@ CREATE TABLE tblUSER (
     refUserProfileElevated INTEGER REFERENCES tblUSERPROFILE (Id)
 );
 
+CREATE TABLE tblUSER_HISTORY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refUser INTEGER NOT NULL REFERENCES tblUSER (Id) ON DELETE CASCADE,
+    UserName TEXT NOT NULL,
+    ValidFrom DATETIME,
+    ValidTo DATETIME
+);
+
 CREATE TABLE tblUSER_TOTP (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refUser INTEGER NOT NULL REFERENCES tblUSER (Id),
+    refUser INTEGER NOT NULL REFERENCES tblUSER (Id) ON DELETE CASCADE,
     Secret TEXT,
+    Created DATETIME,
+    SecretTemp TEXT,
+    CreatedTemp DATETIME,
     Required BIT NOT NULL DEFAULT 0,
     LastToken TEXT,
     LastLogin DATETIME,
     FailCounter INTEGER NOT NULL DEFAULT 0
 );
 
-CREATE TABLE tblSETTINGS (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Key TEXT NOT NULL UNIQUE,
-    StringValue TEXT,
-    IntValue INTEGER,
-    BooleanValue BIT,
-    TimestampValue DATETIME
-);
-
-CREATE TABLE tblUSERSETTINGS (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id),
-    Key TEXT NOT NULL,
-    StringValue TEXT,
-    IntValue INTEGER,
-    BooleanValue BIT,
-    TimestampValue DATETIME
-);
-
-CREATE TABLE tblDEPUTY (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id),
-    refPersonDeputy INTEGER NOT NULL REFERENCES tblPERSON (Id),
-    "From" DATETIME NOT NULL,
-    "To" DATETIME NOT NULL,
-    OnlyAbsentDays BIT NOT NULL DEFAULT 0
-);
-
-CREATE TABLE tblEVENTLOG (
-    Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    TableName TEXT NOT NULL,
-    TablePk INTEGER NOT NULL,
-    ActionTime DATETIME NOT NULL,
-    Value TEXT
-);
-
 CREATE TABLE tblGROUP (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT NOT NULL,
+    Name TEXT,
+    Description TEXT,
     Department BIT NOT NULL DEFAULT 0,
     Level INTEGER NOT NULL DEFAULT 0,
     Active BIT NOT NULL DEFAULT 1,
@@ -104,17 +119,390 @@ CREATE TABLE tblGROUP (
 
 CREATE TABLE ltblPERSON_GROUPS (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id),
-    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id),
+    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
     Leader BIT NOT NULL DEFAULT 0,
     IsDefault BIT NOT NULL DEFAULT 0,
-    ValidFrom DATETIME,
+    ValidFrom DATETIME NOT NULL,
     ValidTo DATETIME
+);
+
+CREATE TABLE tblEMAIL (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    Name TEXT,
+    Email TEXT,
+    eMailAddressType INTEGER
+);
+
+CREATE TABLE tblCALENDAR_ADDRESS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    CalendarAddress TEXT,
+    eCalendarAddressType INTEGER
+);
+
+CREATE TABLE tblACCESS_KEY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    AccessKey TEXT,
+    Name TEXT,
+    eType INTEGER NOT NULL DEFAULT 1,
+    State INTEGER NOT NULL DEFAULT 0,
+    Deleted BIT NOT NULL DEFAULT 0,
+    ValidFrom DATETIME NOT NULL,
+    ValidTo DATETIME
+);
+
+CREATE TABLE tblAC_PERSON (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    ValidFrom DATETIME NOT NULL,
+    ValidTo DATETIME,
+    Level INTEGER NOT NULL DEFAULT 1,
+    UseACLicense BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblAC_PROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE
+);
+
+CREATE TABLE tblWORKING_PROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    Active BIT NOT NULL DEFAULT 1,
+    eTargetType INTEGER NOT NULL DEFAULT 1,
+    BeginAddHours INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblWORKING_PROFILE_RECOGNITION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT
+);
+
+CREATE TABLE tblHOLIDAY_PROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    Deleted BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblABSENCE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    eType INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblCALCULATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    eType INTEGER NOT NULL DEFAULT 0,
+    Active BIT NOT NULL DEFAULT 1,
+    Deleted BIT NOT NULL DEFAULT 0,
+    Hidden BIT NOT NULL DEFAULT 0,
+    SystemAccount BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblCALC_EXT_ABSENCE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    refAbsence INTEGER NOT NULL REFERENCES tblABSENCE (Id) ON DELETE CASCADE,
+    refCode TEXT,
+    eOutputFormat INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE tblTREC_PROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    ValidFrom DATETIME NOT NULL,
+    ValidTo DATETIME
+);
+
+CREATE TABLE tblSCHEDULE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refTRecProfile INTEGER NOT NULL REFERENCES tblTREC_PROFILE (Id) ON DELETE CASCADE,
+    eScheduleTask INTEGER NOT NULL,
+    ValidFrom DATETIME NOT NULL,
+    Created DATETIME NOT NULL
+);
+
+CREATE TABLE ltblSCHEDULE_LEAVE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSchedule INTEGER NOT NULL REFERENCES tblSCHEDULE (Id) ON DELETE CASCADE,
+    Leave REAL NOT NULL,
+    eType INTEGER NOT NULL,
+    eFirstAt INTEGER NOT NULL
+);
+
+CREATE TABLE ltblSCHEDULE_DECIMAL (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSchedule INTEGER NOT NULL REFERENCES tblSCHEDULE (Id) ON DELETE CASCADE,
+    Value NUMERIC NOT NULL
+);
+
+CREATE TABLE ltblSCHEDULE_INT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSchedule INTEGER NOT NULL REFERENCES tblSCHEDULE (Id) ON DELETE CASCADE,
+    Value INTEGER NOT NULL
+);
+
+CREATE TABLE tblSCHEDULE_MULTIPLE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSchedule INTEGER NOT NULL REFERENCES tblSCHEDULE (Id) ON DELETE CASCADE
+);
+
+CREATE TABLE ltblSCHEDULE_CALCULATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refScheduleMultiple INTEGER NOT NULL REFERENCES tblSCHEDULE_MULTIPLE (Id) ON DELETE CASCADE,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    Show BIT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE ltblTREC_PROFILE_WP_RECOGNITION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refTRecProfile INTEGER NOT NULL REFERENCES tblTREC_PROFILE (Id) ON DELETE CASCADE,
+    refWorkingProfileRecognition INTEGER NOT NULL REFERENCES tblWORKING_PROFILE_RECOGNITION (Id) ON DELETE CASCADE,
+    ValidFrom DATETIME NOT NULL,
+    ValidTo DATETIME
+);
+
+CREATE TABLE tblSUPERVISOR (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refTRecProfile INTEGER REFERENCES tblTREC_PROFILE (Id) ON DELETE CASCADE,
+    refApplGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    eType INTEGER NOT NULL,
+    ValidationQueueNo INTEGER NOT NULL,
+    GlobalValidation BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblMESSAGEPROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    SystemDefaultProfile INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblPERSON_MESSAGEPROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    refMessageProfile INTEGER NOT NULL REFERENCES tblMESSAGEPROFILE (Id) ON DELETE CASCADE,
+    Category INTEGER NOT NULL
+);
+
+CREATE TABLE ltblGROUP_MESSAGEPROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    refMessageProfile INTEGER NOT NULL REFERENCES tblMESSAGEPROFILE (Id) ON DELETE CASCADE,
+    Category INTEGER NOT NULL
+);
+
+CREATE TABLE ltblPERSON_APPLICATIONGROUPS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE
+);
+
+CREATE TABLE tblCALC_ACCOUNT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    CalculateDate DATETIME
+);
+
+CREATE TABLE tblCALC_ACC_BALANCE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCalcAccount INTEGER NOT NULL REFERENCES tblCALC_ACCOUNT (Id) ON DELETE CASCADE,
+    BalanceDate DATETIME NOT NULL,
+    Value REAL NOT NULL,
+    Reason TEXT,
+    AddToTotal BIT NOT NULL DEFAULT 1,
+    ManualChange BIT NOT NULL DEFAULT 0,
+    Created DATETIME,
+    refCreator INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL
+);
+
+CREATE TABLE tblDAILY_BALANCE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    BalanceDate DATETIME NOT NULL
+);
+
+CREATE TABLE tblBOOKING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE
+);
+
+CREATE TABLE tblFREE_FIELD (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    eType INTEGER NOT NULL,
+    eDataType INTEGER NOT NULL DEFAULT 1,
+    Lookup TEXT,
+    Active BIT NOT NULL DEFAULT 1,
+    System BIT NOT NULL DEFAULT 0,
+    OrderNo INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblFREEFIELD_PERSON (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    Value TEXT
+);
+
+CREATE TABLE tblFREEFIELD_GROUP (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
+    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    Value TEXT
+);
+
+CREATE TABLE tblFREEFIELD_ABSENCE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
+    refAbsence INTEGER NOT NULL REFERENCES tblABSENCE (Id) ON DELETE CASCADE,
+    Value TEXT
+);
+
+CREATE TABLE tblFREEFIELD_PROJECT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
+    refProject INTEGER NOT NULL,
+    Value TEXT
+);
+
+CREATE TABLE tblFREEFIELD_WORKOPERATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
+    refWorkOperation INTEGER NOT NULL,
+    Value TEXT
+);
+
+CREATE TABLE tblFREEFIELD_CALCULATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    Value TEXT
+);
+
+CREATE TABLE tblFREEFIELD_SURCHARGE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
+    refSurcharge INTEGER NOT NULL,
+    Value TEXT
+);
+
+CREATE TABLE tblFREEFIELD_WORKING_PROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
+    refWorkingProfile INTEGER NOT NULL REFERENCES tblWORKING_PROFILE (Id) ON DELETE CASCADE,
+    Value TEXT
+);
+
+CREATE TABLE tblFILEATTACHMENT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Filename TEXT,
+    Description TEXT,
+    eDocumentType INTEGER NOT NULL DEFAULT 0,
+    eMimeType INTEGER NOT NULL DEFAULT 0,
+    CreateDate DATETIME NOT NULL,
+    UploadingUser TEXT,
+    FileSize INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblNOTIFICATION_EVENT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    eType INTEGER NOT NULL UNIQUE,
+    Name TEXT,
+    Enabled BIT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE tblNOTIFICATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refEvent INTEGER NOT NULL REFERENCES tblNOTIFICATION_EVENT (Id) ON DELETE CASCADE,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    BalanceDate DATETIME NOT NULL,
+    EventTime DATETIME NOT NULL,
+    Message TEXT,
+    Info TEXT,
+    Confirmed BIT NOT NULL DEFAULT 0,
+    Notified BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblGROUP_GROUP (
+    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    refParentGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refGroup, refParentGroup)
+);
+
+CREATE TABLE ltblSCHEDULE_WORKING_PROFILE (
+    refSchedule INTEGER NOT NULL REFERENCES tblSCHEDULE (Id) ON DELETE CASCADE,
+    refWorkingProfile INTEGER NOT NULL REFERENCES tblWORKING_PROFILE (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refSchedule, refWorkingProfile)
+);
+
+CREATE TABLE ltblSCHEDULE_HOLIDAY_PROFILE (
+    refSchedule INTEGER NOT NULL REFERENCES tblSCHEDULE (Id) ON DELETE CASCADE,
+    refHolidayProfile INTEGER NOT NULL REFERENCES tblHOLIDAY_PROFILE (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refSchedule, refHolidayProfile)
+);
+
+CREATE TABLE ltblPERSON_FILEATTACHMENT (
+    refFileAttachment INTEGER NOT NULL REFERENCES tblFILEATTACHMENT (Id) ON DELETE CASCADE,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refFileAttachment, refPerson)
+);
+
+CREATE TABLE tblSETTINGS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Key TEXT NOT NULL UNIQUE,
+    StringValue TEXT,
+    IntValue INTEGER,
+    BooleanValue BIT,
+    TimestampValue DATETIME,
+    DateValue DATETIME,
+    FloatValue REAL
+);
+
+CREATE TABLE tblUSERSETTINGS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    Key TEXT NOT NULL,
+    StringValue TEXT,
+    IntValue INTEGER,
+    BooleanValue BIT,
+    TimestampValue DATETIME
+);
+
+CREATE TABLE tblDEPUTY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refPersonDeputy INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    "From" DATETIME NOT NULL,
+    "To" DATETIME NOT NULL,
+    OnlyAbsentDays BIT NOT NULL DEFAULT 0
+);
+
+-- eAction: 1 insert, 2 update, 3 delete; User: the user name the change was made under.
+CREATE TABLE tblEVENTLOG (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    TableName TEXT NOT NULL,
+    TablePk INTEGER NOT NULL,
+    ColumnName TEXT,
+    eAction INTEGER NOT NULL DEFAULT 2,
+    ActionTime DATETIME NOT NULL,
+    User TEXT,
+    Value TEXT
 );
 
 CREATE TABLE tblABSAPP (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id),
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
     "Begin" DATETIME NOT NULL,
     "End" DATETIME NOT NULL,
     Finished BIT NOT NULL DEFAULT 0,
@@ -123,7 +511,7 @@ CREATE TABLE tblABSAPP (
 
 CREATE TABLE tblCORRAPP (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id),
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
     BalanceDate DATETIME NOT NULL,
     Finished BIT NOT NULL DEFAULT 0
 );
@@ -155,7 +543,16 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'DomainName' AS KeyDomainName,
     'TimeCardGOAppID' AS KeyTimeCardGOAppID,
     'DbVersion' AS KeyDbVersion,
-    'MaxLoginFailures' AS KeyMaxLoginFailures;
+    'MaxLoginFailures' AS KeyMaxLoginFailures,
+    'EmployeeIdAlpha' AS KeyEmployeeIdAlpha,
+    'ContactPersonId' AS KeyContactPersonId,
+    'CloseDate' AS KeyCloseDate,
+    'EntraAppId' AS KeyEntraAppId,
+    'EntraAppSecret' AS KeyEntraAppSecret,
+    'ExchangeSyncDomainNames' AS KeyExchangeSyncDomainNames,
+    'FileAttachmentPath' AS KeyFileAttachmentPath,
+    'DefaultHolidayProfile' AS KeyDefaultHolidayProfile,
+    'eAURequired' AS eAURequired;
 
 CREATE VIEW viewAllLicences AS
     SELECT Id, NameType, Key, Count, LicenseExpirationDate FROM tblLICENSE;
@@ -163,27 +560,56 @@ CREATE VIEW viewAllLicences AS
 CREATE VIEW viewABSAPP_ALL_WITH_NOT_FINISHED AS
     SELECT Id, refPerson, "Begin", "End" FROM tblABSAPP WHERE Finished = 0;
 
+CREATE VIEW viewEMPLOYEE AS
+    SELECT e.Id, e.refPerson AS pID, p.Firstname, p.Surname, e.RecordingBegin, e.DateOfEntry, e.DateOfTermination, e.UseEmployeeLicense
+    FROM tblEMPLOYEE e JOIN tblPERSON p ON p.Id = e.refPerson;
+
+-- The supervisors of today: the person a level names, or the leaders of the department or group
+-- it names.
+CREATE VIEW viewCurrentSUPERVISORWithSubordinated AS
+    SELECT ROW_NUMBER() OVER (ORDER BY x.SupervisorId, x.srefPerson) AS Id, x.srefPerson, tp.refPerson AS trrefPerson,
+        x.refApplGroup, x.refTRecProfile AS refTrecProfile
+    FROM (
+        SELECT s.Id AS SupervisorId, s.refPerson AS srefPerson, s.refApplGroup, s.refTRecProfile
+        FROM tblSUPERVISOR s WHERE s.eType = 3 AND s.refPerson IS NOT NULL
+        UNION
+        SELECT s.Id, pg.refPerson, s.refApplGroup, s.refTRecProfile
+        FROM tblSUPERVISOR s JOIN ltblPERSON_GROUPS pg ON pg.refGroup = s.refGroup AND pg.Leader = 1
+            AND date(pg.ValidFrom) <= date('now', 'localtime') AND (pg.ValidTo IS NULL OR date(pg.ValidTo) >= date('now', 'localtime'))
+        WHERE s.eType IN (1, 2)
+    ) x LEFT JOIN tblTREC_PROFILE tp ON tp.Id = x.refTRecProfile;
+
+-- The calculation templates of each profile's calculation schedule (task 8) in force today.
+CREATE VIEW viewSCHEDULE_CALCULATION AS
+    SELECT c.Id, s.refTRecProfile, c.refCalculation
+    FROM tblSCHEDULE s JOIN tblSCHEDULE_MULTIPLE m ON m.refSchedule = s.Id JOIN ltblSCHEDULE_CALCULATION c ON c.refScheduleMultiple = m.Id
+    WHERE s.Id = (SELECT s2.Id FROM tblSCHEDULE s2 WHERE s2.refTRecProfile = s.refTRecProfile AND s2.eScheduleTask = 8
+        AND date(s2.ValidFrom) <= date('now', 'localtime') ORDER BY s2.ValidFrom DESC, s2.Created DESC, s2.Id DESC LIMIT 1);
+
 -- Every value a setting takes is recorded, so the version history can be read from it.
 CREATE TRIGGER trgSETTINGS_INSERT AFTER INSERT ON tblSETTINGS
 BEGIN
-    INSERT INTO tblEVENTLOG (TableName, TablePk, ActionTime, Value)
-    VALUES ('tblSETTINGS', NEW.Id, datetime('now', 'localtime'), COALESCE(NEW.StringValue, CAST(NEW.IntValue AS TEXT)));
+    INSERT INTO tblEVENTLOG (TableName, TablePk, eAction, ActionTime, Value)
+    VALUES ('tblSETTINGS', NEW.Id, 1, datetime('now', 'localtime'), COALESCE(NEW.StringValue, CAST(NEW.IntValue AS TEXT)));
 END;
 
 CREATE TRIGGER trgSETTINGS_UPDATE AFTER UPDATE ON tblSETTINGS
 BEGIN
-    INSERT INTO tblEVENTLOG (TableName, TablePk, ActionTime, Value)
-    VALUES ('tblSETTINGS', NEW.Id, datetime('now', 'localtime'), COALESCE(NEW.StringValue, CAST(NEW.IntValue AS TEXT)));
+    INSERT INTO tblEVENTLOG (TableName, TablePk, eAction, ActionTime, Value)
+    VALUES ('tblSETTINGS', NEW.Id, 2, datetime('now', 'localtime'), COALESCE(NEW.StringValue, CAST(NEW.IntValue AS TEXT)));
 END;
 
-INSERT INTO tblREGION (Id, Name, LCID) VALUES (1, 'Deutschland', 1031);
+INSERT INTO tblREGION (Id, Name, LCID, Active) VALUES (1, 'Deutschland', 1031, 1);
 
 INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (1, '', 'System', 1);
 INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (2, '', 'Administrator', 1);
 
-INSERT INTO tblUSERPROFILE (Id, Name) VALUES (1, 'Administrator');
-WITH RECURSIVE functions(Number) AS (SELECT 1 UNION ALL SELECT Number + 1 FROM functions WHERE Number < 4095)
-INSERT INTO tblUSERPROFILE_RIGHTS (refUserProfile, Function, Operations) SELECT 1, Number, -1 FROM functions;
+INSERT INTO tblUSERPROFILE (Id, Name, Description) VALUES (1, 'Administrator', 'Alle Rechte');
+-- One function per member of Security.Function (1000 to its last number).
+WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1127)
+INSERT INTO tblFUNCTION (No) SELECT No FROM functions;
+INSERT INTO ltblUSERPROFILE_FUNCTION (refUserProfile, refFunction, CanSelect, CanInsert, CanUpdate, CanDelete)
+    SELECT 1, No, 1, 1, 1, 1 FROM tblFUNCTION;
 
 INSERT INTO tblUSER (UserName, refPerson, PasswordHash, PasswordReseted, refUserProfile)
 VALUES ('admin', 2, '10000$+FDzKEmk/j2orft7GQOR6Q==$MVijlVi7CQ+le+mRDwnrj5C/B9OBgCgn5zQQVYCAXAk=', 1, 1);
@@ -193,3 +619,23 @@ INSERT INTO tblSETTINGS (Key, BooleanValue) VALUES ('WinAuthActive', 0);
 INSERT INTO tblSETTINGS (Key, BooleanValue) VALUES ('RequireStrongPassword', 1);
 INSERT INTO tblSETTINGS (Key, IntValue) VALUES ('MaxLoginFailures', 5);
 INSERT INTO tblSETTINGS (Key, StringValue) VALUES ('DbVersion', '26.2.8');
+INSERT INTO tblSETTINGS (Key, BooleanValue) VALUES ('EmployeeIdAlpha', 0);
+INSERT INTO tblSETTINGS (Key, IntValue) VALUES ('ContactPersonId', NULL);
+-- No month is closed yet.
+INSERT INTO tblSETTINGS (Key, DateValue) VALUES ('CloseDate', '1999-12-31 00:00:00');
+INSERT INTO tblSETTINGS (Key, StringValue) VALUES ('FileAttachmentPath', @DataFolder || '/Attachments');
+
+INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Antrag gestellt', 1);
+INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Antrag genehmigt', 2);
+INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Antrag abgelehnt', 3);
+INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Antrag beim nächsten Vorgesetzten', 4);
+INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Inkonsistente Tage', 5);
+
+INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES (21, 'Manueller Saldenübertrag', 1);
+
+INSERT INTO tblWORKING_PROFILE (Id, Name, Active, eTargetType) VALUES (1, 'Standard', 1, 1);
+INSERT INTO tblHOLIDAY_PROFILE (Id, Name) VALUES (1, 'Standard');
+INSERT INTO tblABSENCE (Id, Name, eType) VALUES (1, 'Urlaub', 10);
+INSERT INTO tblCALCULATION (Id, Name, eType) VALUES (1, 'Gleitzeitkonto', 1);
+INSERT INTO tblCALCULATION (Id, Name, eType) VALUES (2, 'Urlaubskonto', 2);
+INSERT INTO ltblCALC_EXT_ABSENCE (refCalculation, refAbsence, refCode, eOutputFormat) VALUES (2, 1, 'U', 2);

@@ -28,13 +28,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 {
     [BrabeniaAuthorize]
     [PerformanceTestFilter]
-    public class IllnessController : TcDbController
+    public partial class IllnessController : TcDbController
     {
-        /// <summary>
-        /// Used when neither the global eAU setting nor the per-person setting supplies a required
-        /// period; GetConfig also reports it as the default.
-        /// </summary>
-        private static int defaultRequiredPeriodAU = 3;
         /// <summary>
         /// Cached after the first GetAttachmentPath call and reused for the rest of this controller
         /// instance. The person id and name in it come from whichever person was asked for first.
@@ -42,11 +37,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         private string AttachmentPath; // Specifies path of the current person
 
         // =============================================================================================
-
-        public static int DefaultRequiredPeriodAU
-        {
-            get { return defaultRequiredPeriodAU; }
-        }
 
         [TcUserAuthorizationFilter(Function = Function.AUManager, Operations = Operation.Read)]
         public ActionResult Index(int? id, bool? onlySelf)

@@ -2,7 +2,6 @@ using ExtDataEntryTable;
 using ExtDataEntryTree;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Extensions;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;

@@ -10,9 +10,7 @@ using System.Web.Mvc;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
-    public class PersonsController : TcDbController
+    public partial class PersonsController : TcDbController
     {
         [HttpGet]
         public ActionResult GetSupervisorDepartments(DevExtreme.AspNet.Mvc.DataSourceLoadOptions loadOptions)

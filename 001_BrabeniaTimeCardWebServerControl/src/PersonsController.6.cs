@@ -1,4 +1,3 @@
-using Brabenia.TimeCard.Basic;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;

@@ -6,11 +6,8 @@ using System.Web.Routing;
 using System.Text.Json;
 using System.Linq;
 using System.Data.Entity;
-using Brabenia.Dev.Log;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.Generated;
-using static Brabenia.DbMgr.DataAccess.DBM_Sys;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

@@ -1294,7 +1294,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 					        outputFormat = 1;
 				        }
 
-				        if (elm.ltblCALC_EXT_ABSENCE.FirstOrDefault(t => t.refCode == "U" && t.OutputFormat == outputFormat) != null)
+				        if (elm.ltblCALC_EXT_ABSENCE.FirstOrDefault(t => t.refCode == "U" && t.eOutputFormat == outputFormat) != null)
 				        {
 					        tblCALC_ACCOUNT acc = new tblCALC_ACCOUNT()
 					        {

@@ -1,6 +1,6 @@
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Filters;
+using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
@@ -15,8 +15,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
     /// <summary>
     /// Person Controller (MVC)
     /// </summary>
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
     public partial class PersonsController : TcDbController
     {
         /// <summary>

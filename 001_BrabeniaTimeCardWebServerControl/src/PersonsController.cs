@@ -6,7 +6,6 @@ using System.Linq;
 using System.Web.Mvc;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.WebServer.Controllers.Base;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;

@@ -10,23 +10,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Timerecording;
-using Brabenia.TimeCard.WebServer.Data.IO;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.WebServer.Models.PrintExport;
-using Brabenia.TimeCard.PrintExport;
-using Brabenia.TimeCard.Other;
 using Brabenia.TimeCard.WebServer.Data;
-using Brabenia.TimeCard.ServerClient;
-using Brabenia.TimeCard.WebServer.Models.Calendar;
-using Brabenia.TimeCard.WebServer.Models.Dialog;
-using Brabenia.TimeCard.WebServer.Models.Join;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebClient.Models;
 using System.Web.Mvc.Html;
-using Brabenia.TimeCard.UsageAgreement;
-using Brabenia.TimeCard.UsageAgreement.TeamsBot;
-using Brabenia.TimeCard.Notification;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

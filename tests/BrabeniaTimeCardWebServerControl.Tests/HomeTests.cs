@@ -18,13 +18,13 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             // An employee (person 3) whose profile allows only the personnel management.
             app.Execute("INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (3, 'Maria', 'Meier', 1)");
             app.Execute("INSERT INTO tblUSERPROFILE (Id, Name) VALUES (2, 'Mitarbeiter')");
-            app.Execute("INSERT INTO tblUSERPROFILE_RIGHTS (refUserProfile, Function, Operations) VALUES (2, @p0, @p1)", (int)Function.PersonManagement, (int)Operation.Show);
+            app.Grant(2, Function.PersonManagement, Operation.Show);
             app.Execute("INSERT INTO tblUSER (UserName, refPerson, PasswordHash, refUserProfile) VALUES ('meier', 3, @p0, 2)", Brabenia.TimeCard.EntityFramework.UserPassword.Hash("geheim"));
         }
 
         private void Allow(Function function, Operation operations)
         {
-            app.Execute("INSERT INTO tblUSERPROFILE_RIGHTS (refUserProfile, Function, Operations) VALUES (2, @p0, @p1)", (int)function, (int)operations);
+            app.Grant(2, function, operations);
         }
 
         private class Favorites

@@ -69,6 +69,16 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             host.Execute(Path.Combine(DataFolder, "TIMECARD.db"), sql, values);
         }
 
+        /// <summary>
+        /// Gives a rights profile the operations on a function, as the user profile page stores them.
+        /// </summary>
+        public void Grant(int userProfile, Brabenia.TimeCard.WebServer.Security.Function function, Brabenia.TimeCard.WebServer.Security.Operation operations)
+        {
+            Execute("INSERT INTO ltblUSERPROFILE_FUNCTION (refUserProfile, refFunction, CanSelect, CanInsert, CanUpdate, CanDelete) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                userProfile, (int)function, operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.READ), operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.CREATE),
+                operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.UPDATE), operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.DELETE));
+        }
+
         public Response Send(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent)
         {
             string[] answer = host.Process(method, pathAndQuery, body ?? string.Empty, cookies, ajax, userAgent);

@@ -9,11 +9,9 @@ using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Group;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Extensions;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
-using Brabenia.TimeCard.Person;
 
 namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
 {
@@ -24,7 +22,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
 
     #region GroupController GetGroups
     [HttpGet]
-    [TcUserAuthorizationFilter(Function = Function.DnGroup - Function.groupbase, Operations = Operation.Show)]
+    [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Show)]
     public ActionResult GetGroups(DataSourceLoadOptions loadOptions, bool? addCurrent, bool? onlyActive)
     {
       IQueryable<tblGROUP> grpQuery = timecardDB.tblGROUP.AsNoTracking().Where(t => !t.Department && !t.Generated && 
@@ -37,7 +35,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
 
     #region GroupController GetGroupHistory
     [HttpGet]
-    [TcUserAuthorizationFilter(Function = Function.DnGroup - Function.groupbase, Operations = Operation.Show)]
+    [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Show)]
     public ActionResult GetGroupHistory(int? id)
     {
       List<GroupHistoryView> historyList = new List<GroupHistoryView>();
@@ -45,8 +43,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
       if (id.HasValue)
       {
         Webclient webclient = HttpContext.Session["Webclient"] as Webclient;
-        bool canView = webclient.IsFunctionAllowed(Function.DnPerson - Function.personbase, Operation.View);
-        bool canViewAll = webclient.IsFunctionAllowed(Function.DnPerson - Function.personbase, Operation.ViewAll);
+        bool canView = webclient.IsFunctionAllowed(Function.DnPerson, Operation.View);
+        bool canViewAll = webclient.IsFunctionAllowed(Function.DnPerson, Operation.ViewAll);
 
         if (!DbHelper.GetAllowedPersons(this.timecardDB, canView, canViewAll, true).Contains(id.Value) && id.Value>0)
           throw new Exception("Sie haben keine Rechte die Gruppenhistorie dieser Person anzusehen.");
@@ -65,8 +63,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
     #endregion GroupController GetGroupHistory
     #region GroupController GetTRecGroups
     [HttpGet]
-    [TcUserAuthorizationFilter(Function = Function.DnGroup - Function.groupbase, Operations = Operation.Show)]
-    [TcUserAuthorizationFilter(Function = Function.DnTimerecordingProfile - Function.timeprofilebase, Operations = Operation.Show, Order = 1)]
+    [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Show)]
+    [TcUserAuthorizationFilter(Function = Function.DnTimerecordingProfile, Operations = Operation.Show, Order = 1)]
     public ActionResult GetTRecGroups(DataSourceLoadOptions loadOptions)
     {
       IQueryable<tblGROUP> grpQuery = this.timecardDB.tblGROUP.Where(t => t.Active && t.tblTREC_PROFILE.Count()==1).OrderBy(t => t.Name);
@@ -75,7 +73,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
     }
     #endregion GroupController GetTRecGroups
     #region GroupController GetDetails
-    [TcUserAuthorizationFilter(Function = Function.DnGroup - Function.groupbase, Operations = Operation.Show)]
+    [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Show)]
     [HttpGet]
     public ActionResult GetDetails(int Id)
     {
@@ -85,7 +83,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
     }
     #endregion GroupController GetDetails
     #region GroupController GetDetails2
-    [TcUserAuthorizationFilter(Function = Function.DnGroup - Function.groupbase, Operations = Operation.Show)]
+    [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Show)]
     [HttpGet]
     public ActionResult GetDetails2(int Id)
     {
@@ -405,7 +403,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
     }
     #endregion GroupController GetDetails
     #region GroupController ChangeEx
-    [TcUserAuthorizationFilter(Function = Function.DnGroup - Function.groupbase, Operations = Operation.Change)]
+    [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Change)]
     [HttpPost]
     public ActionResult ChangeEx(string groupDetailsString)
     {
@@ -415,7 +413,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
     #endregion GroupController ChangeEx
 
     #region GroupController Change
-    [TcUserAuthorizationFilter(Function = Function.DnGroup - Function.groupbase, Operations = Operation.Change)]
+    [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Change)]
     [HttpPost]
     public ActionResult Change(GroupDetailsView groupDetails)
     {
@@ -1015,7 +1013,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
     #endregion GroupController ChangeInternal
 
     #region GroupController Delete
-    [TcUserAuthorizationFilter(Function = Function.DnGroup - Function.groupbase, Operations = Operation.Delete)]
+    [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Delete)]
     [HttpGet]
     public ActionResult Delete(int Id)
     {

@@ -13,7 +13,7 @@ namespace CommonDBMgr
 
         /// <summary>
         /// The connection string for the database file; the file is created from the schema
-        /// script first when it does not exist.
+        /// script first when it does not exist (the script may name its folder as @DataFolder).
         /// </summary>
         public static string Open(string databaseFile, string schemaFile)
         {
@@ -31,6 +31,7 @@ namespace CommonDBMgr
                         using (var command = connection.CreateCommand())
                         {
                             command.CommandText = File.ReadAllText(schemaFile);
+                            command.Parameters.AddWithValue("@DataFolder", folder);
                             command.ExecuteNonQuery();
                         }
                     }

@@ -24,5 +24,17 @@ namespace TcCore.ExchangeSync
                 return ctx.viewAllLicences.Any(t => t.NameType == LicenceTypeCal && t.LicenseExpirationDate >= today);
             }
         }
+    
+
+        /// <summary>
+        /// The seats of the client access licences of the Exchange synchronisation in force today.
+        /// The synchronisation keeps no licences of its own here, so there is nothing to take over
+        /// into the database first.
+        /// </summary>
+        public static int ImportAndGetTotalExchCalLicenses(ContextTIMECARD ctx)
+        {
+            DateTime today = DateTime.Today;
+            return ctx.viewAllLicences.Where(t => t.NameType == LicenceTypeCal && t.LicenseExpirationDate >= today).Select(t => (int?)t.Count).Sum() ?? 0;
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity.ModelConfiguration.Conventions;
 using System.Linq;
 
@@ -26,6 +27,10 @@ namespace Brabenia.TimeCard.EntityFramework
             LICENCED_SERVER = 1 << 2,
             VALID_FOR_TESTPURPOSE = 1 << 3,
             LICENCED_TRIAL_VERSION = 1 << 4,
+            ExchCal = 1 << 5,
+            ExchangeSyncCalLicenceOk = ExchCal,
+            ExchangeSync = ExchCal,
+            ExchAutoResp = 1 << 6,
         }
 
         static TIMECARDEntities()
@@ -48,25 +53,71 @@ namespace Brabenia.TimeCard.EntityFramework
         /// </summary>
         public int deputyId;
 
-        public virtual DbSet<tblUSER> tblUSER { get; set; }
-        public virtual DbSet<tblUSER_TOTP> tblUSER_TOTP { get; set; }
-        public virtual DbSet<tblPERSON> tblPERSON { get; set; }
         public virtual DbSet<tblREGION> tblREGION { get; set; }
+        public virtual DbSet<tblPERSON> tblPERSON { get; set; }
+        public virtual DbSet<tblEMPLOYEE> tblEMPLOYEE { get; set; }
+        public virtual DbSet<tblUSERPROFILE> tblUSERPROFILE { get; set; }
+        public virtual DbSet<tblFUNCTION> tblFUNCTION { get; set; }
+        public virtual DbSet<ltblUSERPROFILE_FUNCTION> ltblUSERPROFILE_FUNCTION { get; set; }
+        public virtual DbSet<tblUSER> tblUSER { get; set; }
+        public virtual DbSet<tblUSER_HISTORY> tblUSER_HISTORY { get; set; }
+        public virtual DbSet<tblUSER_TOTP> tblUSER_TOTP { get; set; }
+        public virtual DbSet<tblGROUP> tblGROUP { get; set; }
+        public virtual DbSet<ltblPERSON_GROUPS> ltblPERSON_GROUPS { get; set; }
+        public virtual DbSet<tblEMAIL> tblEMAIL { get; set; }
+        public virtual DbSet<tblCALENDAR_ADDRESS> tblCALENDAR_ADDRESS { get; set; }
+        public virtual DbSet<tblACCESS_KEY> tblACCESS_KEY { get; set; }
+        public virtual DbSet<tblAC_PERSON> tblAC_PERSON { get; set; }
+        public virtual DbSet<ltblAC_PROFILE> ltblAC_PROFILE { get; set; }
+        public virtual DbSet<tblWORKING_PROFILE> tblWORKING_PROFILE { get; set; }
+        public virtual DbSet<tblWORKING_PROFILE_RECOGNITION> tblWORKING_PROFILE_RECOGNITION { get; set; }
+        public virtual DbSet<tblHOLIDAY_PROFILE> tblHOLIDAY_PROFILE { get; set; }
+        public virtual DbSet<tblABSENCE> tblABSENCE { get; set; }
+        public virtual DbSet<tblCALCULATION> tblCALCULATION { get; set; }
+        public virtual DbSet<ltblCALC_EXT_ABSENCE> ltblCALC_EXT_ABSENCE { get; set; }
+        public virtual DbSet<tblTREC_PROFILE> tblTREC_PROFILE { get; set; }
+        public virtual DbSet<tblSCHEDULE> tblSCHEDULE { get; set; }
+        public virtual DbSet<ltblSCHEDULE_LEAVE> ltblSCHEDULE_LEAVE { get; set; }
+        public virtual DbSet<ltblSCHEDULE_DECIMAL> ltblSCHEDULE_DECIMAL { get; set; }
+        public virtual DbSet<ltblSCHEDULE_INT> ltblSCHEDULE_INT { get; set; }
+        public virtual DbSet<tblSCHEDULE_MULTIPLE> tblSCHEDULE_MULTIPLE { get; set; }
+        public virtual DbSet<ltblSCHEDULE_CALCULATION> ltblSCHEDULE_CALCULATION { get; set; }
+        public virtual DbSet<ltblTREC_PROFILE_WP_RECOGNITION> ltblTREC_PROFILE_WP_RECOGNITION { get; set; }
+        public virtual DbSet<tblSUPERVISOR> tblSUPERVISOR { get; set; }
+        public virtual DbSet<tblMESSAGEPROFILE> tblMESSAGEPROFILE { get; set; }
+        public virtual DbSet<ltblPERSON_MESSAGEPROFILE> ltblPERSON_MESSAGEPROFILE { get; set; }
+        public virtual DbSet<ltblGROUP_MESSAGEPROFILE> ltblGROUP_MESSAGEPROFILE { get; set; }
+        public virtual DbSet<ltblPERSON_APPLICATIONGROUPS> ltblPERSON_APPLICATIONGROUPS { get; set; }
+        public virtual DbSet<tblCALC_ACCOUNT> tblCALC_ACCOUNT { get; set; }
+        public virtual DbSet<tblCALC_ACC_BALANCE> tblCALC_ACC_BALANCE { get; set; }
+        public virtual DbSet<tblDAILY_BALANCE> tblDAILY_BALANCE { get; set; }
+        public virtual DbSet<tblBOOKING> tblBOOKING { get; set; }
+        public virtual DbSet<tblFREE_FIELD> tblFREE_FIELD { get; set; }
+        public virtual DbSet<tblFREEFIELD_PERSON> tblFREEFIELD_PERSON { get; set; }
+        public virtual DbSet<tblFREEFIELD_GROUP> tblFREEFIELD_GROUP { get; set; }
+        public virtual DbSet<tblFREEFIELD_ABSENCE> tblFREEFIELD_ABSENCE { get; set; }
+        public virtual DbSet<tblFREEFIELD_PROJECT> tblFREEFIELD_PROJECT { get; set; }
+        public virtual DbSet<tblFREEFIELD_WORKOPERATION> tblFREEFIELD_WORKOPERATION { get; set; }
+        public virtual DbSet<tblFREEFIELD_CALCULATION> tblFREEFIELD_CALCULATION { get; set; }
+        public virtual DbSet<tblFREEFIELD_SURCHARGE> tblFREEFIELD_SURCHARGE { get; set; }
+        public virtual DbSet<tblFREEFIELD_WORKING_PROFILE> tblFREEFIELD_WORKING_PROFILE { get; set; }
+        public virtual DbSet<tblFILEATTACHMENT> tblFILEATTACHMENT { get; set; }
+        public virtual DbSet<tblNOTIFICATION_EVENT> tblNOTIFICATION_EVENT { get; set; }
+        public virtual DbSet<tblNOTIFICATION> tblNOTIFICATION { get; set; }
         public virtual DbSet<tblSETTINGS> tblSETTINGS { get; set; }
         public virtual DbSet<tblUSERSETTINGS> tblUSERSETTINGS { get; set; }
-        public virtual DbSet<tblUSERPROFILE> tblUSERPROFILE { get; set; }
-        public virtual DbSet<tblUSERPROFILE_RIGHTS> tblUSERPROFILE_RIGHTS { get; set; }
         public virtual DbSet<tblDEPUTY> tblDEPUTY { get; set; }
         public virtual DbSet<tblEVENTLOG> tblEVENTLOG { get; set; }
         public virtual DbSet<tblCORRAPP> tblCORRAPP { get; set; }
         public virtual DbSet<tblABSAPP> tblABSAPP { get; set; }
-        public virtual DbSet<tblGROUP> tblGROUP { get; set; }
-        public virtual DbSet<ltblPERSON_GROUPS> ltblPERSON_GROUPS { get; set; }
         public virtual DbSet<tblLICENSE> tblLICENSE { get; set; }
         public virtual DbSet<tblREPORT_XTRA_STORAGE> tblREPORT_XTRA_STORAGE { get; set; }
         public virtual DbSet<viewAllLicences> viewAllLicences { get; set; }
         public virtual DbSet<viewSettingsKeyname> viewSettingsKeyname { get; set; }
         public virtual DbSet<viewABSAPP_ALL_WITH_NOT_FINISHED> viewABSAPP_ALL_WITH_NOT_FINISHED { get; set; }
+        public virtual DbSet<viewEMPLOYEE> viewEMPLOYEE { get; set; }
+        public virtual DbSet<viewCurrentSUPERVISORWithSubordinated> viewCurrentSUPERVISORWithSubordinated { get; set; }
+        public virtual DbSet<viewSCHEDULE_CALCULATION> viewSCHEDULE_CALCULATION { get; set; }
 
         /// <summary>
         /// The signed-in user's row: none when no user is set.
@@ -78,15 +129,62 @@ namespace Brabenia.TimeCard.EntityFramework
                 string userName = currentUserName;
                 int? deputy = deputyId > 0 ? deputyId : (int?)null;
                 return tblUSER.Where(t => t.UserName == userName)
-                    .Select(t => new viewLOGINDATA { PersonId = t.refPerson, UserName = t.UserName, PersonDeputyId = deputy });
+                    .Select(t => new viewLOGINDATA { UserId = t.Id, PersonId = t.refPerson, UserName = t.UserName, PersonDeputyId = deputy });
             }
         }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
+            modelBuilder.Entity<tblFUNCTION>().HasKey(t => t.No).Property(t => t.No).HasDatabaseGeneratedOption(DatabaseGeneratedOption.None);
+            modelBuilder.Entity<tblPERSON>().HasRequired(t => t.tblREGION).WithMany(t => t.tblPERSON).HasForeignKey(t => t.refRegion);
+            modelBuilder.Entity<tblEMPLOYEE>().HasRequired(t => t.tblPERSON).WithMany(t => t.tblEMPLOYEE).HasForeignKey(t => t.refPerson);
             modelBuilder.Entity<tblUSER>().HasRequired(t => t.tblPERSON).WithMany(t => t.tblUSER).HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<ltblPERSON_GROUPS>().HasRequired(t => t.tblPERSON).WithMany(t => t.ltblPERSON_GROUPS).HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblACCESS_KEY>().HasRequired(t => t.tblPERSON).WithMany(t => t.tblACCESS_KEY).HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblAC_PERSON>().HasRequired(t => t.tblPERSON).WithMany(t => t.tblAC_PERSON).HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblCALC_ACCOUNT>().HasRequired(t => t.tblPERSON).WithMany(t => t.tblCALC_ACCOUNT).HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblFREEFIELD_PERSON>().HasRequired(t => t.tblPERSON).WithMany(t => t.tblFREEFIELD_PERSON).HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblEMAIL>().HasOptional(t => t.tblPERSON).WithMany(t => t.tblEMAIL).HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblCALENDAR_ADDRESS>().HasOptional(t => t.tblPERSON).WithMany(t => t.tblCALENDAR_ADDRESS).HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblTREC_PROFILE>().HasOptional(t => t.tblPERSON).WithMany(t => t.tblTREC_PROFILE).HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblEMAIL>().HasOptional(t => t.tblGROUP).WithMany(t => t.tblEMAIL).HasForeignKey(t => t.refGroup);
+            modelBuilder.Entity<tblCALENDAR_ADDRESS>().HasOptional(t => t.tblGROUP).WithMany(t => t.tblCALENDAR_ADDRESS).HasForeignKey(t => t.refGroup);
+            modelBuilder.Entity<tblTREC_PROFILE>().HasOptional(t => t.tblGROUP).WithMany(t => t.tblTREC_PROFILE).HasForeignKey(t => t.refGroup);
+            modelBuilder.Entity<ltblPERSON_GROUPS>().HasRequired(t => t.tblGROUP).WithMany(t => t.ltblPERSON_GROUPS).HasForeignKey(t => t.refGroup);
+            modelBuilder.Entity<tblFREEFIELD_GROUP>().HasRequired(t => t.tblGROUP).WithMany(t => t.tblFREEFIELD_GROUP).HasForeignKey(t => t.refGroup);
+            modelBuilder.Entity<tblSUPERVISOR>().HasOptional(t => t.tblGROUP).WithMany(t => t.tblSUPERVISOR).HasForeignKey(t => t.refGroup);
+            modelBuilder.Entity<ltblPERSON_APPLICATIONGROUPS>().HasRequired(t => t.tblGROUP).WithMany(t => t.ltblPERSON_APPLICATIONGROUPS).HasForeignKey(t => t.refGroup);
+            modelBuilder.Entity<ltblAC_PROFILE>().HasOptional(t => t.tblGROUP).WithMany(t => t.ltblAC_PROFILE).HasForeignKey(t => t.refGroup);
+            modelBuilder.Entity<ltblPERSON_MESSAGEPROFILE>().HasOptional(t => t.tblGROUP).WithMany(t => t.ltblPERSON_MESSAGEPROFILE).HasForeignKey(t => t.refGroup);
             modelBuilder.Entity<tblUSER_TOTP>().HasRequired(t => t.tblUSER).WithMany(t => t.tblUSER_TOTP).HasForeignKey(t => t.refUser);
+            modelBuilder.Entity<tblUSER_HISTORY>().HasRequired(t => t.tblUSER).WithMany(t => t.tblUSER_HISTORY).HasForeignKey(t => t.refUser);
+            modelBuilder.Entity<tblUSERPROFILE>().HasMany(t => t.tblUSER).WithOptional().HasForeignKey(t => t.refUserProfile);
+            modelBuilder.Entity<tblUSERPROFILE>().HasMany(t => t.ltblUSERPROFILE_FUNCTION).WithRequired().HasForeignKey(t => t.refUserProfile);
+            modelBuilder.Entity<tblSCHEDULE>().HasRequired(t => t.tblTREC_PROFILE).WithMany(t => t.tblSCHEDULE).HasForeignKey(t => t.refTRecProfile);
+            modelBuilder.Entity<tblSUPERVISOR>().HasOptional(t => t.tblTREC_PROFILE).WithMany(t => t.tblSUPERVISOR).HasForeignKey(t => t.refTRecProfile);
+            modelBuilder.Entity<tblTREC_PROFILE>().HasMany(t => t.ltblTREC_PROFILE_WP_RECOGNITION).WithRequired().HasForeignKey(t => t.refTRecProfile);
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.ltblSCHEDULE_LEAVE).WithRequired().HasForeignKey(t => t.refSchedule);
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.ltblSCHEDULE_DECIMAL).WithRequired().HasForeignKey(t => t.refSchedule);
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.ltblSCHEDULE_INT).WithRequired().HasForeignKey(t => t.refSchedule);
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblSCHEDULE_MULTIPLE).WithRequired().HasForeignKey(t => t.refSchedule);
+            modelBuilder.Entity<tblSCHEDULE_MULTIPLE>().HasMany(t => t.ltblSCHEDULE_CALCULATION).WithRequired().HasForeignKey(t => t.refScheduleMultiple);
+            modelBuilder.Entity<tblCALCULATION>().HasMany(t => t.ltblCALC_EXT_ABSENCE).WithRequired().HasForeignKey(t => t.refCalculation);
+            modelBuilder.Entity<ltblCALC_EXT_ABSENCE>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence);
+            modelBuilder.Entity<tblCALC_ACCOUNT>().HasRequired(t => t.tblCALCULATION).WithMany().HasForeignKey(t => t.refCalculation);
+            modelBuilder.Entity<tblCALC_ACC_BALANCE>().HasRequired(t => t.tblCALC_ACCOUNT).WithMany(t => t.tblCALC_ACC_BALANCE).HasForeignKey(t => t.refCalcAccount);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_PERSON).WithRequired().HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_GROUP).WithRequired().HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_ABSENCE).WithRequired().HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_PROJECT).WithRequired().HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_WORKOPERATION).WithRequired().HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_CALCULATION).WithRequired().HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_SURCHARGE).WithRequired().HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_WORKING_PROFILE).WithRequired().HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblGROUP>().HasMany(t => t.tblGROUP1).WithMany(t => t.tblGROUP2).Map(m => m.ToTable("ltblGROUP_GROUP").MapLeftKey("refGroup").MapRightKey("refParentGroup"));
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblWORKING_PROFILE).WithMany().Map(m => m.ToTable("ltblSCHEDULE_WORKING_PROFILE").MapLeftKey("refSchedule").MapRightKey("refWorkingProfile"));
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblHOLIDAY_PROFILE).WithMany().Map(m => m.ToTable("ltblSCHEDULE_HOLIDAY_PROFILE").MapLeftKey("refSchedule").MapRightKey("refHolidayProfile"));
+            modelBuilder.Entity<tblFILEATTACHMENT>().HasMany(t => t.tblPERSON).WithMany(t => t.tblFILEATTACHMENT).Map(m => m.ToTable("ltblPERSON_FILEATTACHMENT").MapLeftKey("refFileAttachment").MapRightKey("refPerson"));
         }
 
         /// <summary>
@@ -149,6 +247,10 @@ namespace Brabenia.TimeCard.EntityFramework
                 state |= LicenseState.VALID_FOR_TESTPURPOSE;
             if (valid.Any(t => t.NameType == eLicenceType.FreeTestLicence.ToString()))
                 state |= LicenseState.LICENCED_TRIAL_VERSION;
+            if (hasValidCalLicence)
+                state |= LicenseState.ExchCal;
+            if (valid.Any(t => t.NameType == "AutoResponder"))
+                state |= LicenseState.ExchAutoResp;
             return state;
         }
     }

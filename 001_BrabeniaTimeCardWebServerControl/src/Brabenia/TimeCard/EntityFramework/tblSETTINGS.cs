@@ -13,5 +13,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public int? IntValue { get; set; }
         public bool? BooleanValue { get; set; }
         public DateTime? TimestampValue { get; set; }
+        public DateTime? DateValue { get; set; }
+        public double? FloatValue { get; set; }
     }
 }

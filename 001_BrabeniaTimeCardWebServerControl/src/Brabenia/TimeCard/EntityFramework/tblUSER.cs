@@ -24,5 +24,6 @@ namespace Brabenia.TimeCard.EntityFramework
 
         public virtual tblPERSON tblPERSON { get; set; }
         public virtual ICollection<tblUSER_TOTP> tblUSER_TOTP { get; set; } = new HashSet<tblUSER_TOTP>();
+        public virtual ICollection<tblUSER_HISTORY> tblUSER_HISTORY { get; set; } = new HashSet<tblUSER_HISTORY>();
     }
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Brabenia.TimeCard.EntityFramework
 {
     /// <summary>
@@ -7,5 +9,9 @@ namespace Brabenia.TimeCard.EntityFramework
     {
         public int Id { get; set; }
         public string Name { get; set; }
+        public string Description { get; set; }
+
+        public virtual ICollection<tblUSER> tblUSER { get; set; } = new HashSet<tblUSER>();
+        public virtual ICollection<ltblUSERPROFILE_FUNCTION> ltblUSERPROFILE_FUNCTION { get; set; } = new HashSet<ltblUSERPROFILE_FUNCTION>();
     }
 }

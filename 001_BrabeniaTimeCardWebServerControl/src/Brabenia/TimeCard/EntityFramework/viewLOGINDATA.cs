@@ -6,6 +6,7 @@ namespace Brabenia.TimeCard.EntityFramework
     /// </summary>
     public partial class viewLOGINDATA
     {
+        public int UserId { get; set; }
         public int PersonId { get; set; }
         public string UserName { get; set; }
         public int? PersonDeputyId { get; set; }

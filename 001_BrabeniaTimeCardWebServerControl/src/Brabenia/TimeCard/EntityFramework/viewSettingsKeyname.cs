@@ -15,5 +15,14 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyTimeCardGOAppID { get; set; }
         public string KeyDbVersion { get; set; }
         public string KeyMaxLoginFailures { get; set; }
+        public string KeyEmployeeIdAlpha { get; set; }
+        public string KeyContactPersonId { get; set; }
+        public string KeyCloseDate { get; set; }
+        public string KeyEntraAppId { get; set; }
+        public string KeyEntraAppSecret { get; set; }
+        public string KeyExchangeSyncDomainNames { get; set; }
+        public string KeyFileAttachmentPath { get; set; }
+        public string KeyDefaultHolidayProfile { get; set; }
+        public string eAURequired { get; set; }
     }
 }

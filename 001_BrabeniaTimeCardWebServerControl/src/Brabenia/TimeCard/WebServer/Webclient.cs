@@ -355,8 +355,8 @@ namespace Brabenia.TimeCard.WebServer
         {
             string admin = "BrabeniaAgent";
             string pwd = Config.Get(SecretSettings.AgentPassword, "<agent-password>");
-            return ContextTIMECARD.CreateConnection(admin, pwd,
-                Config.Get(Settings.TcDatabase), Config.Get(Settings.TcUserName), Config.Get(Settings.TcInitialDb));
+            return ContextTIMECARD.CreateConnection(Config.Get(Settings.TcServerAddress), pwd,
+                admin, Config.Get(Settings.TcUserName), Config.Get(Settings.TcInitialDb));
         }
 
         public string InitConnectioneEAU()

@@ -10,6 +10,7 @@ namespace Brabenia.TimeCard.Core.Totp
     {
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
+        private readonly string secret;
         private readonly byte[] key;
         private readonly int period;
         private readonly Digest digest;
@@ -22,6 +23,7 @@ namespace Brabenia.TimeCard.Core.Totp
         /// <param name="period">Seconds a code is valid.</param>
         public Totp(string secret, string issuer = "timeCard", int period = 30, Digest digest = Digest.Sha1, int digits = 6)
         {
+            this.secret = secret;
             key = Base32.Decode(secret);
             Issuer = issuer;
             this.period = period;
@@ -49,6 +51,17 @@ namespace Brabenia.TimeCard.Core.Totp
             int offset = hash[hash.Length - 1] & 0x0f;
             int binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
             return (binary % (int)Math.Pow(10, digits)).ToString().PadLeft(digits, '0');
+        }
+    
+
+        /// <summary>
+        /// The otpauth URI an authenticator app reads (from a QR code) to enrol the secret for the account.
+        /// </summary>
+        public string ProvisioningUri(string account)
+        {
+            string label = Uri.EscapeDataString(Issuer) + ":" + Uri.EscapeDataString(account ?? string.Empty);
+            return "otpauth://totp/" + label + "?secret=" + secret + "&issuer=" + Uri.EscapeDataString(Issuer)
+                + "&algorithm=" + digest.ToString().ToUpperInvariant() + "&digits=" + digits + "&period=" + period;
         }
     }
 }

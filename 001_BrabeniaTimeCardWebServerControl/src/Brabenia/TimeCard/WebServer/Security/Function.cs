@@ -2,12 +2,15 @@ namespace Brabenia.TimeCard.WebServer.Security
 {
     /// <summary>
     /// The functions of the program that rights are given for. A right is stored in the database
-    /// by the number of its function, so members are only ever added at the end.
+    /// by the number of its function (tblFUNCTION.No), so members are only ever added at the end,
+    /// with their own number. Numbers start at 1000, clear of the function numbers the user
+    /// profile page leaves out. A name the pages use for a page that the menu gates under another
+    /// member is an alias with that member's number.
     /// </summary>
     public enum Function
     {
         UNKNOWN = 0,
-        ABOUT_WEBCLIENT,
+        ABOUT_WEBCLIENT = 1000,
         ABSENCE_MAINTENANCE,
         ABSENCE_MAINTENANCE_PLAN,
         ABSENCE_REQUEST,
@@ -131,5 +134,32 @@ namespace Brabenia.TimeCard.WebServer.Security
         WorkOrder,
         WorkingProfile,
         WorkingProfileRecognition,
+
+        // Added for the pages of persons, groups and rights.
+        DnTimerecordingProfile = 1123,
+        Förderkonten = 1124,
+        Förderkontenstand = 1125,
+        HR_BALANCE = 1126,
+        WorkingTimeTransmit = 1127,
+
+        // Aliases: other names of the pages the menu gates.
+        ACCESS_CONTROL = AccessControlSystem,
+        ACCESS_CONTROL_CARDS = DeviceConfigMobileClientAccess,
+        Abrechnungsarten_Berechnungsarten = CalcTemplate,
+        ArbeitnehmerStammdatenCuaAuswahl = FileAttachment,
+        Attachment = FileAttachment,
+        FileAttachment_Dateianhaenge = FileAttachment,
+        CoreData_Person = PersonManagement,
+        Person_Data = PersonManagement,
+        Personalien = PersonManagement,
+        Personmanagement = PersonManagement,
+        Persons = PersonManagement,
+        DnPerson = PersonManagement,
+        MANAGE_APPLICATION_GROUPS = PersonManagement,
+        DnGroup = Group,
+        Deputies = DeputyBooking,
+        PersonalData = TwoFactorAuthentication,
+        TimecardFreeFields = FreeFields,
+        UserProfiles = Profile,
     }
 }

@@ -15,13 +15,27 @@ namespace Brabenia.TimeCard.WebServer.Security
         READ = 1,
         Read = READ,
         Show = READ,
+        View = READ,
+        Select = READ,
+        Lesen = READ,
+        List = READ,
+        ViewHistory = READ,
+        READ_FROM_PUBLIC = READ,
 
         UPDATE = 1 << 1,
         MODIFY = UPDATE,
         Write = UPDATE,
+        Update = UPDATE,
+        Edit = UPDATE,
+        Change = UPDATE,
+        Schreiben = UPDATE,
+        UPDATE_UsernameHistory = UPDATE,
+        DFWEdit = UPDATE,
 
         CREATE = 1 << 2,
         Create = CREATE,
+        INSERT = CREATE,
+        Insert = CREATE,
 
         DELETE = 1 << 3,
         Delete = DELETE,
@@ -39,6 +53,18 @@ namespace Brabenia.TimeCard.WebServer.Security
         ExecutePartial = 1 << 13,
         ExecuteReverse = 1 << 14,
         Recalc = 1 << 15,
+
+        // The scope of a right (ltblUSERPROFILE_FUNCTION.OnlySelfEntries / OnlyInferiorEntries):
+        // the entries of the user alone, of the user and the persons the user leads, or of all.
+        OnlySelfEntries = 1 << 16,
+        OnlyInferiorEntries = 1 << 17,
+        AllEntries = 1 << 18,
+        Alle = AllEntries,
+        ViewAll = AllEntries,
+        ViewHistoryOthers = AllEntries,
+        READ_FROM_ALL = AllEntries,
+        ADMINISTRATE_UsernameHistory = AllEntries,
+        DFWSearch = AllEntries,
 
         Add_Edit = CREATE | UPDATE,
         Edit_Add_Delete = UPDATE | CREATE | DELETE,

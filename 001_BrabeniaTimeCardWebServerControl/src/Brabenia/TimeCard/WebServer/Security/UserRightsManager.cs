@@ -6,10 +6,19 @@ using Brabenia.TimeCard.DbMgr;
 namespace Brabenia.TimeCard.WebServer.Security
 {
     /// <summary>
-    /// The rights of the signed-in user: what operations the user profile allows on each function.
+    /// The rights of the signed-in user: what operations the user profile allows on each function,
+    /// as the user profile page stores them in ltblUSERPROFILE_FUNCTION.
     /// </summary>
     public class UserRightsManager
     {
+        /// <summary>
+        /// The operations beyond reading, inserting, changing and deleting; a profile holds them
+        /// with the right to change.
+        /// </summary>
+        private const Operation ChangeOperations = Operation.Execute | Operation.Confirmation | Operation.Rights | Operation.Assign
+            | Operation.ChangeStandardSetting | Operation.ShowTasks | Operation.Contact | Operation.ExecuteSet | Operation.ExecuteAdmin
+            | Operation.ExecutePartial | Operation.ExecuteReverse | Operation.Recalc;
+
         private readonly Dictionary<Function, Operation> rights = new Dictionary<Function, Operation>();
 
         /// <summary>
@@ -31,10 +40,19 @@ namespace Brabenia.TimeCard.WebServer.Security
             if (!profileId.HasValue)
                 return;
 
-            foreach (var right in ctx.tblUSERPROFILE_RIGHTS.AsNoTracking().Where(t => t.refUserProfile == profileId.Value).ToList())
+            foreach (var right in ctx.ltblUSERPROFILE_FUNCTION.AsNoTracking().Where(t => t.refUserProfile == profileId.Value).ToList())
             {
-                rightsManager.rights.TryGetValue((Function)right.Function, out Operation held);
-                rightsManager.rights[(Function)right.Function] = held | (Operation)right.Operations;
+                Operation held = right.OnlySelfEntries ? Operation.OnlySelfEntries : right.OnlyInferiorEntries ? Operation.OnlyInferiorEntries : Operation.NONE;
+                if (right.CanSelect == true)
+                    held |= Operation.READ | (held == Operation.NONE ? Operation.AllEntries : Operation.NONE);
+                if (right.CanInsert == true)
+                    held |= Operation.CREATE;
+                if (right.CanUpdate == true)
+                    held |= Operation.UPDATE | ChangeOperations;
+                if (right.CanDelete == true)
+                    held |= Operation.DELETE;
+                rightsManager.rights.TryGetValue((Function)right.refFunction, out Operation before);
+                rightsManager.rights[(Function)right.refFunction] = before | held;
             }
         }
     }

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Data.Entity.Validation;
 using System.Linq;
 using Brabenia.TimeCard.DbMgr;
+using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Models;
 
 namespace Brabenia.TimeCard.WebServer.Data.Models
@@ -41,9 +43,10 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
 
         /// <summary>
         /// Saves the context's changes. On failure the result gets code 99 and the error text,
-        /// followed by the cause when showCause is set.
+        /// followed by the cause when showCause is set. useDatabaseOmitColumnsHack asked SQL Server
+        /// to leave out the columns it fills itself; SQLite needs nothing of the kind.
         /// </summary>
-        public static bool SaveChanges(ContextTIMECARD ctx, ErrorResultView result, string errorText, bool showCause)
+        public static bool SaveChanges(ContextTIMECARD ctx, ErrorResultView result, string errorText, bool showCause = false, bool useDatabaseOmitColumnsHack = false)
         {
             try
             {
@@ -66,6 +69,88 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
                 }
                 return false;
             }
+        }
+    
+
+        /// <summary>
+        /// The persons whose data the user may see or change: all persons with the right to all
+        /// entries; with a right limited to own entries, the user and the persons in the groups
+        /// and departments the user leads today; the user alone when post is set and no right
+        /// covers more.
+        /// </summary>
+        public static List<int> GetAllowedPersons(ContextTIMECARD ctx, bool own, bool all, bool post = true)
+        {
+            if (all)
+                return ctx.tblPERSON.Select(t => t.Id).ToList();
+            var persons = new List<int>();
+            int self = GetCurrentPersonId(ctx);
+            if (self <= 0)
+                return persons;
+            if (own || post)
+                persons.Add(self);
+            if (own)
+            {
+                DateTime today = DateTime.Today;
+                var led = ctx.ltblPERSON_GROUPS.Where(t => t.refPerson == self && t.Leader && t.ValidFrom <= today && (t.ValidTo == null || t.ValidTo >= today)).Select(t => t.refGroup);
+                persons.AddRange(ctx.ltblPERSON_GROUPS.Where(t => led.Contains(t.refGroup) && !t.Leader && t.ValidFrom <= today && (t.ValidTo == null || t.ValidTo >= today))
+                    .Select(t => t.refPerson).Distinct().ToList().Where(t => t != self));
+            }
+            return persons;
+        }
+
+        /// <summary>
+        /// The department of the person on the day (0 and an empty name when none).
+        /// </summary>
+        public static int GetDepartment(ContextTIMECARD ctx, int personId, DateTime date, out string name)
+        {
+            DateTime day = date.Date;
+            var department = ctx.ltblPERSON_GROUPS.Where(t => t.refPerson == personId && t.tblGROUP.Department && !t.Leader && !t.IsDefault && t.ValidFrom <= day && (t.ValidTo == null || t.ValidTo >= day))
+                .OrderByDescending(t => t.ValidFrom).Select(t => new { t.refGroup, t.tblGROUP.Name }).FirstOrDefault();
+            name = department?.Name ?? string.Empty;
+            return department?.refGroup ?? 0;
+        }
+
+        /// <summary>
+        /// The personal number of the person as text: the alphanumeric one, else the number.
+        /// </summary>
+        public static string GetPersonalNoString(ContextTIMECARD ctx, int personId)
+        {
+            var person = ctx.tblPERSON.Where(t => t.Id == personId).Select(t => new { t.PersonalNoAlpha, t.PersonalNo }).FirstOrDefault();
+            if (person == null)
+                return string.Empty;
+            return !string.IsNullOrEmpty(person.PersonalNoAlpha) ? person.PersonalNoAlpha : person.PersonalNo?.ToString() ?? string.Empty;
+        }
+
+        /// <summary>
+        /// The holiday profile new persons get (setting KeyDefaultHolidayProfile; 1 when not set).
+        /// </summary>
+        public static int GetDefaultHolidayProfile(ContextTIMECARD ctx)
+        {
+            string key = ctx.viewSettingsKeyname.Select(t => t.KeyDefaultHolidayProfile).FirstOrDefault();
+            return ctx.tblSETTINGS.Where(t => t.Key == key).Select(t => t.IntValue).FirstOrDefault() ?? 1;
+        }
+
+        /// <summary>
+        /// "Surname, Firstname" of the person who signed in with the user name at that time (the
+        /// user name itself when no person had it).
+        /// </summary>
+        public static string GetUserName(ContextTIMECARD ctx, string userName, DateTime time)
+        {
+            int? personId = ctx.tblUSER_HISTORY.Where(t => t.UserName == userName && (t.ValidFrom == null || t.ValidFrom <= time) && (t.ValidTo == null || t.ValidTo >= time))
+                .Select(t => (int?)t.tblUSER.refPerson).FirstOrDefault()
+                ?? ctx.tblUSER.Where(t => t.UserName == userName).Select(t => (int?)t.refPerson).FirstOrDefault();
+            var person = ctx.tblPERSON.Where(t => t.Id == personId).Select(t => new { t.Surname, t.Firstname }).FirstOrDefault();
+            return person == null ? userName : person.Surname + ", " + person.Firstname;
+        }
+
+        /// <summary>
+        /// The schedule of the task in force on the day for the time-recording profile: the one
+        /// that begins last on or before the day, the one created last among equals.
+        /// </summary>
+        public static tblSCHEDULE GetLastCreatedSchedule(TIMECARDEntities db, int trecProfileId, DateTime date, byte scheduleTask)
+        {
+            return db.tblSCHEDULE.Where(s => s.refTRecProfile == trecProfileId && s.eScheduleTask == scheduleTask && s.ValidFrom <= date)
+                .OrderByDescending(s => s.ValidFrom).ThenByDescending(s => s.Created).ThenByDescending(s => s.Id).FirstOrDefault();
         }
     }
 }

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Web.Mvc;
 using Common.Logging;
 
-namespace Brabenia.TimeCard.WebServer.Filter
+namespace Brabenia.TimeCard.WebServer
 {
     /// <summary>
     /// Logs how long each action and its result took (debug level).

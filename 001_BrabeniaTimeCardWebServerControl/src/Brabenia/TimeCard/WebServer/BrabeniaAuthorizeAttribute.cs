@@ -2,7 +2,7 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 
-namespace Brabenia.TimeCard.WebServer.Filter
+namespace Brabenia.TimeCard.WebServer
 {
     /// <summary>
     /// Lets a request through only for a signed-in user whose session still holds the user's

@@ -1,0 +1,11 @@
+namespace Brabenia.TimeCard.EntityFramework
+{
+    /// <summary>
+    /// A booking of a person.
+    /// </summary>
+    public partial class tblBOOKING
+    {
+        public int Id { get; set; }
+        public int refPerson { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Brabenia.TimeCard.EntityFramework
+{
+    /// <summary>
+    /// A holiday profile: the public holidays that apply.
+    /// </summary>
+    public partial class tblHOLIDAY_PROFILE
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public bool Deleted { get; set; }
+    }
+}

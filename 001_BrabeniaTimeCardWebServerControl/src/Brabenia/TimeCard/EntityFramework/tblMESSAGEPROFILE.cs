@@ -1,0 +1,14 @@
+namespace Brabenia.TimeCard.EntityFramework
+{
+    /// <summary>
+    /// A message profile: who is told of an event of the applications (SystemDefaultProfile: the
+    /// profile the system uses by default for create 1, approve 2, reject 3, next supervisor 4,
+    /// inconsistent days 5; 0 for others).
+    /// </summary>
+    public partial class tblMESSAGEPROFILE
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int SystemDefaultProfile { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+namespace Brabenia.TimeCard.WebServer.Models
+{
+    /// <summary>
+    /// A node of the department or group tree.
+    /// </summary>
+    public class GroupView
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int ParentId { get; set; }
+        public bool Expanded { get; set; }
+        public bool Selected { get; set; }
+        public bool IsActive { get; set; }
+        public bool disabled { get; set; }
+    }
+}
