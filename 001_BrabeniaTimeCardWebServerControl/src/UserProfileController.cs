@@ -124,7 +124,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 IdSelect = -Id;
             }
 
-            var functions = timecardDB.tblFUNCTION.AsNoTracking().OrderBy(t => t.No).Where(t => (t.LicenceType == 0 || t.LicenceType == 1 || t.LicenceType == 2 | t.LicenceType == 3) && !notUsed.Any(x => t.No == x)).Select(t => new UserProfileFunction
+            var functions = timecardDB.tblFUNCTION.AsNoTracking().OrderBy(t => t.No).Where(t => (t.LicenceType == 0 || t.LicenceType == 1 || t.LicenceType == 2 | t.LicenceType == 3) && !notUsed.Contains(t.No)).Select(t => new UserProfileFunction
             {
                 No = t.No,
                 SortOrder = t.No == 219 ? 212.5f : t.No,
