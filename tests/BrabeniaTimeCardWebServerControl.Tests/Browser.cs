@@ -22,7 +22,15 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
         public Response Post(string url, object form, bool ajax = false)
         {
-            string body = string.Join("&", form.GetType().GetProperties().Select(p => p.Name + "=" + HttpUtility.UrlEncode(p.GetValue(form)?.ToString() ?? string.Empty)));
+            return Post(url, form.GetType().GetProperties().Select(p => new KeyValuePair<string, string>(p.Name, p.GetValue(form)?.ToString())), ajax);
+        }
+
+        /// <summary>
+        /// Posts form fields whose names are no C# names ("TimeRecording.WorkingProfileId", "Groups[0]").
+        /// </summary>
+        public Response Post(string url, IEnumerable<KeyValuePair<string, string>> form, bool ajax = false)
+        {
+            string body = string.Join("&", form.Select(p => HttpUtility.UrlEncode(p.Key) + "=" + HttpUtility.UrlEncode(p.Value ?? string.Empty)));
             return Send("POST", url, body, ajax);
         }
 
