@@ -283,7 +283,13 @@ CREATE TABLE tblSUPERVISOR (
 CREATE TABLE tblMESSAGEPROFILE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     Name TEXT,
-    SystemDefaultProfile INTEGER NOT NULL DEFAULT 0
+    SystemDefaultProfile INTEGER NOT NULL DEFAULT 0,
+    SendToPerson BIT NOT NULL DEFAULT 0,
+    SendToSupervisor BIT NOT NULL DEFAULT 0,
+    SendToGroup BIT NOT NULL DEFAULT 0,
+    SendToGroupLeader BIT NOT NULL DEFAULT 0,
+    SendToDepartment BIT NOT NULL DEFAULT 0,
+    SendToDepartmentLeader BIT NOT NULL DEFAULT 0
 );
 
 CREATE TABLE ltblPERSON_MESSAGEPROFILE (
@@ -334,7 +340,8 @@ CREATE TABLE tblDAILY_BALANCE (
 
 CREATE TABLE tblBOOKING (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    BookingTime DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
 CREATE TABLE tblFREE_FIELD (
@@ -419,7 +426,8 @@ CREATE TABLE tblNOTIFICATION_EVENT (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     eType INTEGER NOT NULL UNIQUE,
     Name TEXT,
-    Enabled BIT NOT NULL DEFAULT 1
+    Enabled BIT NOT NULL DEFAULT 1,
+    IntValue INTEGER
 );
 
 CREATE TABLE tblNOTIFICATION (
@@ -513,7 +521,8 @@ CREATE TABLE tblCORRAPP (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
     BalanceDate DATETIME NOT NULL,
-    Finished BIT NOT NULL DEFAULT 0
+    Finished BIT NOT NULL DEFAULT 0,
+    Queue INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblLICENSE (
@@ -531,6 +540,110 @@ CREATE TABLE tblREPORT_XTRA_STORAGE (
     Name TEXT NOT NULL,
     ReportTemplate TEXT,
     DefaultReport BIT NOT NULL DEFAULT 0
+);
+
+-- The mail queue: mails, their receivers with the history of each (eMailState 0 queued, 1 sent,
+-- 2 sending failed) and their attachments. A program outside the web application sends them.
+CREATE TABLE tblMAIL (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Subject TEXT,
+    BodyPlain TEXT,
+    BodyHtml TEXT
+);
+
+CREATE TABLE ltblMAIL_RECEIVER (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refMail INTEGER NOT NULL REFERENCES tblMAIL (Id) ON DELETE CASCADE,
+    Address TEXT
+);
+
+CREATE TABLE ltblMAIL_HISTORY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refMailReceiver INTEGER NOT NULL REFERENCES ltblMAIL_RECEIVER (Id) ON DELETE CASCADE,
+    eMailState INTEGER NOT NULL,
+    ActionTime DATETIME NOT NULL,
+    Description TEXT
+);
+
+CREATE TABLE ltblMAIL_ATTACHMENT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refMail INTEGER NOT NULL REFERENCES tblMAIL (Id) ON DELETE CASCADE,
+    FileName TEXT,
+    MediaType TEXT,
+    MediaSubtype TEXT,
+    Content TEXT
+);
+
+-- eMailType: 1 subject, 2 plain text, 3 HTML; eMailGender: 0 neutral, 1 female, 2 male, 3 divers.
+CREATE TABLE tblMAIL_TEMPLATE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    eMailTemplate INTEGER NOT NULL,
+    eMailType INTEGER NOT NULL,
+    LCID INTEGER NOT NULL,
+    eMailGender INTEGER NOT NULL,
+    Text TEXT,
+    Changed BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblMESSAGEPROFILESPECIALLIST (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refMessageProfile INTEGER NOT NULL REFERENCES tblMESSAGEPROFILE (Id) ON DELETE CASCADE,
+    Email TEXT
+);
+
+CREATE TABLE eMessageCategory (
+    Id INTEGER PRIMARY KEY,
+    Name TEXT
+);
+
+CREATE TABLE tblNOTIFICATION_TEXT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refEvent INTEGER NOT NULL REFERENCES tblNOTIFICATION_EVENT (Id) ON DELETE CASCADE,
+    eType INTEGER NOT NULL,
+    Language TEXT NOT NULL,
+    Text TEXT
+);
+
+CREATE TABLE ltblNOTIFICATION_EMAIL (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refEvent INTEGER NOT NULL REFERENCES tblNOTIFICATION_EVENT (Id) ON DELETE CASCADE,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    EMail TEXT
+);
+
+CREATE TABLE ltblNOTIFICATION_EVENT_GROUP (
+    refEvent INTEGER NOT NULL REFERENCES tblNOTIFICATION_EVENT (Id) ON DELETE CASCADE,
+    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refEvent, refGroup)
+);
+
+CREATE TABLE ltblNOTIFICATION_HISTORY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refNotification INTEGER NOT NULL REFERENCES tblNOTIFICATION (Id) ON DELETE CASCADE,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL,
+    ActionTime DATETIME NOT NULL,
+    Comment TEXT
+);
+
+-- eType: 1 information, 2 warning, 3 error; eState: 0 new, 1 read, 2 done.
+CREATE TABLE tblAPPLICATIONMESSAGE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Date DATETIME NOT NULL,
+    Subject TEXT,
+    Text TEXT,
+    eType INTEGER NOT NULL,
+    eState INTEGER NOT NULL DEFAULT 0,
+    StateDate DATETIME,
+    refStatePerson INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL
+);
+
+CREATE TABLE tblPERSONMESSAGE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    Date DATETIME NOT NULL,
+    Subject TEXT,
+    Text TEXT,
+    ReadDate DATETIME
 );
 
 CREATE VIEW viewSettingsKeyname AS SELECT
@@ -552,7 +665,20 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'ExchangeSyncDomainNames' AS KeyExchangeSyncDomainNames,
     'FileAttachmentPath' AS KeyFileAttachmentPath,
     'DefaultHolidayProfile' AS KeyDefaultHolidayProfile,
-    'eAURequired' AS eAURequired;
+    'eAURequired' AS eAURequired,
+    'SmtpServer' AS KeySmtpServer,
+    'SmtpPort' AS KeySmtpPort,
+    'SmtpEnabled' AS KeySmtpEnabled,
+    'SmtpSecurity' AS KeySmtpSecurity,
+    'SmtpUser' AS KeySmtpUser,
+    'SmtpPassword' AS KeySmtpPassword,
+    'SmtpSender' AS KeySmtpSender,
+    'SmtpCertificate' AS KeySmtpCert,
+    'SmtpCertificatePath' AS KeySmtpCertPath,
+    'SmtpAuthMode' AS KeySmtpAuthMode,
+    'Smtp365AppId' AS KeySmtp365AppId,
+    'Smtp365ClientSecret' AS KeySmtp365ClientSecret,
+    'Smtp365TenantId' AS KeySmtp365tenantId;
 
 CREATE VIEW viewAllLicences AS
     SELECT Id, NameType, Key, Count, LicenseExpirationDate FROM tblLICENSE;
@@ -586,6 +712,12 @@ CREATE VIEW viewSCHEDULE_CALCULATION AS
     WHERE s.Id = (SELECT s2.Id FROM tblSCHEDULE s2 WHERE s2.refTRecProfile = s.refTRecProfile AND s2.eScheduleTask = 8
         AND date(s2.ValidFrom) <= date('now', 'localtime') ORDER BY s2.ValidFrom DESC, s2.Created DESC, s2.Id DESC LIMIT 1);
 
+-- A day of a person is inconsistent while it has an odd number of bookings (a come or go is missing).
+CREATE VIEW viewDAILY_INCONSISTENT AS
+    SELECT b.Id, b.refPerson, datetime(date(b.BookingTime)) AS BalanceDate, b.Id AS refTypeObject
+    FROM tblBOOKING b
+    WHERE (SELECT COUNT(*) FROM tblBOOKING c WHERE c.refPerson = b.refPerson AND date(c.BookingTime) = date(b.BookingTime)) % 2 = 1;
+
 -- Every value a setting takes is recorded, so the version history can be read from it.
 CREATE TRIGGER trgSETTINGS_INSERT AFTER INSERT ON tblSETTINGS
 BEGIN
@@ -606,7 +738,7 @@ INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (2, '', 'Admini
 
 INSERT INTO tblUSERPROFILE (Id, Name, Description) VALUES (1, 'Administrator', 'Alle Rechte');
 -- One function per member of Security.Function (1000 to its last number).
-WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1127)
+WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1201)
 INSERT INTO tblFUNCTION (No) SELECT No FROM functions;
 INSERT INTO ltblUSERPROFILE_FUNCTION (refUserProfile, refFunction, CanSelect, CanInsert, CanUpdate, CanDelete)
     SELECT 1, No, 1, 1, 1, 1 FROM tblFUNCTION;
@@ -632,6 +764,21 @@ INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Antrag beim 
 INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Inkonsistente Tage', 5);
 
 INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES (21, 'Manueller Saldenübertrag', 1);
+INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES (18, 'Buchung geändert', 0);
+INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES (19, 'Projektbuchung geändert', 0);
+INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES (20, 'Abwesenheit geändert', 0);
+
+INSERT INTO eMessageCategory (Id, Name) VALUES (1, 'Aufgaben und Genehmigungen');
+
+-- The frame of every mail (template 40 header, 41 footer) and the text of notification mails
+-- (template 16); #NAME# is the person, #TEXT# the notification.
+INSERT INTO tblMAIL_TEMPLATE (eMailTemplate, eMailType, LCID, eMailGender, Text) VALUES (40, 2, 1031, 0, 'timeCard#CR#');
+INSERT INTO tblMAIL_TEMPLATE (eMailTemplate, eMailType, LCID, eMailGender, Text) VALUES (40, 3, 1031, 0, '#LOGO#<h3>timeCard</h3>');
+INSERT INTO tblMAIL_TEMPLATE (eMailTemplate, eMailType, LCID, eMailGender, Text) VALUES (41, 2, 1031, 0, '#CR#Diese E-Mail wurde automatisch erstellt.');
+INSERT INTO tblMAIL_TEMPLATE (eMailTemplate, eMailType, LCID, eMailGender, Text) VALUES (41, 3, 1031, 0, '<p>Diese E-Mail wurde automatisch erstellt.</p>');
+INSERT INTO tblMAIL_TEMPLATE (eMailTemplate, eMailType, LCID, eMailGender, Text) VALUES (16, 1, 1031, 0, 'Benachrichtigung zu #NAME#');
+INSERT INTO tblMAIL_TEMPLATE (eMailTemplate, eMailType, LCID, eMailGender, Text) VALUES (16, 2, 1031, 0, '#TEXT#');
+INSERT INTO tblMAIL_TEMPLATE (eMailTemplate, eMailType, LCID, eMailGender, Text) VALUES (16, 3, 1031, 0, '<p>#TEXT#</p>');
 
 INSERT INTO tblWORKING_PROFILE (Id, Name, Active, eTargetType) VALUES (1, 'Standard', 1, 1);
 INSERT INTO tblHOLIDAY_PROFILE (Id, Name) VALUES (1, 'Standard');

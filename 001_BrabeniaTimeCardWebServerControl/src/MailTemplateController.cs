@@ -217,6 +217,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
         //Updating MailTemplate
         [HttpPost]
+        [ValidateInput(false)]
         [TcUserAuthorizationFilter(Function = Function.MailTemplateDevelopment, Operations = Operation.Update)]
         public ActionResult Update(MailTemplateDetailsView mailTemplateDetails)
         {

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.Controllers;
 
 #endregion
 

@@ -79,6 +79,11 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                 operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.UPDATE), operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.DELETE));
         }
 
+        /// <summary>
+        /// What the SignalR hubs have sent to the browsers so far ("method: arguments").
+        /// </summary>
+        public string[] HubMessages() => host.HubMessages();
+
         public Response Send(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent)
         {
             string[] answer = host.Process(method, pathAndQuery, body ?? string.Empty, cookies, ajax, userAgent);
@@ -113,6 +118,13 @@ namespace BrabeniaTimeCardWebServerControl.Tests
     public sealed class RequestHost : MarshalByRefObject
     {
         public override object InitializeLifetimeService() => null;
+
+        public RequestHost()
+        {
+            Microsoft.AspNet.SignalR.GlobalHost.HubPipeline.AddModule(HubRecorder.Instance);
+        }
+
+        public string[] HubMessages() => HubRecorder.Instance.Sent.ToArray();
 
         public string[] Process(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent)
         {

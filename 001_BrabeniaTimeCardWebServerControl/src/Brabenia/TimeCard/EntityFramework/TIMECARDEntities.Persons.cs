@@ -263,11 +263,15 @@ namespace Brabenia.TimeCard.EntityFramework
         }
 
         /// <summary>
-        /// Saves the changes, recording the changes of the audited tables in tblEVENTLOG.
+        /// Saves the changes, recording the changes of the audited tables in tblEVENTLOG, and tells
+        /// the browsers which data changed.
         /// </summary>
         public override int SaveChanges()
         {
-            return SaveChangesWithoutNotify();
+            var changed = ChangedEntities();
+            int saved = SaveChangesWithoutNotify();
+            NotifyClients(changed);
+            return saved;
         }
 
         /// <summary>

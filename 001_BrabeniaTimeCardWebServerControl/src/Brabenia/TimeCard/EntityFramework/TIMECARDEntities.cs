@@ -31,6 +31,9 @@ namespace Brabenia.TimeCard.EntityFramework
             ExchangeSyncCalLicenceOk = ExchCal,
             ExchangeSync = ExchCal,
             ExchAutoResp = 1 << 6,
+            can_exchange_sync = ExchCal,
+            // No licence kind of this installation allows a Google calendar sync.
+            can_google_sync = 1 << 7,
         }
 
         static TIMECARDEntities()
@@ -118,6 +121,19 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<viewEMPLOYEE> viewEMPLOYEE { get; set; }
         public virtual DbSet<viewCurrentSUPERVISORWithSubordinated> viewCurrentSUPERVISORWithSubordinated { get; set; }
         public virtual DbSet<viewSCHEDULE_CALCULATION> viewSCHEDULE_CALCULATION { get; set; }
+        public virtual DbSet<tblMAIL> tblMAIL { get; set; }
+        public virtual DbSet<ltblMAIL_RECEIVER> ltblMAIL_RECEIVER { get; set; }
+        public virtual DbSet<ltblMAIL_HISTORY> ltblMAIL_HISTORY { get; set; }
+        public virtual DbSet<ltblMAIL_ATTACHMENT> ltblMAIL_ATTACHMENT { get; set; }
+        public virtual DbSet<tblMAIL_TEMPLATE> tblMAIL_TEMPLATE { get; set; }
+        public virtual DbSet<tblMESSAGEPROFILESPECIALLIST> tblMESSAGEPROFILESPECIALLIST { get; set; }
+        public virtual DbSet<eMessageCategory> eMessageCategory { get; set; }
+        public virtual DbSet<tblNOTIFICATION_TEXT> tblNOTIFICATION_TEXT { get; set; }
+        public virtual DbSet<ltblNOTIFICATION_EMAIL> ltblNOTIFICATION_EMAIL { get; set; }
+        public virtual DbSet<ltblNOTIFICATION_HISTORY> ltblNOTIFICATION_HISTORY { get; set; }
+        public virtual DbSet<tblAPPLICATIONMESSAGE> tblAPPLICATIONMESSAGE { get; set; }
+        public virtual DbSet<tblPERSONMESSAGE> tblPERSONMESSAGE { get; set; }
+        public virtual DbSet<viewDAILY_INCONSISTENT> viewDAILY_INCONSISTENT { get; set; }
 
         /// <summary>
         /// The signed-in user's row: none when no user is set.
@@ -185,6 +201,17 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblWORKING_PROFILE).WithMany().Map(m => m.ToTable("ltblSCHEDULE_WORKING_PROFILE").MapLeftKey("refSchedule").MapRightKey("refWorkingProfile"));
             modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblHOLIDAY_PROFILE).WithMany().Map(m => m.ToTable("ltblSCHEDULE_HOLIDAY_PROFILE").MapLeftKey("refSchedule").MapRightKey("refHolidayProfile"));
             modelBuilder.Entity<tblFILEATTACHMENT>().HasMany(t => t.tblPERSON).WithMany(t => t.tblFILEATTACHMENT).Map(m => m.ToTable("ltblPERSON_FILEATTACHMENT").MapLeftKey("refFileAttachment").MapRightKey("refPerson"));
+            modelBuilder.Entity<tblMAIL>().HasMany(t => t.ltblMAIL_RECEIVER).WithRequired(t => t.tblMAIL).HasForeignKey(t => t.refMail);
+            modelBuilder.Entity<tblMAIL>().HasMany(t => t.ltblMAIL_ATTACHMENT).WithRequired().HasForeignKey(t => t.refMail);
+            modelBuilder.Entity<ltblMAIL_RECEIVER>().HasMany(t => t.ltblMAIL_HISTORY).WithRequired(t => t.ltblMAIL_RECEIVER).HasForeignKey(t => t.refMailReceiver);
+            modelBuilder.Entity<tblMESSAGEPROFILE>().HasMany(t => t.ltblGROUP_MESSAGEPROFILE).WithRequired().HasForeignKey(t => t.refMessageProfile);
+            modelBuilder.Entity<tblMESSAGEPROFILE>().HasMany(t => t.ltblPERSON_MESSAGEPROFILE).WithRequired().HasForeignKey(t => t.refMessageProfile);
+            modelBuilder.Entity<tblNOTIFICATION_EVENT>().HasMany(t => t.tblNOTIFICATION_TEXT).WithRequired().HasForeignKey(t => t.refEvent);
+            modelBuilder.Entity<tblNOTIFICATION_EVENT>().HasMany(t => t.ltblNOTIFICATION_EMAIL).WithRequired().HasForeignKey(t => t.refEvent);
+            modelBuilder.Entity<tblNOTIFICATION_EVENT>().HasMany(t => t.tblGROUP).WithMany().Map(m => m.ToTable("ltblNOTIFICATION_EVENT_GROUP").MapLeftKey("refEvent").MapRightKey("refGroup"));
+            modelBuilder.Entity<tblNOTIFICATION>().HasRequired(t => t.tblNOTIFICATION_EVENT).WithMany().HasForeignKey(t => t.refEvent);
+            modelBuilder.Entity<tblNOTIFICATION>().HasMany(t => t.ltblNOTIFICATION_HISTORY).WithRequired().HasForeignKey(t => t.refNotification);
+            modelBuilder.Entity<tblAPPLICATIONMESSAGE>().HasOptional(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refStatePerson);
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using System;
+
 namespace Brabenia.TimeCard.EntityFramework
 {
     /// <summary>
@@ -7,5 +9,6 @@ namespace Brabenia.TimeCard.EntityFramework
     {
         public int Id { get; set; }
         public int refPerson { get; set; }
+        public DateTime BookingTime { get; set; }
     }
 }

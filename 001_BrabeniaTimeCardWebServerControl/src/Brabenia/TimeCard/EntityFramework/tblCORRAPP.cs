@@ -11,5 +11,9 @@ namespace Brabenia.TimeCard.EntityFramework
         public int refPerson { get; set; }
         public DateTime BalanceDate { get; set; }
         public bool Finished { get; set; }
+        /// <summary>
+        /// The supervisor level the application waits at.
+        /// </summary>
+        public int Queue { get; set; }
     }
 }

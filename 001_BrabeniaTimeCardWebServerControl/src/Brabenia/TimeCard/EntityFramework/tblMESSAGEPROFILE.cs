@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Brabenia.TimeCard.EntityFramework
 {
     /// <summary>
@@ -10,5 +12,14 @@ namespace Brabenia.TimeCard.EntityFramework
         public int Id { get; set; }
         public string Name { get; set; }
         public int SystemDefaultProfile { get; set; }
+        public bool SendToPerson { get; set; }
+        public bool SendToSupervisor { get; set; }
+        public bool SendToGroup { get; set; }
+        public bool SendToGroupLeader { get; set; }
+        public bool SendToDepartment { get; set; }
+        public bool SendToDepartmentLeader { get; set; }
+
+        public virtual ICollection<ltblGROUP_MESSAGEPROFILE> ltblGROUP_MESSAGEPROFILE { get; set; } = new HashSet<ltblGROUP_MESSAGEPROFILE>();
+        public virtual ICollection<ltblPERSON_MESSAGEPROFILE> ltblPERSON_MESSAGEPROFILE { get; set; } = new HashSet<ltblPERSON_MESSAGEPROFILE>();
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Brabenia.TimeCard.EntityFramework
 {
@@ -16,5 +17,8 @@ namespace Brabenia.TimeCard.EntityFramework
         public string Info { get; set; }
         public bool Confirmed { get; set; }
         public bool Notified { get; set; }
+
+        public virtual tblNOTIFICATION_EVENT tblNOTIFICATION_EVENT { get; set; }
+        public virtual ICollection<ltblNOTIFICATION_HISTORY> ltblNOTIFICATION_HISTORY { get; set; } = new HashSet<ltblNOTIFICATION_HISTORY>();
     }
 }

@@ -24,5 +24,18 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyFileAttachmentPath { get; set; }
         public string KeyDefaultHolidayProfile { get; set; }
         public string eAURequired { get; set; }
+        public string KeySmtpServer { get; set; }
+        public string KeySmtpPort { get; set; }
+        public string KeySmtpEnabled { get; set; }
+        public string KeySmtpSecurity { get; set; }
+        public string KeySmtpUser { get; set; }
+        public string KeySmtpPassword { get; set; }
+        public string KeySmtpSender { get; set; }
+        public string KeySmtpCert { get; set; }
+        public string KeySmtpCertPath { get; set; }
+        public string KeySmtpAuthMode { get; set; }
+        public string KeySmtp365AppId { get; set; }
+        public string KeySmtp365ClientSecret { get; set; }
+        public string KeySmtp365tenantId { get; set; }
     }
 }

@@ -40,6 +40,15 @@ namespace Brabenia.TimeCard.WebServer.Models
                 .Select(t => new AbsenceApplicationView { AppId = t.Id, PersonId = t.refPerson, Begin = t.BalanceDate, End = t.BalanceDate, Status = StatusOf(t.Finished) });
         }
 
+        /// <summary>
+        /// The open absence applications the supervisor may decide: those of the persons in the
+        /// groups the supervisor leads, and of the allowed persons when the supervisor may approve.
+        /// </summary>
+        public static List<AbsenceApplicationView> GetAbsAppsToApprove(ContextTIMECARD ctx, int supervisorId, bool canApprove, List<int> allowedPersons)
+        {
+            return GetAbsAppsToDisplay(ctx, supervisorId, canApprove ? allowedPersons : new List<int>(), false, DateTime.MinValue).ToList();
+        }
+
         private static List<int> SupervisedPersons(ContextTIMECARD ctx, int supervisorId, List<int> allowedPersons)
         {
             DateTime today = DateTime.Today;

@@ -10,7 +10,11 @@ namespace Brabenia.TimeCard.WebServer.Models
         public string PersonNoString { get; set; }
         public string Firstname { get; set; }
         public string Lastname { get; set; }
+        public string Name { get; set; }
         public string Department { get; set; }
+        public int State { get; set; }
+        public int Roles { get; set; }
+        public bool IsEmployee { get; set; }
         public int ParentId { get; set; }
     }
 }

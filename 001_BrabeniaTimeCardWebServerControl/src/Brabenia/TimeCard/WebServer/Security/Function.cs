@@ -142,6 +142,10 @@ namespace Brabenia.TimeCard.WebServer.Security
         HR_BALANCE = 1126,
         WorkingTimeTransmit = 1127,
 
+        // Added for the messaging pages: the alarms of the program and the user's inbox.
+        ApplicationMessage = 1200,
+        Postbox = 1201,
+
         // Aliases: other names of the pages the menu gates.
         ACCESS_CONTROL = AccessControlSystem,
         ACCESS_CONTROL_CARDS = DeviceConfigMobileClientAccess,
@@ -161,5 +165,16 @@ namespace Brabenia.TimeCard.WebServer.Security
         PersonalData = TwoFactorAuthentication,
         TimecardFreeFields = FreeFields,
         UserProfiles = Profile,
+        MailTemplateDevelopment = MailTemplate,
+        MailHistory = Mail,
+        SETTINGS_SMTP = ApplicationServer,
+        NOTIFICATION = ApplicationServer,
+        NOTIFICATION_MANAGER = NotificationsManager,
+        MessageProfiles = InfoMessage,
+        PersonEvent = Events,
+        ABSENCE_APPLICATION_OVERVIEW = AbsenceApplication,
+        ABSENCE_APPLICATION_APPROVAL_OVERVIEW = AbsenceApplication,
+        TIME_RECORDING = Bookings,
+        CORR_INCONSISTENT_DAYS = Bookings,
     }
 }

@@ -6,5 +6,6 @@ namespace Brabenia.TimeCard.WebServer.Security
     public enum MailAddressType
     {
         TimeCardOwn = 1,
+        Mail = TimeCardOwn,
     }
 }

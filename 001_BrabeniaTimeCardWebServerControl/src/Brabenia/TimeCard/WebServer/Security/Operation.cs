@@ -21,6 +21,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         List = READ,
         ViewHistory = READ,
         READ_FROM_PUBLIC = READ,
+        VIEW_OVERVIEW = READ,
 
         UPDATE = 1 << 1,
         MODIFY = UPDATE,
@@ -36,11 +37,13 @@ namespace Brabenia.TimeCard.WebServer.Security
         Create = CREATE,
         INSERT = CREATE,
         Insert = CREATE,
+        INSERT_NEW = CREATE,
 
         DELETE = 1 << 3,
         Delete = DELETE,
 
         Execute = 1 << 4,
+        EXECUTABLE = Execute,
         Confirmation = 1 << 5,
         Rights = 1 << 6,
         Assign = 1 << 7,
@@ -65,6 +68,15 @@ namespace Brabenia.TimeCard.WebServer.Security
         READ_FROM_ALL = AllEntries,
         ADMINISTRATE_UsernameHistory = AllEntries,
         DFWSearch = AllEntries,
+        All = AllEntries,
+        OTHER_PERSON = AllEntries,
+        OTHER_PERSON_OLDDATA = AllEntries,
+        ReadOtherPersonAll = AllEntries,
+        // The notification manager's right over the persons of the whole personnel file.
+        FUNCTION05 = AllEntries,
+        // The notification manager's right over the persons the user leads (timesheet manager).
+        FUNCTION02 = OnlyInferiorEntries,
+        ReadOtherPersonLimited = OnlyInferiorEntries,
 
         Add_Edit = CREATE | UPDATE,
         Edit_Add_Delete = UPDATE | CREATE | DELETE,

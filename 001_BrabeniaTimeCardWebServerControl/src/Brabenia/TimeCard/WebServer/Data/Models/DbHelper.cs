@@ -144,6 +144,32 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         }
 
         /// <summary>
+        /// "Surname, Firstname" of the person; empty when there is none.
+        /// </summary>
+        public static string GetPersonName(ContextTIMECARD ctx, int personId)
+        {
+            var person = ctx.tblPERSON.Where(t => t.Id == personId).Select(t => new { t.Surname, t.Firstname }).FirstOrDefault();
+            return person == null ? string.Empty : person.Surname + ", " + person.Firstname;
+        }
+
+        /// <summary>
+        /// The text of a notification, with HTML line breaks when html is set.
+        /// </summary>
+        public static string GetNotificationText(TIMECARDEntities db, tblNOTIFICATION notification, bool html)
+        {
+            return db.GetNotificationText(notification, html);
+        }
+
+        /// <summary>
+        /// The time-recording profile of the person on the day: the personal one, else the one of
+        /// the person's default group.
+        /// </summary>
+        public static tblTREC_PROFILE GetTRecProfile(TIMECARDEntities db, tblPERSON person, DateTime date)
+        {
+            return db.GetPersonalTrecProfileFirstOrDefault(person, date) ?? db.GetGroupTrecProfileFirstOrDefault(person, date);
+        }
+
+        /// <summary>
         /// The schedule of the task in force on the day for the time-recording profile: the one
         /// that begins last on or before the day, the one created last among equals.
         /// </summary>
