@@ -630,7 +630,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             {
                 timecardDB.Entry(relation).State = EntityState.Deleted;
             }
-            foreach (tblSUPERVISOR supervisor in timecardDB.tblSUPERVISOR.Where(t => t.refGroup == Id).ToList())
+            foreach (tblSUPERVISOR supervisor in timecardDB.tblSUPERVISOR.Where(t => t.refApplGroup == Id).ToList())
             {
                 timecardDB.Entry(supervisor).State = EntityState.Deleted;
             }

@@ -19,6 +19,18 @@ namespace Brabenia.TimeCard.WebServer.Controllers
     public class DeputyController : TcDbController
     {
         /// <summary>
+        /// GET: Deputy (the own deputy rules and the persons to choose a deputy from)
+        /// </summary>
+        [TcUserAuthorizationFilter(Function = Function.Deputies, Operations = Operation.Read, Order = 0)]
+        public ActionResult Index()
+        {
+            ViewBag.PageName = Home.Home.DeputyTitle;
+            ViewBag.Name = DbHelper.GetCurrentPersonName(timecardDB);
+            ViewBag.Persons = timecardDB.tblPERSON.Where(t => !t.Deleted && !t.Hidden).OrderBy(t => t.Surname).ThenBy(t => t.Firstname).Select(t => new SimpleListView { Id = t.Id, Name = t.Surname + ", " + t.Firstname }).ToArray();
+            return View();
+        }
+
+        /// <summary>
         /// GET: Deputy/GetDeputies
         /// </summary>
         [HttpGet]

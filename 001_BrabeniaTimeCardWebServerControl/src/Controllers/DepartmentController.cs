@@ -24,6 +24,18 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
     public class DepartmentController : TcDbController
     {
         /// <summary>
+        /// The departments page: the tree, the form and the persons to choose leaders from.
+        /// </summary>
+        [TcUserAuthorizationFilter(Function = Function.Department, Operations = Operation.View, Order = 0)]
+        public ActionResult Index()
+        {
+            ViewBag.PageName = General.General.Departments;
+            ViewBag.Name = DbHelper.GetCurrentPersonName(timecardDB);
+            ViewBag.Persons = timecardDB.tblPERSON.Where(t => !t.Deleted && !t.Hidden).OrderBy(t => t.Surname).ThenBy(t => t.Firstname).Select(t => new SimpleListView { Id = t.Id, Name = t.Surname + ", " + t.Firstname }).ToArray();
+            return View();
+        }
+
+        /// <summary>
         /// Get complete tree with departments without limiting objects of Person.
         /// </summary>
         /// <param name="loadOptions">DXLoadOption</param>
@@ -681,6 +693,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
                     return this.Content(JsonConvert.SerializeObject(result), "application/json");
                 }
 
+                wasGroupCreated = true;
                 result.Text = "Die neue Abteilung wurde hinzugefügt.";
             }
 

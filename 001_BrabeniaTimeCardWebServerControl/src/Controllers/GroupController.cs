@@ -19,6 +19,18 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
   [PerformanceTestFilter]
   public class GroupController : TcDbController
   {
+    // The groups page: the list, the form and what its fields choose from.
+    [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Show)]
+    public ActionResult Index()
+    {
+      ViewBag.PageName = General.General.Groups;
+      ViewBag.Name = DbHelper.GetCurrentPersonName(timecardDB);
+      ViewBag.Persons = timecardDB.tblPERSON.Where(t => !t.Deleted && !t.Hidden).OrderBy(t => t.Surname).ThenBy(t => t.Firstname).Select(t => new SimpleListView { Id = t.Id, Name = t.Surname + ", " + t.Firstname }).ToArray();
+      ViewBag.WorkingProfiles = timecardDB.tblWORKING_PROFILE.Where(t => t.Active).OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToArray();
+      ViewBag.HolidayProfiles = timecardDB.tblHOLIDAY_PROFILE.Where(t => !t.Deleted).OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToArray();
+      return View();
+    }
+
 
     #region GroupController GetGroups
     [HttpGet]

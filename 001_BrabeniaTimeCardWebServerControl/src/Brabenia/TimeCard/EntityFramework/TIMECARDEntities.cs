@@ -150,7 +150,7 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblTREC_PROFILE>().HasOptional(t => t.tblPERSON).WithMany(t => t.tblTREC_PROFILE).HasForeignKey(t => t.refPerson);
             modelBuilder.Entity<tblEMAIL>().HasOptional(t => t.tblGROUP).WithMany(t => t.tblEMAIL).HasForeignKey(t => t.refGroup);
             modelBuilder.Entity<tblCALENDAR_ADDRESS>().HasOptional(t => t.tblGROUP).WithMany(t => t.tblCALENDAR_ADDRESS).HasForeignKey(t => t.refGroup);
-            modelBuilder.Entity<tblTREC_PROFILE>().HasOptional(t => t.tblGROUP).WithMany(t => t.tblTREC_PROFILE).HasForeignKey(t => t.refGroup);
+            modelBuilder.Entity<tblTREC_PROFILE>().HasOptional(t => t.tblGROUP).WithMany(t => t.tblTREC_PROFILE).HasForeignKey(t => t.refGroup).WillCascadeOnDelete();
             modelBuilder.Entity<ltblPERSON_GROUPS>().HasRequired(t => t.tblGROUP).WithMany(t => t.ltblPERSON_GROUPS).HasForeignKey(t => t.refGroup);
             modelBuilder.Entity<tblFREEFIELD_GROUP>().HasRequired(t => t.tblGROUP).WithMany(t => t.tblFREEFIELD_GROUP).HasForeignKey(t => t.refGroup);
             modelBuilder.Entity<tblSUPERVISOR>().HasOptional(t => t.tblGROUP).WithMany(t => t.tblSUPERVISOR).HasForeignKey(t => t.refGroup);
