@@ -452,7 +452,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
                 if (settingPath != null)
                 {
-                     string baseAttachementPath = settingPath.StringValue + "\\Person\\";
+                     string baseAttachementPath = Path.Combine(settingPath.StringValue, "Person");
                      string OldPersonFolder = null;
                     if (System.IO.Directory.Exists(baseAttachementPath))
                     {
@@ -465,7 +465,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     {
                         string currentPersonName = person.Id.ToString() + "_" + person.Firstname + person.Surname;
                         currentPersonName = removeAllIllegalCharsInPath(currentPersonName);
-                        AttachmentPath = settingPath.StringValue + "\\Person\\" + currentPersonName;
+                        AttachmentPath = Path.Combine(settingPath.StringValue, "Person", currentPersonName);
                     }
                     else
                     {

@@ -495,9 +495,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 UserProfileChanged = DateTime.MinValue
             };
             int refPerson = DbHelper.GetCurrentPersonId(timecardDB);
+            int refUser = timecardDB.tblUSER.Where(t => t.refPerson == refPerson).Select(t => t.Id).FirstOrDefault();
             res.UserProfileChanged = timecardDB.tblEVENTLOG.Where(t => t.TableName == "ltblUSERPROFILE_FUNCTION")
                 .OrderByDescending(t => t.Id).Select(t => t.ActionTime).DefaultIfEmpty(DateTime.MinValue).FirstOrDefault();
-            res.UserChanged = timecardDB.tblEVENTLOG.Where(t => t.TableName == "tblUSER" && t.ColumnName == "refUserProfile" && t.TablePk == refPerson)
+            res.UserChanged = timecardDB.tblEVENTLOG.Where(t => t.TableName == "tblUSER" && t.ColumnName == "refUserProfile" && t.TablePk == refUser)
                 .OrderByDescending(t => t.Id).Select(t => t.ActionTime).DefaultIfEmpty(DateTime.MinValue).FirstOrDefault();
 
             return Content(JsonConvert.SerializeObject(res), "application/json");

@@ -34,9 +34,19 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             return Send("POST", url, body, ajax);
         }
 
-        private Response Send(string method, string url, string body, bool ajax)
+        /// <summary>
+        /// Posts form fields and one text file as multipart/form-data, as a file upload form does.
+        /// </summary>
+        public Response Upload(string url, IEnumerable<KeyValuePair<string, string>> form, string fileField, string fileName, string content)
         {
-            var response = WebApplication.Instance.Send(method, url, body, string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value)), ajax, userAgent);
+            string body = string.Concat(form.Select(p => "--b\r\nContent-Disposition: form-data; name=\"" + p.Key + "\"\r\n\r\n" + p.Value + "\r\n"))
+                + "--b\r\nContent-Disposition: form-data; name=\"" + fileField + "\"; filename=\"" + fileName + "\"\r\nContent-Type: text/plain\r\n\r\n" + content + "\r\n--b--\r\n";
+            return Send("POST", url, body, false, "multipart/form-data; boundary=b");
+        }
+
+        private Response Send(string method, string url, string body, bool ajax, string contentType = null)
+        {
+            var response = WebApplication.Instance.Send(method, url, body, string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value)), ajax, userAgent, contentType);
             foreach (string cookie in response.SetCookies.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries))
             {
                 string pair = cookie.Split(';')[0];

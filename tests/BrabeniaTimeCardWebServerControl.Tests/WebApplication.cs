@@ -79,9 +79,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                 operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.UPDATE), operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.DELETE));
         }
 
-        public Response Send(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent)
+        public Response Send(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent, string contentType = null)
         {
-            string[] answer = host.Process(method, pathAndQuery, body ?? string.Empty, cookies, ajax, userAgent);
+            string[] answer = host.Process(method, pathAndQuery, body ?? string.Empty, cookies, ajax, userAgent, contentType);
             return new Response(int.Parse(answer[0]), answer[1], answer[2], answer[3]);
         }
     }
@@ -114,9 +114,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
     {
         public override object InitializeLifetimeService() => null;
 
-        public string[] Process(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent)
+        public string[] Process(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent, string contentType)
         {
-            var request = new Request(method, pathAndQuery, Encoding.UTF8.GetBytes(body), cookies, ajax, userAgent);
+            var request = new Request(method, pathAndQuery, Encoding.UTF8.GetBytes(body), cookies, ajax, userAgent, contentType);
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne();
             return new[] { request.Status.ToString(), request.Location, string.Join("\n", request.SetCookies), Encoding.UTF8.GetString(request.Output.ToArray()) };
@@ -160,7 +160,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             public int Status = 200;
             public string Location;
 
-            public Request(string method, string pathAndQuery, byte[] body, string cookies, bool ajax, string userAgent)
+            public Request(string method, string pathAndQuery, byte[] body, string cookies, bool ajax, string userAgent, string contentType)
                 : base(pathAndQuery.Split('?')[0].TrimStart('/'), pathAndQuery.Contains("?") ? pathAndQuery.Substring(pathAndQuery.IndexOf('?') + 1) : string.Empty, new StringWriter())
             {
                 this.method = method;
@@ -175,7 +175,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                     headers["X-Requested-With"] = "XMLHttpRequest";
                 if (method == "POST")
                 {
-                    headers["Content-Type"] = "application/x-www-form-urlencoded";
+                    headers["Content-Type"] = contentType ?? "application/x-www-form-urlencoded";
                     headers["Content-Length"] = body.Length.ToString();
                 }
             }
