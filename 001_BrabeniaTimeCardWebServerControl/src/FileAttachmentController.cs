@@ -145,7 +145,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 return new HttpStatusCodeResult(HttpStatusCode.InternalServerError);
             }
 
-            return RedirectToAction("Index", "FileAttachment", new { t1 = personId, t2 = newAttachmentId });
+            return RedirectToAction("Index", "FileAttachment", new { id = personId, aId = newAttachmentId });
         }
         [HttpPost]
         [TcUserAuthorizationFilter(Function = Function.FileAttachment_Dateianhaenge, Operations = Operation.Insert | Operation.Update)]

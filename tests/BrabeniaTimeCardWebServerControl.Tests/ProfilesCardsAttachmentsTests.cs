@@ -153,7 +153,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             var form = new[] { Field("personId", 3), Field("type", (int)AttachmentType.Contract), Field("description", "Vertrag") };
             Assert.Contains("file0", admin.Get("/FileAttachment").Text);
             Assert.Contains(admin.Json<Rows<PersonView>>(admin.Get("/FileAttachment/GetPersons", true)).data, p => p.Lastname == "Meier");
-            Assert.Equal(302, admin.Upload("/FileAttachment/UploadFile", form, "file0", "vertrag.txt", "Inhalt").Status);
+            var uploaded = admin.Upload("/FileAttachment/UploadFile", form, "file0", "vertrag.txt", "Inhalt");
+            Assert.Contains("var person = '3'", admin.Get(uploaded.Location).Text);
             string file = Path.Combine(app.DataFolder, "Attachments", "Person", "3_MariaMeier", "vertrag.txt");
             Assert.True(File.Exists(file));
 
