@@ -340,8 +340,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         dataEntry.Reason = eventlog.Value;
                         break;
                     case "AddToTotal":
-                        // Any logged value other than "1" sets AddToTotal to true.
-                        dataEntry.AddToTotal = eventlog.Value != "1";
+                        dataEntry.AddToTotal = eventlog.Value == "1";
                         break;
                     case "ManualChange":
                         dataEntry.ManualChange = eventlog.Value == "1";

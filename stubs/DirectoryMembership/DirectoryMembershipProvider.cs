@@ -1,12 +1,14 @@
 // Stand-in for System.Web.Security.ActiveDirectoryMembershipProvider, which Mono leaves
-// unimplemented. Only ValidateUser is called by the program: it signs in to the directory with
-// the user's name and password. The directory is the connection string named by
-// connectionStringName ("LDAP://host:port/base"); userDnFormat turns a user name into the name
-// the directory signs in ("{0}" is the user name).
+// unimplemented. The program calls ValidateUser, which signs in to the directory with the user's
+// name and password, and GetAllUsers, which lists the directory's users. The directory is the
+// connection string named by connectionStringName ("LDAP://host:port/base"); userDnFormat turns a
+// user name into the name the directory signs in ("{0}" is the user name), and the attribute it
+// names ("uid" in "uid={0},ou=people,...") holds the user names that GetAllUsers lists.
 using System;
 using System.Collections.Specialized;
 using System.Configuration;
 using System.DirectoryServices;
+using System.Linq;
 using System.Web.Security;
 
 namespace DirectoryMembership
@@ -15,11 +17,13 @@ namespace DirectoryMembership
     {
         private string directory;
         private string userDnFormat;
+        private string userAttribute;
 
         public override void Initialize(string name, NameValueCollection config)
         {
             directory = ConfigurationManager.ConnectionStrings[config["connectionStringName"]].ConnectionString;
             userDnFormat = config["userDnFormat"] ?? "{0}";
+            userAttribute = userDnFormat.Contains("={0}") ? userDnFormat.Substring(0, userDnFormat.IndexOf("={0}")) : "userPrincipalName";
             config.Remove("connectionStringName");
             config.Remove("userDnFormat");
             base.Initialize(name, config);
@@ -43,6 +47,21 @@ namespace DirectoryMembership
             }
         }
 
+        public override MembershipUserCollection GetAllUsers(int pageIndex, int pageSize, out int totalRecords)
+        {
+            var users = new MembershipUserCollection();
+            using (var entry = new DirectoryEntry(directory, null, null, AuthenticationTypes.None))
+            using (var searcher = new DirectorySearcher(entry, "(" + userAttribute + "=*)", new[] { userAttribute }, SearchScope.Subtree))
+            using (var found = searcher.FindAll())
+            {
+                var names = found.Cast<SearchResult>().Select(r => r.Properties[userAttribute][0].ToString()).OrderBy(n => n).ToList();
+                totalRecords = names.Count;
+                foreach (string name in names.Skip((int)Math.Min((long)pageIndex * pageSize, int.MaxValue)).Take(pageSize))
+                    users.Add(new MembershipUser(Name, name, name, null, null, null, true, false, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue));
+            }
+            return users;
+        }
+
         public override string ApplicationName { get; set; }
         public override bool EnablePasswordReset => false;
         public override bool EnablePasswordRetrieval => false;
@@ -61,7 +80,6 @@ namespace DirectoryMembership
         public override bool DeleteUser(string username, bool deleteAllRelatedData) => throw new NotSupportedException();
         public override MembershipUserCollection FindUsersByEmail(string emailToMatch, int pageIndex, int pageSize, out int totalRecords) => throw new NotSupportedException();
         public override MembershipUserCollection FindUsersByName(string usernameToMatch, int pageIndex, int pageSize, out int totalRecords) => throw new NotSupportedException();
-        public override MembershipUserCollection GetAllUsers(int pageIndex, int pageSize, out int totalRecords) => throw new NotSupportedException();
         public override int GetNumberOfUsersOnline() => throw new NotSupportedException();
         public override string GetPassword(string username, string answer) => throw new NotSupportedException();
         public override MembershipUser GetUser(string username, bool userIsOnline) => throw new NotSupportedException();

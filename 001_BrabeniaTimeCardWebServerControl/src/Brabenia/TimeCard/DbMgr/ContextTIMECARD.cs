@@ -73,7 +73,7 @@ namespace Brabenia.TimeCard.DbMgr
             var user = tblUSER.FirstOrDefault(t => t.UserName == userName);
             if (user == null)
                 throw new InvalidUserException();
-            if (user.Locked)
+            if (user.Locked || user.FailedLogins >= MaxLoginFailures())
                 throw new LoginLockedException();
             if ((user.ValidFrom.HasValue && user.ValidFrom.Value > DateTime.Now) || (user.ValidTo.HasValue && user.ValidTo.Value < DateTime.Now))
                 throw new LoginDateRangeException();

@@ -153,15 +153,12 @@ namespace Brabenia.TimeCard.EntityFramework
         }
 
         /// <summary>
-        /// Unlocks the user account of the person and clears its failed sign-ins.
+        /// Unlocks the user account of the person: clears its failed sign-ins.
         /// </summary>
         public virtual void uspUnlockUser(int personId)
         {
             foreach (var user in tblUSER.Where(t => t.refPerson == personId).ToList())
-            {
-                user.Locked = false;
                 user.FailedLogins = 0;
-            }
             SaveChanges();
         }
 

@@ -199,7 +199,8 @@ namespace Brabenia.TimeCard.EntityFramework
 
         /// <summary>
         /// Records the number of failed sign-ins of the user; the account is locked once the
-        /// number reaches the allowed maximum (setting MaxLoginFailures, 5 when not set).
+        /// number reaches the allowed maximum (setting MaxLoginFailures, 5 when not set), until the
+        /// persons page unlocks it (uspUnlockUser).
         /// </summary>
         public virtual void uspSetLoginFailure(string userName, int failures)
         {
@@ -207,8 +208,6 @@ namespace Brabenia.TimeCard.EntityFramework
             if (user == null)
                 return;
             user.FailedLogins = failures;
-            if (failures >= MaxLoginFailures())
-                user.Locked = true;
             SaveChanges();
         }
 
@@ -224,7 +223,7 @@ namespace Brabenia.TimeCard.EntityFramework
             SaveChanges();
         }
 
-        private int MaxLoginFailures()
+        protected int MaxLoginFailures()
         {
             string key = viewSettingsKeyname.Select(t => t.KeyMaxLoginFailures).FirstOrDefault();
             return tblSETTINGS.Where(t => t.Key == key).Select(t => t.IntValue).FirstOrDefault() ?? 5;

@@ -34,7 +34,8 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         }
 
         /// <summary>
-        /// True when the user account of the person is locked.
+        /// True when the user of the person is locked (tblUSER.Locked): the person's data may not be
+        /// changed. Failed sign-ins lock only the sign-in (tblUSER.FailedLogins).
         /// </summary>
         public static bool IsUserLocked(ContextTIMECARD ctx, int personId)
         {

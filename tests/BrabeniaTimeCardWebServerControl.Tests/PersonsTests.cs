@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Brabenia.TimeCard.WebServer.Models;
+using Xunit;
+
+namespace BrabeniaTimeCardWebServerControl.Tests
+{
+    public class PersonsTests
+    {
+        private readonly WebApplication app = WebApplication.Instance;
+        private readonly Browser admin = new Browser();
+        private static readonly string today = DateTime.Today.ToString("yyyy-MM-dd");
+
+        public PersonsTests()
+        {
+            app.NewInstallation();
+            admin.SignIn("admin", "admin");
+            app.Execute("INSERT INTO tblGROUP (Id, Name, Department) VALUES (10, 'Vertrieb', 1), (11, 'Außendienst', 0)");
+            app.Execute("INSERT INTO tblFREE_FIELD (Id, Name, eType, OrderNo) VALUES (5, 'Kostenstelle', 1, 1)");
+        }
+
+        /// <summary>
+        /// The fields of the persons page for a new employee with a user login.
+        /// </summary>
+        private static Dictionary<string, string> Employee(string lastname, string personalNo = "", string user = "", string begin = null)
+        {
+            return new Dictionary<string, string>
+            {
+                ["Id"] = "-1", ["Firstname"] = "Erika", ["Lastname"] = lastname, ["PersonalNo"] = personalNo, ["Region"] = "1",
+                ["IsEmployee"] = "true", ["DateOfEntry"] = begin ?? today, ["RecordingBegin"] = begin ?? today,
+                ["TimeRecording.WorkingProfileId"] = "1", ["TimeRecording.HolidayProfileId"] = "1",
+                ["IsTimecardUser"] = (user != "").ToString(), ["UserName"] = user, ["Password"] = "Geheim-123", ["UserProfile"] = "1",
+            };
+        }
+
+        private ErrorResultView Post(string url, IEnumerable<KeyValuePair<string, string>> form)
+        {
+            return admin.Json<ErrorResultView>(admin.Post(url, form, true));
+        }
+
+        private ErrorResultView Post(string url, object form)
+        {
+            return admin.Json<ErrorResultView>(admin.Post(url, form, true));
+        }
+
+        private PersonDetailsView Details(int id)
+        {
+            return admin.Json<PersonDetailsView>(admin.Get("/Persons/GetDetails?Id=" + id, true));
+        }
+
+        [Fact]
+        public void PersonIsCreatedWithCardMailFreeFieldDepartmentGroupAndUserWhoSignsIn()
+        {
+            app.Execute("UPDATE tblSETTINGS SET IntValue = 2 WHERE Key = 'LoginMode'");
+            string page = admin.Get("/Persons/Details").Text;
+            Assert.Contains("Personen verwalten", page);
+            Assert.Contains("<option>mmeier</option>", page);
+
+            var form = Employee("Muster", "101", "emuster");
+            form["AccessKey"] = "4711";
+            form["Email"] = "erika@firma.example";
+            form["FreeFields[0].FreeFieldId"] = "5";
+            form["FreeFields[0].Value"] = "K100";
+            var created = Post("/Persons/Change", form);
+            Assert.Equal(0, created.Code);
+
+            // Department and groups are changed with their dates, as the page sends a change.
+            form["Id"] = created.Id.ToString();
+            form["Password"] = "";
+            form["changes[0]"] = "person-department";
+            form["changes[1]"] = "button-groups";
+            form["Department"] = "10";
+            form["DepartmentChangeDate"] = today;
+            form["Groups"] = "11";
+            form["GroupChangeDate"] = today;
+            Assert.Equal(0, Post("/Persons/Change", form).Code);
+
+            var person = Details(created.Id);
+            Assert.Equal(new object[] { "Muster", 101, true, 10, 11, "4711", "erika@firma.example", "K100", "emuster", "Auswählen..." },
+                new object[] { person.Lastname, person.PersonalNo, person.IsEmployee, person.Department, person.Groups.Single(), person.AccessKey, person.Email, person.FreeFields.Single().Value, person.UserName, person.DomainUserName });
+
+            var erika = new Browser();
+            erika.SignIn("emuster", "Geheim-123");
+            Assert.True(erika.SignedIn);
+        }
+
+        [Fact]
+        public void ChangeRefusesMissingSurnameTakenNumberAndTakenUserName()
+        {
+            Assert.Equal(0, Post("/Persons/Change", Employee("Muster", "101", "emuster")).Code);
+            var missing = Post("/Persons/Change", Employee(""));
+            Assert.Equal(new object[] { 15, "Der Nachname fehlt." }, new object[] { missing.Code, missing.Text });
+            Assert.Equal(11, Post("/Persons/Change", Employee("Zweite", "101")).Code);
+            Assert.Equal(29, Post("/Persons/Change", Employee("Zweite", "102", "emuster")).Code);
+        }
+
+        [Fact]
+        public void PersonIsHiddenActivatedUnlockedAndDeletedButALeaderIsNotHidden()
+        {
+            int id = Post("/Persons/Change", Employee("Muster", "", "emuster")).Id;
+            app.Execute("INSERT INTO ltblPERSON_GROUPS (refGroup, refPerson, Leader, ValidFrom) VALUES (11, @p0, 1, @p1)", id, today);
+            var refused = admin.Json<HidePersonNotPossibleListView>(admin.Post("/Persons/Hide", new { Id = id, RemoveLicense = false }, true));
+            Assert.Equal(28, refused.Code);
+            Assert.Equal("Gruppenleiter Außendienst", refused.Data.Select(t => t.Role + " " + t.Name).Single());
+
+            app.Execute("DELETE FROM ltblPERSON_GROUPS");
+            Assert.Equal(0, Post("/Persons/Hide", new { Id = id, RemoveLicense = false }).Code);
+            Assert.True(Details(id).IsDeleted);
+            Assert.Equal(0, Post("/Persons/Activate", new { Id = id }).Code);
+            Assert.False(Details(id).IsDeleted);
+
+            // Five wrong passwords lock the sign-in until the account is unlocked.
+            var erika = new Browser();
+            for (int i = 0; i < 6; i++)
+                erika.SignIn("emuster", i < 5 ? "falsch" : "Geheim-123");
+            Assert.False(erika.SignedIn);
+            Assert.Equal(0, Post("/Persons/UnlockAccount", new { Id = id }).Code);
+            erika.SignIn("emuster", "Geheim-123");
+            Assert.True(erika.SignedIn);
+
+            Assert.Equal(13, Post("/Persons/Delete", new { Id = 2 }).Code);
+            Assert.Equal(0, Post("/Persons/Delete", new { Id = id }).Code);
+            Assert.Equal(12, Post("/Persons/Delete", new { Id = id }).Code);
+        }
+
+        [Fact]
+        public void ManualBalanceIsAddedChangedAndDeletedWithItsHistory()
+        {
+            string month = DateTime.Today.ToString("yyyy-MM-01");
+            var form = Employee("Konto", begin: month);
+            form["TimeRecording.CalculationTemplateId[0]"] = "2";
+            form["TimeRecording.HolidayType"] = "2";
+            form["TimeRecording.HolidayTypeFirstYear"] = "2";
+            form["TimeRecording.NumberHolidaysFirstYear"] = "10";
+            int id = Post("/Persons/Change", form).Id;
+            var accounts = admin.Json<List<CalculationAccountView>>(admin.Get($"/Persons/GetCalculationAccounts?personID={id}&date={month}", true));
+            Assert.Equal("Urlaubskonto", accounts.Single().Name);
+
+            var balance = new { Id = 0, PersonId = id, CalculationId = 2, BalanceDate = today, Value = 2.5, Reason = "Nachtrag", AddToTotal = true };
+            Assert.Equal(21, Post("/Persons/UpdateCalculationAccountsBalance", balance).Code);
+            // Behind the licence check: the person uses an employee licence.
+            app.Execute("UPDATE tblEMPLOYEE SET UseEmployeeLicense = 1 WHERE refPerson = @p0", id);
+            int balanceId = Post("/Persons/UpdateCalculationAccountsBalance", balance).Id;
+            System.Threading.Thread.Sleep(1100);
+            Assert.Equal(0, Post("/Persons/UpdateCalculationAccountsBalance", new { Id = balanceId, PersonId = id, CalculationId = 2, BalanceDate = today, Value = 3, Reason = "Korrektur", AddToTotal = true }).Code);
+            System.Threading.Thread.Sleep(1100);
+            Assert.Equal(0, Post("/Persons/DeleteCalculationAccountsBalance", new { ID = balanceId, personID = id }).Code);
+
+            var history = admin.Json<List<ManualBalanceHistoryView>>(admin.Get("/Persons/GetManualBalanceHistory?id=" + balanceId, true));
+            Assert.Equal("1 2.5 Nachtrag True|2 3 Korrektur True|3 3 Korrektur True", string.Join("|", history.Select(t => FormattableString.Invariant($"{t.Action} {t.Value} {t.Reason} {t.AddToTotal}"))));
+            var month2 = admin.Json<List<CalculationAccountBalanceView>>(admin.Get($"/Persons/GetCalculationAccountsBalance?personID={id}&calculationID=2&date={month}", true));
+            Assert.Equal("10.0 Tage|Übertrag gelöscht", string.Join("|", month2.Select(t => t.FormattedValue)));
+            Assert.Equal(-balanceId, month2[1].Id);
+
+            app.Execute("UPDATE tblSETTINGS SET DateValue = @p0 WHERE Key = 'CloseDate'", today + " 00:00:00");
+            Assert.Equal(12, Post("/Persons/UpdateCalculationAccountsBalance", balance).Code);
+        }
+    }
+}
