@@ -10,7 +10,11 @@ CREATE TABLE tblREGION (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     Name TEXT,
     LCID INTEGER NOT NULL,
-    Active BIT NOT NULL DEFAULT 1
+    Active BIT NOT NULL DEFAULT 1,
+    Description TEXT,
+    eDateFormat INTEGER NOT NULL DEFAULT 1,
+    AmPm BIT NOT NULL DEFAULT 0,
+    eStartOfWeek INTEGER NOT NULL DEFAULT 1
 );
 
 CREATE TABLE tblPERSON (
@@ -175,18 +179,31 @@ CREATE TABLE tblWORKING_PROFILE (
     Name TEXT,
     Active BIT NOT NULL DEFAULT 1,
     eTargetType INTEGER NOT NULL DEFAULT 1,
-    BeginAddHours INTEGER NOT NULL DEFAULT 0
+    BeginAddHours INTEGER NOT NULL DEFAULT 0,
+    Token TEXT,
+    Description TEXT,
+    RGB INTEGER,
+    Rounding INTEGER,
+    CrossOver BIT NOT NULL DEFAULT 0,
+    AllowedCorrApp BIT NOT NULL DEFAULT 0,
+    DisableStopTime BIT NOT NULL DEFAULT 0,
+    ExcludeMin TEXT NOT NULL DEFAULT '00:15:00',
+    ExcludeMax TEXT,
+    FirstDayOfWeek INTEGER NOT NULL DEFAULT 2,
+    SortNumber INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblWORKING_PROFILE_RECOGNITION (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    Name TEXT
+    Name TEXT,
+    UseFirstCO BIT NOT NULL DEFAULT 1
 );
 
 CREATE TABLE tblHOLIDAY_PROFILE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     Name TEXT,
-    Deleted BIT NOT NULL DEFAULT 0
+    Deleted BIT NOT NULL DEFAULT 0,
+    Description TEXT
 );
 
 CREATE TABLE tblABSENCE (
@@ -202,7 +219,21 @@ CREATE TABLE tblCALCULATION (
     Active BIT NOT NULL DEFAULT 1,
     Deleted BIT NOT NULL DEFAULT 0,
     Hidden BIT NOT NULL DEFAULT 0,
-    SystemAccount BIT NOT NULL DEFAULT 0
+    SystemAccount BIT NOT NULL DEFAULT 0,
+    OrderNo INTEGER NOT NULL DEFAULT 0,
+    LastChange DATETIME,
+    ePeriodType INTEGER NOT NULL DEFAULT 1,
+    eTargetType INTEGER NOT NULL DEFAULT 1,
+    DefaultMonthOverview BIT NOT NULL DEFAULT 0,
+    LimitMin INTEGER,
+    LimitMax INTEGER,
+    DynamicLimitMax BIT NOT NULL DEFAULT 0,
+    Threshold INTEGER,
+    SubtractIfLess BIT NOT NULL DEFAULT 0,
+    SubtractIfEqual BIT NOT NULL DEFAULT 0,
+    SubtractIfMore BIT NOT NULL DEFAULT 0,
+    UseScript BIT NOT NULL DEFAULT 0,
+    Script TEXT
 );
 
 CREATE TABLE ltblCALC_EXT_ABSENCE (
@@ -210,7 +241,8 @@ CREATE TABLE ltblCALC_EXT_ABSENCE (
     refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
     refAbsence INTEGER NOT NULL REFERENCES tblABSENCE (Id) ON DELETE CASCADE,
     refCode TEXT,
-    eOutputFormat INTEGER NOT NULL DEFAULT 1
+    eOutputFormat INTEGER NOT NULL DEFAULT 1,
+    TargetValue REAL NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblTREC_PROFILE (
@@ -226,7 +258,8 @@ CREATE TABLE tblSCHEDULE (
     refTRecProfile INTEGER NOT NULL REFERENCES tblTREC_PROFILE (Id) ON DELETE CASCADE,
     eScheduleTask INTEGER NOT NULL,
     ValidFrom DATETIME NOT NULL,
-    Created DATETIME NOT NULL
+    Created DATETIME NOT NULL,
+    ValidTo DATETIME
 );
 
 CREATE TABLE ltblSCHEDULE_LEAVE (
@@ -329,7 +362,8 @@ CREATE TABLE tblCALC_ACC_BALANCE (
 CREATE TABLE tblDAILY_BALANCE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
-    BalanceDate DATETIME NOT NULL
+    BalanceDate DATETIME NOT NULL,
+    refWorkingProfile INTEGER REFERENCES tblWORKING_PROFILE (Id) ON DELETE SET NULL
 );
 
 CREATE TABLE tblBOOKING (
@@ -372,14 +406,14 @@ CREATE TABLE tblFREEFIELD_ABSENCE (
 CREATE TABLE tblFREEFIELD_PROJECT (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
-    refProject INTEGER NOT NULL,
+    refProject INTEGER NOT NULL REFERENCES tblPROJECT (Id) ON DELETE CASCADE,
     Value TEXT
 );
 
 CREATE TABLE tblFREEFIELD_WORKOPERATION (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
-    refWorkOperation INTEGER NOT NULL,
+    refWorkOperation INTEGER NOT NULL REFERENCES tblWORK_OPERATIONS (Id) ON DELETE CASCADE,
     Value TEXT
 );
 
@@ -393,7 +427,7 @@ CREATE TABLE tblFREEFIELD_CALCULATION (
 CREATE TABLE tblFREEFIELD_SURCHARGE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
-    refSurcharge INTEGER NOT NULL,
+    refSurcharge INTEGER NOT NULL REFERENCES tblSURCHARGE (Id) ON DELETE CASCADE,
     Value TEXT
 );
 
@@ -533,6 +567,240 @@ CREATE TABLE tblREPORT_XTRA_STORAGE (
     DefaultReport BIT NOT NULL DEFAULT 0
 );
 
+-- Working profiles: their days (WeekDayMask bit 0 Sunday to bit 6 Saturday), the ranges of a day
+-- (eType 1 evaluated, 2 permitted, 3 core, 4 second core time) and its break rules. Times of day
+-- and durations are text ([-][d.]hh:mm:ss).
+CREATE TABLE tblWORKING_DAY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refWorkingProfile INTEGER NOT NULL REFERENCES tblWORKING_PROFILE (Id) ON DELETE CASCADE,
+    WeekDayMask INTEGER NOT NULL,
+    TargetTime TEXT NOT NULL DEFAULT '00:00:00',
+    IsDayOff BIT NOT NULL DEFAULT 0,
+    Sequently BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblRANGETIME (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refWorkingDay INTEGER NOT NULL REFERENCES tblWORKING_DAY (Id) ON DELETE CASCADE,
+    eType INTEGER NOT NULL,
+    "From" TEXT NOT NULL,
+    "To" TEXT NOT NULL
+);
+
+CREATE TABLE tblBREAKTIME (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    Description TEXT,
+    eType INTEGER NOT NULL,
+    FirstValue TEXT NOT NULL,
+    SecondValue TEXT,
+    Duration TEXT NOT NULL,
+    WithBreathingTime BIT NOT NULL DEFAULT 0,
+    CreateAtBegin BIT NOT NULL DEFAULT 0,
+    Active BIT NOT NULL DEFAULT 1,
+    CompletePresent BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblWORKING_DAY_BREAKTIME (
+    refWorkingDay INTEGER NOT NULL REFERENCES tblWORKING_DAY (Id) ON DELETE CASCADE,
+    refBreaktime INTEGER NOT NULL REFERENCES tblBREAKTIME (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refWorkingDay, refBreaktime)
+);
+
+CREATE TABLE tblSHIFTWORK_PROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    Token TEXT,
+    eTargetType INTEGER NOT NULL DEFAULT 1
+);
+
+-- A week of a shift work profile: the working profile of each day (none: NULL).
+CREATE TABLE tblSHIFTWORK_WEEK (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refShiftworkProfile INTEGER NOT NULL REFERENCES tblSHIFTWORK_PROFILE (Id) ON DELETE CASCADE,
+    WeekNo INTEGER NOT NULL,
+    Sunday INTEGER REFERENCES tblWORKING_PROFILE (Id),
+    Monday INTEGER REFERENCES tblWORKING_PROFILE (Id),
+    Tuesday INTEGER REFERENCES tblWORKING_PROFILE (Id),
+    Wednesday INTEGER REFERENCES tblWORKING_PROFILE (Id),
+    Thursday INTEGER REFERENCES tblWORKING_PROFILE (Id),
+    Friday INTEGER REFERENCES tblWORKING_PROFILE (Id),
+    Saturday INTEGER REFERENCES tblWORKING_PROFILE (Id)
+);
+
+-- A range of a recognition profile: from a time of the day on, the working profile recognised
+-- (none: the standard profile).
+CREATE TABLE tblWP_RECOGNITION_RANGETIME (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refWorkingProfileRecognition INTEGER NOT NULL REFERENCES tblWORKING_PROFILE_RECOGNITION (Id) ON DELETE CASCADE,
+    "From" TEXT NOT NULL,
+    refWorkingProfile INTEGER REFERENCES tblWORKING_PROFILE (Id)
+);
+
+-- Holidays of a holiday profile: eType 3 half a day, 5 a working day.
+CREATE TABLE tblHOLIDAY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refHolidayProfile INTEGER NOT NULL REFERENCES tblHOLIDAY_PROFILE (Id) ON DELETE CASCADE,
+    Name TEXT,
+    Fix BIT NOT NULL DEFAULT 1,
+    Confirmed BIT NOT NULL DEFAULT 1,
+    CalendarDate DATETIME NOT NULL,
+    Percent INTEGER NOT NULL DEFAULT 100,
+    eDenominationType INTEGER NOT NULL DEFAULT 0,
+    eType INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE tblSURCHARGE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    eType INTEGER NOT NULL,
+    eCalculationType INTEGER NOT NULL DEFAULT 1,
+    Day DATETIME,
+    WeekDayMask INTEGER,
+    "From" TEXT,
+    "To" TEXT,
+    UsePresenceTime BIT NOT NULL DEFAULT 0,
+    Percent INTEGER NOT NULL DEFAULT 0,
+    Fixtime TEXT NOT NULL DEFAULT '00:00:00',
+    Threshold TEXT,
+    "InTo" BIT,
+    OutFrom BIT,
+    InOutThreshold TEXT,
+    PrefixSuffixTime TEXT,
+    Prio INTEGER NOT NULL DEFAULT 1
+);
+
+-- A surcharge the calculation granted, and the holiday it was granted for.
+CREATE TABLE ltblDAILY_SURCHARGES (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSurcharge INTEGER NOT NULL REFERENCES tblSURCHARGE (Id),
+    refHoliday INTEGER REFERENCES tblHOLIDAY (Id)
+);
+
+CREATE TABLE tblCLASS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT NOT NULL
+);
+
+CREATE TABLE ltblCALC_CLASS (
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    refClass INTEGER NOT NULL REFERENCES tblCLASS (Id),
+    PRIMARY KEY (refCalculation, refClass)
+);
+
+CREATE TABLE ltblCALC_EXT_SURCHARGE (
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    refSurcharge INTEGER NOT NULL REFERENCES tblSURCHARGE (Id),
+    PRIMARY KEY (refCalculation, refSurcharge)
+);
+
+CREATE TABLE tblCALCULATION_OUT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    refOutputCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id),
+    ePeriodValueType INTEGER NOT NULL DEFAULT 1,
+    BalanceDateAdd INTEGER NOT NULL DEFAULT 0,
+    BalanceAddToTotal BIT NOT NULL DEFAULT 1,
+    NegativValue BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblCALC_EXT_CALCULATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    refInputCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id),
+    ePeriodValueType INTEGER NOT NULL DEFAULT 1,
+    Percent BIT NOT NULL DEFAULT 1,
+    Factor REAL NOT NULL DEFAULT 100
+);
+
+CREATE TABLE tblCALC_ACC_PERIOD (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCalcAccount INTEGER NOT NULL REFERENCES tblCALC_ACCOUNT (Id) ON DELETE CASCADE,
+    PeriodBegin DATETIME NOT NULL,
+    Value REAL NOT NULL DEFAULT 0
+);
+
+-- eAction: 1 linked, 3 unlinked; Value1 and Value2 the keys of the two linked rows.
+CREATE TABLE tblEVENTLOG_LINKTABLES (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    TableName TEXT NOT NULL,
+    Value1 TEXT,
+    Value2 TEXT,
+    eAction INTEGER NOT NULL,
+    ActionTime DATETIME NOT NULL,
+    User TEXT
+);
+
+-- Projects and work operations; a booking keeps those it was made on, so they cannot be deleted
+-- while bookings name them.
+CREATE TABLE tblPROJECT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Number INTEGER,
+    Token TEXT,
+    Name TEXT NOT NULL,
+    Description TEXT,
+    Enddate DATETIME,
+    Active BIT NOT NULL DEFAULT 1,
+    WorkingTimeDependent BIT NOT NULL DEFAULT 1,
+    "Create" DATETIME NOT NULL
+);
+
+CREATE TABLE tblWORK_OPERATIONS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Number INTEGER NOT NULL,
+    Name TEXT,
+    Description TEXT,
+    Active BIT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE tblPROJECT_BOOKING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refBooking INTEGER NOT NULL REFERENCES tblBOOKING (Id) ON DELETE CASCADE,
+    refProject INTEGER NOT NULL REFERENCES tblPROJECT (Id),
+    refWorkOperations INTEGER REFERENCES tblWORK_OPERATIONS (Id),
+    "Begin" BIT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE ltblCALC_EXT_PROJECT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    refProject INTEGER NOT NULL REFERENCES tblPROJECT (Id),
+    refWorkOperation INTEGER REFERENCES tblWORK_OPERATIONS (Id) ON DELETE SET NULL,
+    TargetValue REAL NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblPROJECT_WORKOPERATION (
+    refProject INTEGER NOT NULL REFERENCES tblPROJECT (Id) ON DELETE CASCADE,
+    refWorkOperation INTEGER NOT NULL REFERENCES tblWORK_OPERATIONS (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refProject, refWorkOperation)
+);
+
+-- The departments and groups a project or work operation is restricted to (none: everyone).
+CREATE TABLE ltblPROJECT_GROUP (
+    refProject INTEGER NOT NULL REFERENCES tblPROJECT (Id) ON DELETE CASCADE,
+    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refProject, refGroup)
+);
+
+CREATE TABLE ltblWORKOPERATION_GROUP (
+    refWorkOperation INTEGER NOT NULL REFERENCES tblWORK_OPERATIONS (Id) ON DELETE CASCADE,
+    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refWorkOperation, refGroup)
+);
+
+-- The subsystems (3 browser, 6 app, 7 terminal) a project or work operation may be booked in.
+CREATE TABLE lltblPROJECT_SUBSYSTEMS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refProject INTEGER NOT NULL REFERENCES tblPROJECT (Id) ON DELETE CASCADE,
+    eSubSystem INTEGER NOT NULL
+);
+
+CREATE TABLE lltblWORKOPERATION_SUBSYSTEMS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refWorkoperation INTEGER NOT NULL REFERENCES tblWORK_OPERATIONS (Id) ON DELETE CASCADE,
+    eSubSystem INTEGER NOT NULL
+);
+
 CREATE VIEW viewSettingsKeyname AS SELECT
     1 AS Id,
     'LoginMode' AS KeyLoginMode,
@@ -552,6 +820,8 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'ExchangeSyncDomainNames' AS KeyExchangeSyncDomainNames,
     'FileAttachmentPath' AS KeyFileAttachmentPath,
     'DefaultHolidayProfile' AS KeyDefaultHolidayProfile,
+    'MonthlyAverage' AS KeyMonthlyAverage,
+    'PrjAutoend' AS KeyPrjAutoend,
     'eAURequired' AS eAURequired;
 
 CREATE VIEW viewAllLicences AS
@@ -606,7 +876,7 @@ INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (2, '', 'Admini
 
 INSERT INTO tblUSERPROFILE (Id, Name, Description) VALUES (1, 'Administrator', 'Alle Rechte');
 -- One function per member of Security.Function (1000 to its last number).
-WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1127)
+WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1162)
 INSERT INTO tblFUNCTION (No) SELECT No FROM functions;
 INSERT INTO ltblUSERPROFILE_FUNCTION (refUserProfile, refFunction, CanSelect, CanInsert, CanUpdate, CanDelete)
     SELECT 1, No, 1, 1, 1, 1 FROM tblFUNCTION;
@@ -636,6 +906,6 @@ INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES (21, 'Manueller 
 INSERT INTO tblWORKING_PROFILE (Id, Name, Active, eTargetType) VALUES (1, 'Standard', 1, 1);
 INSERT INTO tblHOLIDAY_PROFILE (Id, Name) VALUES (1, 'Standard');
 INSERT INTO tblABSENCE (Id, Name, eType) VALUES (1, 'Urlaub', 10);
-INSERT INTO tblCALCULATION (Id, Name, eType) VALUES (1, 'Gleitzeitkonto', 1);
-INSERT INTO tblCALCULATION (Id, Name, eType) VALUES (2, 'Urlaubskonto', 2);
+INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (1, 'Gleitzeitkonto', 1, 1, 3, 2);
+INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (2, 'Urlaubskonto', 2, 2, 6, 1);
 INSERT INTO ltblCALC_EXT_ABSENCE (refCalculation, refAbsence, refCode, eOutputFormat) VALUES (2, 1, 'U', 2);

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.EntityFramework;
 using static Brabenia.TimeCard.WebServer.Security.Functions;
-using static Brabenia.TimeCard.EntityFramework.ModelException;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using System.Globalization;
@@ -21,7 +20,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 {
     [BrabeniaAuthorize]
     [PerformanceTestFilter]
-    public class CalculationTemplateController : TcDbController
+    public partial class CalculationTemplateController : TcDbController
     {
         [TcUserAuthorizationFilter(Function = TcFunctions.EvalAccGeneral, Operations = MayReadData, Order = 0)]
         public ActionResult Index()

@@ -8,11 +8,8 @@ using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.NLogAdapter;
-using Brabenia.TimeCard.TcBono;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
-using Brabenia.TimeCard.WebServer.Layout;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
 

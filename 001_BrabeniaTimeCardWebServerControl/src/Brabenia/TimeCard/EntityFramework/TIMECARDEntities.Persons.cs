@@ -24,7 +24,8 @@ namespace Brabenia.TimeCard.EntityFramework
         /// <summary>
         /// The tables whose changes are recorded column by column in tblEVENTLOG.
         /// </summary>
-        private static readonly HashSet<string> auditedTables = new HashSet<string> { "tblCALC_ACC_BALANCE", "ltblUSERPROFILE_FUNCTION", "tblUSER" };
+        private static readonly HashSet<string> auditedTables = new HashSet<string> { "tblCALC_ACC_BALANCE", "ltblUSERPROFILE_FUNCTION", "tblUSER",
+            "tblCALCULATION", "tblCALCULATION_OUT", "ltblCALC_EXT_ABSENCE", "ltblCALC_EXT_PROJECT", "ltblCALC_EXT_CALCULATION", "tblFREEFIELD_CALCULATION", "tblSURCHARGE", "tblFREEFIELD_SURCHARGE" };
 
         /// <summary>
         /// The seats of the valid licences of a kind (count: output).
@@ -288,14 +289,16 @@ namespace Brabenia.TimeCard.EntityFramework
                 {
                     if (column == "Id" || (entry.State == EntityState.Modified && !entry.Property(column).IsModified))
                         continue;
-                    change.Columns.Add(column);
+                    change.Columns.Add(AuditedColumn(ObjectContext.GetObjectType(entry.Entity.GetType()), column));
                     change.Values.Add(values[column]);
                 }
                 var entity = entry.Entity;
                 var key = entry.State == EntityState.Deleted ? (int)entry.OriginalValues["Id"] : 0;
                 changes.Add(Tuple.Create(change, (Func<int>)(() => key != 0 ? key : (int)Entry(entity).Property("Id").CurrentValue)));
             }
+            var links = LinkTableChanges();
             int saved = base.SaveChanges();
+            RecordLinkTableChanges(links);
             if (changes.Count == 0)
                 return saved;
             DateTime now = DateTime.Now;

@@ -118,6 +118,26 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<viewEMPLOYEE> viewEMPLOYEE { get; set; }
         public virtual DbSet<viewCurrentSUPERVISORWithSubordinated> viewCurrentSUPERVISORWithSubordinated { get; set; }
         public virtual DbSet<viewSCHEDULE_CALCULATION> viewSCHEDULE_CALCULATION { get; set; }
+        public virtual DbSet<tblWORKING_DAY> tblWORKING_DAY { get; set; }
+        public virtual DbSet<tblRANGETIME> tblRANGETIME { get; set; }
+        public virtual DbSet<tblBREAKTIME> tblBREAKTIME { get; set; }
+        public virtual DbSet<tblSHIFTWORK_PROFILE> tblSHIFTWORK_PROFILE { get; set; }
+        public virtual DbSet<tblSHIFTWORK_WEEK> tblSHIFTWORK_WEEK { get; set; }
+        public virtual DbSet<tblWP_RECOGNITION_RANGETIME> tblWP_RECOGNITION_RANGETIME { get; set; }
+        public virtual DbSet<tblHOLIDAY> tblHOLIDAY { get; set; }
+        public virtual DbSet<tblSURCHARGE> tblSURCHARGE { get; set; }
+        public virtual DbSet<ltblDAILY_SURCHARGES> ltblDAILY_SURCHARGES { get; set; }
+        public virtual DbSet<tblCLASS> tblCLASS { get; set; }
+        public virtual DbSet<ltblCALC_EXT_PROJECT> ltblCALC_EXT_PROJECT { get; set; }
+        public virtual DbSet<ltblCALC_EXT_CALCULATION> ltblCALC_EXT_CALCULATION { get; set; }
+        public virtual DbSet<tblCALCULATION_OUT> tblCALCULATION_OUT { get; set; }
+        public virtual DbSet<tblCALC_ACC_PERIOD> tblCALC_ACC_PERIOD { get; set; }
+        public virtual DbSet<tblEVENTLOG_LINKTABLES> tblEVENTLOG_LINKTABLES { get; set; }
+        public virtual DbSet<tblPROJECT> tblPROJECT { get; set; }
+        public virtual DbSet<tblWORK_OPERATIONS> tblWORK_OPERATIONS { get; set; }
+        public virtual DbSet<tblPROJECT_BOOKING> tblPROJECT_BOOKING { get; set; }
+        public virtual DbSet<lltblPROJECT_SUBSYSTEMS> lltblPROJECT_SUBSYSTEMS { get; set; }
+        public virtual DbSet<lltblWORKOPERATION_SUBSYSTEMS> lltblWORKOPERATION_SUBSYSTEMS { get; set; }
 
         /// <summary>
         /// The signed-in user's row: none when no user is set.
@@ -171,20 +191,47 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblSCHEDULE_MULTIPLE>().HasMany(t => t.ltblSCHEDULE_CALCULATION).WithRequired().HasForeignKey(t => t.refScheduleMultiple);
             modelBuilder.Entity<tblCALCULATION>().HasMany(t => t.ltblCALC_EXT_ABSENCE).WithRequired().HasForeignKey(t => t.refCalculation);
             modelBuilder.Entity<ltblCALC_EXT_ABSENCE>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence);
-            modelBuilder.Entity<tblCALC_ACCOUNT>().HasRequired(t => t.tblCALCULATION).WithMany().HasForeignKey(t => t.refCalculation);
+            modelBuilder.Entity<tblCALC_ACCOUNT>().HasRequired(t => t.tblCALCULATION).WithMany(t => t.tblCALC_ACCOUNT).HasForeignKey(t => t.refCalculation);
             modelBuilder.Entity<tblCALC_ACC_BALANCE>().HasRequired(t => t.tblCALC_ACCOUNT).WithMany(t => t.tblCALC_ACC_BALANCE).HasForeignKey(t => t.refCalcAccount);
             modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_PERSON).WithRequired().HasForeignKey(t => t.refFreeField);
             modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_GROUP).WithRequired().HasForeignKey(t => t.refFreeField);
             modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_ABSENCE).WithRequired().HasForeignKey(t => t.refFreeField);
             modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_PROJECT).WithRequired().HasForeignKey(t => t.refFreeField);
             modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_WORKOPERATION).WithRequired().HasForeignKey(t => t.refFreeField);
-            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_CALCULATION).WithRequired().HasForeignKey(t => t.refFreeField);
-            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_SURCHARGE).WithRequired().HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_CALCULATION).WithRequired(t => t.tblFREE_FIELD).HasForeignKey(t => t.refFreeField);
+            modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_SURCHARGE).WithRequired(t => t.tblFREE_FIELD).HasForeignKey(t => t.refFreeField);
             modelBuilder.Entity<tblFREE_FIELD>().HasMany(t => t.tblFREEFIELD_WORKING_PROFILE).WithRequired().HasForeignKey(t => t.refFreeField);
             modelBuilder.Entity<tblGROUP>().HasMany(t => t.tblGROUP1).WithMany(t => t.tblGROUP2).Map(m => m.ToTable("ltblGROUP_GROUP").MapLeftKey("refGroup").MapRightKey("refParentGroup"));
-            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblWORKING_PROFILE).WithMany().Map(m => m.ToTable("ltblSCHEDULE_WORKING_PROFILE").MapLeftKey("refSchedule").MapRightKey("refWorkingProfile"));
-            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblHOLIDAY_PROFILE).WithMany().Map(m => m.ToTable("ltblSCHEDULE_HOLIDAY_PROFILE").MapLeftKey("refSchedule").MapRightKey("refHolidayProfile"));
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblWORKING_PROFILE).WithMany(t => t.tblSCHEDULE).Map(m => m.ToTable("ltblSCHEDULE_WORKING_PROFILE").MapLeftKey("refSchedule").MapRightKey("refWorkingProfile"));
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblHOLIDAY_PROFILE).WithMany(t => t.tblSCHEDULE).Map(m => m.ToTable("ltblSCHEDULE_HOLIDAY_PROFILE").MapLeftKey("refSchedule").MapRightKey("refHolidayProfile"));
             modelBuilder.Entity<tblFILEATTACHMENT>().HasMany(t => t.tblPERSON).WithMany(t => t.tblFILEATTACHMENT).Map(m => m.ToTable("ltblPERSON_FILEATTACHMENT").MapLeftKey("refFileAttachment").MapRightKey("refPerson"));
+            modelBuilder.Entity<tblWORKING_PROFILE>().HasMany(t => t.tblWORKING_DAY).WithRequired(t => t.tblWORKING_PROFILE).HasForeignKey(t => t.refWorkingProfile);
+            modelBuilder.Entity<tblWORKING_PROFILE>().HasMany(t => t.tblWP_RECOGNITION_RANGETIME).WithOptional(t => t.tblWORKING_PROFILE).HasForeignKey(t => t.refWorkingProfile);
+            modelBuilder.Entity<tblWORKING_PROFILE>().HasMany(t => t.tblDAILY_BALANCE).WithOptional().HasForeignKey(t => t.refWorkingProfile);
+            modelBuilder.Entity<tblWORKING_PROFILE>().HasMany(t => t.tblFREEFIELD_WORKING_PROFILE).WithRequired().HasForeignKey(t => t.refWorkingProfile);
+            modelBuilder.Entity<tblWORKING_DAY>().HasMany(t => t.tblRANGETIME).WithRequired().HasForeignKey(t => t.refWorkingDay);
+            modelBuilder.Entity<tblWORKING_DAY>().HasMany(t => t.tblBREAKTIME).WithMany(t => t.tblWORKING_DAY).Map(m => m.ToTable("ltblWORKING_DAY_BREAKTIME").MapLeftKey("refWorkingDay").MapRightKey("refBreaktime"));
+            modelBuilder.Entity<tblSHIFTWORK_PROFILE>().HasMany(t => t.tblSHIFTWORK_WEEK).WithRequired().HasForeignKey(t => t.refShiftworkProfile);
+            modelBuilder.Entity<tblWORKING_PROFILE_RECOGNITION>().HasMany(t => t.tblWP_RECOGNITION_RANGETIME).WithRequired(t => t.tblWORKING_PROFILE_RECOGNITION).HasForeignKey(t => t.refWorkingProfileRecognition);
+            modelBuilder.Entity<tblWORKING_PROFILE_RECOGNITION>().HasMany(t => t.ltblTREC_PROFILE_WP_RECOGNITION).WithRequired(t => t.tblWORKING_PROFILE_RECOGNITION).HasForeignKey(t => t.refWorkingProfileRecognition);
+            modelBuilder.Entity<tblHOLIDAY_PROFILE>().HasMany(t => t.tblHOLIDAY).WithRequired(t => t.tblHOLIDAY_PROFILE).HasForeignKey(t => t.refHolidayProfile);
+            modelBuilder.Entity<tblHOLIDAY>().HasMany(t => t.ltblDAILY_SURCHARGES).WithOptional().HasForeignKey(t => t.refHoliday);
+            modelBuilder.Entity<tblSURCHARGE>().HasMany(t => t.ltblDAILY_SURCHARGES).WithRequired().HasForeignKey(t => t.refSurcharge);
+            modelBuilder.Entity<tblSURCHARGE>().HasMany(t => t.tblFREEFIELD_SURCHARGE).WithRequired().HasForeignKey(t => t.refSurcharge);
+            modelBuilder.Entity<tblCALCULATION>().HasMany(t => t.tblSURCHARGE).WithMany(t => t.tblCALCULATION).Map(m => m.ToTable("ltblCALC_EXT_SURCHARGE").MapLeftKey("refCalculation").MapRightKey("refSurcharge"));
+            modelBuilder.Entity<tblCALCULATION>().HasMany(t => t.tblCLASS).WithMany(t => t.tblCALCULATION).Map(m => m.ToTable("ltblCALC_CLASS").MapLeftKey("refCalculation").MapRightKey("refClass"));
+            modelBuilder.Entity<tblCALCULATION>().HasMany(t => t.ltblCALC_EXT_PROJECT).WithRequired().HasForeignKey(t => t.refCalculation);
+            modelBuilder.Entity<tblCALCULATION>().HasMany(t => t.ltblCALC_EXT_CALCULATION).WithRequired().HasForeignKey(t => t.refCalculation);
+            modelBuilder.Entity<tblCALCULATION>().HasMany(t => t.tblCALCULATION_OUT).WithRequired().HasForeignKey(t => t.refCalculation);
+            modelBuilder.Entity<tblCALCULATION>().HasMany(t => t.tblFREEFIELD_CALCULATION).WithRequired().HasForeignKey(t => t.refCalculation);
+            modelBuilder.Entity<tblCALC_ACCOUNT>().HasMany(t => t.tblCALC_ACC_PERIOD).WithRequired(t => t.tblCALC_ACCOUNT).HasForeignKey(t => t.refCalcAccount);
+            modelBuilder.Entity<tblPROJECT>().HasMany(t => t.tblPROJECT_BOOKING).WithRequired(t => t.tblPROJECT).HasForeignKey(t => t.refProject).WillCascadeOnDelete(false);
+            modelBuilder.Entity<tblWORK_OPERATIONS>().HasMany(t => t.tblPROJECT_BOOKING).WithOptional(t => t.tblWORK_OPERATIONS).HasForeignKey(t => t.refWorkOperations);
+            modelBuilder.Entity<tblPROJECT>().HasMany(t => t.tblWORK_OPERATIONS).WithMany(t => t.tblPROJECT).Map(m => m.ToTable("ltblPROJECT_WORKOPERATION").MapLeftKey("refProject").MapRightKey("refWorkOperation"));
+            modelBuilder.Entity<tblPROJECT>().HasMany(t => t.tblGROUP).WithMany().Map(m => m.ToTable("ltblPROJECT_GROUP").MapLeftKey("refProject").MapRightKey("refGroup"));
+            modelBuilder.Entity<tblWORK_OPERATIONS>().HasMany(t => t.tblGROUP).WithMany().Map(m => m.ToTable("ltblWORKOPERATION_GROUP").MapLeftKey("refWorkOperation").MapRightKey("refGroup"));
+            modelBuilder.Entity<tblPROJECT>().HasMany(t => t.tblFREEFIELD_PROJECT).WithRequired().HasForeignKey(t => t.refProject);
+            modelBuilder.Entity<tblWORK_OPERATIONS>().HasMany(t => t.tblFREEFIELD_WORKOPERATION).WithRequired().HasForeignKey(t => t.refWorkOperation);
         }
 
         /// <summary>

@@ -12,5 +12,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public int eOutputFormat { get; set; }
 
         public virtual tblABSENCE tblABSENCE { get; set; }
+        public float TargetValue { get; set; }
     }
 }

@@ -12,5 +12,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public int refWorkingProfileRecognition { get; set; }
         public DateTime ValidFrom { get; set; }
         public DateTime? ValidTo { get; set; }
+        public virtual tblWORKING_PROFILE_RECOGNITION tblWORKING_PROFILE_RECOGNITION { get; set; }
     }
 }

@@ -16,5 +16,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual tblPERSON tblPERSON { get; set; }
         public virtual tblCALCULATION tblCALCULATION { get; set; }
         public virtual ICollection<tblCALC_ACC_BALANCE> tblCALC_ACC_BALANCE { get; set; } = new HashSet<tblCALC_ACC_BALANCE>();
+        public virtual ICollection<tblCALC_ACC_PERIOD> tblCALC_ACC_PERIOD { get; set; } = new HashSet<tblCALC_ACC_PERIOD>();
     }
 }

@@ -10,5 +10,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public int Id { get; set; }
         public int refPerson { get; set; }
         public DateTime BalanceDate { get; set; }
+        public int? refWorkingProfile { get; set; }
     }
 }

@@ -9,5 +9,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public int refFreeField { get; set; }
         public int refSurcharge { get; set; }
         public string Value { get; set; }
+        public virtual tblFREE_FIELD tblFREE_FIELD { get; set; }
     }
 }

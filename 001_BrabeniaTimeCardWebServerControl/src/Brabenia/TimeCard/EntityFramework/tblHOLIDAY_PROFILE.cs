@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Brabenia.TimeCard.EntityFramework
 {
     /// <summary>
@@ -8,5 +10,8 @@ namespace Brabenia.TimeCard.EntityFramework
         public int Id { get; set; }
         public string Name { get; set; }
         public bool Deleted { get; set; }
+        public string Description { get; set; }
+        public virtual ICollection<tblHOLIDAY> tblHOLIDAY { get; set; } = new HashSet<tblHOLIDAY>();
+        public virtual ICollection<tblSCHEDULE> tblSCHEDULE { get; set; } = new HashSet<tblSCHEDULE>();
     }
 }

@@ -13,5 +13,9 @@ namespace Brabenia.TimeCard.EntityFramework
         public bool Active { get; set; }
 
         public virtual ICollection<tblPERSON> tblPERSON { get; set; } = new HashSet<tblPERSON>();
+        public string Description { get; set; }
+        public int eDateFormat { get; set; }
+        public bool AmPm { get; set; }
+        public int eStartOfWeek { get; set; }
     }
 }

@@ -21,5 +21,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual ICollection<tblSCHEDULE_MULTIPLE> tblSCHEDULE_MULTIPLE { get; set; } = new HashSet<tblSCHEDULE_MULTIPLE>();
         public virtual ICollection<tblWORKING_PROFILE> tblWORKING_PROFILE { get; set; } = new HashSet<tblWORKING_PROFILE>();
         public virtual ICollection<tblHOLIDAY_PROFILE> tblHOLIDAY_PROFILE { get; set; } = new HashSet<tblHOLIDAY_PROFILE>();
+        public DateTime? ValidTo { get; set; }
     }
 }

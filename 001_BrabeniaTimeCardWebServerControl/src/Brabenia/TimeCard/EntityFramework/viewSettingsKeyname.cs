@@ -24,5 +24,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyFileAttachmentPath { get; set; }
         public string KeyDefaultHolidayProfile { get; set; }
         public string eAURequired { get; set; }
+        public string KeyMonthlyAverage { get; set; }
+        public string KeyPrjAutoend { get; set; }
     }
 }

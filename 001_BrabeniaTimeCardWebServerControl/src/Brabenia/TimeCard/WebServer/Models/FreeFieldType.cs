@@ -7,11 +7,11 @@ namespace Brabenia.TimeCard.WebServer.Models
     {
         Person = 1,
         Group = 2,
-        Absence = 3,
+        WorkingProfile = 3,
         Project = 4,
-        WorkOperation = 5,
-        Calculation = 6,
-        Surcharge = 7,
-        WorkingProfile = 8,
+        Absence = 5,
+        WorkOperation = 6,
+        Calculation = 7,
+        Surcharge = 8,
     }
 }

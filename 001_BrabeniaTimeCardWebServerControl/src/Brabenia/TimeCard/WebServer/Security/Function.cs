@@ -142,6 +142,11 @@ namespace Brabenia.TimeCard.WebServer.Security
         HR_BALANCE = 1126,
         WorkingTimeTransmit = 1127,
 
+        // Added for the pages of the working-time master data.
+        ClosingDay_Settings = 1160,
+        TERMINAL_PROJEKTEINGANG = 1161,
+        BookingForProjects = 1162,
+
         // Aliases: other names of the pages the menu gates.
         ACCESS_CONTROL = AccessControlSystem,
         ACCESS_CONTROL_CARDS = DeviceConfigMobileClientAccess,
@@ -161,5 +166,19 @@ namespace Brabenia.TimeCard.WebServer.Security
         PersonalData = TwoFactorAuthentication,
         TimecardFreeFields = FreeFields,
         UserProfiles = Profile,
+        UserManagement_WorkingTimeProfile = WorkingProfile,
+        BreaktimeMaintenance = WorkingProfile,
+        TimeRecording_ShiftwPlan = ShiftPlanung,
+        ShiftPlan = ShiftProfileModule,
+        Arbeitsprofilerkennungsregeln = WorkingProfileRecognition,
+        Arbeitsprofilerkennung_Datenabzug = WorkingProfileRecognition,
+        Arbeitszeitprofile_Profilerkennungsregeln = WorkingProfileRecognition,
+        FeiertagsProfil = HolidayProfile,
+        FN_REGIONS = ApplicationServer,
+        FN_WEB_REGIONS = ApplicationServer,
+        SurchargeConfiguration = Surcharge,
+        CalcData = CalcTemplate,
+        PROJEKTE = WorkOrder,
+        WorkOperations = WorkOrder,
     }
 }

@@ -21,6 +21,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         List = READ,
         ViewHistory = READ,
         READ_FROM_PUBLIC = READ,
+        OP_VIEW = READ,
 
         UPDATE = 1 << 1,
         MODIFY = UPDATE,
@@ -31,14 +32,19 @@ namespace Brabenia.TimeCard.WebServer.Security
         Schreiben = UPDATE,
         UPDATE_UsernameHistory = UPDATE,
         DFWEdit = UPDATE,
+        Modify = UPDATE,
+        OP_UPDATE = UPDATE,
 
         CREATE = 1 << 2,
         Create = CREATE,
         INSERT = CREATE,
         Insert = CREATE,
+        Add = CREATE,
+        OP_INSERT = CREATE,
 
         DELETE = 1 << 3,
         Delete = DELETE,
+        OP_DELETE = DELETE,
 
         Execute = 1 << 4,
         Confirmation = 1 << 5,
@@ -53,6 +59,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         ExecutePartial = 1 << 13,
         ExecuteReverse = 1 << 14,
         Recalc = 1 << 15,
+        Process = Recalc,
+        System = Recalc,
 
         // The scope of a right (ltblUSERPROFILE_FUNCTION.OnlySelfEntries / OnlyInferiorEntries):
         // the entries of the user alone, of the user and the persons the user leads, or of all.

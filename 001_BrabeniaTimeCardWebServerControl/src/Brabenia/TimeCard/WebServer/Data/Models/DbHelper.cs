@@ -152,5 +152,22 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
             return db.tblSCHEDULE.Where(s => s.refTRecProfile == trecProfileId && s.eScheduleTask == scheduleTask && s.ValidFrom <= date)
                 .OrderByDescending(s => s.ValidFrom).ThenByDescending(s => s.Created).ThenByDescending(s => s.Id).FirstOrDefault();
         }
+
+        /// <summary>
+        /// The working profile schedule in force on the day for the time-recording profile.
+        /// </summary>
+        public static tblSCHEDULE GetLastCreatedSchedule(TIMECARDEntities db, int trecProfileId, DateTime date)
+        {
+            return GetLastCreatedSchedule(db, trecProfileId, date, ScheduleTask.WorkingProfile);
+        }
+
+        /// <summary>
+        /// The time-recording profile the person has on the day: the personal one, else the one of
+        /// the person's default group.
+        /// </summary>
+        public static tblTREC_PROFILE GetTRecProfile(TIMECARDEntities db, tblPERSON person, DateTime date)
+        {
+            return db.GetPersonalTrecProfileFirstOrDefault(person, date) ?? db.GetGroupTrecProfileFirstOrDefault(person, date);
+        }
     }
 }

@@ -1,0 +1,14 @@
+namespace Brabenia.TimeCard.WebServer.Models
+{
+    /// <summary>
+    /// The time a calculation template takes (tblCALCULATION.eTargetType): paid working time, flexitime
+    /// credit, presence, or filled by hand.
+    /// </summary>
+    public enum CalculationTargetType
+    {
+        PaidWorkingTime = 1,
+        CreditHours = 2,
+        PresenceTime = 3,
+        Manual = 4,
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Brabenia.TimeCard.WebServer.Models
+{
+    /// <summary>
+    /// A recorded change of a calculation template: when and by whom, the column and value as shown.
+    /// </summary>
+    public class CalculationTemplateHistoryView
+    {
+        public int Id { get; set; }
+        public DateTime ActionTime { get; set; }
+        public string ActionTimeUser { get; set; }
+        public int eAction { get; set; }
+        public string Column { get; set; }
+        public string Value { get; set; }
+    }
+}
