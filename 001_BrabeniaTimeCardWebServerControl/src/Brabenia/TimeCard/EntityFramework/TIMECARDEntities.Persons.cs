@@ -285,12 +285,14 @@ namespace Brabenia.TimeCard.EntityFramework
                     continue;
                 var change = new DbEntityEntryChange { Table = table, Action = entry.State == EntityState.Added ? 1 : entry.State == EntityState.Modified ? 2 : 3 };
                 var values = entry.State == EntityState.Deleted ? entry.OriginalValues : entry.CurrentValues;
+                var added = entry.Entity;
                 foreach (string column in values.PropertyNames)
                 {
                     if (column == "Id" || (entry.State == EntityState.Modified && !entry.Property(column).IsModified))
                         continue;
                     change.Columns.Add(AuditedColumn(ObjectContext.GetObjectType(entry.Entity.GetType()), column));
-                    change.Values.Add(values[column]);
+                    // A new row's keys of rows it belongs to are known only once it is saved.
+                    change.Values.Add(entry.State == EntityState.Added ? (Func<object>)(() => Entry(added).Property(column).CurrentValue) : values[column]);
                 }
                 var entity = entry.Entity;
                 var key = entry.State == EntityState.Deleted ? (int)entry.OriginalValues["Id"] : 0;
@@ -315,7 +317,7 @@ namespace Brabenia.TimeCard.EntityFramework
                         eAction = change.Item1.Action,
                         ActionTime = now,
                         User = currentUserName,
-                        Value = LogValue(change.Item1.Values[i]),
+                        Value = LogValue(change.Item1.Values[i] is Func<object> afterSave ? afterSave() : change.Item1.Values[i]),
                     });
                 }
             }
