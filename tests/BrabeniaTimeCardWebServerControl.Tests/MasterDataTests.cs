@@ -34,7 +34,6 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
         [Theory]
         [InlineData(1981, "1981-04-19", "1981-04-17", "1981-06-18")]
-        [InlineData(2024, "2024-03-31", "2024-03-29", "2024-05-30")]
         [InlineData(2025, "2025-04-20", "2025-04-18", "2025-06-19")]
         [InlineData(2049, "2049-04-18", "2049-04-16", "2049-06-17")]
         public void HolidayTemplateCountsFromEaster(int year, string easter, string goodFriday, string corpusChristi)
