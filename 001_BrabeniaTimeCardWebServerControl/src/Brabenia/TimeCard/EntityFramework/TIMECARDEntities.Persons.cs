@@ -24,7 +24,8 @@ namespace Brabenia.TimeCard.EntityFramework
         /// <summary>
         /// The tables whose changes are recorded column by column in tblEVENTLOG.
         /// </summary>
-        private static readonly HashSet<string> auditedTables = new HashSet<string> { "tblCALC_ACC_BALANCE", "ltblUSERPROFILE_FUNCTION", "tblUSER" };
+        private static readonly HashSet<string> auditedTables = new HashSet<string> { "tblCALC_ACC_BALANCE", "ltblUSERPROFILE_FUNCTION", "tblUSER",
+            "tblCALCULATION", "tblCALCULATION_OUT", "ltblCALC_EXT_ABSENCE", "ltblCALC_EXT_PROJECT", "ltblCALC_EXT_CALCULATION", "tblFREEFIELD_CALCULATION", "tblSURCHARGE", "tblFREEFIELD_SURCHARGE" };
 
         /// <summary>
         /// The seats of the valid licences of a kind (count: output).
@@ -281,18 +282,22 @@ namespace Brabenia.TimeCard.EntityFramework
                     continue;
                 var change = new DbEntityEntryChange { Table = table, Action = entry.State == EntityState.Added ? 1 : entry.State == EntityState.Modified ? 2 : 3 };
                 var values = entry.State == EntityState.Deleted ? entry.OriginalValues : entry.CurrentValues;
+                var added = entry.Entity;
                 foreach (string column in values.PropertyNames)
                 {
                     if (column == "Id" || (entry.State == EntityState.Modified && !entry.Property(column).IsModified))
                         continue;
-                    change.Columns.Add(column);
-                    change.Values.Add(values[column]);
+                    change.Columns.Add(AuditedColumn(ObjectContext.GetObjectType(entry.Entity.GetType()), column));
+                    // A new row's keys of rows it belongs to are known only once it is saved.
+                    change.Values.Add(entry.State == EntityState.Added ? (Func<object>)(() => Entry(added).Property(column).CurrentValue) : values[column]);
                 }
                 var entity = entry.Entity;
                 var key = entry.State == EntityState.Deleted ? (int)entry.OriginalValues["Id"] : 0;
                 changes.Add(Tuple.Create(change, (Func<int>)(() => key != 0 ? key : (int)Entry(entity).Property("Id").CurrentValue)));
             }
+            var links = LinkTableChanges();
             int saved = base.SaveChanges();
+            RecordLinkTableChanges(links);
             if (changes.Count == 0)
                 return saved;
             DateTime now = DateTime.Now;
@@ -309,7 +314,7 @@ namespace Brabenia.TimeCard.EntityFramework
                         eAction = change.Item1.Action,
                         ActionTime = now,
                         User = currentUserName,
-                        Value = LogValue(change.Item1.Values[i]),
+                        Value = LogValue(change.Item1.Values[i] is Func<object> afterSave ? afterSave() : change.Item1.Values[i]),
                     });
                 }
             }
