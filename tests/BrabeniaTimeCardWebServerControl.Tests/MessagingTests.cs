@@ -279,9 +279,11 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             int before = app.HubMessages().Length;
             Get("/PersonMessage/SetRead?Id=1");
             Get("/ApplicationMessage/SetDone?Id=1");
+            Post("/Breaktime/Update", "Id", "-1", "Name", "Mittag", "Type", "1", "FirstTime", "06:00", "Duration", "30", "IsActive", "true");
             var sent = app.HubMessages().Skip(before).ToList();
             Assert.Contains("broadcastMessage: TimeCardHub PersonalMessageHub#2", sent);
             Assert.Contains("broadcastMessage: TimeCardHub AlarmHub", sent);
+            Assert.Contains("broadcastMessage: TimeCardHub BreaktimeChangedHub", sent);
             Assert.DoesNotContain(sent, t => t.Contains("BookingsChangedHub"));
         }
     }

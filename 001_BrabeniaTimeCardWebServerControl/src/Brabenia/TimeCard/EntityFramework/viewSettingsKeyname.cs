@@ -24,6 +24,8 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyFileAttachmentPath { get; set; }
         public string KeyDefaultHolidayProfile { get; set; }
         public string eAURequired { get; set; }
+        public string KeyMonthlyAverage { get; set; }
+        public string KeyPrjAutoend { get; set; }
         public string KeySmtpServer { get; set; }
         public string KeySmtpPort { get; set; }
         public string KeySmtpEnabled { get; set; }

@@ -142,6 +142,11 @@ namespace Brabenia.TimeCard.WebServer.Security
         HR_BALANCE = 1126,
         WorkingTimeTransmit = 1127,
 
+        // Added for the pages of the working-time master data.
+        ClosingDay_Settings = 1160,
+        TERMINAL_PROJEKTEINGANG = 1161,
+        BookingForProjects = 1162,
+
         // Added for the messaging pages: the alarms of the program and the user's inbox.
         ApplicationMessage = 1200,
         Postbox = 1201,
@@ -165,6 +170,20 @@ namespace Brabenia.TimeCard.WebServer.Security
         PersonalData = TwoFactorAuthentication,
         TimecardFreeFields = FreeFields,
         UserProfiles = Profile,
+        UserManagement_WorkingTimeProfile = WorkingProfile,
+        BreaktimeMaintenance = WorkingProfile,
+        TimeRecording_ShiftwPlan = ShiftPlanung,
+        ShiftPlan = ShiftProfileModule,
+        Arbeitsprofilerkennungsregeln = WorkingProfileRecognition,
+        Arbeitsprofilerkennung_Datenabzug = WorkingProfileRecognition,
+        Arbeitszeitprofile_Profilerkennungsregeln = WorkingProfileRecognition,
+        FeiertagsProfil = HolidayProfile,
+        FN_REGIONS = ApplicationServer,
+        FN_WEB_REGIONS = ApplicationServer,
+        SurchargeConfiguration = Surcharge,
+        CalcData = CalcTemplate,
+        PROJEKTE = WorkOrder,
+        WorkOperations = WorkOrder,
         MailTemplateDevelopment = MailTemplate,
         MailHistory = Mail,
         SETTINGS_SMTP = ApplicationServer,

@@ -34,7 +34,8 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         }
 
         /// <summary>
-        /// True when the user account of the person is locked.
+        /// True when the user of the person is locked (tblUSER.Locked): the person's data may not be
+        /// changed. Failed sign-ins lock only the sign-in (tblUSER.FailedLogins).
         /// </summary>
         public static bool IsUserLocked(ContextTIMECARD ctx, int personId)
         {
@@ -161,15 +162,6 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         }
 
         /// <summary>
-        /// The time-recording profile of the person on the day: the personal one, else the one of
-        /// the person's default group.
-        /// </summary>
-        public static tblTREC_PROFILE GetTRecProfile(TIMECARDEntities db, tblPERSON person, DateTime date)
-        {
-            return db.GetPersonalTrecProfileFirstOrDefault(person, date) ?? db.GetGroupTrecProfileFirstOrDefault(person, date);
-        }
-
-        /// <summary>
         /// The schedule of the task in force on the day for the time-recording profile: the one
         /// that begins last on or before the day, the one created last among equals.
         /// </summary>
@@ -177,6 +169,23 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         {
             return db.tblSCHEDULE.Where(s => s.refTRecProfile == trecProfileId && s.eScheduleTask == scheduleTask && s.ValidFrom <= date)
                 .OrderByDescending(s => s.ValidFrom).ThenByDescending(s => s.Created).ThenByDescending(s => s.Id).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The working profile schedule in force on the day for the time-recording profile.
+        /// </summary>
+        public static tblSCHEDULE GetLastCreatedSchedule(TIMECARDEntities db, int trecProfileId, DateTime date)
+        {
+            return GetLastCreatedSchedule(db, trecProfileId, date, ScheduleTask.WorkingProfile);
+        }
+
+        /// <summary>
+        /// The time-recording profile the person has on the day: the personal one, else the one of
+        /// the person's default group.
+        /// </summary>
+        public static tblTREC_PROFILE GetTRecProfile(TIMECARDEntities db, tblPERSON person, DateTime date)
+        {
+            return db.GetPersonalTrecProfileFirstOrDefault(person, date) ?? db.GetGroupTrecProfileFirstOrDefault(person, date);
         }
     }
 }
