@@ -521,9 +521,78 @@ CREATE TABLE tblLICENSE (
     NameType TEXT NOT NULL,
     Key TEXT,
     Count INTEGER NOT NULL DEFAULT 0,
-    ActivationDate DATETIME,
+    ActivationDate DATETIME NOT NULL,
     LicenseExpirationDate DATETIME NOT NULL,
     LicenceSignature TEXT
+);
+
+CREATE TABLE tblLICENSETOKEN (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refLicense INTEGER NOT NULL REFERENCES tblLICENSE (Id) ON DELETE CASCADE,
+    Token UNIQUEIDENTIFIER NOT NULL,
+    TokenExpiration DATETIME NOT NULL,
+    TokenSignature TEXT
+);
+
+-- Written only when the licence server confirms a licence; a licence without it is no licence of
+-- the installation (viewAllLicences, viewValidLicenses).
+CREATE TABLE tblLICENSE_CONFIRMATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refLicense INTEGER NOT NULL REFERENCES tblLICENSE (Id) ON DELETE CASCADE,
+    Confirmed DATETIME NOT NULL
+);
+
+CREATE TABLE tblREGISTRATIONDATA (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    CompanyName TEXT,
+    Firstname TEXT,
+    Surname TEXT,
+    Street TEXT,
+    PostCode TEXT,
+    City TEXT,
+    Country TEXT,
+    Email TEXT,
+    Informing BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblPARTNER (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refRegistrationData INTEGER REFERENCES tblREGISTRATIONDATA (Id) ON DELETE SET NULL,
+    PartnerToken TEXT,
+    UserName TEXT,
+    Password TEXT,
+    License TEXT
+);
+
+CREATE TABLE tblFREEFIELD_INSTALLATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refFreeField INTEGER NOT NULL REFERENCES tblFREE_FIELD (Id) ON DELETE CASCADE,
+    Value TEXT
+);
+
+CREATE TABLE tblLOG (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Type TEXT,
+    Level TEXT,
+    CallSite TEXT,
+    Message TEXT,
+    InnerException TEXT,
+    AdditionalInfo TEXT,
+    StackTrace TEXT,
+    LoggedOnDate DATETIME NOT NULL
+);
+
+CREATE TABLE tblAUTO_RESPONDER (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    UseOffset BIT NOT NULL DEFAULT 0,
+    Offset TEXT,
+    UseTemplate BIT NOT NULL DEFAULT 1,
+    UseInternal BIT NOT NULL DEFAULT 0,
+    SubjectInternal TEXT,
+    BodyInternal TEXT,
+    SubjectExternal TEXT,
+    BodyExternal TEXT
 );
 
 CREATE TABLE tblREPORT_XTRA_STORAGE (
@@ -531,6 +600,47 @@ CREATE TABLE tblREPORT_XTRA_STORAGE (
     Name TEXT NOT NULL,
     ReportTemplate TEXT,
     DefaultReport BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblSCHEDULED_TASK (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT NOT NULL,
+    Description TEXT,
+    Active BIT NOT NULL DEFAULT 1,
+    UserAlterAllowed BIT NOT NULL DEFAULT 1,
+    StartTime DATETIME NOT NULL,
+    IntervalMinutes INTEGER NOT NULL DEFAULT 1440,
+    LastExecution DATETIME
+);
+
+CREATE TABLE tblSCHEDULED_MAIL (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSCHEDULED_TASK INTEGER NOT NULL REFERENCES tblSCHEDULED_TASK (Id) ON DELETE CASCADE,
+    Recipients TEXT,
+    Subject TEXT,
+    Body TEXT
+);
+
+CREATE TABLE tblSCHEDULED_REPORT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSCHEDULED_TASK INTEGER NOT NULL REFERENCES tblSCHEDULED_TASK (Id) ON DELETE CASCADE,
+    refREPORT_XTRA_STORAGE INTEGER NOT NULL REFERENCES tblREPORT_XTRA_STORAGE (Id) ON DELETE CASCADE,
+    Recipients TEXT,
+    ExportFormat TEXT
+);
+
+CREATE TABLE tblSCHEDULED_SYS_TASK (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSCHEDULED_TASK INTEGER NOT NULL REFERENCES tblSCHEDULED_TASK (Id) ON DELETE CASCADE,
+    Task TEXT NOT NULL,
+    Parameter TEXT
+);
+
+CREATE TABLE tblPERSON_RELATED_TASK (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSCHEDULED_TASK INTEGER NOT NULL REFERENCES tblSCHEDULED_TASK (Id) ON DELETE CASCADE,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    Task TEXT
 );
 
 CREATE VIEW viewSettingsKeyname AS SELECT
@@ -552,10 +662,42 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'ExchangeSyncDomainNames' AS KeyExchangeSyncDomainNames,
     'FileAttachmentPath' AS KeyFileAttachmentPath,
     'DefaultHolidayProfile' AS KeyDefaultHolidayProfile,
-    'eAURequired' AS eAURequired;
+    'eAURequired' AS eAURequired,
+    'ELODomainName' AS ELODomainName,
+    'LicenseMessageProfile' AS LicenseMessageProfile,
+    'BookingImage' AS KeyBookingImage,
+    'HalfHolidayAllowed' AS KeyHalfHolidayAllowed,
+    'ReminderDays' AS KeyReminderDays,
+    'HideBalanceOnDevice' AS HideBalanceOnDevice,
+    'TransmitProjectsToLegacyDevices' AS TransmitProjectsToLegacyDevices,
+    'LDAPPath' AS KeyLDAPPath,
+    'MonthEndClosingAutomatic' AS KeyMonthEndClosingAutomatic,
+    'PartnerSupportLink' AS KeyPartnerSupportLink,
+    'DbSave' AS KeyDbSave,
+    'SaveMonth' AS KeySaveMonth,
+    'LDAPAuth' AS KeyLDAPAuth,
+    'LDAPUser' AS KeyLDAPUser,
+    'LDAPPassword' AS KeyLDAPPassword,
+    'EntraTenantId' AS KeyEntraTenantId,
+    'ExchangeSyncOffset' AS KeyExchangeSyncOffset,
+    'ExchangeSyncUseInternal' AS KeyExchangeSyncUseInternal,
+    'ExchangeSyncSubjectInternal' AS KeyExchangeSyncSubjectInternal,
+    'ExchangeSyncBodyInternal' AS KeyExchangeSyncBodyInternal,
+    'ExchangeSyncSignatureInternal' AS KeyExchangeSyncSignatureInternal,
+    'ExchangeSyncSubjectExternal' AS KeyExchangeSyncSubjectExternal,
+    'ExchangeSyncBodyExternal' AS KeyExchangeSyncBodyExternal,
+    'ExchangeSyncSignatureExternal' AS KeyExchangeSyncSignatureExternal;
 
+-- The licences of the installation: those the licence server confirmed, with the end of their
+-- latest token.
 CREATE VIEW viewAllLicences AS
-    SELECT Id, NameType, Key, Count, LicenseExpirationDate FROM tblLICENSE;
+    SELECT l.Id, l.NameType, l.Key, l.Count, l.LicenseExpirationDate, l.ActivationDate,
+        (SELECT MAX(t.TokenExpiration) FROM tblLICENSETOKEN t WHERE t.refLicense = l.Id) AS TokenExpiration
+    FROM tblLICENSE l WHERE EXISTS (SELECT 1 FROM tblLICENSE_CONFIRMATION c WHERE c.refLicense = l.Id);
+
+-- The licences of the installation whose token is in force.
+CREATE VIEW viewValidLicenses AS
+    SELECT * FROM viewAllLicences WHERE datetime(TokenExpiration) >= datetime('now', 'localtime');
 
 CREATE VIEW viewABSAPP_ALL_WITH_NOT_FINISHED AS
     SELECT Id, refPerson, "Begin", "End" FROM tblABSAPP WHERE Finished = 0;
@@ -606,7 +748,7 @@ INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (2, '', 'Admini
 
 INSERT INTO tblUSERPROFILE (Id, Name, Description) VALUES (1, 'Administrator', 'Alle Rechte');
 -- One function per member of Security.Function (1000 to its last number).
-WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1127)
+WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1240)
 INSERT INTO tblFUNCTION (No) SELECT No FROM functions;
 INSERT INTO ltblUSERPROFILE_FUNCTION (refUserProfile, refFunction, CanSelect, CanInsert, CanUpdate, CanDelete)
     SELECT 1, No, 1, 1, 1, 1 FROM tblFUNCTION;

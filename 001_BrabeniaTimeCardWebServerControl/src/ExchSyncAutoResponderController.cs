@@ -10,11 +10,7 @@ using System.Data;
 using System.Linq;
 using System.Web;
 using System.Web.Configuration;
-using Brabenia.TimeCard.Globalization;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.GlobalAsax;
-using Brabenia.TimeCard.WebServer.Globalization;
-using Brabenia.TimeCard.WebServer.BrabeniaConfiguration;
 using Newtonsoft.Json;
 
 namespace Brabenia.TimeCard.WebServer.Controllers

@@ -25,7 +25,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using Brabenia.TimeCard.Core.Licence;
 using System.Data.Entity;
-using TcCore.Licence.Exceptions;
 using System.Text.Json.Nodes;
 using System.Data.Entity.Core.Objects;
 using TcCore.ExchangeSync;
@@ -1210,7 +1209,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 using (ContextTIMECARD agentTimeCardCtx3 = webclient.CreateAgentCtx())
                 using (ContextTIMECARD agentTimeCardCtx4 = webclient.CreateAgentCtx())
                 using (ContextTIMECARD agentTimeCardCtx5 = webclient.CreateAgentCtx())
-                using (eAU_DbMgr.ContextEAU agenteAUCtx = new eAU_DbMgr.ContextEAU(webclient.InitConnectionEAU()))
+                using (eAU_DbMgr.ContextEAU agenteAUCtx = new eAU_DbMgr.ContextEAU(webclient.InitConnectioneEAU()))
                 using (ContextTIMECARD agentTimeCardCtx6 = webclient.CreateAgentCtx())
                 {
                     var error = await TcCore.Licence.Task.LicenceCheck.Check(agentTimeCardCtx, agentTimeCardCtx2, agentTimeCardCtx3, agentTimeCardCtx5, true, agenteAUCtx, agentTimeCardCtx4);

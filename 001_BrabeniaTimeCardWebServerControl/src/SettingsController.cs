@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.Services.Exchange.Communicator;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;

@@ -20,7 +20,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
     public class SettingsDatabaseController : TcDbController
     {
-        [TcUserAuthorizationFilterAttribute(Function = Function.DatabaseSettings, Operations = Operation.READ, Order = 0)]
+        [TcUserAuthorizationFilter(Function = Function.DatabaseSettings, Operations = Operation.READ, Order = 0)]
         public ActionResult Index()
         {
             ViewBag.PageName = "Einstellungen Datensicherung";
@@ -94,7 +94,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         }
 
         [HttpGet]
-        [TcUserAuthorizationFilterAttribute(Function = Function.DatabaseSettings, Operations = Operation.READ, Order = 0)]
+        [TcUserAuthorizationFilter(Function = Function.DatabaseSettings, Operations = Operation.READ, Order = 0)]
         public ActionResult GetBackups(DataSourceLoadOptions loadOptions)
         {
             List<BackupView> views = new List<BackupView>();
@@ -141,7 +141,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         }
 
         [HttpPost]
-        [TcUserAuthorizationFilterAttribute(Function = Function.DatabaseSettings, Operations = (Operation.INSERT | Operation.UPDATE), Order = 0)]
+        [TcUserAuthorizationFilter(Function = Function.DatabaseSettings, Operations = (Operation.INSERT | Operation.UPDATE), Order = 0)]
         public ActionResult UpdateSettings(SettingsDatabaseView settings)
         {
             var view = new ErrorResultView();
@@ -179,7 +179,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         }
 
         [HttpGet]
-        [TcUserAuthorizationFilterAttribute(Function = Function.CreateBackup, Operations = Operation.INSERT, Order = 0)]
+        [TcUserAuthorizationFilter(Function = Function.CreateBackup, Operations = Operation.INSERT, Order = 0)]
         public ActionResult CreateBackup()
         {
             var view = new ErrorResultView();
@@ -190,7 +190,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             {
                 Webclient clientSession = HttpContext.Session["Webclient"] as Webclient;
                 var tcConnection = clientSession.InitConnection();
-                var eauConnection = clientSession.InitConnectionEAU();
+                var eauConnection = clientSession.InitConnectioneEAU();
                 DatabaseBackup.BackupTCandAUDatabases(tcConnection, eauConnection);
             }
             catch (Exception e)

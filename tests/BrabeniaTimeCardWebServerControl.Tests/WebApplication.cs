@@ -33,7 +33,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             File.Copy(typeof(RequestHost).Assembly.Location, Path.Combine(folder, "bin", Path.GetFileName(typeof(RequestHost).Assembly.Location)));
             DataFolder = Path.Combine(folder, "data");
             File.WriteAllText(Path.Combine(folder, "Web.config"), File.ReadAllText(Path.Combine(project, "Web.config"))
-                .Replace("value=\"~/../.run/data\"", "value=\"~/data\"")
+                .Replace("value=\"~/../.run/data", "value=\"~/data")
                 .Replace("value=\"~/../.run/logs\"", "value=\"~/data/logs\"")
                 .Replace("LDAP://127.0.0.1:389/", "LDAP://127.0.0.1:" + Ldap.Port + "/"));
             host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", folder);

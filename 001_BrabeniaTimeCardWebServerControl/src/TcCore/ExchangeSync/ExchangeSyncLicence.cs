@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Brabenia.TimeCard.Core;
 using Brabenia.TimeCard.DbMgr;
@@ -12,6 +13,12 @@ namespace TcCore.ExchangeSync
     public static class ExchangeSyncLicence
     {
         public const string LicenceTypeCal = "ExchangeSyncCal";
+
+        /// <summary>
+        /// The client access licences the synchronisation keeps itself, beside the installation's
+        /// licences: none here (see ImportAndGetTotalExchCalLicenses).
+        /// </summary>
+        public static List<ExchangeSyncCalLicence> LicencesCal => new List<ExchangeSyncCalLicence>();
 
         /// <summary>
         /// True when a client access licence of the Exchange synchronisation is in force today.

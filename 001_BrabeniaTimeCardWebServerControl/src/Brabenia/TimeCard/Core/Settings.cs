@@ -15,5 +15,7 @@ namespace Brabenia.TimeCard.Core
         UseAlternativeDesign,
         LogDir,
         LogLevel,
+        DBBACKUPPATH,
+        InstallationPath,
     }
 }

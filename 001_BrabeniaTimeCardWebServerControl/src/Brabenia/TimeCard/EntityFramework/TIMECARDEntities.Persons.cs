@@ -27,7 +27,8 @@ namespace Brabenia.TimeCard.EntityFramework
         private static readonly HashSet<string> auditedTables = new HashSet<string> { "tblCALC_ACC_BALANCE", "ltblUSERPROFILE_FUNCTION", "tblUSER" };
 
         /// <summary>
-        /// The seats of the valid licences of a kind (count: output).
+        /// The seats of the valid licences of a kind (count: output). Like uspGetFreeLics, it counts
+        /// only licences the licence server confirmed, the only ones viewAllLicences holds.
         /// </summary>
         public virtual void uspGetValidLicenseCount(string licenceType, ObjectParameter count)
         {

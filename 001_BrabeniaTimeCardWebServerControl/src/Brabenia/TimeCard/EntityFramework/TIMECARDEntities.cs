@@ -31,6 +31,7 @@ namespace Brabenia.TimeCard.EntityFramework
             ExchangeSyncCalLicenceOk = ExchCal,
             ExchangeSync = ExchCal,
             ExchAutoResp = 1 << 6,
+            SmallbusinessEditon = LICENCED_SERVER,
         }
 
         static TIMECARDEntities()
@@ -118,6 +119,19 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<viewEMPLOYEE> viewEMPLOYEE { get; set; }
         public virtual DbSet<viewCurrentSUPERVISORWithSubordinated> viewCurrentSUPERVISORWithSubordinated { get; set; }
         public virtual DbSet<viewSCHEDULE_CALCULATION> viewSCHEDULE_CALCULATION { get; set; }
+        public virtual DbSet<tblFREEFIELD_INSTALLATION> tblFREEFIELD_INSTALLATION { get; set; }
+        public virtual DbSet<tblREGISTRATIONDATA> tblREGISTRATIONDATA { get; set; }
+        public virtual DbSet<tblPARTNER> tblPARTNER { get; set; }
+        public virtual DbSet<tblLICENSETOKEN> tblLICENSETOKEN { get; set; }
+        public virtual DbSet<tblLICENSE_CONFIRMATION> tblLICENSE_CONFIRMATION { get; set; }
+        public virtual DbSet<tblLOG> tblLOG { get; set; }
+        public virtual DbSet<tblAUTO_RESPONDER> tblAUTO_RESPONDER { get; set; }
+        public virtual DbSet<tblSCHEDULED_TASK> tblSCHEDULED_TASK { get; set; }
+        public virtual DbSet<tblSCHEDULED_MAIL> tblSCHEDULED_MAIL { get; set; }
+        public virtual DbSet<tblSCHEDULED_REPORT> tblSCHEDULED_REPORT { get; set; }
+        public virtual DbSet<tblSCHEDULED_SYS_TASK> tblSCHEDULED_SYS_TASK { get; set; }
+        public virtual DbSet<tblPERSON_RELATED_TASK> tblPERSON_RELATED_TASK { get; set; }
+        public virtual DbSet<viewValidLicenses> viewValidLicenses { get; set; }
 
         /// <summary>
         /// The signed-in user's row: none when no user is set.
@@ -184,6 +198,10 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblGROUP>().HasMany(t => t.tblGROUP1).WithMany(t => t.tblGROUP2).Map(m => m.ToTable("ltblGROUP_GROUP").MapLeftKey("refGroup").MapRightKey("refParentGroup"));
             modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblWORKING_PROFILE).WithMany().Map(m => m.ToTable("ltblSCHEDULE_WORKING_PROFILE").MapLeftKey("refSchedule").MapRightKey("refWorkingProfile"));
             modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.tblHOLIDAY_PROFILE).WithMany().Map(m => m.ToTable("ltblSCHEDULE_HOLIDAY_PROFILE").MapLeftKey("refSchedule").MapRightKey("refHolidayProfile"));
+            modelBuilder.Entity<tblPARTNER>().HasOptional(t => t.tblREGISTRATIONDATA).WithMany(t => t.tblPARTNER).HasForeignKey(t => t.refRegistrationData);
+            modelBuilder.Entity<tblLICENSETOKEN>().HasRequired(t => t.tblLICENSE).WithMany(t => t.tblLICENSETOKEN).HasForeignKey(t => t.refLicense);
+            modelBuilder.Entity<tblPERSON>().HasMany(t => t.tblAUTO_RESPONDER).WithRequired().HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblSCHEDULED_REPORT>().HasRequired(t => t.tblREPORT_XTRA_STORAGE).WithMany().HasForeignKey(t => t.refREPORT_XTRA_STORAGE);
             modelBuilder.Entity<tblFILEATTACHMENT>().HasMany(t => t.tblPERSON).WithMany(t => t.tblFILEATTACHMENT).Map(m => m.ToTable("ltblPERSON_FILEATTACHMENT").MapLeftKey("refFileAttachment").MapRightKey("refPerson"));
         }
 
@@ -231,7 +249,9 @@ namespace Brabenia.TimeCard.EntityFramework
         }
 
         /// <summary>
-        /// What the licences that are in force today allow.
+        /// What the licences that are in force today allow. Only licences the licence server
+        /// confirmed count: viewAllLicences holds no other (see tblLICENSE_CONFIRMATION), so a
+        /// licence row without the server's confirmation leaves the installation NOT_LICENCED.
         /// </summary>
         public LicenseState GetLicenseState(bool hasValidCalLicence)
         {
@@ -241,9 +261,9 @@ namespace Brabenia.TimeCard.EntityFramework
                 return licences.Count == 0 ? LicenseState.NOT_LICENCED : LicenseState.LICENCE_EXPIRED;
 
             LicenseState state = LicenseState.LICENCED;
-            if (valid.Any(t => t.NameType == "Server"))
+            if (valid.Any(t => t.NameType == "SmallBusinessEditionTR"))
                 state |= LicenseState.LICENCED_SERVER;
-            if (valid.Any(t => t.NameType == "NFR"))
+            if (valid.Any(t => t.NameType == "NFRLicence"))
                 state |= LicenseState.VALID_FOR_TESTPURPOSE;
             if (valid.Any(t => t.NameType == eLicenceType.FreeTestLicence.ToString()))
                 state |= LicenseState.LICENCED_TRIAL_VERSION;

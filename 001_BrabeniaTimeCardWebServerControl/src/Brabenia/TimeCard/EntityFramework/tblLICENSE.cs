@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Brabenia.TimeCard.EntityFramework
 {
@@ -11,8 +12,10 @@ namespace Brabenia.TimeCard.EntityFramework
         public string NameType { get; set; }
         public string Key { get; set; }
         public int Count { get; set; }
-        public DateTime? ActivationDate { get; set; }
+        public DateTime ActivationDate { get; set; }
         public DateTime LicenseExpirationDate { get; set; }
         public string LicenceSignature { get; set; }
+
+        public virtual ICollection<tblLICENSETOKEN> tblLICENSETOKEN { get; set; } = new HashSet<tblLICENSETOKEN>();
     }
 }

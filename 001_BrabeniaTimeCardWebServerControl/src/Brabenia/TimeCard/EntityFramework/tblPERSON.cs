@@ -36,5 +36,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual ICollection<tblCALENDAR_ADDRESS> tblCALENDAR_ADDRESS { get; set; } = new HashSet<tblCALENDAR_ADDRESS>();
         public virtual ICollection<tblTREC_PROFILE> tblTREC_PROFILE { get; set; } = new HashSet<tblTREC_PROFILE>();
         public virtual ICollection<tblFILEATTACHMENT> tblFILEATTACHMENT { get; set; } = new HashSet<tblFILEATTACHMENT>();
+        public virtual ICollection<tblAUTO_RESPONDER> tblAUTO_RESPONDER { get; set; } = new HashSet<tblAUTO_RESPONDER>();
     }
 }

@@ -3,7 +3,8 @@ using System;
 namespace Brabenia.TimeCard.EntityFramework
 {
     /// <summary>
-    /// A licence held by this installation (an SQLite view over tblLICENCE).
+    /// A licence held by this installation: one the licence server confirmed (an SQLite view over
+    /// tblLICENSE, tblLICENSE_CONFIRMATION and tblLICENSETOKEN; see tblLICENSE_CONFIRMATION).
     /// </summary>
     public partial class viewAllLicences
     {
@@ -12,5 +13,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public string Key { get; set; }
         public int Count { get; set; }
         public DateTime LicenseExpirationDate { get; set; }
+        public DateTime ActivationDate { get; set; }
+        public DateTime? TokenExpiration { get; set; }
     }
 }

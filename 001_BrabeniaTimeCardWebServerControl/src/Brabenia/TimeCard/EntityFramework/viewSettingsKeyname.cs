@@ -24,5 +24,29 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyFileAttachmentPath { get; set; }
         public string KeyDefaultHolidayProfile { get; set; }
         public string eAURequired { get; set; }
+        public string ELODomainName { get; set; }
+        public string LicenseMessageProfile { get; set; }
+        public string KeyBookingImage { get; set; }
+        public string KeyHalfHolidayAllowed { get; set; }
+        public string KeyReminderDays { get; set; }
+        public string HideBalanceOnDevice { get; set; }
+        public string TransmitProjectsToLegacyDevices { get; set; }
+        public string KeyLDAPPath { get; set; }
+        public string KeyMonthEndClosingAutomatic { get; set; }
+        public string KeyPartnerSupportLink { get; set; }
+        public string KeyDbSave { get; set; }
+        public string KeySaveMonth { get; set; }
+        public string KeyLDAPAuth { get; set; }
+        public string KeyLDAPUser { get; set; }
+        public string KeyLDAPPassword { get; set; }
+        public string KeyEntraTenantId { get; set; }
+        public string KeyExchangeSyncOffset { get; set; }
+        public string KeyExchangeSyncUseInternal { get; set; }
+        public string KeyExchangeSyncSubjectInternal { get; set; }
+        public string KeyExchangeSyncBodyInternal { get; set; }
+        public string KeyExchangeSyncSignatureInternal { get; set; }
+        public string KeyExchangeSyncSubjectExternal { get; set; }
+        public string KeyExchangeSyncBodyExternal { get; set; }
+        public string KeyExchangeSyncSignatureExternal { get; set; }
     }
 }

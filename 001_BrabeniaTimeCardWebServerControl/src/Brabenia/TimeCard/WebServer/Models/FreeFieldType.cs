@@ -13,5 +13,6 @@ namespace Brabenia.TimeCard.WebServer.Models
         Calculation = 6,
         Surcharge = 7,
         WorkingProfile = 8,
+        system_general = 9,
     }
 }

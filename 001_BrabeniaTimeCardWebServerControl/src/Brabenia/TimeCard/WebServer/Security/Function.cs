@@ -142,6 +142,9 @@ namespace Brabenia.TimeCard.WebServer.Security
         HR_BALANCE = 1126,
         WorkingTimeTransmit = 1127,
 
+        // Added for the settings, licence and system pages.
+        PositionProgress = 1240,
+
         // Aliases: other names of the pages the menu gates.
         ACCESS_CONTROL = AccessControlSystem,
         ACCESS_CONTROL_CARDS = DeviceConfigMobileClientAccess,
@@ -161,5 +164,18 @@ namespace Brabenia.TimeCard.WebServer.Security
         PersonalData = TwoFactorAuthentication,
         TimecardFreeFields = FreeFields,
         UserProfiles = Profile,
+        Einstellungen = ApplicationServer,
+        DatabaseSettings = ApplicationServer,
+        _100 = ApplicationServer,
+        tcRegistrationData = ApplicationServer,
+        LICENSEMANAGEMENT = ApplicationServer,
+        ExchSyncAutoResponder = ExchangeSyncAR,
+
+        // Aliases: other names of functions of the same meaning.
+        CreateBackup = DB_BACKUP,
+        LICENSEADMINISTRATION = LICENCE,
+        Setups = TIME_CONFIG,
+        SystemUpdate = UPDATE_MANAGMENT,
+        ScheduledTasks = TASK_MANAGMANT,
     }
 }

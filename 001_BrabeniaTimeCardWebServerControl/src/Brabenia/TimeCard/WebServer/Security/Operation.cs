@@ -21,6 +21,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         List = READ,
         ViewHistory = READ,
         READ_FROM_PUBLIC = READ,
+        Leserechte = READ,
+        tcRead = READ,
 
         UPDATE = 1 << 1,
         MODIFY = UPDATE,
@@ -31,14 +33,20 @@ namespace Brabenia.TimeCard.WebServer.Security
         Schreiben = UPDATE,
         UPDATE_UsernameHistory = UPDATE,
         DFWEdit = UPDATE,
+        Ändern = UPDATE,
+        tcUpdate = UPDATE,
 
         CREATE = 1 << 2,
         Create = CREATE,
         INSERT = CREATE,
         Insert = CREATE,
+        Neuanlagen = CREATE,
+        tcInsert = CREATE,
 
         DELETE = 1 << 3,
         Delete = DELETE,
+        Löschen = DELETE,
+        tcDelete = DELETE,
 
         Execute = 1 << 4,
         Confirmation = 1 << 5,

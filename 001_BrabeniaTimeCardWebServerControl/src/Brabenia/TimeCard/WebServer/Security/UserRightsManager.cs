@@ -55,5 +55,14 @@ namespace Brabenia.TimeCard.WebServer.Security
                 rightsManager.rights[(Function)right.refFunction] = before | held;
             }
         }
+
+        /// <summary>
+        /// True when the person is the installation's contact person (setting ContactPersonId).
+        /// </summary>
+        public static bool IsContactPerson(ContextTIMECARD ctx, int personId)
+        {
+            string key = ctx.viewSettingsKeyname.Select(t => t.KeyContactPersonId).FirstOrDefault();
+            return personId > 0 && ctx.tblSETTINGS.Any(t => t.Key == key && t.IntValue == personId);
+        }
     }
 }

@@ -70,6 +70,22 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
                 return false;
             }
         }
+
+        /// <summary>
+        /// Saves the context's changes as SaveChanges does; with logOnly the cause of a failure goes
+        /// only to the log, not into the result.
+        /// </summary>
+        public static System.Threading.Tasks.Task<bool> SaveChangesAsync(this ContextTIMECARD ctx, ErrorResultView result, string errorText, bool logOnly = false)
+        {
+            bool saved = SaveChanges(ctx, result, errorText, true);
+            if (!saved)
+            {
+                NLog.LogManager.GetLogger(nameof(DbHelper)).Error(result.Text);
+                if (logOnly)
+                    result.Text = errorText;
+            }
+            return System.Threading.Tasks.Task.FromResult(saved);
+        }
     
 
         /// <summary>

@@ -1,0 +1,24 @@
+namespace Brabenia.TimeCard.Core.Registration
+{
+    /// <summary>
+    /// The registration data of the installation as the registration page sends it: the customer,
+    /// the contact person, the partner number and the partner's remote maintenance account.
+    /// </summary>
+    public class RegistrationDataViewCore
+    {
+        public string CompanyName { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Street { get; set; }
+        public string PostalCode { get; set; }
+        public string City { get; set; }
+        public string Country { get; set; }
+        public string CustomerEMail { get; set; }
+        public int ContactPersonId { get; set; }
+        public string PartnerCode { get; set; }
+        public bool ResendEMail { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public string License { get; set; }
+    }
+}
