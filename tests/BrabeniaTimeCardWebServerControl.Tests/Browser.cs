@@ -34,9 +34,18 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             return Send("POST", url, body, ajax);
         }
 
-        private Response Send(string method, string url, string body, bool ajax)
+        /// <summary>
+        /// Uploads a text file as the form field name, as a file input posts it.
+        /// </summary>
+        public Response PostFile(string url, string name, string fileName, string content)
         {
-            var response = WebApplication.Instance.Send(method, url, body, string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value)), ajax, userAgent);
+            string body = "--b\r\nContent-Disposition: form-data; name=\"" + name + "\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n" + content + "\r\n--b--\r\n";
+            return Send("POST", url, body, true, "multipart/form-data; boundary=b");
+        }
+
+        private Response Send(string method, string url, string body, bool ajax, string contentType = null)
+        {
+            var response = WebApplication.Instance.Send(method, url, body, string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value)), ajax, userAgent, contentType);
             foreach (string cookie in response.SetCookies.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries))
             {
                 string pair = cookie.Split(';')[0];

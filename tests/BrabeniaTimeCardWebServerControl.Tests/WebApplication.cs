@@ -27,16 +27,17 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         {
             string project = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../001_BrabeniaTimeCardWebServerControl"));
             string folder = Path.Combine(Path.GetTempPath(), "timecard-tests-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(project, "bin"), Path.Combine(folder, "bin"));
-            Copy(Path.Combine(project, "Views"), Path.Combine(folder, "Views"));
-            File.Copy(Path.Combine(project, "Global.asax"), Path.Combine(folder, "Global.asax"));
-            File.Copy(typeof(RequestHost).Assembly.Location, Path.Combine(folder, "bin", Path.GetFileName(typeof(RequestHost).Assembly.Location)));
+            // The data folder lies beside the application's folder, as .run/data beside the web project.
+            string root = Path.Combine(folder, "app");
+            Copy(Path.Combine(project, "bin"), Path.Combine(root, "bin"));
+            Copy(Path.Combine(project, "Views"), Path.Combine(root, "Views"));
+            File.Copy(Path.Combine(project, "Global.asax"), Path.Combine(root, "Global.asax"));
+            File.Copy(typeof(RequestHost).Assembly.Location, Path.Combine(root, "bin", Path.GetFileName(typeof(RequestHost).Assembly.Location)));
             DataFolder = Path.Combine(folder, "data");
-            File.WriteAllText(Path.Combine(folder, "Web.config"), File.ReadAllText(Path.Combine(project, "Web.config"))
-                .Replace("value=\"~/../.run/data", "value=\"~/data")
-                .Replace("value=\"~/../.run/logs\"", "value=\"~/data/logs\"")
+            File.WriteAllText(Path.Combine(root, "Web.config"), File.ReadAllText(Path.Combine(project, "Web.config"))
+                .Replace("value=\"~/../.run/", "value=\"~/../")
                 .Replace("LDAP://127.0.0.1:389/", "LDAP://127.0.0.1:" + Ldap.Port + "/"));
-            host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", folder);
+            host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", root);
             AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
             {
                 try { Directory.Delete(folder, true); } catch (IOException) { }
@@ -79,9 +80,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                 operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.UPDATE), operations.HasFlag(Brabenia.TimeCard.WebServer.Security.Operation.DELETE));
         }
 
-        public Response Send(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent)
+        public Response Send(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent, string contentType = null)
         {
-            string[] answer = host.Process(method, pathAndQuery, body ?? string.Empty, cookies, ajax, userAgent);
+            string[] answer = host.Process(method, pathAndQuery, body ?? string.Empty, cookies, ajax, userAgent, contentType);
             return new Response(int.Parse(answer[0]), answer[1], answer[2], answer[3]);
         }
     }
@@ -114,9 +115,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
     {
         public override object InitializeLifetimeService() => null;
 
-        public string[] Process(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent)
+        public string[] Process(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent, string contentType)
         {
-            var request = new Request(method, pathAndQuery, Encoding.UTF8.GetBytes(body), cookies, ajax, userAgent);
+            var request = new Request(method, pathAndQuery, Encoding.UTF8.GetBytes(body), cookies, ajax, userAgent, contentType);
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne();
             return new[] { request.Status.ToString(), request.Location, string.Join("\n", request.SetCookies), Encoding.UTF8.GetString(request.Output.ToArray()) };
@@ -160,7 +161,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             public int Status = 200;
             public string Location;
 
-            public Request(string method, string pathAndQuery, byte[] body, string cookies, bool ajax, string userAgent)
+            public Request(string method, string pathAndQuery, byte[] body, string cookies, bool ajax, string userAgent, string contentType)
                 : base(pathAndQuery.Split('?')[0].TrimStart('/'), pathAndQuery.Contains("?") ? pathAndQuery.Substring(pathAndQuery.IndexOf('?') + 1) : string.Empty, new StringWriter())
             {
                 this.method = method;
@@ -175,7 +176,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                     headers["X-Requested-With"] = "XMLHttpRequest";
                 if (method == "POST")
                 {
-                    headers["Content-Type"] = "application/x-www-form-urlencoded";
+                    headers["Content-Type"] = contentType ?? "application/x-www-form-urlencoded";
                     headers["Content-Length"] = body.Length.ToString();
                 }
             }
