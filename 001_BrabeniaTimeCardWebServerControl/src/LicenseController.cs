@@ -432,7 +432,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                             result.Id = agentTimeCardCtx.tblLICENSE.OrderByDescending(data => data.Id).FirstOrDefault().Id;
                         }
                         var logindata = timecardDB.viewLOGINDATA.FirstOrDefault();
-                        webclient.InitRightsManager(logindata.UserName, logindata.UserId, webclient.Elevated, timecardDB);
+                        webclient.InitRightsManager(logindata.UserName, logindata.PersonId, webclient.Elevated, timecardDB);
                     }
                 }
                 catch (TcCore.Licence.Http409ConfictException)
@@ -1052,7 +1052,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                             result.Id = agentTimeCardCtx.tblLICENSE.OrderByDescending(data => data.Id).FirstOrDefault().Id;
                         }
                         var logindata = timecardDB.viewLOGINDATA.FirstOrDefault();
-                        webclient.InitRightsManager(logindata.UserName, logindata.UserId, webclient.Elevated, timecardDB);
+                        webclient.InitRightsManager(logindata.UserName, logindata.PersonId, webclient.Elevated, timecardDB);
                     }
 
                 }
@@ -1296,7 +1296,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
 
                     var logindata = timecardDB.viewLOGINDATA.FirstOrDefault();
-                    webclient.InitRightsManager(logindata.UserName, logindata.UserId, webclient.Elevated, timecardDB);
+                    webclient.InitRightsManager(logindata.UserName, logindata.PersonId, webclient.Elevated, timecardDB);
                 }
             }
             catch (Exception e)

@@ -42,9 +42,13 @@ namespace CommonDBMgr
             return ConnectionString(databaseFile);
         }
 
+        /// <summary>
+        /// The connection string of the database file. GUIDs are kept as text, the form in which
+        /// Entity Framework's SQLite provider compares them in queries.
+        /// </summary>
         public static string ConnectionString(string databaseFile)
         {
-            return new SQLiteConnectionStringBuilder { DataSource = databaseFile, ForeignKeys = true, BusyTimeout = 5000 }.ConnectionString;
+            return new SQLiteConnectionStringBuilder { DataSource = databaseFile, ForeignKeys = true, BusyTimeout = 5000, BinaryGUID = false }.ConnectionString;
         }
     }
 }
