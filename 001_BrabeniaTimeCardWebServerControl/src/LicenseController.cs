@@ -25,7 +25,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using Brabenia.TimeCard.Core.Licence;
 using System.Data.Entity;
-using TcCore.Licence.Exceptions;
 using System.Text.Json.Nodes;
 using System.Data.Entity.Core.Objects;
 using TcCore.ExchangeSync;
@@ -433,7 +432,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                             result.Id = agentTimeCardCtx.tblLICENSE.OrderByDescending(data => data.Id).FirstOrDefault().Id;
                         }
                         var logindata = timecardDB.viewLOGINDATA.FirstOrDefault();
-                        webclient.InitRightsManager(logindata.UserName, logindata.UserId, webclient.Elevated, timecardDB);
+                        webclient.InitRightsManager(logindata.UserName, logindata.PersonId, webclient.Elevated, timecardDB);
                     }
                 }
                 catch (TcCore.Licence.Http409ConfictException)
@@ -1053,7 +1052,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                             result.Id = agentTimeCardCtx.tblLICENSE.OrderByDescending(data => data.Id).FirstOrDefault().Id;
                         }
                         var logindata = timecardDB.viewLOGINDATA.FirstOrDefault();
-                        webclient.InitRightsManager(logindata.UserName, logindata.UserId, webclient.Elevated, timecardDB);
+                        webclient.InitRightsManager(logindata.UserName, logindata.PersonId, webclient.Elevated, timecardDB);
                     }
 
                 }
@@ -1210,7 +1209,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 using (ContextTIMECARD agentTimeCardCtx3 = webclient.CreateAgentCtx())
                 using (ContextTIMECARD agentTimeCardCtx4 = webclient.CreateAgentCtx())
                 using (ContextTIMECARD agentTimeCardCtx5 = webclient.CreateAgentCtx())
-                using (eAU_DbMgr.ContextEAU agenteAUCtx = new eAU_DbMgr.ContextEAU(webclient.InitConnectionEAU()))
+                using (eAU_DbMgr.ContextEAU agenteAUCtx = new eAU_DbMgr.ContextEAU(webclient.InitConnectioneEAU()))
                 using (ContextTIMECARD agentTimeCardCtx6 = webclient.CreateAgentCtx())
                 {
                     var error = await TcCore.Licence.Task.LicenceCheck.Check(agentTimeCardCtx, agentTimeCardCtx2, agentTimeCardCtx3, agentTimeCardCtx5, true, agenteAUCtx, agentTimeCardCtx4);
@@ -1297,7 +1296,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
 
                     var logindata = timecardDB.viewLOGINDATA.FirstOrDefault();
-                    webclient.InitRightsManager(logindata.UserName, logindata.UserId, webclient.Elevated, timecardDB);
+                    webclient.InitRightsManager(logindata.UserName, logindata.PersonId, webclient.Elevated, timecardDB);
                 }
             }
             catch (Exception e)

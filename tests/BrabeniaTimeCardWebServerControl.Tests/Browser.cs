@@ -37,11 +37,11 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         /// <summary>
         /// Posts form fields and one text file as multipart/form-data, as a file upload form does.
         /// </summary>
-        public Response Upload(string url, IEnumerable<KeyValuePair<string, string>> form, string fileField, string fileName, string content)
+        public Response Upload(string url, IEnumerable<KeyValuePair<string, string>> form, string fileField, string fileName, string content, bool ajax = false)
         {
             string body = string.Concat(form.Select(p => "--b\r\nContent-Disposition: form-data; name=\"" + p.Key + "\"\r\n\r\n" + p.Value + "\r\n"))
                 + "--b\r\nContent-Disposition: form-data; name=\"" + fileField + "\"; filename=\"" + fileName + "\"\r\nContent-Type: text/plain\r\n\r\n" + content + "\r\n--b--\r\n";
-            return Send("POST", url, body, false, "multipart/form-data; boundary=b");
+            return Send("POST", url, body, ajax, "multipart/form-data; boundary=b");
         }
 
         private Response Send(string method, string url, string body, bool ajax, string contentType = null)

@@ -28,7 +28,8 @@ namespace Brabenia.TimeCard.EntityFramework
             "tblCALCULATION", "tblCALCULATION_OUT", "ltblCALC_EXT_ABSENCE", "ltblCALC_EXT_PROJECT", "ltblCALC_EXT_CALCULATION", "tblFREEFIELD_CALCULATION", "tblSURCHARGE", "tblFREEFIELD_SURCHARGE" };
 
         /// <summary>
-        /// The seats of the valid licences of a kind (count: output).
+        /// The seats of the valid licences of a kind (count: output). Like uspGetFreeLics, it counts
+        /// only licences the licence server confirmed, the only ones viewAllLicences holds.
         /// </summary>
         public virtual void uspGetValidLicenseCount(string licenceType, ObjectParameter count)
         {

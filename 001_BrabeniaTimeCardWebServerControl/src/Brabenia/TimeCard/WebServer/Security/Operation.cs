@@ -22,6 +22,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         ViewHistory = READ,
         READ_FROM_PUBLIC = READ,
         OP_VIEW = READ,
+        Leserechte = READ,
+        tcRead = READ,
 
         UPDATE = 1 << 1,
         MODIFY = UPDATE,
@@ -34,6 +36,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         DFWEdit = UPDATE,
         Modify = UPDATE,
         OP_UPDATE = UPDATE,
+        Ändern = UPDATE,
+        tcUpdate = UPDATE,
 
         CREATE = 1 << 2,
         Create = CREATE,
@@ -41,10 +45,14 @@ namespace Brabenia.TimeCard.WebServer.Security
         Insert = CREATE,
         Add = CREATE,
         OP_INSERT = CREATE,
+        Neuanlagen = CREATE,
+        tcInsert = CREATE,
 
         DELETE = 1 << 3,
         Delete = DELETE,
         OP_DELETE = DELETE,
+        Löschen = DELETE,
+        tcDelete = DELETE,
 
         Execute = 1 << 4,
         Confirmation = 1 << 5,
