@@ -27,16 +27,17 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         {
             string project = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../001_BrabeniaTimeCardWebServerControl"));
             string folder = Path.Combine(Path.GetTempPath(), "timecard-tests-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(project, "bin"), Path.Combine(folder, "bin"));
-            Copy(Path.Combine(project, "Views"), Path.Combine(folder, "Views"));
-            File.Copy(Path.Combine(project, "Global.asax"), Path.Combine(folder, "Global.asax"));
-            File.Copy(typeof(RequestHost).Assembly.Location, Path.Combine(folder, "bin", Path.GetFileName(typeof(RequestHost).Assembly.Location)));
+            // The data folder lies beside the application's folder, as .run/data beside the web project.
+            string root = Path.Combine(folder, "app");
+            Copy(Path.Combine(project, "bin"), Path.Combine(root, "bin"));
+            Copy(Path.Combine(project, "Views"), Path.Combine(root, "Views"));
+            File.Copy(Path.Combine(project, "Global.asax"), Path.Combine(root, "Global.asax"));
+            File.Copy(typeof(RequestHost).Assembly.Location, Path.Combine(root, "bin", Path.GetFileName(typeof(RequestHost).Assembly.Location)));
             DataFolder = Path.Combine(folder, "data");
-            File.WriteAllText(Path.Combine(folder, "Web.config"), File.ReadAllText(Path.Combine(project, "Web.config"))
-                .Replace("value=\"~/../.run/data\"", "value=\"~/data\"")
-                .Replace("value=\"~/../.run/logs\"", "value=\"~/data/logs\"")
+            File.WriteAllText(Path.Combine(root, "Web.config"), File.ReadAllText(Path.Combine(project, "Web.config"))
+                .Replace("value=\"~/../.run/", "value=\"~/../")
                 .Replace("LDAP://127.0.0.1:389/", "LDAP://127.0.0.1:" + Ldap.Port + "/"));
-            host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", folder);
+            host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", root);
             AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
             {
                 try { Directory.Delete(folder, true); } catch (IOException) { }

@@ -18,11 +18,21 @@ namespace Brabenia.TimeCard.EntityFramework
         public double? FloatValue { get; set; }
 
         /// <summary>
-        /// Sets the setting of the key to the value, in the column of the value's type (text,
-        /// whole number, yes/no, date or number), adding the setting when it is missing. The
-        /// caller saves.
+        /// Sets the setting's value in the column of the value's type (the other columns keep
+        /// theirs), adding the setting when the context has none under the key yet. Saving is the
+        /// caller's.
         /// </summary>
-        public static void InsertOrCreate(string key, object value, TIMECARDEntities ctx)
+        public static void InsertOrCreate(string key, string value, TIMECARDEntities ctx) => Get(key, ctx).StringValue = value;
+
+        public static void InsertOrCreate(string key, int? value, TIMECARDEntities ctx) => Get(key, ctx).IntValue = value;
+
+        public static void InsertOrCreate(string key, bool? value, TIMECARDEntities ctx) => Get(key, ctx).BooleanValue = value;
+
+        public static void InsertOrCreate(string key, DateTime? value, TIMECARDEntities ctx) => Get(key, ctx).DateValue = value;
+
+        public static void InsertOrCreate(string key, double? value, TIMECARDEntities ctx) => Get(key, ctx).FloatValue = value;
+
+        private static tblSETTINGS Get(string key, TIMECARDEntities ctx)
         {
             var setting = ctx.tblSETTINGS.Local.FirstOrDefault(t => t.Key == key) ?? ctx.tblSETTINGS.FirstOrDefault(t => t.Key == key);
             if (setting == null)
@@ -30,14 +40,7 @@ namespace Brabenia.TimeCard.EntityFramework
                 setting = new tblSETTINGS { Key = key };
                 ctx.tblSETTINGS.Add(setting);
             }
-            switch (value)
-            {
-                case int number: setting.IntValue = number; break;
-                case bool flag: setting.BooleanValue = flag; break;
-                case DateTime date: setting.DateValue = date; break;
-                case double number: setting.FloatValue = number; break;
-                default: setting.StringValue = value?.ToString(); break;
-            }
+            return setting;
         }
     }
 }

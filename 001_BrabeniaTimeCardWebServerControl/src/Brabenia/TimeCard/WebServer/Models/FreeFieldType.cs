@@ -13,5 +13,6 @@ namespace Brabenia.TimeCard.WebServer.Models
         WorkOperation = 6,
         Calculation = 7,
         Surcharge = 8,
+        system_general = 9,
     }
 }

@@ -146,6 +146,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         ClosingDay_Settings = 1160,
         TERMINAL_PROJEKTEINGANG = 1161,
         BookingForProjects = 1162,
+        // Added for the settings, licence and system pages.
+        PositionProgress = 1240,
 
         // Added for the messaging pages: the alarms of the program and the user's inbox.
         ApplicationMessage = 1200,
@@ -184,6 +186,19 @@ namespace Brabenia.TimeCard.WebServer.Security
         CalcData = CalcTemplate,
         PROJEKTE = WorkOrder,
         WorkOperations = WorkOrder,
+        Einstellungen = ApplicationServer,
+        DatabaseSettings = ApplicationServer,
+        _100 = ApplicationServer,
+        tcRegistrationData = ApplicationServer,
+        LICENSEMANAGEMENT = ApplicationServer,
+        ExchSyncAutoResponder = ExchangeSyncAR,
+
+        // Aliases: other names of functions of the same meaning.
+        CreateBackup = DB_BACKUP,
+        LICENSEADMINISTRATION = LICENCE,
+        Setups = TIME_CONFIG,
+        SystemUpdate = UPDATE_MANAGMENT,
+        ScheduledTasks = TASK_MANAGMANT,
         MailTemplateDevelopment = MailTemplate,
         MailHistory = Mail,
         SETTINGS_SMTP = ApplicationServer,

@@ -22,6 +22,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         ViewHistory = READ,
         READ_FROM_PUBLIC = READ,
         OP_VIEW = READ,
+        Leserechte = READ,
+        tcRead = READ,
         VIEW_OVERVIEW = READ,
 
         UPDATE = 1 << 1,
@@ -35,6 +37,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         DFWEdit = UPDATE,
         Modify = UPDATE,
         OP_UPDATE = UPDATE,
+        Ändern = UPDATE,
+        tcUpdate = UPDATE,
 
         CREATE = 1 << 2,
         Create = CREATE,
@@ -42,11 +46,15 @@ namespace Brabenia.TimeCard.WebServer.Security
         Insert = CREATE,
         Add = CREATE,
         OP_INSERT = CREATE,
+        Neuanlagen = CREATE,
+        tcInsert = CREATE,
         INSERT_NEW = CREATE,
 
         DELETE = 1 << 3,
         Delete = DELETE,
         OP_DELETE = DELETE,
+        Löschen = DELETE,
+        tcDelete = DELETE,
 
         Execute = 1 << 4,
         EXECUTABLE = Execute,
