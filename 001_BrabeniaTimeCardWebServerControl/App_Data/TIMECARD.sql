@@ -30,7 +30,7 @@ CREATE TABLE tblPERSON (
     PersonalNo INTEGER,
     PersonalNoAlpha TEXT,
     PersonalFile TEXT,
-    refRegion INTEGER NOT NULL REFERENCES tblREGION (Id),
+    refRegion INTEGER NOT NULL, -- 0: none (a person handed over by other software has none)
     Deleted BIT NOT NULL DEFAULT 0,
     Hidden BIT NOT NULL DEFAULT 0
 );
@@ -137,7 +137,8 @@ CREATE TABLE tblEMAIL (
     refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE,
     Name TEXT,
     Email TEXT,
-    eMailAddressType INTEGER
+    eMailAddressType INTEGER,
+    "Default" BIT NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblCALENDAR_ADDRESS (
@@ -564,7 +565,9 @@ CREATE TABLE tblREPORT_XTRA_STORAGE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     Name TEXT NOT NULL,
     ReportTemplate TEXT,
-    DefaultReport BIT NOT NULL DEFAULT 0
+    DefaultReport BIT NOT NULL DEFAULT 0,
+    Encrypted BIT NOT NULL DEFAULT 0,
+    SystemReport BIT NOT NULL DEFAULT 0
 );
 
 -- Working profiles: their days (WeekDayMask bit 0 Sunday to bit 6 Saturday), the ranges of a day
@@ -801,6 +804,72 @@ CREATE TABLE lltblWORKOPERATION_SUBSYSTEMS (
     eSubSystem INTEGER NOT NULL
 );
 
+-- Who may run a report: a person or a group per row.
+CREATE TABLE ltblREPORTPERMISSION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refReport INTEGER NOT NULL REFERENCES tblREPORT_XTRA_STORAGE (Id) ON DELETE CASCADE,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE
+);
+
+-- Wage export: the clients of the wage accounting (a client cannot be deleted while a profile
+-- delivers to it), the profiles with their persons and groups, and their rows, each exporting an
+-- absence or a calculation account.
+CREATE TABLE tblWAGEEXPORTCLIENT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT NOT NULL,
+    ClientNumber TEXT,
+    ConsultantNumber TEXT,
+    ClientIDExport TEXT,
+    ClientSecretExport TEXT,
+    EMail TEXT
+);
+
+CREATE TABLE tblWAGEEXPORTPROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT NOT NULL,
+    Description TEXT,
+    refWageExportClient INTEGER NOT NULL REFERENCES tblWAGEEXPORTCLIENT (Id),
+    eExportFormat INTEGER NOT NULL DEFAULT 0,
+    AlternativePersonalNo BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblWAGEEXPORT_PERSON_GROUP (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refWageExportProfile INTEGER NOT NULL REFERENCES tblWAGEEXPORTPROFILE (Id) ON DELETE CASCADE,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE
+);
+
+CREATE TABLE tblWAGEEXPORTPARAMETER (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refWageExportProfile INTEGER NOT NULL REFERENCES tblWAGEEXPORTPROFILE (Id) ON DELETE CASCADE,
+    WageExportType INTEGER NOT NULL DEFAULT 0,
+    WageExportTimeType INTEGER NOT NULL DEFAULT 0,
+    Lohnartnummer INTEGER,
+    Ausfallschluessel TEXT,
+    Bearbeitungsschluessel INTEGER,
+    Kostenstelle TEXT,
+    InvertExportValues BIT NOT NULL DEFAULT 0,
+    ExportLastMonth BIT NOT NULL DEFAULT 0,
+    Description TEXT,
+    OnlyForTestReport BIT NOT NULL DEFAULT 0,
+    TestReportFieldID INTEGER,
+    WageExportActive BIT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE ltblWAGEEXPORT_ABSENCE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refWageExportParameter INTEGER NOT NULL REFERENCES tblWAGEEXPORTPARAMETER (Id) ON DELETE CASCADE,
+    refAbsence INTEGER NOT NULL REFERENCES tblABSENCE (Id) ON DELETE CASCADE
+);
+
+CREATE TABLE ltblWAGEEXPORT_CALCULATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refWageExportParameter INTEGER NOT NULL REFERENCES tblWAGEEXPORTPARAMETER (Id) ON DELETE CASCADE,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE
+);
+
 CREATE VIEW viewSettingsKeyname AS SELECT
     1 AS Id,
     'LoginMode' AS KeyLoginMode,
@@ -876,7 +945,7 @@ INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (2, '', 'Admini
 
 INSERT INTO tblUSERPROFILE (Id, Name, Description) VALUES (1, 'Administrator', 'Alle Rechte');
 -- One function per member of Security.Function (1000 to its last number).
-WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1162)
+WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1320)
 INSERT INTO tblFUNCTION (No) SELECT No FROM functions;
 INSERT INTO ltblUSERPROFILE_FUNCTION (refUserProfile, refFunction, CanSelect, CanInsert, CanUpdate, CanDelete)
     SELECT 1, No, 1, 1, 1, 1 FROM tblFUNCTION;

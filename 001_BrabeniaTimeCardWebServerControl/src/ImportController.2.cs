@@ -7,7 +7,6 @@ using System.IO;
 using System.Collections.Generic;
 using Entity = Brabenia.TimeCard.EntityFramework;
 using DataModel = Brabenia.TimeCard.WebServer.Data.Models;
-using Spieler.BRABENIA.Diagnostics;
 using Brabenia.TimeCard.WebServer.Models;
 using System.Linq;
 using Brabenia.TimeCard.WebServer.Security;
@@ -20,6 +19,7 @@ using Brabenia.TimeCard.Core;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Packaging;
 using System.Globalization;
+using OpenXmlAttributeList = System.Collections.Generic.IList<DocumentFormat.OpenXml.OpenXmlAttribute>;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

@@ -1471,7 +1471,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                                 return Content(JsonConvert.SerializeObject(result), "application/json");
                             }
                             timecardDB.uspAddOrUpdateUser(person.Id, login, pass,
-                                intProfile, DateTime.Now, null, true, true, true, null, null,
+                                intProfile, DateTime.Now, null, true, true, false, null, null,
                                 true);
 
                             // elevated user profile status as defined in the user management

@@ -13,7 +13,6 @@ using Newtonsoft.Json.Linq;
 
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.WebServer.Extensions;
 using System.Web.Security;
 
 namespace Brabenia.TimeCard.WebServer.Controllers {

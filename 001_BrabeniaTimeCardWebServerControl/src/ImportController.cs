@@ -14,11 +14,9 @@ using Newtonsoft.Json;
 using Brabenia.TimeCard.Core;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Controllers;
-using Brabenia.TimeCard.WebServer.Data.Database;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.WebServer.Properties;
 using Brabenia.TimeCard.WebServer.Security;
 
 namespace Brabenia.TimeCard.WebServer.Controllers

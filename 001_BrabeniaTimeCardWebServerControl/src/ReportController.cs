@@ -17,7 +17,6 @@ using System.Text.Json;
 using Brabenia.TimeCard.WebServer.Security;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.InterfaceEntity.Xml;
 using System.Text;
 using Brabenia.TimeCard.Core;
 using Common.Logging;

@@ -13,7 +13,6 @@ using System.Data.Entity.Validation;
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using Common.Logging;
-using Brabenia.TimeCard.WebServer.Hubs;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Hosting;
@@ -561,8 +560,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             DbHelper.SaveChanges(timecardDB, errorResult, "Fehler beim Einfügen oder Ändern des Lohnexportprofils");
 
             errorResult.Id = profileDB.Id;
-            var res = JsonConvert.SerializeObject(errorResult);
-            return Content(res, "application/json");
+            var response = JsonConvert.SerializeObject(errorResult);
+            return Content(response, "application/json");
         }
 
         [TcUserAuthorizationFilter(Function = Function.Report_WageExport, Operations = Operation.Read, Order = 0)]

@@ -44,7 +44,30 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             return Send("POST", url, body, false, "multipart/form-data; boundary=b");
         }
 
+        /// <summary>
+        /// Posts a value as JSON, as a page's script does.
+        /// </summary>
+        public Response PostJson(string url, object value)
+        {
+            return Send("POST", url, Newtonsoft.Json.JsonConvert.SerializeObject(value), true, "application/json");
+        }
+
+        /// <summary>
+        /// Posts one binary file as multipart/form-data, as a file upload form does.
+        /// </summary>
+        public Response Upload(string url, string fileField, string fileName, byte[] content)
+        {
+            byte[] head = System.Text.Encoding.UTF8.GetBytes("--b\r\nContent-Disposition: form-data; name=\"" + fileField + "\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+            byte[] tail = System.Text.Encoding.UTF8.GetBytes("\r\n--b--\r\n");
+            return Send("POST", url, head.Concat(content).Concat(tail).ToArray(), false, "multipart/form-data; boundary=b");
+        }
+
         private Response Send(string method, string url, string body, bool ajax, string contentType = null)
+        {
+            return Send(method, url, System.Text.Encoding.UTF8.GetBytes(body ?? string.Empty), ajax, contentType);
+        }
+
+        private Response Send(string method, string url, byte[] body, bool ajax, string contentType)
         {
             var response = WebApplication.Instance.Send(method, url, body, string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value)), ajax, userAgent, contentType);
             foreach (string cookie in response.SetCookies.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries))

@@ -77,7 +77,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(0, Post("/Persons/Change", form).Code);
 
             var person = Details(created.Id);
-            Assert.Equal(new object[] { "Muster", 101, true, 10, 11, "4711", "erika@firma.example", "K100", "emuster", "Auswählen..." },
+            Assert.Equal(new object[] { "Muster", 101L, true, 10, 11, "4711", "erika@firma.example", "K100", "emuster", "Auswählen..." },
                 new object[] { person.Lastname, person.PersonalNo, person.IsEmployee, person.Department, person.Groups.Single(), person.AccessKey, person.Email, person.FreeFields.Single().Value, person.UserName, person.DomainUserName });
 
             var erika = new Browser();

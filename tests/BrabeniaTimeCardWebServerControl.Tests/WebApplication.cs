@@ -81,7 +81,15 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
         public Response Send(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent, string contentType = null)
         {
-            string[] answer = host.Process(method, pathAndQuery, body ?? string.Empty, cookies, ajax, userAgent, contentType);
+            return Send(method, pathAndQuery, Encoding.UTF8.GetBytes(body ?? string.Empty), cookies, ajax, userAgent, contentType);
+        }
+
+        /// <summary>
+        /// Sends a request whose body is bytes (an uploaded binary file).
+        /// </summary>
+        public Response Send(string method, string pathAndQuery, byte[] body, string cookies, bool ajax, string userAgent, string contentType)
+        {
+            string[] answer = host.Process(method, pathAndQuery, body, cookies, ajax, userAgent, contentType);
             return new Response(int.Parse(answer[0]), answer[1], answer[2], answer[3]);
         }
     }
@@ -114,9 +122,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
     {
         public override object InitializeLifetimeService() => null;
 
-        public string[] Process(string method, string pathAndQuery, string body, string cookies, bool ajax, string userAgent, string contentType)
+        public string[] Process(string method, string pathAndQuery, byte[] body, string cookies, bool ajax, string userAgent, string contentType)
         {
-            var request = new Request(method, pathAndQuery, Encoding.UTF8.GetBytes(body), cookies, ajax, userAgent, contentType);
+            var request = new Request(method, pathAndQuery, body, cookies, ajax, userAgent, contentType);
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne();
             return new[] { request.Status.ToString(), request.Location, string.Join("\n", request.SetCookies), Encoding.UTF8.GetString(request.Output.ToArray()) };

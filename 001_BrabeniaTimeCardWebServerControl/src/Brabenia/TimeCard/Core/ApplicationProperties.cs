@@ -8,11 +8,13 @@ namespace Brabenia.TimeCard.Core
     public class ApplicationProperties
     {
         /// <summary>
-        /// The setting's value, or null when it is not set.
+        /// The setting's value, or null when it is not set. A folder given from the application's
+        /// folder ("~/...") comes back as its full path.
         /// </summary>
         public string Get(Settings setting)
         {
-            return ConfigurationManager.AppSettings[setting.ToString()];
+            string value = ConfigurationManager.AppSettings[setting.ToString()];
+            return value != null && value.StartsWith("~/") ? DbMgr.ContextTIMECARD.MapPath(value) : value;
         }
 
         /// <summary>
@@ -21,6 +23,14 @@ namespace Brabenia.TimeCard.Core
         public string Get(SecretSettings setting, string defaultValue)
         {
             return ConfigurationManager.AppSettings[setting.ToString()] ?? defaultValue;
+        }
+
+        /// <summary>
+        /// The secret's value, or null when it is not set.
+        /// </summary>
+        public string Get(SecretSettings setting)
+        {
+            return Get(setting, null);
         }
     }
 }

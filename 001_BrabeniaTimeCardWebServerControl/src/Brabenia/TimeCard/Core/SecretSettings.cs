@@ -7,5 +7,6 @@ namespace Brabenia.TimeCard.Core
     {
         Password,
         AgentPassword,
+        ReportPassword,
     }
 }

@@ -15,5 +15,10 @@ namespace Brabenia.TimeCard.Core
         UseAlternativeDesign,
         LogDir,
         LogLevel,
+        paths_app_working_directory,
+        REGISTRY_SOURCE_DIR,
+        SqlServer,
+        DataBaseName,
+        DataBaseInstance,
     }
 }

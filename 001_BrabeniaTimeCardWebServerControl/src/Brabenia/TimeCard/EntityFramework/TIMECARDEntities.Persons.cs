@@ -144,9 +144,9 @@ namespace Brabenia.TimeCard.EntityFramework
         /// <summary>
         /// Removes a user account.
         /// </summary>
-        public virtual void uspDeleteUser(int userId)
+        public virtual void uspDeleteUser(int user2Delete)
         {
-            var user = tblUSER.Find(userId);
+            var user = tblUSER.Find(user2Delete);
             if (user == null)
                 return;
             tblUSER.Remove(user);

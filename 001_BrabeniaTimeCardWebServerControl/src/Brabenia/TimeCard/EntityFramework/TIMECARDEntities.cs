@@ -138,6 +138,13 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<tblPROJECT_BOOKING> tblPROJECT_BOOKING { get; set; }
         public virtual DbSet<lltblPROJECT_SUBSYSTEMS> lltblPROJECT_SUBSYSTEMS { get; set; }
         public virtual DbSet<lltblWORKOPERATION_SUBSYSTEMS> lltblWORKOPERATION_SUBSYSTEMS { get; set; }
+        public virtual DbSet<ltblREPORTPERMISSION> ltblREPORTPERMISSION { get; set; }
+        public virtual DbSet<tblWAGEEXPORTCLIENT> tblWAGEEXPORTCLIENT { get; set; }
+        public virtual DbSet<tblWAGEEXPORTPROFILE> tblWAGEEXPORTPROFILE { get; set; }
+        public virtual DbSet<tblWAGEEXPORTPARAMETER> tblWAGEEXPORTPARAMETER { get; set; }
+        public virtual DbSet<ltblWAGEEXPORT_ABSENCE> ltblWAGEEXPORT_ABSENCE { get; set; }
+        public virtual DbSet<ltblWAGEEXPORT_CALCULATION> ltblWAGEEXPORT_CALCULATION { get; set; }
+        public virtual DbSet<ltblWAGEEXPORT_PERSON_GROUP> ltblWAGEEXPORT_PERSON_GROUP { get; set; }
 
         /// <summary>
         /// The signed-in user's row: none when no user is set.
@@ -182,7 +189,7 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblUSERPROFILE>().HasMany(t => t.tblUSER).WithOptional().HasForeignKey(t => t.refUserProfile);
             modelBuilder.Entity<tblUSERPROFILE>().HasMany(t => t.ltblUSERPROFILE_FUNCTION).WithRequired().HasForeignKey(t => t.refUserProfile);
             modelBuilder.Entity<tblSCHEDULE>().HasRequired(t => t.tblTREC_PROFILE).WithMany(t => t.tblSCHEDULE).HasForeignKey(t => t.refTRecProfile);
-            modelBuilder.Entity<tblSUPERVISOR>().HasOptional(t => t.tblTREC_PROFILE).WithMany(t => t.tblSUPERVISOR).HasForeignKey(t => t.refTRecProfile);
+            modelBuilder.Entity<tblSUPERVISOR>().HasOptional(t => t.tblTREC_PROFILE).WithMany(t => t.tblSUPERVISOR).HasForeignKey(t => t.refTrecProfile);
             modelBuilder.Entity<tblTREC_PROFILE>().HasMany(t => t.ltblTREC_PROFILE_WP_RECOGNITION).WithRequired().HasForeignKey(t => t.refTRecProfile);
             modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.ltblSCHEDULE_LEAVE).WithRequired().HasForeignKey(t => t.refSchedule);
             modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.ltblSCHEDULE_DECIMAL).WithRequired().HasForeignKey(t => t.refSchedule);
@@ -232,6 +239,12 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblWORK_OPERATIONS>().HasMany(t => t.tblGROUP).WithMany().Map(m => m.ToTable("ltblWORKOPERATION_GROUP").MapLeftKey("refWorkOperation").MapRightKey("refGroup"));
             modelBuilder.Entity<tblPROJECT>().HasMany(t => t.tblFREEFIELD_PROJECT).WithRequired().HasForeignKey(t => t.refProject);
             modelBuilder.Entity<tblWORK_OPERATIONS>().HasMany(t => t.tblFREEFIELD_WORKOPERATION).WithRequired().HasForeignKey(t => t.refWorkOperation);
+            modelBuilder.Entity<tblREPORT_XTRA_STORAGE>().HasMany(t => t.ltblREPORTPERMISSION).WithRequired().HasForeignKey(t => t.refReport);
+            modelBuilder.Entity<tblWAGEEXPORTPROFILE>().HasMany(t => t.ltblWAGEEXPORT_PERSON_GROUP).WithRequired().HasForeignKey(t => t.refWageExportProfile);
+            modelBuilder.Entity<tblWAGEEXPORTPROFILE>().HasMany(t => t.tblWAGEEXPORTPARAMETER).WithRequired().HasForeignKey(t => t.refWageExportProfile);
+            modelBuilder.Entity<tblWAGEEXPORTPARAMETER>().HasMany(t => t.ltblWAGEEXPORT_ABSENCE).WithRequired().HasForeignKey(t => t.refWageExportParameter);
+            modelBuilder.Entity<tblWAGEEXPORTPARAMETER>().HasMany(t => t.ltblWAGEEXPORT_CALCULATION).WithRequired().HasForeignKey(t => t.refWageExportParameter);
+            modelBuilder.Entity<tblPERSON>().HasMany(t => t.ltblPERSON_MESSAGEPROFILE).WithOptional().HasForeignKey(t => t.refPerson);
         }
 
         /// <summary>

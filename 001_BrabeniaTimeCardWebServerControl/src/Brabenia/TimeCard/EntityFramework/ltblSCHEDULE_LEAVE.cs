@@ -8,7 +8,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public int Id { get; set; }
         public int refSchedule { get; set; }
         public double Leave { get; set; }
-        public short eType { get; set; }
+        public int eType { get; set; }
         public int eFirstAt { get; set; }
     }
 }

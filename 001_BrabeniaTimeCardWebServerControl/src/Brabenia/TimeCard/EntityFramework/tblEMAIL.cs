@@ -1,7 +1,8 @@
 namespace Brabenia.TimeCard.EntityFramework
 {
     /// <summary>
-    /// An e-mail address of a person or a group; eMailAddressType tells what it is for.
+    /// An e-mail address of a person or a group; eMailAddressType tells what it is for, Default
+    /// marks the address notifications go to.
     /// </summary>
     public partial class tblEMAIL
     {
@@ -26,6 +27,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public string Name { get; set; }
         public string Email { get; set; }
         public int? eMailAddressType { get; set; }
+        public bool Default { get; set; }
 
         public virtual tblPERSON tblPERSON { get; set; }
         public virtual tblGROUP tblGROUP { get; set; }

@@ -17,7 +17,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public string Birthname { get; set; }
         public DateTime? Birthday { get; set; }
         public int? Sex { get; set; }
-        public int? PersonalNo { get; set; }
+        public long? PersonalNo { get; set; }
         public string PersonalNoAlpha { get; set; }
         public string PersonalFile { get; set; }
         public int refRegion { get; set; }
@@ -36,5 +36,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual ICollection<tblCALENDAR_ADDRESS> tblCALENDAR_ADDRESS { get; set; } = new HashSet<tblCALENDAR_ADDRESS>();
         public virtual ICollection<tblTREC_PROFILE> tblTREC_PROFILE { get; set; } = new HashSet<tblTREC_PROFILE>();
         public virtual ICollection<tblFILEATTACHMENT> tblFILEATTACHMENT { get; set; } = new HashSet<tblFILEATTACHMENT>();
+        public virtual ICollection<ltblPERSON_MESSAGEPROFILE> ltblPERSON_MESSAGEPROFILE { get; set; } = new HashSet<ltblPERSON_MESSAGEPROFILE>();
     }
 }

@@ -1,7 +1,11 @@
+using System.Collections.Generic;
+
 namespace Brabenia.TimeCard.EntityFramework
 {
     /// <summary>
-    /// A report layout of the report designer; default reports ship with the program.
+    /// A report layout of the report designer; default reports ship with the program. The layout
+    /// is kept as imported: Base64 of its XML, or of its encrypted XML (Encrypted). System reports
+    /// are listed only on request.
     /// </summary>
     public partial class tblREPORT_XTRA_STORAGE
     {
@@ -9,5 +13,9 @@ namespace Brabenia.TimeCard.EntityFramework
         public string Name { get; set; }
         public string ReportTemplate { get; set; }
         public bool DefaultReport { get; set; }
+        public bool Encrypted { get; set; }
+        public bool SystemReport { get; set; }
+
+        public virtual ICollection<ltblREPORTPERMISSION> ltblREPORTPERMISSION { get; set; } = new HashSet<ltblREPORTPERMISSION>();
     }
 }

@@ -10,7 +10,7 @@ namespace Brabenia.TimeCard.EntityFramework
     {
         public int Id { get; set; }
         public int refTRecProfile { get; set; }
-        public byte eScheduleTask { get; set; }
+        public short eScheduleTask { get; set; }
         public DateTime ValidFrom { get; set; }
         public DateTime Created { get; set; }
 

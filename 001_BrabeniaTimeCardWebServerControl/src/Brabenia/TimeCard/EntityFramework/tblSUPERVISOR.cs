@@ -7,7 +7,7 @@ namespace Brabenia.TimeCard.EntityFramework
     public partial class tblSUPERVISOR
     {
         public int Id { get; set; }
-        public int? refTRecProfile { get; set; }
+        public int? refTrecProfile { get; set; }
         public int? refApplGroup { get; set; }
         public int? refGroup { get; set; }
         public int? refPerson { get; set; }

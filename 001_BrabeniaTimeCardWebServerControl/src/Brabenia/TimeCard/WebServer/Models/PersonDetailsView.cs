@@ -20,7 +20,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         public string Birthday { get; set; }
         public string Image { get; set; }
         public int Region { get; set; }
-        public int? PersonalNo { get; set; }
+        public long? PersonalNo { get; set; }
         public string PersonalNoAlpha { get; set; }
         public bool IsPersonalNoAlpha { get; set; }
         public string PersonalFile { get; set; }

@@ -24,7 +24,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         public string[] CalculationTemplateCurrent { get; set; }
         public bool CalculationTemplateChanged { get; set; }
         public string DateOfCalculationTemplate { get; set; }
-        public short HolidayType { get; set; }
+        public int HolidayType { get; set; }
         public int HolidayTypeFirstYear { get; set; }
         public float NumberHolidays { get; set; }
         public float NumberHolidaysFirstYear { get; set; }

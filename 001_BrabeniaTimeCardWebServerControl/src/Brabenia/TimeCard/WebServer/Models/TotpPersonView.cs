@@ -6,7 +6,7 @@ namespace Brabenia.TimeCard.WebServer.Models
     public class TotpPersonView
     {
         public int Id { get; set; }
-        public int PersonNo { get; set; }
+        public long PersonNo { get; set; }
         public string PersonNoString { get; set; }
         public string Firstname { get; set; }
         public string Lastname { get; set; }

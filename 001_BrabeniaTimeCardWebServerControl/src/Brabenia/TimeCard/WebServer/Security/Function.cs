@@ -147,6 +147,9 @@ namespace Brabenia.TimeCard.WebServer.Security
         TERMINAL_PROJEKTEINGANG = 1161,
         BookingForProjects = 1162,
 
+        // Added for the import of persons.
+        AU_Prozesssteuerung = 1320,
+
         // Aliases: other names of the pages the menu gates.
         ACCESS_CONTROL = AccessControlSystem,
         ACCESS_CONTROL_CARDS = DeviceConfigMobileClientAccess,
@@ -180,5 +183,11 @@ namespace Brabenia.TimeCard.WebServer.Security
         CalcData = CalcTemplate,
         PROJEKTE = WorkOrder,
         WorkOperations = WorkOrder,
+        User_zeitimport = ImportModuleInteractive,
+        Person_ImportExport = ImportModuleInteractive,
+        Personen_Stammdatenimport = ImportModuleInteractive,
+        personnelData = PersonManagement,
+        CORE_WAGE_EXPORT_CLIENT = LohnConfigModule,
+        Report_WageExport = LohnConfigModule,
     }
 }

@@ -22,6 +22,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         ViewHistory = READ,
         READ_FROM_PUBLIC = READ,
         OP_VIEW = READ,
+        Access = READ,
 
         UPDATE = 1 << 1,
         MODIFY = UPDATE,
@@ -41,12 +42,15 @@ namespace Brabenia.TimeCard.WebServer.Security
         Insert = CREATE,
         Add = CREATE,
         OP_INSERT = CREATE,
+        New = CREATE,
 
         DELETE = 1 << 3,
         Delete = DELETE,
         OP_DELETE = DELETE,
 
         Execute = 1 << 4,
+        Ausführen = Execute,
+        Print = Execute,
         Confirmation = 1 << 5,
         Rights = 1 << 6,
         Assign = 1 << 7,
@@ -73,6 +77,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         READ_FROM_ALL = AllEntries,
         ADMINISTRATE_UsernameHistory = AllEntries,
         DFWSearch = AllEntries,
+        READ_ALL = AllEntries,
+        READ_ORG = OnlyInferiorEntries,
 
         Add_Edit = CREATE | UPDATE,
         Edit_Add_Delete = UPDATE | CREATE | DELETE,

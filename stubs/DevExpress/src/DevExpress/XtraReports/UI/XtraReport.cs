@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.Parameters;
@@ -36,8 +37,9 @@ namespace DevExpress.XtraReports.UI
         }
 
         /// <summary>
-        /// Keeps the layout; a stream that holds no XML throws, or with throwOnError false leaves
-        /// the report as it was.
+        /// Keeps the layout and reads the report's name and its parameters (the elements with a
+        /// Name below the root's Parameters: their ValueInfo and MultiValue); a stream that holds
+        /// no XML throws, or with throwOnError false leaves the report as it was.
         /// </summary>
         public void LoadLayoutFromXml(Stream stream, bool throwOnError)
         {
@@ -45,6 +47,8 @@ namespace DevExpress.XtraReports.UI
             {
                 layout = XDocument.Load(stream);
                 Name = (string)layout.Root.Attribute("Name") ?? Name;
+                foreach (var item in layout.Root.Elements("Parameters").Elements().Where(e => e.Attribute("Name") != null))
+                    Parameters.Add(new Parameter { Name = (string)item.Attribute("Name"), Value = (string)item.Attribute("ValueInfo"), MultiValue = (string)item.Attribute("MultiValue") == "true" });
             }
             catch (Exception) when (!throwOnError)
             {

@@ -45,9 +45,10 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         /// <summary>
         /// Saves the context's changes. On failure the result gets code 99 and the error text,
         /// followed by the cause when showCause is set. useDatabaseOmitColumnsHack asked SQL Server
-        /// to leave out the columns it fills itself; SQLite needs nothing of the kind.
+        /// to leave out the columns it fills itself; SQLite needs nothing of the kind. Also called as
+        /// a method of the context, as GetDepartment is.
         /// </summary>
-        public static bool SaveChanges(ContextTIMECARD ctx, ErrorResultView result, string errorText, bool showCause = false, bool useDatabaseOmitColumnsHack = false)
+        public static bool SaveChanges(this ContextTIMECARD ctx, ErrorResultView result, string errorText, bool showCause = false, bool useDatabaseOmitColumnsHack = false)
         {
             try
             {
@@ -102,7 +103,7 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         /// <summary>
         /// The department of the person on the day (0 and an empty name when none).
         /// </summary>
-        public static int GetDepartment(ContextTIMECARD ctx, int personId, DateTime date, out string name)
+        public static int GetDepartment(this ContextTIMECARD ctx, int personId, DateTime date, out string name)
         {
             DateTime day = date.Date;
             var department = ctx.ltblPERSON_GROUPS.Where(t => t.refPerson == personId && t.tblGROUP.Department && !t.Leader && !t.IsDefault && t.ValidFrom <= day && (t.ValidTo == null || t.ValidTo >= day))
@@ -125,7 +126,7 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         /// <summary>
         /// The holiday profile new persons get (setting KeyDefaultHolidayProfile; 1 when not set).
         /// </summary>
-        public static int GetDefaultHolidayProfile(ContextTIMECARD ctx)
+        public static int GetDefaultHolidayProfile(TIMECARDEntities ctx)
         {
             string key = ctx.viewSettingsKeyname.Select(t => t.KeyDefaultHolidayProfile).FirstOrDefault();
             return ctx.tblSETTINGS.Where(t => t.Key == key).Select(t => t.IntValue).FirstOrDefault() ?? 1;
