@@ -32,6 +32,14 @@ namespace Brabenia.TimeCard.Core
         }
 
         /// <summary>
+        /// The secret's value, or null when it is not set.
+        /// </summary>
+        public string Get(SecretSettings setting)
+        {
+            return Get(setting, null);
+        }
+
+        /// <summary>
         /// Sets the setting's value in place of the configuration file's.
         /// </summary>
         public void Add(Settings setting, string value)

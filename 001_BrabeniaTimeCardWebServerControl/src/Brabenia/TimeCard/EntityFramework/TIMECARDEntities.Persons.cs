@@ -145,9 +145,9 @@ namespace Brabenia.TimeCard.EntityFramework
         /// <summary>
         /// Removes a user account.
         /// </summary>
-        public virtual void uspDeleteUser(int userId)
+        public virtual void uspDeleteUser(int user2Delete)
         {
-            var user = tblUSER.Find(userId);
+            var user = tblUSER.Find(user2Delete);
             if (user == null)
                 return;
             tblUSER.Remove(user);
@@ -165,12 +165,13 @@ namespace Brabenia.TimeCard.EntityFramework
         }
 
         /// <summary>
-        /// Gives the person a user account, or changes the one the person has. The name is kept in
-        /// lower case; a reserved name or one another person uses is refused. isEmployee and
-        /// needUserRights have no column in this database.
+        /// Gives the person a user account, or changes the one the person has when updateExisting is
+        /// set (without it, an account the person has is refused). The name is kept in lower case; a
+        /// reserved name or one another person uses is refused. isEmployee and needUserRights have
+        /// no column in this database.
         /// </summary>
         public virtual void uspAddOrUpdateUser(int refPerson, string userName, string password, int? refUserProfile, DateTime validFrom, DateTime? validTo,
-            bool passwordReseted, bool isEmployee, bool locked, string domainUserName, string entraUserName, bool needUserRights)
+            bool passwordReseted, bool isEmployee, bool updateExisting, string domainUserName, string entraUserName, bool needUserRights)
         {
             if (!WebClient.UsernameValidation.IsValid(new List<string> { userName }))
                 throw new InvalidOperationException("The username reserved for the system cannot be used: " + userName);
@@ -178,6 +179,8 @@ namespace Brabenia.TimeCard.EntityFramework
             if (tblUSER.Any(t => t.UserName == name && t.refPerson != refPerson))
                 throw new InvalidOperationException("The user " + userName + " is already in database.");
             var user = tblUSER.FirstOrDefault(t => t.refPerson == refPerson);
+            if (user != null && !updateExisting)
+                throw new InvalidOperationException("The person's user " + user.UserName + " is already in database.");
             if (user == null)
             {
                 user = new tblUSER { refPerson = refPerson };
@@ -186,7 +189,6 @@ namespace Brabenia.TimeCard.EntityFramework
             user.UserName = name;
             user.PasswordHash = UserPassword.Hash(password);
             user.PasswordReseted = passwordReseted;
-            user.Locked = locked;
             user.FailedLogins = 0;
             user.ValidFrom = validFrom;
             user.ValidTo = validTo;

@@ -149,6 +149,9 @@ namespace Brabenia.TimeCard.WebServer.Security
         // Added for the settings, licence and system pages.
         PositionProgress = 1240,
 
+        // Added for the import of persons.
+        AU_Prozesssteuerung = 1320,
+
         // Aliases: other names of the pages the menu gates.
         ACCESS_CONTROL = AccessControlSystem,
         ACCESS_CONTROL_CARDS = DeviceConfigMobileClientAccess,
@@ -195,5 +198,11 @@ namespace Brabenia.TimeCard.WebServer.Security
         Setups = TIME_CONFIG,
         SystemUpdate = UPDATE_MANAGMENT,
         ScheduledTasks = TASK_MANAGMANT,
+        User_zeitimport = ImportModuleInteractive,
+        Person_ImportExport = ImportModuleInteractive,
+        Personen_Stammdatenimport = ImportModuleInteractive,
+        personnelData = PersonManagement,
+        CORE_WAGE_EXPORT_CLIENT = LohnConfigModule,
+        Report_WageExport = LohnConfigModule,
     }
 }

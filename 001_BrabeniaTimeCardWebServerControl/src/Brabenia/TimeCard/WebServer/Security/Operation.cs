@@ -24,6 +24,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         OP_VIEW = READ,
         Leserechte = READ,
         tcRead = READ,
+        Access = READ,
 
         UPDATE = 1 << 1,
         MODIFY = UPDATE,
@@ -47,6 +48,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         OP_INSERT = CREATE,
         Neuanlagen = CREATE,
         tcInsert = CREATE,
+        New = CREATE,
 
         DELETE = 1 << 3,
         Delete = DELETE,
@@ -55,6 +57,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         tcDelete = DELETE,
 
         Execute = 1 << 4,
+        Ausführen = Execute,
+        Print = Execute,
         Confirmation = 1 << 5,
         Rights = 1 << 6,
         Assign = 1 << 7,
@@ -81,6 +85,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         READ_FROM_ALL = AllEntries,
         ADMINISTRATE_UsernameHistory = AllEntries,
         DFWSearch = AllEntries,
+        READ_ALL = AllEntries,
+        READ_ORG = READ,
 
         Add_Edit = CREATE | UPDATE,
         Edit_Add_Delete = UPDATE | CREATE | DELETE,

@@ -45,9 +45,10 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         /// <summary>
         /// Saves the context's changes. On failure the result gets code 99 and the error text,
         /// followed by the cause when showCause is set. useDatabaseOmitColumnsHack asked SQL Server
-        /// to leave out the columns it fills itself; SQLite needs nothing of the kind.
+        /// to leave out the columns it fills itself; SQLite needs nothing of the kind. Also called as
+        /// a method of the context, as GetDepartment is.
         /// </summary>
-        public static bool SaveChanges(ContextTIMECARD ctx, ErrorResultView result, string errorText, bool showCause = false, bool useDatabaseOmitColumnsHack = false)
+        public static bool SaveChanges(this ContextTIMECARD ctx, ErrorResultView result, string errorText, bool showCause = false, bool useDatabaseOmitColumnsHack = false)
         {
             try
             {
@@ -90,22 +91,23 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
     
 
         /// <summary>
-        /// The persons whose data the user may see or change: all persons with the right to all
-        /// entries; with a right limited to own entries, the user and the persons in the groups
-        /// and departments the user leads today; the user alone when post is set and no right
-        /// covers more.
+        /// The persons whose data the user may see or change, from the two rights the caller holds
+        /// (the pages name them in either order: the right to the own or the led persons' entries,
+        /// and the right to everyone's): all persons with both; with one, the user and the persons
+        /// in the groups and departments the user leads today; with none, the user alone when post
+        /// is set.
         /// </summary>
-        public static List<int> GetAllowedPersons(ContextTIMECARD ctx, bool own, bool all, bool post = true)
+        public static List<int> GetAllowedPersons(ContextTIMECARD ctx, bool first, bool second, bool post = true)
         {
-            if (all)
+            if (first && second)
                 return ctx.tblPERSON.Select(t => t.Id).ToList();
             var persons = new List<int>();
             int self = GetCurrentPersonId(ctx);
             if (self <= 0)
                 return persons;
-            if (own || post)
+            if (first || second || post)
                 persons.Add(self);
-            if (own)
+            if (first || second)
             {
                 DateTime today = DateTime.Today;
                 var led = ctx.ltblPERSON_GROUPS.Where(t => t.refPerson == self && t.Leader && t.ValidFrom <= today && (t.ValidTo == null || t.ValidTo >= today)).Select(t => t.refGroup);
@@ -118,7 +120,7 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         /// <summary>
         /// The department of the person on the day (0 and an empty name when none).
         /// </summary>
-        public static int GetDepartment(ContextTIMECARD ctx, int personId, DateTime date, out string name)
+        public static int GetDepartment(this ContextTIMECARD ctx, int personId, DateTime date, out string name)
         {
             DateTime day = date.Date;
             var department = ctx.ltblPERSON_GROUPS.Where(t => t.refPerson == personId && t.tblGROUP.Department && !t.Leader && !t.IsDefault && t.ValidFrom <= day && (t.ValidTo == null || t.ValidTo >= day))
@@ -141,7 +143,7 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         /// <summary>
         /// The holiday profile new persons get (setting KeyDefaultHolidayProfile; 1 when not set).
         /// </summary>
-        public static int GetDefaultHolidayProfile(ContextTIMECARD ctx)
+        public static int GetDefaultHolidayProfile(TIMECARDEntities ctx)
         {
             string key = ctx.viewSettingsKeyname.Select(t => t.KeyDefaultHolidayProfile).FirstOrDefault();
             return ctx.tblSETTINGS.Where(t => t.Key == key).Select(t => t.IntValue).FirstOrDefault() ?? 1;
