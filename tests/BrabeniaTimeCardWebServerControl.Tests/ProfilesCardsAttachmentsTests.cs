@@ -47,6 +47,26 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         [Fact]
+        public void PersonListsCoverEveryoneOnlyWithBothRightsElseTheUserAndTheLedPersons()
+        {
+            app.Execute("INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (4, 'Karl', 'Klein', 1)");
+            app.Execute("INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (5, 'Olga', 'Ober', 1)");
+            foreach (int person in new[] { 4, 5 })
+                app.Execute("INSERT INTO tblUSER (UserName, refPerson, PasswordHash, refUserProfile) VALUES (@p0, @p1, 'x', 2)", "u" + person, person);
+            app.Execute("INSERT INTO tblGROUP (Id, Name) VALUES (7, 'Team')");
+            app.Execute("INSERT INTO ltblPERSON_GROUPS (refGroup, refPerson, Leader, ValidFrom) VALUES (7, 3, 1, '2020-01-01 00:00:00'), (7, 4, 0, '2020-01-01 00:00:00')");
+            app.Grant(2, Function.PersonalData, Operation.View);
+            var meier = new Browser();
+            meier.SignIn("meier", "geheim");
+            var names = meier.Json<Rows<TotpPersonView>>(meier.Get("/Totp/GetPersons", true)).data.Select(p => p.Lastname).OrderBy(n => n);
+            Assert.Equal(new[] { "Klein", "Meier" }, names);
+
+            app.Execute("UPDATE ltblUSERPROFILE_FUNCTION SET CanUpdate = 1 WHERE refUserProfile = 2 AND refFunction = @p0", (int)Function.PersonalData);
+            meier.SignIn("meier", "geheim");
+            Assert.Equal(4, meier.Json<Rows<TotpPersonView>>(meier.Get("/Totp/GetPersons", true)).data.Count);
+        }
+
+        [Fact]
         public void ProfilesAreListedChangedAndDeletedUnlessUsedOrOwn()
         {
             Assert.Contains("/UserProfile/Update", admin.Get("/UserProfile").Text);
