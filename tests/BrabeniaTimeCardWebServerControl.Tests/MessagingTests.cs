@@ -219,30 +219,29 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         [Fact]
-        public void BirthdaysAndAnniversariesOfLedPersonsWithTheirCalendarFile()
+        public void BirthdaysAndAnniversariesWithTheirCalendarFile()
         {
-            // The administrator leads the department of Erika, who joined ten years ago; Otto is in no department.
-            app.Execute("INSERT INTO ltblPERSON_GROUPS (refGroup, refPerson, Leader, ValidFrom) VALUES (1, 2, 1, @p0), (1, 3, 0, @p0)", today.AddYears(-1));
+            // Erika joined ten years ago; Otto is no employee.
             app.Execute("INSERT INTO tblEMPLOYEE (refPerson, RecordingBegin, DateOfEntry) VALUES (3, @p0, @p0)", today.AddDays(10).AddYears(-10));
             var events = Get("/PersonEvent/GetEvents?startDate=" + today.ToString("yyyy-MM-dd") + "&endDate=" + today.AddYears(1).ToString("yyyy-MM-dd"))["data"];
-            Assert.Equal(new[] { "30. Geburtstag", "10 Jahre im Unternehmen" }, events.Select(t => (string)t["Event"]));
-            Assert.Equal(new[] { 3, -3 }, events.Select(t => (int)t["PersonId"]));
+            Assert.Equal(new[] { "30. Geburtstag", "10 Jahre im Unternehmen", "40. Geburtstag" }, events.Select(t => (string)t["Event"]));
+            Assert.Equal(new[] { 3, -3, 4 }, events.Select(t => (int)t["PersonId"]));
             Assert.Equal(today.AddDays(3), (DateTime)events[0]["Date"]);
 
             string day = today.AddDays(3).ToString("yyyy-MM-dd");
             string ics = admin.Get("/PersonEvent/CalendarFile?id=3&date=" + day + "&text=30.%20Geburtstag").Body;
             Assert.Contains("SUMMARY:Erika Muster: 30. Geburtstag", ics);
             Assert.Contains("DTSTART; VALUE = DATE:" + day.Replace("-", ""), ics);
-            Assert.Equal("/Home/Error?Error=" + Uri.EscapeDataString(PersonEvents.ErrorMissingRights), admin.Get("/PersonEvent/CalendarFile?id=4&date=" + day + "&text=x").Location);
+            Assert.Equal("/Home/Error?Error=" + Uri.EscapeDataString(PersonEvents.ErrorMissingRights), admin.Get("/PersonEvent/CalendarFile?id=99&date=" + day + "&text=x").Location);
         }
 
         [Fact]
         public void BirthdayOnTheLeapDayComesOnlyInLeapYears()
         {
-            app.Execute("UPDATE tblPERSON SET Birthday = '2000-02-29 00:00:00' WHERE Id = 2");
-            var events = Get("/PersonEvent/GetEvents?startDate=2027-01-01&endDate=2028-12-31")["data"];
-            Assert.Equal(new DateTime(2028, 2, 29), (DateTime)events.Single()["Date"]);
-            Assert.Equal("28. Geburtstag", (string)events.Single()["Event"]);
+            app.Execute("UPDATE tblPERSON SET Birthday = '2000-02-29 00:00:00' WHERE Id = 4");
+            var otto = Get("/PersonEvent/GetEvents?startDate=2027-01-01&endDate=2028-12-31")["data"].Single(t => (int)t["PersonId"] == 4);
+            Assert.Equal(new DateTime(2028, 2, 29), (DateTime)otto["Date"]);
+            Assert.Equal("28. Geburtstag", (string)otto["Event"]);
         }
 
         [Fact]

@@ -17,5 +17,10 @@ namespace Brabenia.TimeCard.Core
         LogLevel,
         DBBACKUPPATH,
         InstallationPath,
+        paths_app_working_directory,
+        REGISTRY_SOURCE_DIR,
+        SqlServer,
+        DataBaseName,
+        DataBaseInstance,
     }
 }

@@ -94,7 +94,7 @@ namespace Brabenia.TimeCard.EntityFramework
             var applicationGroups = ltblPERSON_APPLICATIONGROUPS.Where(t => t.refPerson == personId).Select(t => (int?)t.refGroup).ToList();
             var ledGroups = ltblPERSON_GROUPS.Where(t => t.refPerson == supervisorId && t.Leader && (!current || (t.ValidFrom <= today && (t.ValidTo == null || t.ValidTo >= today))))
                 .Select(t => (int?)t.refGroup).ToList();
-            return tblSUPERVISOR.Where(t => (t.refTRecProfile == trecProfileId || applicationGroups.Contains(t.refApplGroup))
+            return tblSUPERVISOR.Where(t => (t.refTrecProfile == trecProfileId || applicationGroups.Contains(t.refApplGroup))
                     && ((t.eType == 3 && t.refPerson == supervisorId) || (t.eType != 3 && ledGroups.Contains(t.refGroup))))
                 .Select(t => (int?)t.Id).ToList();
         }

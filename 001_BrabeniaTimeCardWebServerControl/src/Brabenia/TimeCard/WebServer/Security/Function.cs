@@ -149,6 +149,9 @@ namespace Brabenia.TimeCard.WebServer.Security
         // Added for the settings, licence and system pages.
         PositionProgress = 1240,
 
+        // Added for the import of persons.
+        AU_Prozesssteuerung = 1320,
+
         // Added for the messaging pages: the alarms of the program and the user's inbox.
         ApplicationMessage = 1200,
         Postbox = 1201,
@@ -199,6 +202,12 @@ namespace Brabenia.TimeCard.WebServer.Security
         Setups = TIME_CONFIG,
         SystemUpdate = UPDATE_MANAGMENT,
         ScheduledTasks = TASK_MANAGMANT,
+        User_zeitimport = ImportModuleInteractive,
+        Person_ImportExport = ImportModuleInteractive,
+        Personen_Stammdatenimport = ImportModuleInteractive,
+        personnelData = PersonManagement,
+        CORE_WAGE_EXPORT_CLIENT = LohnConfigModule,
+        Report_WageExport = LohnConfigModule,
         MailTemplateDevelopment = MailTemplate,
         MailHistory = Mail,
         SETTINGS_SMTP = ApplicationServer,

@@ -24,6 +24,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         OP_VIEW = READ,
         Leserechte = READ,
         tcRead = READ,
+        Access = READ,
         VIEW_OVERVIEW = READ,
 
         UPDATE = 1 << 1,
@@ -48,6 +49,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         OP_INSERT = CREATE,
         Neuanlagen = CREATE,
         tcInsert = CREATE,
+        New = CREATE,
         INSERT_NEW = CREATE,
 
         DELETE = 1 << 3,
@@ -57,6 +59,8 @@ namespace Brabenia.TimeCard.WebServer.Security
         tcDelete = DELETE,
 
         Execute = 1 << 4,
+        Ausführen = Execute,
+        Print = Execute,
         EXECUTABLE = Execute,
         Confirmation = 1 << 5,
         Rights = 1 << 6,
@@ -84,15 +88,18 @@ namespace Brabenia.TimeCard.WebServer.Security
         READ_FROM_ALL = AllEntries,
         ADMINISTRATE_UsernameHistory = AllEntries,
         DFWSearch = AllEntries,
+        READ_ALL = AllEntries,
+        READ_ORG = READ,
         All = AllEntries,
-        OTHER_PERSON = AllEntries,
+        // Pairs of rights the pages hand to GetAllowedPersons: the right over the persons the
+        // user leads (held with reading) and the right over everyone (the right to all entries).
+        OTHER_PERSON = READ,
         OTHER_PERSON_OLDDATA = AllEntries,
+        ReadOtherPersonLimited = READ,
         ReadOtherPersonAll = AllEntries,
-        // The notification manager's right over the persons of the whole personnel file.
+        // The notification manager: timesheet manager (the led persons), personnel file (everyone).
+        FUNCTION02 = READ,
         FUNCTION05 = AllEntries,
-        // The notification manager's right over the persons the user leads (timesheet manager).
-        FUNCTION02 = OnlyInferiorEntries,
-        ReadOtherPersonLimited = OnlyInferiorEntries,
 
         Add_Edit = CREATE | UPDATE,
         Edit_Add_Delete = UPDATE | CREATE | DELETE,
