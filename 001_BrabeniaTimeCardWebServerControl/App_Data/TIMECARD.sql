@@ -32,7 +32,8 @@ CREATE TABLE tblPERSON (
     PersonalFile TEXT,
     refRegion INTEGER NOT NULL REFERENCES tblREGION (Id),
     Deleted BIT NOT NULL DEFAULT 0,
-    Hidden BIT NOT NULL DEFAULT 0
+    Hidden BIT NOT NULL DEFAULT 0,
+    Image BLOB
 );
 
 CREATE TABLE tblEMPLOYEE (
@@ -206,10 +207,19 @@ CREATE TABLE tblHOLIDAY_PROFILE (
     Description TEXT
 );
 
+-- An absence: whether it counts as working time, may be booked by the person alone, asked for,
+-- given as the reason of a come or go, booked by hand; WeightingType 1 weighs it in hours.
 CREATE TABLE tblABSENCE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     Name TEXT,
-    eType INTEGER NOT NULL DEFAULT 0
+    eType INTEGER NOT NULL DEFAULT 0,
+    OrderNo INTEGER NOT NULL DEFAULT 0,
+    IsWorkingTime BIT NOT NULL DEFAULT 0,
+    AllowedSelf BIT NOT NULL DEFAULT 1,
+    AllowedAbsApp BIT NOT NULL DEFAULT 1,
+    AllowedAbsBooking BIT NOT NULL DEFAULT 1,
+    AllowedAbsManual BIT NOT NULL DEFAULT 1,
+    WeightingType INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblCALCULATION (
@@ -359,16 +369,31 @@ CREATE TABLE tblCALC_ACC_BALANCE (
     refCreator INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL
 );
 
+-- The balance of a person's day (times in seconds): target, time present less breaks, breaks,
+-- absence credit, the day's balance and the balance carried on to it.
 CREATE TABLE tblDAILY_BALANCE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
     BalanceDate DATETIME NOT NULL,
-    refWorkingProfile INTEGER REFERENCES tblWORKING_PROFILE (Id) ON DELETE SET NULL
+    refWorkingProfile INTEGER REFERENCES tblWORKING_PROFILE (Id) ON DELETE SET NULL,
+    TargetTime INTEGER NOT NULL DEFAULT 0,
+    ActualTime INTEGER NOT NULL DEFAULT 0,
+    BreakTime INTEGER NOT NULL DEFAULT 0,
+    AbsenceTime INTEGER NOT NULL DEFAULT 0,
+    Balance INTEGER NOT NULL DEFAULT 0,
+    TotalBalance INTEGER NOT NULL DEFAULT 0,
+    Calculated DATETIME NOT NULL
 );
 
+-- eType: 1 come, 2 go, 3 project, 5 absence, 6 absence application, 7 go and 9 come with a reason,
+-- 10 to 12 the day's rules, 13 and 14 come and go the system added, 16 come, 32 holiday ban;
+-- eSubSystem: 1 the program, 2 absence application, 3 browser, 6 app, 7 terminal, 11 app offline.
 CREATE TABLE tblBOOKING (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    BookingTime DATETIME NOT NULL,
+    eType INTEGER NOT NULL DEFAULT 0,
+    eSubSystem INTEGER NOT NULL DEFAULT 3
 );
 
 CREATE TABLE tblFREE_FIELD (
@@ -801,6 +826,65 @@ CREATE TABLE lltblWORKOPERATION_SUBSYSTEMS (
     eSubSystem INTEGER NOT NULL
 );
 
+-- What else is known of a booking: who made it, device, comment, position, picture.
+CREATE TABLE tblBOOKING_EXT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refBooking INTEGER NOT NULL REFERENCES tblBOOKING (Id) ON DELETE CASCADE,
+    refExecutingPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL,
+    TerminalName TEXT,
+    Description TEXT,
+    LocationX REAL,
+    LocationY REAL,
+    Accuracy REAL,
+    Image BLOB
+);
+
+-- The span of a day whose bookings count, from the day's begin (none: begin or end of the day).
+CREATE TABLE tblBOOKING_EVAL (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refBooking INTEGER NOT NULL REFERENCES tblBOOKING (Id) ON DELETE CASCADE,
+    "From" TEXT,
+    "To" TEXT
+);
+
+-- The absence a booking carries; eDurationState 1 whole day, 2 half day, 3 Duration percent,
+-- 4 Duration seconds.
+CREATE TABLE tblABSENCE_BOOKING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refBooking INTEGER NOT NULL REFERENCES tblBOOKING (Id) ON DELETE CASCADE,
+    refAbsence INTEGER NOT NULL REFERENCES tblABSENCE (Id),
+    IsWorkingTime BIT NOT NULL DEFAULT 0,
+    Duration INTEGER NOT NULL DEFAULT 0,
+    eDurationState INTEGER NOT NULL DEFAULT 1,
+    StartTime TEXT
+);
+
+CREATE TABLE tblABSAPP_BOOKING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refAbsenceBooking INTEGER NOT NULL REFERENCES tblABSENCE_BOOKING (Id) ON DELETE CASCADE,
+    refAbsApp INTEGER NOT NULL REFERENCES tblABSAPP (Id) ON DELETE CASCADE,
+    refAbsAppDetail INTEGER,
+    Temporary BIT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE ltblCORRAPP_BOOKING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCorrApp INTEGER NOT NULL REFERENCES tblCORRAPP (Id) ON DELETE CASCADE,
+    refBooking INTEGER NOT NULL REFERENCES tblBOOKING (Id) ON DELETE CASCADE
+);
+
+CREATE TABLE tblLOG (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Type TEXT,
+    Level TEXT,
+    CallSite TEXT,
+    Message TEXT,
+    InnerException TEXT,
+    AdditionalInfo TEXT,
+    StackTrace TEXT,
+    LoggedOnDate DATETIME NOT NULL
+);
+
 CREATE VIEW viewSettingsKeyname AS SELECT
     1 AS Id,
     'LoginMode' AS KeyLoginMode,
@@ -822,6 +906,8 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'DefaultHolidayProfile' AS KeyDefaultHolidayProfile,
     'MonthlyAverage' AS KeyMonthlyAverage,
     'PrjAutoend' AS KeyPrjAutoend,
+    'BalanceFuture' AS KeyBalanceFuture,
+    'CalculationCurrentlyRunning' AS CalculationCurrentlyRunning,
     'eAURequired' AS eAURequired;
 
 CREATE VIEW viewAllLicences AS
@@ -894,6 +980,12 @@ INSERT INTO tblSETTINGS (Key, IntValue) VALUES ('ContactPersonId', NULL);
 -- No month is closed yet.
 INSERT INTO tblSETTINGS (Key, DateValue) VALUES ('CloseDate', '1999-12-31 00:00:00');
 INSERT INTO tblSETTINGS (Key, StringValue) VALUES ('FileAttachmentPath', @DataFolder || '/Attachments');
+-- Person and booking pictures (PersonnelPictures, Terminal/BookingImage).
+INSERT INTO tblSETTINGS (Key, StringValue) VALUES ('BookingDoc', @DataFolder);
+-- The days after today the balances are calculated for; the recalculation of all balances (running,
+-- "done|total", since when; IntValue 1 asks it to stop).
+INSERT INTO tblSETTINGS (Key, IntValue) VALUES ('BalanceFuture', 30);
+INSERT INTO tblSETTINGS (Key, BooleanValue, IntValue) VALUES ('CalculationCurrentlyRunning', 0, 0);
 
 INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Antrag gestellt', 1);
 INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Antrag genehmigt', 2);
@@ -902,10 +994,11 @@ INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Antrag beim 
 INSERT INTO tblMESSAGEPROFILE (Name, SystemDefaultProfile) VALUES ('Inkonsistente Tage', 5);
 
 INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES (21, 'Manueller Saldenübertrag', 1);
+INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES (18, 'Zeitbuchung', 1), (19, 'Projektbuchung', 1), (20, 'Abwesenheit', 1);
 
 INSERT INTO tblWORKING_PROFILE (Id, Name, Active, eTargetType) VALUES (1, 'Standard', 1, 1);
 INSERT INTO tblHOLIDAY_PROFILE (Id, Name) VALUES (1, 'Standard');
-INSERT INTO tblABSENCE (Id, Name, eType) VALUES (1, 'Urlaub', 10);
+INSERT INTO tblABSENCE (Id, Name, eType, IsWorkingTime, AllowedAbsBooking) VALUES (1, 'Urlaub', 10, 1, 0);
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (1, 'Gleitzeitkonto', 1, 1, 3, 2);
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (2, 'Urlaubskonto', 2, 2, 6, 1);
 INSERT INTO ltblCALC_EXT_ABSENCE (refCalculation, refAbsence, refCode, eOutputFormat) VALUES (2, 1, 'U', 2);

@@ -5,23 +5,18 @@ using System.Data.Entity;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using System.Runtime.Caching;
 using System.Diagnostics;
 using System.Text.Json;
 using Newtonsoft.Json;
 using Common.Logging;
 using Newtonsoft.Json.Linq;
 using Entity = Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.WebServer.EntityCompare;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Exceptions;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Helper;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using Brabenia.TimeCard.Timerecording;
-using Brabenia.TimeCard.Protocol;
-using Brabenia.TimeCard.WebclientHelper;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

@@ -6,7 +6,6 @@ using System.Web.Mvc;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Timerecording;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Asynchron;
 using Brabenia.TimeCard.WebServer.Models;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.WebServer.Security;

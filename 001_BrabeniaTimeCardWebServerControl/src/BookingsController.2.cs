@@ -1,5 +1,4 @@
 using Common.Logging;
-using Microsoft.Ajax.Utilities;
 using Microsoft.Owin.Security;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -25,8 +24,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Policy;
 using System.Web;
-using System.Web.Http;
-using System.Web.Http.Results;
 using System.Web.Mvc;
 
 namespace Brabenia.TimeCard.WebServer.Controllers

@@ -10,7 +10,6 @@ using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Helper;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.WebServer.Properties;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
 using System.Collections.Generic;
@@ -22,7 +21,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.Mvc;
-using WebTerminal.Core;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

@@ -3,11 +3,8 @@ using System.Data.Entity;
 using System.Linq;
 using System.Web.Mvc;
 using Newtonsoft.Json;
-using Brabenia.Common.Const;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.LayerCommon.DataAcess;
-using Brabenia.TimeCard.PendingQueue;
 using Brabenia.TimeCard.Timerecording;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
@@ -21,21 +18,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
     /// <summary>
     /// Controller for the "bookings"
     /// </summary>
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
-    public class BookingsController : TcDbController
+    public partial class BookingsController : TcDbController
     {
-
-        /// <summary>
-        /// Application offline due to migration
-        /// </summary>
-        private const int idAppOffline = 11;
-
-        /// <summary>
-        /// The application json
-        /// </summary>
-        private const string application_json = "application/json";
-
         /// <summary>
         /// Returns the BeginAddHours of the first working profile of the person's last created
         /// default schedule for the date, or 0 when the person, schedule or profile is absent.

@@ -12,20 +12,11 @@ using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.GridModels;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
-    public class BookingsController : TcDbController
+    public partial class BookingsController : TcDbController
     {
-        /// <summary>
-        /// Result code 11 is what callers get when the person is not among those the current user
-        /// may edit.
-        /// </summary>
-        private const int idAppOffline = 11;
-        private const string application_json = "application/json";
         [HttpGet]
         [TcUserAuthorizationFilter(Function = Security.Function.Timerecording, Operations = Security.Operation.Read | Security.Operation.Write | Security.Operation.Modify)]
         public ActionResult SetProfileReco(int Id, DateTime date, bool noProfileReco)

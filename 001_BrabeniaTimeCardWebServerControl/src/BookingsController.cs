@@ -2,15 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
-using Brabenia.TimeCard.BonoCalculation;
 using Brabenia.TimeCard.Timerecording;
 using Microsoft.Kiota.Abstractions.Authentication;
 
-using Brabenia.TimeCard.WebServer.CalculationService;
-using Brabenia.TimeCard.WebServer.Data.Contexts;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Helpers;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 

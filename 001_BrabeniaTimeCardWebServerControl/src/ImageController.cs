@@ -1,6 +1,5 @@
 using Common.Logging;
 using Brabenia.TimeCard.Core;
-using Brabenia.TimeCard.Core.Common;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Security;
@@ -53,7 +52,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         {
             try
             {
-                System.IO.File.Delete(Webclient.App.Config.Get(Settings.BookingDoc) + "\\PersonnelPictures\\" + personId.ToString());
+                System.IO.File.Delete(Path.Combine(Webclient.App.Config.Get(Settings.BookingDoc), "PersonnelPictures", personId.ToString()));
 
                 using (var db = timecardDB)
                 {
@@ -76,7 +75,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         {
             try
             {
-                System.IO.File.Delete(Webclient.App.Config.Get(Settings.BookingDoc) + "\\Terminal\\BookingImage\\" + bookingId.ToString());
+                System.IO.File.Delete(Path.Combine(Webclient.App.Config.Get(Settings.BookingDoc), "Terminal", "BookingImage", bookingId.ToString()));
 
                 using (var db = timecardDB)
                 {
@@ -125,7 +124,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             var wc = Session["Webclient"] as Webclient;
             var readAll = wc.IsFunctionAllowed(Function.PersonnelTimeReport, Operation.ViewAll);
             var readSuperior = wc.IsFunctionAllowed(Function.PersonnelTimeReport, Operation.ViewSuperior);
-            var allowedPeople = Brabenia.TimeCard.WebServer.Data.Models.DbHelper.GetAllowedPersons(this.timecardDB, readAll, readSuperior, false);
+            var allowedPeople = Brabenia.TimeCard.WebServer.Data.Models.DbHelper.GetAllowedPersons(this.timecardDB, readSuperior, readAll, false);
 
 
 
@@ -135,7 +134,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 if (allowedPeople.Contains(booking))
                 {
 
-                    var path = Webclient.App.Config.Get(Settings.BookingDoc) + @"\Terminal\BookingImage\" + bookingId.ToString();
+                    var path = Path.Combine(Webclient.App.Config.Get(Settings.BookingDoc), "Terminal", "BookingImage", bookingId.ToString());
                     return File(new FileStream(path, FileMode.Open), "application/octet-stream");
                 }
                 else

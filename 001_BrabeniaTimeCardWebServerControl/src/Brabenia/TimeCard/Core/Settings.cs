@@ -15,5 +15,6 @@ namespace Brabenia.TimeCard.Core
         UseAlternativeDesign,
         LogDir,
         LogLevel,
+        BookingDoc,
     }
 }

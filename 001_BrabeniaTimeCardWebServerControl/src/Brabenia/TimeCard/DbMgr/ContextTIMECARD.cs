@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Brabenia.TimeCard.EntityFramework;
@@ -54,6 +55,15 @@ namespace Brabenia.TimeCard.DbMgr
             if (path.StartsWith("~"))
                 path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.TrimStart('~', '/'));
             return Path.GetFullPath(path);
+        }
+
+        /// <summary>
+        /// The persons whose data the user may see or change, with the right to all entries or to
+        /// those of the persons the user leads (see DbHelper.GetAllowedPersons).
+        /// </summary>
+        public List<int> GetAllowedPersons(bool all, bool group, bool post = true)
+        {
+            return WebServer.Data.Models.DbHelper.GetAllowedPersons(this, group, all, post);
         }
 
         /// <summary>

@@ -25,7 +25,8 @@ namespace Brabenia.TimeCard.EntityFramework
         /// The tables whose changes are recorded column by column in tblEVENTLOG.
         /// </summary>
         private static readonly HashSet<string> auditedTables = new HashSet<string> { "tblCALC_ACC_BALANCE", "ltblUSERPROFILE_FUNCTION", "tblUSER",
-            "tblCALCULATION", "tblCALCULATION_OUT", "ltblCALC_EXT_ABSENCE", "ltblCALC_EXT_PROJECT", "ltblCALC_EXT_CALCULATION", "tblFREEFIELD_CALCULATION", "tblSURCHARGE", "tblFREEFIELD_SURCHARGE" };
+            "tblCALCULATION", "tblCALCULATION_OUT", "ltblCALC_EXT_ABSENCE", "ltblCALC_EXT_PROJECT", "ltblCALC_EXT_CALCULATION", "tblFREEFIELD_CALCULATION", "tblSURCHARGE", "tblFREEFIELD_SURCHARGE",
+            "tblBOOKING", "tblBOOKING_EXT", "tblABSENCE_BOOKING", "tblABSAPP_BOOKING" };
 
         /// <summary>
         /// The seats of the valid licences of a kind (count: output).
@@ -241,12 +242,12 @@ namespace Brabenia.TimeCard.EntityFramework
         }
 
         /// <summary>
-        /// Brings the daily balances of the person up to date for the days from to to: the
-        /// balances there no longer hold and are removed, so that they are calculated anew.
+        /// Brings the daily balances of the person up to date for the days from to to: they are
+        /// calculated anew (see CalculateDailyBalance).
         /// </summary>
         public virtual void uspCalculateDailyBalance(int personId, DateTime from, DateTime to, bool onlyChanged)
         {
-            uspDeleteDailyBalance(personId, from, to, onlyChanged);
+            CalculateDailyBalance(personId, from, to);
         }
 
         /// <summary>
@@ -285,7 +286,8 @@ namespace Brabenia.TimeCard.EntityFramework
                 var added = entry.Entity;
                 foreach (string column in values.PropertyNames)
                 {
-                    if (column == "Id" || (entry.State == EntityState.Modified && !entry.Property(column).IsModified))
+                    // A new row's empty columns and a changed row's unchanged ones are not recorded.
+                    if (column == "Id" || (entry.State == EntityState.Modified && !entry.Property(column).IsModified) || (entry.State == EntityState.Added && values[column] == null))
                         continue;
                     change.Columns.Add(AuditedColumn(ObjectContext.GetObjectType(entry.Entity.GetType()), column));
                     // A new row's keys of rows it belongs to are known only once it is saved.

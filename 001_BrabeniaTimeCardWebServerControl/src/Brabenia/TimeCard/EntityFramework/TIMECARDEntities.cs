@@ -138,6 +138,12 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<tblPROJECT_BOOKING> tblPROJECT_BOOKING { get; set; }
         public virtual DbSet<lltblPROJECT_SUBSYSTEMS> lltblPROJECT_SUBSYSTEMS { get; set; }
         public virtual DbSet<lltblWORKOPERATION_SUBSYSTEMS> lltblWORKOPERATION_SUBSYSTEMS { get; set; }
+        public virtual DbSet<tblBOOKING_EXT> tblBOOKING_EXT { get; set; }
+        public virtual DbSet<tblBOOKING_EVAL> tblBOOKING_EVAL { get; set; }
+        public virtual DbSet<tblABSENCE_BOOKING> tblABSENCE_BOOKING { get; set; }
+        public virtual DbSet<tblABSAPP_BOOKING> tblABSAPP_BOOKING { get; set; }
+        public virtual DbSet<ltblCORRAPP_BOOKING> ltblCORRAPP_BOOKING { get; set; }
+        public virtual DbSet<tblLOG> tblLOG { get; set; }
 
         /// <summary>
         /// The signed-in user's row: none when no user is set.
@@ -232,6 +238,14 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblWORK_OPERATIONS>().HasMany(t => t.tblGROUP).WithMany().Map(m => m.ToTable("ltblWORKOPERATION_GROUP").MapLeftKey("refWorkOperation").MapRightKey("refGroup"));
             modelBuilder.Entity<tblPROJECT>().HasMany(t => t.tblFREEFIELD_PROJECT).WithRequired().HasForeignKey(t => t.refProject);
             modelBuilder.Entity<tblWORK_OPERATIONS>().HasMany(t => t.tblFREEFIELD_WORKOPERATION).WithRequired().HasForeignKey(t => t.refWorkOperation);
+            modelBuilder.Entity<tblBOOKING>().HasRequired(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblBOOKING>().HasMany(t => t.tblBOOKING_EXT).WithRequired().HasForeignKey(t => t.refBooking);
+            modelBuilder.Entity<tblBOOKING>().HasMany(t => t.tblABSENCE_BOOKING).WithRequired().HasForeignKey(t => t.refBooking);
+            modelBuilder.Entity<tblBOOKING>().HasMany(t => t.tblPROJECT_BOOKING).WithRequired().HasForeignKey(t => t.refBooking);
+            modelBuilder.Entity<tblBOOKING>().HasMany(t => t.tblBOOKING_EVAL).WithRequired().HasForeignKey(t => t.refBooking);
+            modelBuilder.Entity<tblABSENCE_BOOKING>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
+            modelBuilder.Entity<tblABSENCE_BOOKING>().HasMany(t => t.tblABSAPP_BOOKING).WithRequired().HasForeignKey(t => t.refAbsenceBooking);
+            modelBuilder.Entity<ltblCORRAPP_BOOKING>().HasRequired(t => t.tblCORRAPP).WithMany().HasForeignKey(t => t.refCorrApp);
         }
 
         /// <summary>

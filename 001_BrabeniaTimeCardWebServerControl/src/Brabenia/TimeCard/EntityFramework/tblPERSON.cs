@@ -23,6 +23,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public int refRegion { get; set; }
         public bool Deleted { get; set; }
         public bool Hidden { get; set; }
+        public byte[] Image { get; set; }
 
         public virtual tblREGION tblREGION { get; set; }
         public virtual ICollection<tblEMPLOYEE> tblEMPLOYEE { get; set; } = new HashSet<tblEMPLOYEE>();

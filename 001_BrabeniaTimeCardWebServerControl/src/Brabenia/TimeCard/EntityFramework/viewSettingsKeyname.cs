@@ -26,5 +26,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public string eAURequired { get; set; }
         public string KeyMonthlyAverage { get; set; }
         public string KeyPrjAutoend { get; set; }
+        public string KeyBalanceFuture { get; set; }
+        public string CalculationCurrentlyRunning { get; set; }
     }
 }

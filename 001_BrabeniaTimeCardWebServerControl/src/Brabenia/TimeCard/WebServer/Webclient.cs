@@ -293,6 +293,14 @@ namespace Brabenia.TimeCard.WebServer
             return ctx;
         }
 
+        /// <summary>
+        /// A context of the database that works for no user.
+        /// </summary>
+        public TIMECARDEntities CreateTIMECARDEntitiesPlain()
+        {
+            return new TIMECARDEntities(ConnectionString);
+        }
+
         internal ContextTIMECARD CreateNoUserCtx()
         {
             ContextTIMECARD ctx = new ContextTIMECARD(ConnectionString, false);

@@ -6,5 +6,10 @@ namespace Brabenia.TimeCard.WebServer.Models
     public enum ErrorCode
     {
         Success = 0,
+        InOrder = Success,
+        LastClosedDateNotFound = 12,
+        NonEditableBookingDate = 13,
+        NoEmployeeLicenseWorkflow = 14,
+        NotAllowedForChangeOwnBookings = 26,
     }
 }

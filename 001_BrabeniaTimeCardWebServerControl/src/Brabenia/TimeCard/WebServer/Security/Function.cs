@@ -180,5 +180,37 @@ namespace Brabenia.TimeCard.WebServer.Security
         CalcData = CalcTemplate,
         PROJEKTE = WorkOrder,
         WorkOperations = WorkOrder,
+
+        // Aliases of the bookings, balances and images pages: the time recording page (the menu's
+        // Bookings), time bookings (TIMECORRECTION), absence bookings (ABSENCE_RESERVATION),
+        // planning (ABSENCE_MAINTENANCE_PLAN), project bookings, the persons page and the balance
+        // recalculation the menu gates under WorkingProfile.
+        Timerecording = Bookings,
+        PersonnelTimeReport = Bookings,
+        PersonBreaks_CML_PauseRule = Bookings,
+        TimeBookings = TIMECORRECTION,
+        Booking = TIMECORRECTION,
+        PRS_Booking = TIMECORRECTION,
+        OtherBooking = TIMECORRECTION,
+        ActualBooking = TIMECORRECTION,
+        OwnBooking = TIMECORRECTION,
+        OwnBookingsAAandAG = TIMECORRECTION,
+        DeleteOwnBooking = TIMECORRECTION,
+        EmployeeBookingOfOthers = TIMECORRECTION,
+        Program_Editors_EmployeeBookings = TIMECORRECTION,
+        ApprovalOfBookings = TIMECORRECTION,
+        PersonBookings_CML_OwnBookings = TIMECORRECTION,
+        AbsenceBookings = ABSENCE_RESERVATION,
+        AbsenceBooking = ABSENCE_RESERVATION,
+        AbsenceBookTransfer = ABSENCE_RESERVATION,
+        Absences = ABSENCE_RESERVATION,
+        tblABSENCE = ABSENCE_RESERVATION,
+        Function_210_MultipleAbsencesManuallServer = ABSENCE_RESERVATION,
+        HolidayBans = ABSENCE_MAINTENANCE_PLAN,
+        ProjectBooking = PROJECT_BOOKINGS,
+        ProjectBookTransfer = PROJECT_BOOKINGS,
+        PRS_ProjectTimeStamp = PROJECT_BOOKINGS,
+        PersonRights = PersonManagement,
+        BalanceRecalculation = WorkingProfile,
     }
 }

@@ -11,7 +11,7 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
     /// <summary>
     /// Lookups and saving that the pages share.
     /// </summary>
-    public static class DbHelper
+    public static partial class DbHelper
     {
         /// <summary>
         /// The person the signed-in user works as: the represented person while acting as deputy,
@@ -146,11 +146,13 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
 
         /// <summary>
         /// The schedule of the task in force on the day for the time-recording profile: the one
-        /// that begins last on or before the day, the one created last among equals.
+        /// that begins last on or before the day and has not ended before it, the one created last
+        /// among equals.
         /// </summary>
         public static tblSCHEDULE GetLastCreatedSchedule(TIMECARDEntities db, int trecProfileId, DateTime date, byte scheduleTask)
         {
-            return db.tblSCHEDULE.Where(s => s.refTRecProfile == trecProfileId && s.eScheduleTask == scheduleTask && s.ValidFrom <= date)
+            DateTime day = date.Date;
+            return db.tblSCHEDULE.Where(s => s.refTRecProfile == trecProfileId && s.eScheduleTask == scheduleTask && s.ValidFrom <= date && (s.ValidTo == null || s.ValidTo >= day))
                 .OrderByDescending(s => s.ValidFrom).ThenByDescending(s => s.Created).ThenByDescending(s => s.Id).FirstOrDefault();
         }
 
