@@ -29,6 +29,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             string folder = Path.Combine(Path.GetTempPath(), "timecard-tests-" + Guid.NewGuid().ToString("N"));
             Copy(Path.Combine(project, "bin"), Path.Combine(folder, "bin"));
             Copy(Path.Combine(project, "Views"), Path.Combine(folder, "Views"));
+            Copy(Path.Combine(project, "Content"), Path.Combine(folder, "Content"));
             File.Copy(Path.Combine(project, "Global.asax"), Path.Combine(folder, "Global.asax"));
             File.Copy(typeof(RequestHost).Assembly.Location, Path.Combine(folder, "bin", Path.GetFileName(typeof(RequestHost).Assembly.Location)));
             DataFolder = Path.Combine(folder, "data");
@@ -67,6 +68,14 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         public void Execute(string sql, params object[] values)
         {
             host.Execute(Path.Combine(DataFolder, "TIMECARD.db"), sql, values);
+        }
+
+        /// <summary>
+        /// Reads the application's database directly: each row's values joined by "|".
+        /// </summary>
+        public string[] Rows(string sql, params object[] values)
+        {
+            return host.Query(Path.Combine(DataFolder, "TIMECARD.db"), sql, values);
         }
 
         /// <summary>
@@ -135,6 +144,25 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                     command.ExecuteNonQuery();
                 }
             }
+        }
+
+        public string[] Query(string databaseFile, string sql, object[] values)
+        {
+            var rows = new List<string>();
+            using (var connection = new System.Data.SQLite.SQLiteConnection(CommonDBMgr.SQLiteDatabase.ConnectionString(databaseFile)))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    for (int i = 0; i < values.Length; i++)
+                        command.Parameters.AddWithValue("@p" + i, values[i]);
+                    using (var reader = command.ExecuteReader())
+                        while (reader.Read())
+                            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
+                }
+            }
+            return rows.ToArray();
         }
 
         public void DeleteData(string folder)
@@ -218,6 +246,12 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             }
 
             public override void SendResponseFromMemory(byte[] data, int length) => Output.Write(data, 0, length);
+
+            public override void SendResponseFromFile(string filename, long offset, long length)
+            {
+                byte[] data = File.ReadAllBytes(filename);
+                Output.Write(data, (int)offset, length < 0 ? data.Length - (int)offset : (int)length);
+            }
 
             public override void EndOfRequest()
             {

@@ -67,8 +67,8 @@ namespace Brabenia.TimeCard.EntityFramework
 
         /// <summary>
         /// The working day and holiday a person has on a day: the day of the working profile in
-        /// force (its day begin, BeginAddHours) for the weekday, and the holiday of the holiday
-        /// profile in force, and the target time they leave (in seconds).
+        /// force (its day begin, BeginAddHours) for the weekday and its target time, the holiday of
+        /// the holiday profile in force, and the target time they leave (in seconds).
         /// </summary>
         public sealed class DayProfile
         {
@@ -76,6 +76,7 @@ namespace Brabenia.TimeCard.EntityFramework
             public tblWORKING_DAY WorkingDay;
             public tblHOLIDAY Holiday;
             public DateTime Begin;
+            public int WorkingDayTime;
             public int TargetTime;
         }
 
@@ -98,12 +99,34 @@ namespace Brabenia.TimeCard.EntityFramework
                 int weekDay = 1 << (int)day.DayOfWeek;
                 result.WorkingDay = result.WorkingProfile.tblWORKING_DAY.FirstOrDefault(t => (t.WeekDayMask & weekDay) != 0);
                 if (result.WorkingDay != null && !result.WorkingDay.IsDayOff)
-                    result.TargetTime = (int)result.WorkingDay.TargetTime.TotalSeconds;
+                    result.WorkingDayTime = (int)result.WorkingDay.TargetTime.TotalSeconds;
             }
+            result.TargetTime = result.WorkingDayTime;
             result.Holiday = holidayProfile?.tblHOLIDAY.FirstOrDefault(t => t.CalendarDate == day.Date && t.eType != (byte)Global.HolidayType.WorkingDay);
             if (result.Holiday != null)
-                result.TargetTime = result.TargetTime * (100 - result.Holiday.Percent) / 100;
+                result.TargetTime = result.WorkingDayTime * (100 - result.Holiday.Percent) / 100;
             return result;
+        }
+
+        /// <summary>
+        /// The time absences credit on a day: a whole day, half a day or a percentage of the working
+        /// day's target time, together at most the target time the holidays leave, and durations as
+        /// they are (in seconds).
+        /// </summary>
+        public static int AbsenceTime(IEnumerable<tblABSENCE_BOOKING> absences, DayProfile profile)
+        {
+            int share = 0, duration = 0;
+            foreach (var absence in absences)
+            {
+                switch ((BookingDuration)absence.eDurationState)
+                {
+                    case BookingDuration.WholeDay: share += profile.WorkingDayTime; break;
+                    case BookingDuration.HalfDay: share += profile.WorkingDayTime / 2; break;
+                    case BookingDuration.Percent: share += profile.WorkingDayTime * absence.Duration / 100; break;
+                    case BookingDuration.Minute: duration += absence.Duration; break;
+                }
+            }
+            return Math.Min(share, profile.TargetTime) + duration;
         }
 
         /// <summary>
@@ -156,19 +179,8 @@ namespace Brabenia.TimeCard.EntityFramework
             if (profile.WorkingDay != null && !dayBookings.Any(t => t.eType == (int)BookingType.NoAutomaticBreakAllUsers))
                 breakTime = Math.Min(presentTime, BreakTimeOf(profile.WorkingDay, day.Date, present, presentTime));
 
-            // Absences of the calendar day credit their share of the target time, or their duration,
-            // when they count as working time.
-            int absenceTime = 0;
-            foreach (var absence in bookings.Where(t => t.eType == (int)BookingType.Absence && t.BookingTime.Date == day.Date).SelectMany(t => t.tblABSENCE_BOOKING).Where(t => t.IsWorkingTime))
-            {
-                switch ((BookingDuration)absence.eDurationState)
-                {
-                    case BookingDuration.WholeDay: absenceTime += profile.TargetTime; break;
-                    case BookingDuration.HalfDay: absenceTime += profile.TargetTime / 2; break;
-                    case BookingDuration.Percent: absenceTime += profile.TargetTime * absence.Duration / 100; break;
-                    case BookingDuration.Minute: absenceTime += absence.Duration; break;
-                }
-            }
+            // The absences of the calendar day that count as working time.
+            int absenceTime = AbsenceTime(bookings.Where(t => t.eType == (int)BookingType.Absence && t.BookingTime.Date == day.Date).SelectMany(t => t.tblABSENCE_BOOKING).Where(t => t.IsWorkingTime), profile);
 
             int actualTime = presentTime - breakTime;
             return new tblDAILY_BALANCE
@@ -288,8 +300,9 @@ namespace Brabenia.TimeCard.EntityFramework
         /// <summary>
         /// The days from from to to, on the weekdays given ("Mon, Tue, …") and, unless freeDays, with
         /// a target time, on which an absence of percent hundredths of a percent of the target time
-        /// (or minutes, when given) does not fit beside the absences booked there already: one row a
-        /// day with the first absence booked there and the date and names.
+        /// (or minutes, when given) does not fit beside the absences booked there already (counted
+        /// as AbsenceTime counts them): one row a day with the first absence booked there and the
+        /// date and names.
         /// </summary>
         public virtual ObjectResult<checkAbsenceIsValid_Result> checkAbsenceIsValid(int personId, DateTime from, DateTime to, bool freeDays, string weekDays, int percent, int minutes)
         {
@@ -310,9 +323,7 @@ namespace Brabenia.TimeCard.EntityFramework
                     .Include(a => a.tblABSENCE).ToList();
                 if (booked.Count == 0)
                     continue;
-                int used = booked.Sum(a => a.eDurationState == (int)BookingDuration.WholeDay ? profile.TargetTime
-                    : a.eDurationState == (int)BookingDuration.HalfDay ? profile.TargetTime / 2
-                    : a.eDurationState == (int)BookingDuration.Percent ? profile.TargetTime * a.Duration / 100 : a.Duration);
+                int used = AbsenceTime(booked, profile);
                 int asked = minutes > 0 ? minutes * 60 : (int)((long)profile.TargetTime * percent / 10000);
                 if (used + asked > profile.TargetTime)
                     rows.Add(new checkAbsenceIsValid_Result { confAbsApp = booked[0].refAbsence, confAbsence = day.ToString("dd.MM.yyyy") + ": " + string.Join(", ", booked.Select(a => a.tblABSENCE.Name)) });
