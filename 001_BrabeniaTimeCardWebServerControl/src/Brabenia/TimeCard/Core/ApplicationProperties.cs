@@ -1,5 +1,9 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
+using Brabenia.TimeCard.DbMgr;
+using Brabenia.TimeCard.EntityFramework;
 
 namespace Brabenia.TimeCard.Core
 {
@@ -12,15 +16,30 @@ namespace Brabenia.TimeCard.Core
         private static readonly ConcurrentDictionary<Settings, string> added = new ConcurrentDictionary<Settings, string>();
 
         /// <summary>
-        /// The setting's value, or null when it is not set. A value beginning with "~" is a path
-        /// in the program's folder and comes as a full path.
+        /// The settings of the installation the database keeps (tblSETTINGS, by the setting's name):
+        /// the folder of the person and booking pictures.
+        /// </summary>
+        private static readonly HashSet<Settings> storedSettings = new HashSet<Settings> { Settings.BookingDoc };
+
+        /// <summary>
+        /// The setting's value, or null when it is not set: a value set with Add, else the
+        /// configuration file's (a value beginning with "~" is a path in the program's folder and
+        /// comes as a full path), else for a setting the database keeps, the database's.
         /// </summary>
         public string Get(Settings setting)
         {
             if (added.TryGetValue(setting, out string value))
                 return value;
             value = ConfigurationManager.AppSettings[setting.ToString()];
-            return value != null && value.StartsWith("~") ? DbMgr.ContextTIMECARD.MapPath(value) : value;
+            if (value != null || !storedSettings.Contains(setting))
+                return value != null && value.StartsWith("~") ? DbMgr.ContextTIMECARD.MapPath(value) : value;
+            string connection = ContextTIMECARD.CreateConnection(ConfigurationManager.AppSettings[Settings.TcServerAddress.ToString()], null, null, null,
+                ConfigurationManager.AppSettings[Settings.TcInitialDb.ToString()]);
+            using (var ctx = new TIMECARDEntities(connection))
+            {
+                string key = setting.ToString();
+                return ctx.tblSETTINGS.Where(t => t.Key == key).Select(t => t.StringValue).FirstOrDefault();
+            }
         }
 
         /// <summary>

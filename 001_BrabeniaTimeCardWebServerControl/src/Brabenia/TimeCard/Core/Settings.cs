@@ -22,5 +22,6 @@ namespace Brabenia.TimeCard.Core
         SqlServer,
         DataBaseName,
         DataBaseInstance,
+        BookingDoc,
     }
 }

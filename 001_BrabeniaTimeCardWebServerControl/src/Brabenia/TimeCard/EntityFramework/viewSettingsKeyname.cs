@@ -50,5 +50,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyExchangeSyncSubjectExternal { get; set; }
         public string KeyExchangeSyncBodyExternal { get; set; }
         public string KeyExchangeSyncSignatureExternal { get; set; }
+        public string KeyBalanceFuture { get; set; }
+        public string CalculationCurrentlyRunning { get; set; }
     }
 }
