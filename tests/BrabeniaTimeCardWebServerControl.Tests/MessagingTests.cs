@@ -249,7 +249,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         {
             app.Execute("INSERT INTO tblABSAPP (Id, refPerson, \"Begin\", \"End\", Finished) VALUES (1, 3, @p0, @p0, 0), (2, 3, @p0, @p0, 1)", today);
             app.Execute("INSERT INTO tblCORRAPP (Id, refPerson, BalanceDate, Queue) VALUES (7, 3, @p0, 1)", today);
-            app.Execute("INSERT INTO tblBOOKING (Id, refPerson, BookingTime) VALUES (5, 3, @p0)", today.AddHours(8));
+            app.Execute("INSERT INTO tblBOOKING (Id, refPerson, BookingTime, eType) VALUES (5, 3, @p0, 1)", today.AddHours(8));
             Assert.Equal("/AbsenceApplication/Approve?id=1", admin.Get("/MessageLinkRouter?id=1&category=1").Location);
             Assert.Equal("/AbsenceApplication/Display?id=2", admin.Get("/MessageLinkRouter?id=2&category=5").Location);
             Assert.Equal("/AbsenceApplication/CalendarFile?id=2", admin.Get("/MessageLinkRouter?id=2&category=6").Location);
@@ -262,7 +262,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         [Fact]
         public void LinksToVanishedOrUnknownTargetsGiveTheirMessage()
         {
-            app.Execute("INSERT INTO tblBOOKING (Id, refPerson, BookingTime) VALUES (5, 3, @p0), (6, 3, @p1)", today.AddHours(8), today.AddHours(16));
+            app.Execute("INSERT INTO tblBOOKING (Id, refPerson, BookingTime, eType) VALUES (5, 3, @p0, 1), (6, 3, @p1, 2)", today.AddHours(8), today.AddHours(16));
             Assert.Contains(Link.AbsAppNotFound, admin.Get("/MessageLinkRouter?id=1&category=1").Text);
             Assert.Contains(Link.CorrAppNotFound, admin.Get("/MessageLinkRouter?id=7&category=8").Text);
             Assert.Contains(Link.InconsistentAlreadyCorrected, admin.Get("/MessageLinkRouter?id=5&category=7").Text);
@@ -279,11 +279,16 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Get("/PersonMessage/SetRead?Id=1");
             Get("/ApplicationMessage/SetDone?Id=1");
             Post("/Breaktime/Update", "Id", "-1", "Name", "Mittag", "Type", "1", "FirstTime", "06:00", "Duration", "30", "IsActive", "true");
+            string day = today.ToString("yyyy-MM-dd");
+            int max = (int)Post("/Persons/Change", "Id", "-1", "Firstname", "Max", "Lastname", "Gleit", "Region", "1", "IsEmployee", "true", "DateOfEntry", day, "RecordingBegin", day,
+                "TimeRecording.WorkingProfileId", "1", "TimeRecording.HolidayProfileId", "1", "IsTimecardUser", "false")["Id"];
+            app.Execute("UPDATE tblEMPLOYEE SET UseEmployeeLicense = 1 WHERE refPerson = @p0", max);
+            Post("/Bookings/AddBooking", "PersonId", max.ToString(), "Type", "1", "BookingDate", day, "BookingTime", today.AddHours(8).ToString("s"));
             var sent = app.HubMessages().Skip(before).ToList();
             Assert.Contains("broadcastMessage: TimeCardHub PersonalMessageHub#2", sent);
             Assert.Contains("broadcastMessage: TimeCardHub AlarmHub", sent);
             Assert.Contains("broadcastMessage: TimeCardHub BreaktimeChangedHub", sent);
-            Assert.DoesNotContain(sent, t => t.Contains("BookingsChangedHub"));
+            Assert.Contains("broadcastMessage: TimeCardHub BookingsChangedHub#" + max, sent);
         }
     }
 }

@@ -162,6 +162,11 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<ltblWAGEEXPORT_ABSENCE> ltblWAGEEXPORT_ABSENCE { get; set; }
         public virtual DbSet<ltblWAGEEXPORT_CALCULATION> ltblWAGEEXPORT_CALCULATION { get; set; }
         public virtual DbSet<ltblWAGEEXPORT_PERSON_GROUP> ltblWAGEEXPORT_PERSON_GROUP { get; set; }
+        public virtual DbSet<tblBOOKING_EXT> tblBOOKING_EXT { get; set; }
+        public virtual DbSet<tblBOOKING_EVAL> tblBOOKING_EVAL { get; set; }
+        public virtual DbSet<tblABSENCE_BOOKING> tblABSENCE_BOOKING { get; set; }
+        public virtual DbSet<tblABSAPP_BOOKING> tblABSAPP_BOOKING { get; set; }
+        public virtual DbSet<ltblCORRAPP_BOOKING> ltblCORRAPP_BOOKING { get; set; }
         public virtual DbSet<tblMAIL> tblMAIL { get; set; }
         public virtual DbSet<ltblMAIL_RECEIVER> ltblMAIL_RECEIVER { get; set; }
         public virtual DbSet<ltblMAIL_HISTORY> ltblMAIL_HISTORY { get; set; }
@@ -279,6 +284,14 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblWAGEEXPORTPARAMETER>().HasMany(t => t.ltblWAGEEXPORT_ABSENCE).WithRequired().HasForeignKey(t => t.refWageExportParameter);
             modelBuilder.Entity<tblWAGEEXPORTPARAMETER>().HasMany(t => t.ltblWAGEEXPORT_CALCULATION).WithRequired().HasForeignKey(t => t.refWageExportParameter);
             modelBuilder.Entity<tblPERSON>().HasMany(t => t.ltblPERSON_MESSAGEPROFILE).WithOptional().HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblBOOKING>().HasRequired(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblBOOKING>().HasMany(t => t.tblBOOKING_EXT).WithRequired().HasForeignKey(t => t.refBooking);
+            modelBuilder.Entity<tblBOOKING>().HasMany(t => t.tblABSENCE_BOOKING).WithRequired().HasForeignKey(t => t.refBooking);
+            modelBuilder.Entity<tblBOOKING>().HasMany(t => t.tblPROJECT_BOOKING).WithRequired().HasForeignKey(t => t.refBooking);
+            modelBuilder.Entity<tblBOOKING>().HasMany(t => t.tblBOOKING_EVAL).WithRequired().HasForeignKey(t => t.refBooking);
+            modelBuilder.Entity<tblABSENCE_BOOKING>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
+            modelBuilder.Entity<tblABSENCE_BOOKING>().HasMany(t => t.tblABSAPP_BOOKING).WithRequired().HasForeignKey(t => t.refAbsenceBooking);
+            modelBuilder.Entity<ltblCORRAPP_BOOKING>().HasRequired(t => t.tblCORRAPP).WithMany().HasForeignKey(t => t.refCorrApp);
             modelBuilder.Entity<tblMAIL>().HasMany(t => t.ltblMAIL_RECEIVER).WithRequired(t => t.tblMAIL).HasForeignKey(t => t.refMail);
             modelBuilder.Entity<tblMAIL>().HasMany(t => t.ltblMAIL_ATTACHMENT).WithRequired().HasForeignKey(t => t.refMail);
             modelBuilder.Entity<ltblMAIL_RECEIVER>().HasMany(t => t.ltblMAIL_HISTORY).WithRequired(t => t.ltblMAIL_RECEIVER).HasForeignKey(t => t.refMailReceiver);

@@ -3,8 +3,8 @@ using System;
 namespace Brabenia.TimeCard.EntityFramework
 {
     /// <summary>
-    /// The bookings of the days that are inconsistent: days of a person with an odd number of bookings
-    /// (an SQLite view; refTypeObject: the booking).
+    /// The bookings of the days that are inconsistent: days of a person with an odd number of come and
+    /// go bookings (an SQLite view; refTypeObject: the booking).
     /// </summary>
     public partial class viewDAILY_INCONSISTENT
     {

@@ -50,6 +50,8 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyExchangeSyncSubjectExternal { get; set; }
         public string KeyExchangeSyncBodyExternal { get; set; }
         public string KeyExchangeSyncSignatureExternal { get; set; }
+        public string KeyBalanceFuture { get; set; }
+        public string CalculationCurrentlyRunning { get; set; }
         public string KeySmtpServer { get; set; }
         public string KeySmtpPort { get; set; }
         public string KeySmtpEnabled { get; set; }

@@ -90,7 +90,6 @@ namespace Brabenia.TimeCard.WebServer.Security
         DFWSearch = AllEntries,
         READ_ALL = AllEntries,
         READ_ORG = READ,
-        All = AllEntries,
         // Pairs of rights the pages hand to GetAllowedPersons: the right over the persons the
         // user leads (held with reading) and the right over everyone (the right to all entries).
         OTHER_PERSON = READ,
@@ -101,6 +100,31 @@ namespace Brabenia.TimeCard.WebServer.Security
         FUNCTION02 = READ,
         FUNCTION05 = AllEntries,
 
+        // Further names of the bookings pages: reading, approving, recalculating, and the scope
+        // of the persons an action may concern (those the user leads: the right to read; all).
+        AccessRead = READ,
+        Order1 = READ,
+        Order2 = Recalc,
+        Release = Confirmation,
+        READ_GROUP = READ,
+        ViewGroup = READ,
+        ViewSuperior = READ,
+        Order3 = READ,
+        AddOtherPerson = READ,
+        Update_allocated = READ,
+        InsertForEmployees = READ,
+        MonadminView = READ,
+        UsersReadAll = READ,
+        All = AllEntries,
+        Order4 = AllEntries,
+        Update_all = AllEntries,
+        InsertForAll = AllEntries,
+        WriteForeign = AllEntries,
+        EditReview = AllEntries,
+        MonadminChange = AllEntries,
+        AdminsReadAll = AllEntries,
+
+        ReadWrite = READ | UPDATE,
         Add_Edit = CREATE | UPDATE,
         Edit_Add_Delete = UPDATE | CREATE | DELETE,
         Edit_Add_Delete_Execute = Edit_Add_Delete | Execute,
