@@ -173,7 +173,10 @@ CREATE TABLE tblAC_PERSON (
 
 CREATE TABLE ltblAC_PROFILE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE
+    refGroup INTEGER REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    refACProfileName INTEGER NOT NULL REFERENCES tblAC_PROFILENAME (Id) ON DELETE CASCADE,
+    refAcAccessGroup INTEGER NOT NULL REFERENCES tblAC_ACCESSGROUP (Id) ON DELETE CASCADE,
+    refAcPermissionGroup INTEGER NOT NULL REFERENCES tblAC_PERMISSIONGROUP (Id) ON DELETE CASCADE
 );
 
 CREATE TABLE tblWORKING_PROFILE (
@@ -1099,7 +1102,13 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'ExchangeSyncBodyExternal' AS KeyExchangeSyncBodyExternal,
     'ExchangeSyncSignatureExternal' AS KeyExchangeSyncSignatureExternal,
     'BalanceFuture' AS KeyBalanceFuture,
-    'CalculationCurrentlyRunning' AS CalculationCurrentlyRunning;
+    'CalculationCurrentlyRunning' AS CalculationCurrentlyRunning,
+    -- Issue 15: the access control's settings.
+    'ZukoUpdateTime' AS ZukoUpdateTime,
+    'ZukoAlarmLockedKey' AS ZukoAlarmLockedKey,
+    'ZukoAlarmInvalidAccess' AS ZukoAlarmInvalidAccess,
+    'ZukoAlarmNotTransmitted' AS ZukoAlarmNotTransmitted,
+    'ZukoAlarmMessageProfile' AS ZukoAlarmMessageProfile;
 
 -- The licences of the installation: those the licence server confirmed, with the end of their
 -- latest token.
@@ -1161,7 +1170,7 @@ INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (2, '', 'Admini
 
 INSERT INTO tblUSERPROFILE (Id, Name, Description) VALUES (1, 'Administrator', 'Alle Rechte');
 -- One function per member of Security.Function (1000 to its last number).
-WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1320)
+WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1440)
 INSERT INTO tblFUNCTION (No) SELECT No FROM functions;
 INSERT INTO ltblUSERPROFILE_FUNCTION (refUserProfile, refFunction, CanSelect, CanInsert, CanUpdate, CanDelete)
     SELECT 1, No, 1, 1, 1, 1 FROM tblFUNCTION;
@@ -1201,3 +1210,230 @@ INSERT INTO tblABSENCE (Id, Name, eType, IsWorkingTime, AllowedAbsBooking) VALUE
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (1, 'Gleitzeitkonto', 1, 1, 3, 2);
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (2, 'Urlaubskonto', 2, 2, 6, 1);
 INSERT INTO ltblCALC_EXT_ABSENCE (refCalculation, refAbsence, refCode, eOutputFormat) VALUES (2, 1, 'U', 2);
+
+-- Issue 15: devices, terminal updates, offline bookings and the access control.
+-- Devices are not driven from here: the pages queue commands for them (tblDEVICE_COMMAND), which
+-- they fetch; times of day are text (hh:mm:ss).
+CREATE TABLE tblDEVICE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    Description TEXT,
+    eType INTEGER NOT NULL,
+    eInterface INTEGER NOT NULL DEFAULT 1,
+    Language TEXT,
+    Active BIT NOT NULL DEFAULT 1,
+    Deleted BIT NOT NULL DEFAULT 0,
+    MaxInterruptionTimeInSec INTEGER NOT NULL DEFAULT 0,
+    PoolingTimeInSec INTEGER NOT NULL DEFAULT 0,
+    Version TEXT,
+    LastOnlineTimeStamp DATETIME
+);
+
+CREATE TABLE tblDEVICE_TSERVER (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refDevice INTEGER NOT NULL REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    SerialNumber TEXT,
+    Ip TEXT,
+    Initialized BIT NOT NULL DEFAULT 0,
+    PIN TEXT,
+    Restart TEXT,
+    IsLogLevelDetailed BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblDEVICE_TCBONO (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refDevice INTEGER NOT NULL REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    Ip TEXT,
+    Port INTEGER NOT NULL DEFAULT 0,
+    eCommuType INTEGER NOT NULL DEFAULT 2
+);
+
+CREATE TABLE tblDEVICE_DISPLAYLINE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refDevice INTEGER NOT NULL REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    LineNo INTEGER NOT NULL,
+    TextLeft TEXT,
+    TextRight TEXT
+);
+
+CREATE TABLE tblDEVICE_AC_SETTINGS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refDevice INTEGER NOT NULL REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    DoorSensorOpenTime INTEGER NOT NULL DEFAULT 0,
+    Relais1 INTEGER NOT NULL DEFAULT 0,
+    Relais2 INTEGER NOT NULL DEFAULT 0,
+    VCCGND BIT NOT NULL DEFAULT 0,
+    Relais2BlockingTime BIT NOT NULL DEFAULT 0,
+    Relais2OpenCase BIT NOT NULL DEFAULT 0,
+    Relais2OpenDoor BIT NOT NULL DEFAULT 0,
+    AlarmOpenCase BIT NOT NULL DEFAULT 0,
+    AlarmOpenDoor BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblDEVICE_LICENSING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refDevice INTEGER NOT NULL REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    Licensed BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblDEVICE_COMMAND (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refDevice INTEGER NOT NULL REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    ExecuteTime DATETIME NOT NULL,
+    Validation TEXT,
+    Command INTEGER NOT NULL,
+    Param_1 INTEGER,
+    Param_2 INTEGER,
+    Arguments BLOB
+);
+
+CREATE TABLE tblSUBDEVICE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refDevice INTEGER REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    refHostDevice INTEGER REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    Name TEXT,
+    Address TEXT
+);
+
+CREATE TABLE ltblDEVICE_PROJECT (
+    refDevice INTEGER NOT NULL REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    refProject INTEGER NOT NULL REFERENCES tblPROJECT (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refDevice, refProject)
+);
+
+-- The departments and groups whose persons may book at a device (none: everyone).
+CREATE TABLE ltblDEVICE_GROUP (
+    refDevice INTEGER NOT NULL REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    refGroup INTEGER NOT NULL REFERENCES tblGROUP (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refDevice, refGroup)
+);
+
+CREATE TABLE tblSCHEDULEDUPDATES (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IPAddress TEXT,
+    refDevice INTEGER REFERENCES tblDEVICE (Id) ON DELETE CASCADE,
+    eState INTEGER NOT NULL DEFAULT 0,
+    StartedAt DATETIME NOT NULL,
+    CloudUpdate BIT NOT NULL DEFAULT 0
+);
+
+CREATE VIEW eDeviceType AS SELECT 1 AS Id, 1 AS Terminal3, 8 AS T3Light;
+
+CREATE TABLE tblSHADOW_BOOKING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    PersonId INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL,
+    TerminalName TEXT,
+    AccessKey TEXT,
+    BookingTime DATETIME NOT NULL,
+    eType INTEGER NOT NULL,
+    Line TEXT,
+    ImportTime DATETIME NOT NULL,
+    AutomatedImport BIT NOT NULL DEFAULT 0
+);
+
+CREATE VIEW viewSHADOW_BOOKING_VIEW AS
+    SELECT s.Id, s.PersonId, CASE WHEN p.Id IS NULL THEN NULL ELSE p.Surname || ', ' || p.Firstname END AS PersonName,
+        p.PersonalNo, s.TerminalName, s.AccessKey, s.BookingTime, s.eType, s.ImportTime
+    FROM tblSHADOW_BOOKING s LEFT JOIN tblPERSON p ON p.Id = s.PersonId;
+
+CREATE TABLE ltblACCESS_PIN (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refAccessKey INTEGER NOT NULL REFERENCES tblACCESS_KEY (Id) ON DELETE CASCADE,
+    Key TEXT,
+    KeyEncrypted TEXT,
+    Created DATETIME NOT NULL,
+    Challenge TEXT,
+    ChallengeTime DATETIME,
+    FailedPins INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblAC_ACCESS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT NOT NULL,
+    Description TEXT,
+    refDevice INTEGER REFERENCES tblDEVICE (Id) ON DELETE SET NULL,
+    OpenSignalInSec INTEGER NOT NULL DEFAULT 0,
+    OfficeMode BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblAC_ACCESSGROUP (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    Description TEXT,
+    AccessType TEXT,
+    Generated BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblAC_PERMISSION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT NOT NULL,
+    Description TEXT,
+    Allowed BIT NOT NULL DEFAULT 1,
+    "Begin" DATETIME NOT NULL,
+    "End" DATETIME,
+    Iteration INTEGER NOT NULL DEFAULT 1,
+    WeekDayMask INTEGER NOT NULL DEFAULT 0,
+    "From" TEXT,
+    "To" TEXT,
+    refHolidayProfile INTEGER REFERENCES tblHOLIDAY_PROFILE (Id) ON DELETE SET NULL,
+    eTimeIntervalType INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblAC_PERMISSIONGROUP (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    Description TEXT,
+    Generated BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tblAC_PROFILENAME (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name TEXT,
+    Description TEXT
+);
+
+CREATE TABLE ltblAC_ACCESS_PERMISSION (
+    refAcAccess INTEGER NOT NULL REFERENCES tblAC_ACCESS (Id) ON DELETE CASCADE,
+    refAcPermission INTEGER NOT NULL REFERENCES tblAC_PERMISSION (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refAcAccess, refAcPermission)
+);
+
+CREATE TABLE ltblAC_ACCESSGROUP_ACCESS (
+    refAcAccessGroup INTEGER NOT NULL REFERENCES tblAC_ACCESSGROUP (Id) ON DELETE CASCADE,
+    refAcAccess INTEGER NOT NULL REFERENCES tblAC_ACCESS (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refAcAccessGroup, refAcAccess)
+);
+
+CREATE TABLE ltblAC_PERMISSIONGROUP_PERMISSION (
+    refAcPermissionGroup INTEGER NOT NULL REFERENCES tblAC_PERMISSIONGROUP (Id) ON DELETE CASCADE,
+    refAcPermission INTEGER NOT NULL REFERENCES tblAC_PERMISSION (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refAcPermissionGroup, refAcPermission)
+);
+
+CREATE TABLE tblAC_BOOKING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    BookingTime DATETIME NOT NULL,
+    refAcAccess INTEGER REFERENCES tblAC_ACCESS (Id) ON DELETE SET NULL,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL,
+    AccessKey TEXT,
+    eReason INTEGER NOT NULL
+);
+
+CREATE TABLE tblAC_ALARM (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refAcAccess INTEGER REFERENCES tblAC_ACCESS (Id) ON DELETE SET NULL,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL,
+    AccessKey TEXT,
+    AlarmTime DATETIME NOT NULL,
+    eReason INTEGER NOT NULL,
+    eChannel INTEGER NOT NULL DEFAULT 0
+);
+
+-- The access control updates its terminals daily at 00:00 and raises no alarm until told; the
+-- firmware of Terminal 3 updates lies in the data folder.
+INSERT INTO tblSETTINGS (Key, TimestampValue) VALUES ('ZukoUpdateTime', '2000-01-01 00:00:00');
+INSERT INTO tblSETTINGS (Key, BooleanValue) VALUES ('ZukoAlarmLockedKey', 0);
+INSERT INTO tblSETTINGS (Key, IntValue) VALUES ('ZukoAlarmInvalidAccess', 0);
+INSERT INTO tblSETTINGS (Key, BooleanValue) VALUES ('ZukoAlarmNotTransmitted', 0);
+INSERT INTO tblSETTINGS (Key, IntValue) VALUES ('ZukoAlarmMessageProfile', -1);
+INSERT INTO tblSETTINGS (Key, StringValue) VALUES ('Terminal3_Update_Path', @DataFolder || '/TerminalUpdate');

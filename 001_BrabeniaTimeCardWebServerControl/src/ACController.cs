@@ -22,7 +22,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
     /// </summary>
     [BrabeniaAuthorize]
     [SuppressMessage("StyleCop.CSharp.SpacingRules", "SA1027:Use tabs correctly", Justification = "Reviewed.")]
-    public partial class ACController : Controllers.TcDbController
+    public partial class ACController : TcDbController
     {
         // display page with devices as inputs for access control
         /// <summary>
@@ -1154,7 +1154,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         {
             // Only open times are listed here. Alarm times come from GetBlockingTimes, which reads
             // the same table.
-            var rs = timecardDB.tblAC_PERMISSION.AsNoTracking().Where(p => p.eTimeIntervalType == (int)AccessDataType.OpenTime).Select(t => new ACPermissionView
+            var rs = timecardDB.tblAC_PERMISSION.AsNoTracking().Where(p => p.eTimeIntervalType == (int)AccessDataType.OpenTime).AsEnumerable().Select(t => new ACPermissionView
             {
                 Id = t.Id,
                 Name = t.Name,
@@ -1238,7 +1238,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         [HttpGet]
         public ActionResult GetBlockingTimes(DataSourceLoadOptions loadOptions)
         {
-            var result = timecardDB.tblAC_PERMISSION.AsNoTracking().Where(p => p.eTimeIntervalType == (int)AccessDataType.AlarmTime).Select(t => new ACPermissionView
+            var result = timecardDB.tblAC_PERMISSION.AsNoTracking().Where(p => p.eTimeIntervalType == (int)AccessDataType.AlarmTime).AsEnumerable().Select(t => new ACPermissionView
             {
                 Id = t.Id,
                 Name = t.Name,

@@ -12,12 +12,10 @@ using Newtonsoft.Json;
 
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Data.Models.DataSources;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Controllers;
-using Brabenia.TimeCard.WebServer.Helpers;
 
 namespace Brabenia.TimeCard.WebServer.Controllers {
 
@@ -258,7 +256,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers {
             error.Text = "Türe wird geöffnet.";
             // MULTIRELAY and EMBEDDED_3_7 switch relay 1 for Relais1 seconds; Arguments holds that
             // duration in milliseconds, for example 3 seconds gives 3000.
-            if (device.eType == (int)Brabenia.TimeCard.Type.eDeviceType.MULTIRELAY || device.eType == (int)Brabenia.TimeCard.Type.eDeviceType.EMBEDDED_3_7) {
+            if (device.eType == (int)Brabenia.TimeCard.Types.eDeviceType.MULTIRELAY || device.eType == (int)Brabenia.TimeCard.Types.eDeviceType.EMBEDDED_3_7) {
                 commandOpenDoor = 2; //Schaltausgang
                 tblDEVICE_AC_SETTINGS acs = device.tblDEVICE_AC_SETTINGS.FirstOrDefault();
                 if (acs != null) {
@@ -266,7 +264,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers {
                     relaiseNo = 1;
                     arguments = BitConverter.GetBytes(1000 * Param_2.Value);
                 }
-            } else if (device.eType == (int)Brabenia.TimeCard.Type.eDeviceType.IO_UNIT) {
+            } else if (device.eType == (int)Brabenia.TimeCard.Types.eDeviceType.IO_UNIT) {
                 // An IO unit is driven through its host device; the subdevice Address is parsed as
                 // hex into the output number, and stays 0 if parsing fails.
                 tblSUBDEVICE subDevice = timecardDB.tblSUBDEVICE.Where(t => t.refDevice == deviceId).FirstOrDefault();
@@ -278,7 +276,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers {
                     Param_2 = 60; //Dauer in Sekunden
                 }
                 error.Text = "Türe wird in einigen Sekunden geöffnet.";
-            } else if (device.eType == (int)Brabenia.TimeCard.Type.eDeviceType.EMBEDDED_3_2) {
+            } else if (device.eType == (int)Brabenia.TimeCard.Types.eDeviceType.EMBEDDED_3_2) {
                 commandOpenDoor = 1; //Tür öffnen
                 tblDEVICE_AC_SETTINGS acs = device.tblDEVICE_AC_SETTINGS.FirstOrDefault();
                 if (acs != null) {

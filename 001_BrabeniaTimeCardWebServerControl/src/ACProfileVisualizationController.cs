@@ -5,8 +5,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Globals;
-using Brabenia.TimeCard.WebServer.Helpers;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using System.Data.Entity;

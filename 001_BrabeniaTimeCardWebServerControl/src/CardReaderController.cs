@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Models.Models;
+using Brabenia.TimeCard.WebServer.Models;
 using System;
 using System.Linq;
 using System.Web.Mvc;

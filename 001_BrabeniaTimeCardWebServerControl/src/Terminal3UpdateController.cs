@@ -6,7 +6,6 @@ using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.WebServer.Models.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
 using System.Collections.Generic;

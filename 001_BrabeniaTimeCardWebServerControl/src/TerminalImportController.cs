@@ -5,12 +5,10 @@ using System.Web;
 using System.Web.Mvc;
 using Newtonsoft.Json;
 using DevExtreme.AspNet.Data;
-using Brabenia.TimeCard.Core.Net;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.Helpers;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.WebServer.Utils;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Security;
 using DevExtreme.AspNet.Mvc;
@@ -104,7 +102,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             {
                 resultSet.AddRange(
                     timecardDB.tblPERSON.Where(p => (!p.Deleted && p.tblEMPLOYEE.FirstOrDefault() != null && p.tblEMPLOYEE.FirstOrDefault().UseEmployeeLicense)
-                    ).Select(p => new PersonView
+                    ).AsEnumerable().Select(p => new PersonView
                     {
                         Firstname = p.Firstname,
                         Lastname = p.Surname,

@@ -31,7 +31,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.ZuKo
         public ActionResult GetACBookings(DataSourceLoadOptions loadOptions, DateTime date)
         {
             var bookings = new List<ACBookingView>();
-            using (var dbEnum = timecardDB.tblAC_BOOKING
+            using (var dbEnum = timecardDB.tblAC_BOOKING.AsEnumerable()
                 .Where(t => t.BookingTime >= date.Date && t.BookingTime < date.Date.AddDays(1))
                 .OrderBy(t => t.BookingTime).GetEnumerator())
             {

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.LoggingUtils;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
@@ -49,7 +48,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.ZuKo
         [TcUserAuthorizationFilter(Function = Function.FUNC_AC_Person, Operations = Operation.READ)]
         public ActionResult GetACPersonAccess(DataSourceLoadOptions loadOptions)
         {
-            Brabenia.TimeCard.WebServer.Models.Webclient user = HttpContext.Session["Webclient"] as Webclient;
+            Brabenia.TimeCard.WebServer.Webclient user = HttpContext.Session["Webclient"] as Webclient;
 
             // REQ grants every person and OWN only the user's own data; both flags are passed on
             // to pick the visible persons.

@@ -17,9 +17,9 @@ namespace Brabenia.TimeCard.Core
 
         /// <summary>
         /// The settings of the installation the database keeps (tblSETTINGS, by the setting's name):
-        /// the folder of the person and booking pictures.
+        /// the folder of the person and booking pictures, the folder of the Terminal 3 firmware.
         /// </summary>
-        private static readonly HashSet<Settings> storedSettings = new HashSet<Settings> { Settings.BookingDoc };
+        private static readonly HashSet<Settings> storedSettings = new HashSet<Settings> { Settings.BookingDoc, Settings.Terminal3_Update_Path };
 
         /// <summary>
         /// The setting's value, or null when it is not set: a value set with Add, else the

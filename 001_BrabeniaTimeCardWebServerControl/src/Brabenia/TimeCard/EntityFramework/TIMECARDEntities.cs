@@ -165,6 +165,28 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<tblABSAPP_BOOKING> tblABSAPP_BOOKING { get; set; }
         public virtual DbSet<ltblCORRAPP_BOOKING> ltblCORRAPP_BOOKING { get; set; }
 
+        // Issue 15: devices, terminal updates, offline bookings and the access control.
+        public virtual DbSet<tblDEVICE> tblDEVICE { get; set; }
+        public virtual DbSet<tblDEVICE_TSERVER> tblDEVICE_TSERVER { get; set; }
+        public virtual DbSet<tblDEVICE_TCBONO> tblDEVICE_TCBONO { get; set; }
+        public virtual DbSet<tblDEVICE_DISPLAYLINE> tblDEVICE_DISPLAYLINE { get; set; }
+        public virtual DbSet<tblDEVICE_AC_SETTINGS> tblDEVICE_AC_SETTINGS { get; set; }
+        public virtual DbSet<tblDEVICE_LICENSING> tblDEVICE_LICENSING { get; set; }
+        public virtual DbSet<tblDEVICE_COMMAND> tblDEVICE_COMMAND { get; set; }
+        public virtual DbSet<tblSUBDEVICE> tblSUBDEVICE { get; set; }
+        public virtual DbSet<tblSCHEDULEDUPDATES> tblSCHEDULEDUPDATES { get; set; }
+        public virtual DbSet<eDeviceType> eDeviceType { get; set; }
+        public virtual DbSet<tblSHADOW_BOOKING> tblSHADOW_BOOKING { get; set; }
+        public virtual DbSet<viewSHADOW_BOOKING_VIEW> viewSHADOW_BOOKING_VIEW { get; set; }
+        public virtual DbSet<ltblACCESS_PIN> ltblACCESS_PIN { get; set; }
+        public virtual DbSet<tblAC_ACCESS> tblAC_ACCESS { get; set; }
+        public virtual DbSet<tblAC_ACCESSGROUP> tblAC_ACCESSGROUP { get; set; }
+        public virtual DbSet<tblAC_PERMISSION> tblAC_PERMISSION { get; set; }
+        public virtual DbSet<tblAC_PERMISSIONGROUP> tblAC_PERMISSIONGROUP { get; set; }
+        public virtual DbSet<tblAC_PROFILENAME> tblAC_PROFILENAME { get; set; }
+        public virtual DbSet<tblAC_BOOKING> tblAC_BOOKING { get; set; }
+        public virtual DbSet<tblAC_ALARM> tblAC_ALARM { get; set; }
+
         /// <summary>
         /// The signed-in user's row: none when no user is set.
         /// </summary>
@@ -276,6 +298,27 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblABSENCE_BOOKING>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
             modelBuilder.Entity<tblABSENCE_BOOKING>().HasMany(t => t.tblABSAPP_BOOKING).WithRequired().HasForeignKey(t => t.refAbsenceBooking);
             modelBuilder.Entity<ltblCORRAPP_BOOKING>().HasRequired(t => t.tblCORRAPP).WithMany().HasForeignKey(t => t.refCorrApp);
+
+            // Issue 15: devices, offline bookings and the access control.
+            modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblDEVICE_TSERVER).WithRequired(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
+            modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblDEVICE_TCBONO).WithRequired(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
+            modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblDEVICE_DISPLAYLINE).WithRequired(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
+            modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblDEVICE_AC_SETTINGS).WithRequired(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
+            modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblDEVICE_LICENSING).WithRequired(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
+            modelBuilder.Entity<tblDEVICE_COMMAND>().HasRequired(t => t.tblDEVICE).WithMany().HasForeignKey(t => t.refDevice);
+            modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblSUBDEVICE).WithOptional(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
+            modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblAC_ACCESS).WithOptional(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
+            modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblPROJECT).WithMany().Map(m => m.ToTable("ltblDEVICE_PROJECT").MapLeftKey("refDevice").MapRightKey("refProject"));
+            modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblGROUP).WithMany().Map(m => m.ToTable("ltblDEVICE_GROUP").MapLeftKey("refDevice").MapRightKey("refGroup"));
+            modelBuilder.Entity<tblACCESS_KEY>().HasMany(t => t.ltblACCESS_PIN).WithRequired(t => t.tblACCESS_KEY).HasForeignKey(t => t.refAccessKey);
+            modelBuilder.Entity<tblAC_ACCESS>().HasMany(t => t.tblAC_BOOKING).WithOptional(t => t.tblAC_ACCESS).HasForeignKey(t => t.refAcAccess);
+            modelBuilder.Entity<tblAC_ACCESS>().HasMany(t => t.tblAC_PERMISSION).WithMany(t => t.tblAC_ACCESS).Map(m => m.ToTable("ltblAC_ACCESS_PERMISSION").MapLeftKey("refAcAccess").MapRightKey("refAcPermission"));
+            modelBuilder.Entity<tblAC_ACCESSGROUP>().HasMany(t => t.tblAC_ACCESS).WithMany(t => t.tblAC_ACCESSGROUP).Map(m => m.ToTable("ltblAC_ACCESSGROUP_ACCESS").MapLeftKey("refAcAccessGroup").MapRightKey("refAcAccess"));
+            modelBuilder.Entity<tblAC_PERMISSIONGROUP>().HasMany(t => t.tblAC_PERMISSION).WithMany(t => t.tblAC_PERMISSIONGROUP).Map(m => m.ToTable("ltblAC_PERMISSIONGROUP_PERMISSION").MapLeftKey("refAcPermissionGroup").MapRightKey("refAcPermission"));
+            modelBuilder.Entity<tblAC_PERMISSION>().HasOptional(t => t.tblHOLIDAY_PROFILE).WithMany().HasForeignKey(t => t.refHolidayProfile);
+            modelBuilder.Entity<ltblAC_PROFILE>().HasRequired(t => t.tblAC_PROFILENAME).WithMany(t => t.ltblAC_PROFILE).HasForeignKey(t => t.refACProfileName);
+            modelBuilder.Entity<ltblAC_PROFILE>().HasRequired(t => t.tblAC_ACCESSGROUP).WithMany(t => t.ltblAC_PROFILE).HasForeignKey(t => t.refAcAccessGroup);
+            modelBuilder.Entity<ltblAC_PROFILE>().HasRequired(t => t.tblAC_PERMISSIONGROUP).WithMany(t => t.ltblAC_PROFILE).HasForeignKey(t => t.refAcPermissionGroup);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Brabenia.TimeCard.EntityFramework
 {
@@ -18,5 +19,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public DateTime? ValidTo { get; set; }
 
         public virtual tblPERSON tblPERSON { get; set; }
+        public virtual ICollection<ltblACCESS_PIN> ltblACCESS_PIN { get; set; } = new HashSet<ltblACCESS_PIN>();
     }
 }

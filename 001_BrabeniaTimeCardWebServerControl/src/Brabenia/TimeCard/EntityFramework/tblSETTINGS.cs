@@ -8,6 +8,12 @@ namespace Brabenia.TimeCard.EntityFramework
     /// </summary>
     public partial class tblSETTINGS
     {
+        /// <summary>
+        /// The key of the access control (RSA, XML) that its terminals and the door opener share.
+        /// </summary>
+        public const string TIMECARD_ZUKO_PRIVATE = "timecard.zuko.privatekey";
+        public const string TIMECARD_ZUKO_PUBLIC = "timecard.zuko.publickey";
+
         public int Id { get; set; }
         public string Key { get; set; }
         public string StringValue { get; set; }

@@ -52,5 +52,12 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyExchangeSyncSignatureExternal { get; set; }
         public string KeyBalanceFuture { get; set; }
         public string CalculationCurrentlyRunning { get; set; }
+
+        // Issue 15: the access control's settings.
+        public string ZukoUpdateTime { get; set; }
+        public string ZukoAlarmLockedKey { get; set; }
+        public string ZukoAlarmInvalidAccess { get; set; }
+        public string ZukoAlarmNotTransmitted { get; set; }
+        public string ZukoAlarmMessageProfile { get; set; }
     }
 }

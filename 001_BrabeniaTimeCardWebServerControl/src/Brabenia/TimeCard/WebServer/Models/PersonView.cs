@@ -12,5 +12,9 @@ namespace Brabenia.TimeCard.WebServer.Models
         public string Lastname { get; set; }
         public string Department { get; set; }
         public int ParentId { get; set; }
+
+        // Issue 15: the name as the access-control lists show it, and a state of the row.
+        public string Name { get; set; }
+        public int State { get; set; }
     }
 }

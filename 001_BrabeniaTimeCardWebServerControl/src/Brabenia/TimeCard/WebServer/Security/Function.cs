@@ -236,5 +236,27 @@ namespace Brabenia.TimeCard.WebServer.Security
         PRS_ProjectTimeStamp = PROJECT_BOOKINGS,
         PersonRights = PersonManagement,
         BalanceRecalculation = WorkingProfile,
+
+        // Issue 15 (devices, terminal updates and imports, card reader, access control): the
+        // planning mode that may also list the devices, and the names of the pages the menu gates
+        // under another member: the terminals (Device), terminal updates (TERMINAL, or the office's
+        // right, BackOffice), the offline import (TerminalImport), card initialisation
+        // (DeviceConfigMobileClientAccess), the access-control pages, test, reports, logging,
+        // visualisation and update of the terminals (AccessControlSystem), the alarm settings
+        // (ACAlarmConfigModule) and the door opener (ACDoorOpenerPage).
+        WhatIfMode = 1440,
+        Availabilities = Device,
+        Terminal = TERMINAL,
+        Office = BackOffice,
+        TERMINAL_OFFLINEIMPORT = TerminalImport,
+        CardReaderInitialisation = DeviceConfigMobileClientAccess,
+        AccessControl = AccessControlSystem,
+        Accounting_InactiveEmployees = AccessControlSystem,
+        ZUKO_ZutrittskontrolleTest = AccessControlSystem,
+        FUNC_AC_Person = AccessControlSystem,
+        FKT_ACCESS_PROFILE_VISUALISATION = AccessControlSystem,
+        MAINTENANCE = AccessControlSystem,
+        RT_AC = ACAlarmConfigModule,
+        AC_DOOR_OPENER = ACDoorOpenerPage,
     }
 }

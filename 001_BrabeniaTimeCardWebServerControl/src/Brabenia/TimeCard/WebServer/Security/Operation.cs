@@ -112,6 +112,21 @@ namespace Brabenia.TimeCard.WebServer.Security
         MonadminChange = AllEntries,
         AdminsReadAll = AllEntries,
 
+        // Issue 15: the names of the device and access-control pages; of the persons an action
+        // may concern, those of the user's own employees (the led persons) are the right to read,
+        // all persons AllEntries.
+        Display = READ,
+        FUNCTION_READ = READ,
+        WRITE = UPDATE,
+        FUNCTION_CREATE = CREATE,
+        OPR_ITEM_ACCESS_EXECUTE = Execute,
+        OWN = READ,
+        FUNCTION_SPECIAL_4 = READ,
+        REQ = AllEntries,
+        FUNCTION_SPECIAL_2 = AllEntries,
+        Update1 = AllEntries,
+        Update2 = AllEntries,
+
         ReadWrite = READ | UPDATE,
         Add_Edit = CREATE | UPDATE,
         Edit_Add_Delete = UPDATE | CREATE | DELETE,
