@@ -65,5 +65,12 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeySmtp365AppId { get; set; }
         public string KeySmtp365ClientSecret { get; set; }
         public string KeySmtp365tenantId { get; set; }
+
+        // Issue 15: the access control's settings.
+        public string ZukoUpdateTime { get; set; }
+        public string ZukoAlarmLockedKey { get; set; }
+        public string ZukoAlarmInvalidAccess { get; set; }
+        public string ZukoAlarmNotTransmitted { get; set; }
+        public string ZukoAlarmMessageProfile { get; set; }
     }
 }
