@@ -220,7 +220,9 @@ CREATE TABLE tblABSENCE (
     AllowedAbsApp BIT NOT NULL DEFAULT 1,
     AllowedAbsBooking BIT NOT NULL DEFAULT 1,
     AllowedAbsManual BIT NOT NULL DEFAULT 1,
-    WeightingType INTEGER NOT NULL DEFAULT 0
+    WeightingType INTEGER NOT NULL DEFAULT 0,
+    RGB INTEGER NOT NULL DEFAULT 0,
+    AlsoIllness BIT NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblCALCULATION (
@@ -802,7 +804,11 @@ CREATE TABLE tblCALC_ACC_PERIOD (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refCalcAccount INTEGER NOT NULL REFERENCES tblCALC_ACCOUNT (Id) ON DELETE CASCADE,
     PeriodBegin DATETIME NOT NULL,
-    Value REAL NOT NULL DEFAULT 0
+    Value REAL NOT NULL DEFAULT 0,
+    RangeMin DATETIME NOT NULL,
+    RangeMax DATETIME NOT NULL,
+    CalcDate DATETIME NOT NULL,
+    StartValue REAL NOT NULL DEFAULT 0
 );
 
 -- eAction: 1 linked, 3 unlinked; Value1 and Value2 the keys of the two linked rows.
@@ -1099,7 +1105,8 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'ExchangeSyncBodyExternal' AS KeyExchangeSyncBodyExternal,
     'ExchangeSyncSignatureExternal' AS KeyExchangeSyncSignatureExternal,
     'BalanceFuture' AS KeyBalanceFuture,
-    'CalculationCurrentlyRunning' AS CalculationCurrentlyRunning;
+    'CalculationCurrentlyRunning' AS CalculationCurrentlyRunning,
+    'CloseDateComment' AS KeyCloseDateComment;
 
 -- The licences of the installation: those the licence server confirmed, with the end of their
 -- latest token.
@@ -1116,7 +1123,7 @@ CREATE VIEW viewABSAPP_ALL_WITH_NOT_FINISHED AS
     SELECT Id, refPerson, "Begin", "End" FROM tblABSAPP WHERE Finished = 0;
 
 CREATE VIEW viewEMPLOYEE AS
-    SELECT e.Id, e.refPerson AS pID, p.Firstname, p.Surname, e.RecordingBegin, e.DateOfEntry, e.DateOfTermination, e.UseEmployeeLicense
+    SELECT e.Id, e.refPerson AS pID, p.Firstname, p.Surname, e.RecordingBegin, e.DateOfEntry, e.DateOfTermination, e.UseEmployeeLicense, e.UseEAULicense
     FROM tblEMPLOYEE e JOIN tblPERSON p ON p.Id = e.refPerson;
 
 -- The supervisors of today: the person a level names, or the leaders of the department or group
@@ -1141,6 +1148,100 @@ CREATE VIEW viewSCHEDULE_CALCULATION AS
     WHERE s.Id = (SELECT s2.Id FROM tblSCHEDULE s2 WHERE s2.refTRecProfile = s.refTRecProfile AND s2.eScheduleTask = 8
         AND date(s2.ValidFrom) <= date('now', 'localtime') ORDER BY s2.ValidFrom DESC, s2.Created DESC, s2.Id DESC LIMIT 1);
 
+-- Time recording pages (issue 13): the surcharges and discounts of a calculation's periods, the
+-- texts of schedules, the mail queue and the texts of the mails.
+CREATE TABLE tblCALC_PERIOD_BALANCE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refCalcAccPeriod INTEGER NOT NULL REFERENCES tblCALC_ACC_PERIOD (Id) ON DELETE CASCADE,
+    BalanceDate DATETIME NOT NULL,
+    Value REAL NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblSCHEDULE_STRING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSchedule INTEGER NOT NULL REFERENCES tblSCHEDULE (Id) ON DELETE CASCADE,
+    Value TEXT
+);
+
+CREATE TABLE tblMAIL (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Subject TEXT,
+    BodyPlain TEXT,
+    BodyHtml TEXT
+);
+
+CREATE TABLE ltblMAIL_RECEIVER (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refMail INTEGER NOT NULL REFERENCES tblMAIL (Id) ON DELETE CASCADE,
+    Address TEXT NOT NULL
+);
+
+-- eMailState 0: queued.
+CREATE TABLE ltblMAIL_HISTORY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refMailReceiver INTEGER NOT NULL REFERENCES ltblMAIL_RECEIVER (Id) ON DELETE CASCADE,
+    eMailState INTEGER NOT NULL DEFAULT 0,
+    ActionTime DATETIME NOT NULL
+);
+
+CREATE TABLE ltblMAIL_ATTACHMENT (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refMail INTEGER NOT NULL REFERENCES tblMAIL (Id) ON DELETE CASCADE,
+    FileName TEXT,
+    Content TEXT,
+    MediaType TEXT,
+    MediaSubtype TEXT
+);
+
+-- eMailTemplate: 1 intro, 2 outro, 3 monthly overview; eMailType: 1 HTML, 2 text, 3 subject;
+-- eMailGender: 0 every salutation, 1 neutral, 2 male, 3 female, 4 diverse.
+CREATE TABLE tblMAIL_TEMPLATE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    eMailTemplate INTEGER NOT NULL,
+    LCID INTEGER NOT NULL DEFAULT 1031,
+    eMailType INTEGER NOT NULL,
+    eMailGender INTEGER NOT NULL DEFAULT 0,
+    Text TEXT
+);
+
+-- The come and go bookings (come: 1, 9, 13, 16; go: 2, 7, 14) that have no partner on their day:
+-- a come not followed by a go, a go not following a come.
+CREATE VIEW viewDAILY_INCONSISTENT AS
+    SELECT x.Id, x.refPerson, datetime(date(x.BookingTime)) AS BalanceDate, x.Id AS refTypeObject, x.eType, x.BookingTime
+    FROM (SELECT b.Id, b.refPerson, b.BookingTime, b.eType,
+              CASE WHEN b.eType IN (1, 9, 13, 16) THEN 1 ELSE 2 END AS Kind,
+              LAG(CASE WHEN b.eType IN (1, 9, 13, 16) THEN 1 ELSE 2 END) OVER w AS PrevKind,
+              LEAD(CASE WHEN b.eType IN (1, 9, 13, 16) THEN 1 ELSE 2 END) OVER w AS NextKind
+          FROM tblBOOKING b WHERE b.eType IN (1, 2, 7, 9, 13, 14, 16)
+          WINDOW w AS (PARTITION BY b.refPerson, date(b.BookingTime) ORDER BY b.BookingTime, b.Id)) x
+    WHERE (x.Kind = 1 AND (x.NextKind IS NULL OR x.NextKind = 1)) OR (x.Kind = 2 AND (x.PrevKind IS NULL OR x.PrevKind = 2));
+
+-- The daily balances as the month overview reads them: the working time holds the absences'
+-- credit (so that working less target is the day's balance), with the day's first come and last go.
+CREATE VIEW viewDAILY_BALANCE AS
+    SELECT d.Id, d.refPerson, d.BalanceDate, d.refWorkingProfile, d.TargetTime AS TargetTimeInSec,
+        d.ActualTime + d.AbsenceTime AS WorkingTimeInSec, d.BreakTime AS BreakTimeInSec, d.Balance AS BalanceInSec,
+        CASE WHEN EXISTS (SELECT 1 FROM viewDAILY_INCONSISTENT i WHERE i.refPerson = d.refPerson AND i.BalanceDate = datetime(date(d.BalanceDate))) THEN 1 ELSE 0 END AS Inconsistent,
+        (SELECT MIN(b.BookingTime) FROM tblBOOKING b WHERE b.refPerson = d.refPerson AND date(b.BookingTime) = date(d.BalanceDate) AND b.eType IN (1, 9, 13, 16)) AS FirstCO,
+        (SELECT MAX(b.BookingTime) FROM tblBOOKING b WHERE b.refPerson = d.refPerson AND date(b.BookingTime) = date(d.BalanceDate) AND b.eType IN (2, 7, 14)) AS LastGO
+    FROM tblDAILY_BALANCE d;
+
+-- The absences booked on the day of a daily balance, as a share of the day and in seconds of its
+-- target time (eDurationState 1 whole day, 2 half, 3 Duration percent, 4 Duration seconds).
+CREATE VIEW viewDAILY_ABSENCES AS
+    SELECT ab.Id, d.Id AS refDailyBalance, ab.refAbsence, a.eType, a.Name,
+        CAST(CASE ab.eDurationState WHEN 1 THEN 1 WHEN 2 THEN 0.5 WHEN 3 THEN ab.Duration / 100.0
+            ELSE CASE WHEN d.TargetTime > 0 THEN ab.Duration * 1.0 / d.TargetTime ELSE 0 END END AS REAL) AS DurationInDays,
+        CAST(CASE ab.eDurationState WHEN 1 THEN d.TargetTime WHEN 2 THEN d.TargetTime / 2.0 WHEN 3 THEN d.TargetTime * ab.Duration / 100.0
+            ELSE ab.Duration END AS REAL) AS DurationInSec,
+        CAST(0 AS REAL) AS AutoBreakInSec
+    FROM tblDAILY_BALANCE d
+        JOIN tblBOOKING b ON b.refPerson = d.refPerson AND date(b.BookingTime) = date(d.BalanceDate) AND b.eType = 5
+        JOIN tblABSENCE_BOOKING ab ON ab.refBooking = b.Id
+        JOIN tblABSENCE a ON a.Id = ab.refAbsence;
+
 -- Every value a setting takes is recorded, so the version history can be read from it.
 CREATE TRIGGER trgSETTINGS_INSERT AFTER INSERT ON tblSETTINGS
 BEGIN
@@ -1161,7 +1262,7 @@ INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (2, '', 'Admini
 
 INSERT INTO tblUSERPROFILE (Id, Name, Description) VALUES (1, 'Administrator', 'Alle Rechte');
 -- One function per member of Security.Function (1000 to its last number).
-WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1320)
+WITH RECURSIVE functions(No) AS (SELECT 1000 UNION ALL SELECT No + 1 FROM functions WHERE No < 1364)
 INSERT INTO tblFUNCTION (No) SELECT No FROM functions;
 INSERT INTO ltblUSERPROFILE_FUNCTION (refUserProfile, refFunction, CanSelect, CanInsert, CanUpdate, CanDelete)
     SELECT 1, No, 1, 1, 1, 1 FROM tblFUNCTION;

@@ -1,29 +1,9 @@
 using Newtonsoft.Json;
 using NLog;
-using Brabenia.TimeCard.BusinessLogic.BookingStatistics;
-using Brabenia.TimeCard.BusinessLogic.Bookings;
-using Brabenia.TimeCard.BusinessLogic.Bookings.BookingRules;
-using Brabenia.TimeCard.BusinessLogic.Calculation;
-using Brabenia.TimeCard.BusinessLogic.Constants;
-using Brabenia.TimeCard.BusinessLogic.Export.TimerecordingWork;
-using Brabenia.TimeCard.BusinessLogic.FirstSteps;
-using Brabenia.TimeCard.BusinessLogic.GTAL;
-using Brabenia.TimeCard.BusinessLogic.Jobs.HolidayVacationDROSync;
-using Brabenia.TimeCard.BusinessLogic.Schedule;
-using Brabenia.TimeCard.BusinessLogic.Structure;
-using Brabenia.TimeCard.BusinessLogic.Structure.WorkSchedule;
-using Brabenia.TimeCard.BusinessLogic.Timerecording;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.PrintOut;
-using Brabenia.TimeCard.UserHelper;
 using Brabenia.TimeCard.WebServer;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Helpers;
-using Brabenia.TimeCard.WebServer.Helpers.ControlsHelpers;
 using Brabenia.TimeCard.WebServer.Models;
-using Brabenia.TimeCard.WebServer.Models.Graph;
-using Brabenia.TimeCard.WebServer.Models.Models;
-using Brabenia.TimeCard.WebServer.Report;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,7 +13,6 @@ using System.Web;
 using System.Web.Hosting;
 using System.Web.Mvc;
 using System.Web.SessionState;
-using GlobalDef = Brabenia.TimeCard.EntityFramework.GlobalDef;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

@@ -1,15 +1,8 @@
 using Newtonsoft.Json.Linq;
-using Brabenia.TimeCard.DataAccess;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.Exceptions;
-using Brabenia.TimeCard.Interfaces;
-using Brabenia.TimeCard.Persistence;
 using Brabenia.TimeCard.Timerecording;
-using Brabenia.TimeCard.WebServer.Configuration;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Data.ViewModels;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Hubs;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
@@ -22,8 +15,6 @@ using System.Web.Mvc;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
     public partial class TimerecordingController : TcDbController
     {
         [TcUserAuthorizationFilter(Function = Function.VIEW_TIMERECORDING, Operations = Operation.VIEW, Order = 0)]

@@ -6,7 +6,6 @@ using Brabenia.TimeCard.General;
 using Brabenia.TimeCard.Timerecording;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Helpers;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
@@ -28,8 +27,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
     public partial class TimerecordingController : TcDbController
     {
-        [TcUserAuthorizationFilterAttribute(Function = Function.rolesAccessControl, Operations = Operation.list, Order = 0)]
-        [TcUserAuthorizationFilterAttribute(Function = Function.calculationTemplates, Operations = Operation.list, Order = 1)]
+        [TcUserAuthorizationFilter(Function = Function.rolesAccessControl, Operations = Operation.list, Order = 0)]
+        [TcUserAuthorizationFilter(Function = Function.calculationTemplates, Operations = Operation.list, Order = 1)]
         [HttpPost]
         public async Task<ActionResult> MonthReportAll(string date, int sort, int format, string ids)
         {

@@ -1,10 +1,6 @@
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.General;
-using Brabenia.TimeCard.MasterData;
-using Brabenia.TimeCard.Resources;
-using Brabenia.TimeCard.Statistics;
-using Brabenia.TimeCard.Theme;
 using Brabenia.TimeCard.Timerecording;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Models;
@@ -19,15 +15,10 @@ using System.Web.Mvc;
 using System.Web.Security;
 using Duende.IdentityModel.OidcClient;
 using Newtonsoft.Json.Linq;
-using Brabenia.TimeCard.Import;
-using Brabenia.TimeCard.WebServer.Exceptions;
 using FileInfo = System.IO.FileInfo;
-using Brabenia.TimeCard.Utilities;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Models.DataSources;
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
-using Image = Brabenia.TimeCard.EntityFramework.Image;
 
 namespace Brabenia.TimeCard.WebServer.Controllers{
 

@@ -1,28 +1,12 @@
 using Microsoft.AspNet.SignalR;
 using Brabenia.TimeCard.DbMgr;
-using Brabenia.TimeCard.Entity;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.ExportImport;
-using Brabenia.TimeCard.Globals;
-using Brabenia.TimeCard.ImportExport.Csv.Import;
 using Brabenia.TimeCard.Language;
-using Brabenia.TimeCard.NetworkUtilities;
-using Brabenia.TimeCard.Person;
-using Brabenia.TimeCard.Signal;
-using Brabenia.TimeCard.Terminal;
 using Brabenia.TimeCard.Timerecording;
-using Brabenia.TimeCard.Utilities;
-using Brabenia.TimeCard.Utilities.Base;
-using Brabenia.TimeCard.Utilities.Report;
-using Brabenia.TimeCard.Utilities.Report.Entity;
-using Brabenia.TimeCard.Utilities.Report.Export;
 using Brabenia.TimeCard.WebServer.Data;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Data.Utils;
-using Brabenia.TimeCard.WebServer.Dto;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
-using Brabenia.TimeCard.WebServer.Utils;
 using Brabenia.TimeCard.Webterminal.Engine.Calculation;
 using System;
 using System.Collections.Generic;
@@ -35,6 +19,8 @@ using System.Web.UI;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
+    using Timerecording = Brabenia.TimeCard.Timerecording.Timerecording;
+
     public partial class TimerecordingController : TcDbController
     {
         /// <summary>

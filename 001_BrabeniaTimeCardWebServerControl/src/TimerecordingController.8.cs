@@ -2,7 +2,6 @@ using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.MasterData;
 using Brabenia.TimeCard.Timerecording;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;

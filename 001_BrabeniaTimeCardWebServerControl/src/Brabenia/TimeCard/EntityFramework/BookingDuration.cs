@@ -10,5 +10,9 @@ namespace Brabenia.TimeCard.EntityFramework
         HalfDay = 2,
         Percent = 3,
         Minute = 4,
+        completeDay = WholeDay,
+        halfDay = HalfDay,
+        part = Percent,
+        notSpecifiedYet = Minute,
     }
 }

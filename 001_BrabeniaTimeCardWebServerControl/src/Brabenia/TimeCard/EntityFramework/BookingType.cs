@@ -68,5 +68,12 @@ namespace Brabenia.TimeCard.EntityFramework
 
         HolidayBan = 32,
         HolidayBanBooking = HolidayBan,
+
+        // Names of the time recording page (issue 13): come, go, the end of a project, and a
+        // benefit in kind booked at a terminal.
+        ComeTime = Coming,
+        LeaveTime = Going,
+        ProjectStop = ProjectEnd,
+        BenefitsInKind = 15,
     }
 }

@@ -165,6 +165,18 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<tblABSAPP_BOOKING> tblABSAPP_BOOKING { get; set; }
         public virtual DbSet<ltblCORRAPP_BOOKING> ltblCORRAPP_BOOKING { get; set; }
 
+        // The time recording pages (issue 13).
+        public virtual DbSet<tblCALC_PERIOD_BALANCE> tblCALC_PERIOD_BALANCE { get; set; }
+        public virtual DbSet<ltblSCHEDULE_STRING> ltblSCHEDULE_STRING { get; set; }
+        public virtual DbSet<tblMAIL> tblMAIL { get; set; }
+        public virtual DbSet<ltblMAIL_RECEIVER> ltblMAIL_RECEIVER { get; set; }
+        public virtual DbSet<ltblMAIL_HISTORY> ltblMAIL_HISTORY { get; set; }
+        public virtual DbSet<ltblMAIL_ATTACHMENT> ltblMAIL_ATTACHMENT { get; set; }
+        public virtual DbSet<tblMAIL_TEMPLATE> tblMAIL_TEMPLATE { get; set; }
+        public virtual DbSet<viewDAILY_BALANCE> viewDAILY_BALANCE { get; set; }
+        public virtual DbSet<viewDAILY_ABSENCES> viewDAILY_ABSENCES { get; set; }
+        public virtual DbSet<viewDAILY_INCONSISTENT> viewDAILY_INCONSISTENT { get; set; }
+
         /// <summary>
         /// The signed-in user's row: none when no user is set.
         /// </summary>
@@ -276,6 +288,14 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblABSENCE_BOOKING>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
             modelBuilder.Entity<tblABSENCE_BOOKING>().HasMany(t => t.tblABSAPP_BOOKING).WithRequired().HasForeignKey(t => t.refAbsenceBooking);
             modelBuilder.Entity<ltblCORRAPP_BOOKING>().HasRequired(t => t.tblCORRAPP).WithMany().HasForeignKey(t => t.refCorrApp);
+
+            // The time recording pages (issue 13).
+            modelBuilder.Entity<ltblSCHEDULE_CALCULATION>().HasRequired(t => t.tblCALCULATION).WithMany().HasForeignKey(t => t.refCalculation);
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.ltblSCHEDULE_STRING).WithRequired().HasForeignKey(t => t.refSchedule);
+            modelBuilder.Entity<tblCALC_PERIOD_BALANCE>().HasRequired(t => t.tblCALC_ACC_PERIOD).WithMany().HasForeignKey(t => t.refCalcAccPeriod);
+            modelBuilder.Entity<tblMAIL>().HasMany(t => t.ltblMAIL_RECEIVER).WithRequired().HasForeignKey(t => t.refMail);
+            modelBuilder.Entity<tblMAIL>().HasMany(t => t.ltblMAIL_ATTACHMENT).WithRequired().HasForeignKey(t => t.refMail);
+            modelBuilder.Entity<ltblMAIL_RECEIVER>().HasMany(t => t.ltblMAIL_HISTORY).WithRequired().HasForeignKey(t => t.refMailReceiver);
         }
 
         /// <summary>

@@ -9,5 +9,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public int refScheduleMultiple { get; set; }
         public int refCalculation { get; set; }
         public bool Show { get; set; }
+
+        public virtual tblCALCULATION tblCALCULATION { get; set; }
     }
 }

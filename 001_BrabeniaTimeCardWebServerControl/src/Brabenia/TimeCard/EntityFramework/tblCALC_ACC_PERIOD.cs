@@ -11,6 +11,10 @@ namespace Brabenia.TimeCard.EntityFramework
         public int refCalcAccount { get; set; }
         public DateTime PeriodBegin { get; set; }
         public float Value { get; set; }
+        public DateTime RangeMin { get; set; }
+        public DateTime RangeMax { get; set; }
+        public DateTime CalcDate { get; set; }
+        public float StartValue { get; set; }
         public virtual tblCALC_ACCOUNT tblCALC_ACCOUNT { get; set; }
     }
 }

@@ -22,5 +22,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual ICollection<tblWORKING_PROFILE> tblWORKING_PROFILE { get; set; } = new HashSet<tblWORKING_PROFILE>();
         public virtual ICollection<tblHOLIDAY_PROFILE> tblHOLIDAY_PROFILE { get; set; } = new HashSet<tblHOLIDAY_PROFILE>();
         public DateTime? ValidTo { get; set; }
+        public virtual ICollection<ltblSCHEDULE_STRING> ltblSCHEDULE_STRING { get; set; } = new HashSet<ltblSCHEDULE_STRING>();
     }
 }

@@ -15,5 +15,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public DateTime DateOfEntry { get; set; }
         public DateTime? DateOfTermination { get; set; }
         public bool UseEmployeeLicense { get; set; }
+        public bool UseEAULicense { get; set; }
     }
 }

@@ -52,5 +52,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyExchangeSyncSignatureExternal { get; set; }
         public string KeyBalanceFuture { get; set; }
         public string CalculationCurrentlyRunning { get; set; }
+        public string KeyCloseDateComment { get; set; }
     }
 }

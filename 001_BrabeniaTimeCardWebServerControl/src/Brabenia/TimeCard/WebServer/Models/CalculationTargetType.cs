@@ -10,5 +10,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         CreditHours = 2,
         PresenceTime = 3,
         Manual = 4,
+        // Target and working time of each day count (the month overview's sums).
+        Day = PaidWorkingTime,
     }
 }

@@ -14,5 +14,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         public bool IsActive { get; set; }
         public bool disabled { get; set; }
         public CalculationType Type { get; set; }
+        public bool IsSystemAccount { get; set; }
+        public bool IsDefaultMonthOverview { get; set; }
     }
 }

@@ -10,5 +10,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         CalculationProject = 3,
         CalculationSurcharge = 4,
         CalculationExt = 5,
+        // The working time account the month summary reads its period balances from.
+        YearOrPeriod = CalculationWorktime,
     }
 }

@@ -7,6 +7,7 @@ namespace Brabenia.TimeCard.WebServer.Models
     {
         Success = 0,
         InOrder = Success,
+        OK = Success,
         LastClosedDateNotFound = 12,
         NonEditableBookingDate = 13,
         NoEmployeeLicenseWorkflow = 14,

@@ -9,6 +9,17 @@ namespace Brabenia.TimeCard.WebServer.Models
         public int Id { get; set; }
 
         /// <summary>
+        /// Codes of the month overview's answers: done, not possible (no right to the person), no
+        /// column chosen.
+        /// </summary>
+        public enum ErrorCodeType
+        {
+            Ok = 0,
+            NotPossible = 1,
+            Min1SelectionError = 2,
+        }
+
+        /// <summary>
         /// Codes of the absence bookings.
         /// </summary>
         public enum ErrorCode

@@ -7,5 +7,6 @@ namespace Brabenia.TimeCard.WebServer.Models
     {
         Hours = 1,
         Days = 2,
+        Day = Days,
     }
 }

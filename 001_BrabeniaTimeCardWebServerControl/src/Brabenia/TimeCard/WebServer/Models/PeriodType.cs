@@ -11,5 +11,6 @@ namespace Brabenia.TimeCard.WebServer.Models
         PeriodQuarter = 4,
         PeriodHalfYear = 5,
         PeriodYear = 6,
+        Month = PeriodMonth,
     }
 }

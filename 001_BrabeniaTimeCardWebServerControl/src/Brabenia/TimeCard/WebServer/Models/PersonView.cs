@@ -1,3 +1,5 @@
+using System;
+
 namespace Brabenia.TimeCard.WebServer.Models
 {
     /// <summary>
@@ -12,5 +14,10 @@ namespace Brabenia.TimeCard.WebServer.Models
         public string Lastname { get; set; }
         public string Department { get; set; }
         public int ParentId { get; set; }
+        public string Name { get; set; }
+        public int State { get; set; }
+        public string Roles { get; set; }
+        public bool IsEmployee { get; set; }
+        public DateTime? TerminatedDate { get; set; }
     }
 }

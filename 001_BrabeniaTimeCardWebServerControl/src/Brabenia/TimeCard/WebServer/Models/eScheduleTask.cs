@@ -11,5 +11,11 @@ namespace Brabenia.TimeCard.WebServer.Models
         calculations = ScheduleTask.CalculationTemplate,
         nameProfile = ScheduleTask.HolidayProfile,
         standBy = 12,
+
+        // The month overview (issue 13): the month's first day, the calculation templates whose
+        // flexitime it shows, and the holiday profile.
+        Export = ScheduleTask.FirstDayOfMonth,
+        CalcFlextime = ScheduleTask.CalculationTemplate,
+        Periods = ScheduleTask.HolidayProfile,
     }
 }

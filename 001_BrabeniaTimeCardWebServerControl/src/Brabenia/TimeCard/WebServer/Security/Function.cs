@@ -236,5 +236,34 @@ namespace Brabenia.TimeCard.WebServer.Security
         PRS_ProjectTimeStamp = PROJECT_BOOKINGS,
         PersonRights = PersonManagement,
         BalanceRecalculation = WorkingProfile,
+
+        // Added for the time recording pages (issue 13): the month overview, its list of
+        // employees, the yearly overview flag, the crew balance and correction applications; then
+        // the other names these pages use for pages the menu gates and for functions of the same
+        // meaning.
+        TIMERECORDING_MonthOverview = 1360,
+        EmployeeListTimeManagement = 1361,
+        YearlyOverview = 1362,
+        BalanceCrew = 1363,
+        CorrectionApplication = 1364,
+        TimerecordingOwn = Bookings,
+        TERMINATION = MonthEndClosing,
+        VIEW_TIMERECORDING = TIMERECORDING_MonthOverview,
+        HOME_MonthOverview = TIMERECORDING_MonthOverview,
+        RecordingTimes = TIMERECORDING_MonthOverview,
+        VIEW_ALL_PERSONS = EmployeeListTimeManagement,
+        PortalEmployeeList = EmployeeListTimeManagement,
+        USER_PERSONAL_NUMBER = PersonManagement,
+        Person = PersonManagement,
+        HOME_HomePage = NTFC_HOMEPAGEFAVORITESETTINGS,
+        SystemAccountView = ACCOUNTS_OVERVIEW,
+        AccountOverview = ACCOUNT_BALANCEOVERVIEW,
+        CarryOverOwn = ACCOUNT_BALANCETRANSFER,
+        AbsenceOwn = ABSENCE_RESERVATION,
+        AbsenceOthers = AbsApplConfSupervisor,
+        IllnessConfirmation = AttestationSickNote,
+        rolesAccessControl = ROLE,
+        calculationTemplates = CalcTemplate,
+        globalReports = ReportViewer,
     }
 }

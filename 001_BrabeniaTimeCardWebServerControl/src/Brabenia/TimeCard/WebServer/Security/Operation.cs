@@ -120,5 +120,29 @@ namespace Brabenia.TimeCard.WebServer.Security
         Show_Edit_Add_Delete = READ | Edit_Add_Delete,
         Show_Edit_Add_Delete_Confirmation = Show_Edit_Add_Delete | Confirmation,
         Recalc_Execute = Recalc | Execute,
+
+        // Names of the time recording pages (issue 13): reading, changing, confirming, printing
+        // and customizing, and the scope of the persons an action may concern (those the user
+        // leads: the right to read; all: AllEntries).
+        VIEW = READ,
+        read = READ,
+        list = READ,
+        update = UPDATE,
+        EDIT = UPDATE,
+        CONFIRM = Confirmation,
+        PRINT = Execute,
+        EXPORT = Execute,
+        Customize = ChangeStandardSetting,
+        Elevated = READ,
+        Roles = AllEntries,
+        ShowDataForOwnGroup = READ,
+        ShowDataOfEveryone = AllEntries,
+        EmployeesOfOtherCostCentersOrDivisions = READ,
+        EmployeesOfOtherDepartmentsOrAllEmployees = AllEntries,
+        _057 = READ,
+        _058 = READ,
+        _039 = AllEntries,
+        _040 = AllEntries,
+        procedure = AllEntries,
     }
 }
