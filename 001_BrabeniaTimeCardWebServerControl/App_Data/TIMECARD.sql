@@ -1206,6 +1206,21 @@ CREATE TABLE tblMAIL_TEMPLATE (
     Text TEXT
 );
 
+-- The persons as the person lists show them: the personal number as text, whether they have left
+-- the company, are employees or users, and their department of today (as DbHelper.GetDepartment).
+CREATE VIEW viewPERSON_OVERVIEW AS
+    SELECT p.Id, p.PersonalNo,
+        CASE WHEN p.PersonalNoAlpha IS NOT NULL AND p.PersonalNoAlpha <> '' THEN p.PersonalNoAlpha ELSE CAST(p.PersonalNo AS TEXT) END AS PersonNoString,
+        p.Firstname, p.Surname, p.Deleted,
+        CASE WHEN EXISTS (SELECT 1 FROM tblEMPLOYEE e WHERE e.refPerson = p.Id AND date(e.DateOfTermination) < date('now', 'localtime')) THEN 1 ELSE 0 END AS Terminated,
+        CASE WHEN EXISTS (SELECT 1 FROM tblEMPLOYEE e WHERE e.refPerson = p.Id) THEN 1 ELSE 0 END AS IsEmployee,
+        CASE WHEN EXISTS (SELECT 1 FROM tblUSER u WHERE u.refPerson = p.Id) THEN 1 ELSE 0 END AS IsUser,
+        COALESCE((SELECT g.Name FROM ltblPERSON_GROUPS pg JOIN tblGROUP g ON g.Id = pg.refGroup
+            WHERE pg.refPerson = p.Id AND g.Department = 1 AND pg.Leader = 0 AND pg.IsDefault = 0 AND date(pg.ValidFrom) <= date('now', 'localtime')
+                AND (pg.ValidTo IS NULL OR date(pg.ValidTo) >= date('now', 'localtime'))
+            ORDER BY pg.ValidFrom DESC LIMIT 1), '') AS Department
+    FROM tblPERSON p;
+
 -- The come and go bookings (come: 1, 9, 13, 16; go: 2, 7, 14) that have no partner on their day:
 -- a come not followed by a go, a go not following a come.
 CREATE VIEW viewDAILY_INCONSISTENT AS

@@ -27,7 +27,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             int pause = admin.Send("/Breaktime/Update", "Id=-1", "Name=Mittag", "Type=1", "FirstTime=06:00", "Duration=30", "IsActive=true").Id;
             profile = admin.Send("/WorkingProfile/Update", WorkingTimeTests.Profile(-1, "Gleitzeit", "GZ", pause)).Id;
             flexi = admin.Send("/CalculationTemplate/Update", "Id=-1", "Name=Gleitzeit täglich", "OrderNo=3", "Type=1", "Period=1", "TargetType=1", "IsActive=true").Id;
-            max = Employee("Max", "Gleit", "TimeRecording.CalculationTemplateId[0]=" + flexi, "TimeRecording.CalculationTemplateChanged=true",
+            max = Employee("Max", "Gleit", "PersonalNo=1001", "TimeRecording.CalculationTemplateId[0]=" + flexi, "TimeRecording.CalculationTemplateChanged=true",
                 "TimeRecording.DateOfCalculationTemplate=" + D(first), "TimeRecording.HolidayType=2");
             erika = Employee("Erika", "Muster");
             // No page makes a person's flexitime account; it is set here.
@@ -61,7 +61,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             int otto = Employee("Otto", "Neu");
             Book(max, 1, monday.AddHours(8));
             string page = admin.Get("/Timerecording?date=" + D(monday)).Text;
-            Assert.True(new[] { "Gleit, Max", "Muster, Erika", "Neu, Otto" }.All(page.Contains));
+            Assert.True(new[] { "Gleit, Max</td><td>1001", "Muster, Erika", "Neu, Otto" }.All(page.Contains));
             Assert.Equal("Kommen", admin.Read<PagedData<BookingView>>("/Bookings/GetBookings?employeeID=" + max + "&date=" + monday.ToString("yyyy/MM/dd")).data.Single().Info);
 
             // Erika may see the persons she leads: herself and Max, not Otto.

@@ -34,7 +34,7 @@ namespace Brabenia.TimeCard.EntityFramework
             int? profileId = elevated ? user?.refUserProfileElevated : user?.refUserProfile;
             var right = profileId.HasValue ? ltblUSERPROFILE_FUNCTION.AsNoTracking().FirstOrDefault(t => t.refUserProfile == profileId.Value && t.refFunction == function) : null;
 
-            IQueryable<tblPERSON> persons = tblPERSON.Where(t => !t.Deleted);
+            IQueryable<viewPERSON_OVERVIEW> persons = viewPERSON_OVERVIEW.Where(t => !t.Deleted);
             if (right == null || right.CanSelect != true || right.OnlySelfEntries)
             {
                 persons = persons.Where(t => t.Id == personId);
@@ -48,27 +48,24 @@ namespace Brabenia.TimeCard.EntityFramework
             if (refGroup.HasValue && refGroup.Value > 0)
             {
                 int group = refGroup.Value;
-                persons = persons.Where(t => t.ltblPERSON_GROUPS.Any(g => g.refGroup == group && g.ValidFrom <= today && (g.ValidTo == null || g.ValidTo >= today)));
+                var inGroup = ltblPERSON_GROUPS.Where(g => g.refGroup == group && g.ValidFrom <= today && (g.ValidTo == null || g.ValidTo >= today)).Select(g => g.refPerson);
+                persons = persons.Where(t => inGroup.Contains(t.Id));
             }
-
             if (onlyActive)
-                persons = persons.Where(t => !t.tblEMPLOYEE.Any(e => e.DateOfTermination < today));
+                persons = persons.Where(t => t.Terminated == 0);
 
-            // The department: the group marked as one that the person belongs to today (as
-            // DbHelper.GetDepartment finds it), not as its leader.
             return persons.Select(t => new fctGetPersonView_Result
             {
                 id = t.Id,
                 personNo = t.PersonalNo ?? -1,
-                PersonNoString = t.PersonalNoAlpha != null && t.PersonalNoAlpha != "" ? t.PersonalNoAlpha : t.PersonalNo.ToString(),
+                PersonNoString = t.PersonNoString,
                 Firstname = t.Firstname,
                 Lastname = t.Surname,
                 Name = t.Surname + ", " + t.Firstname,
-                state = t.tblEMPLOYEE.Any(e => e.DateOfTermination < today) ? 1 : 0,
-                Roles = t.tblEMPLOYEE.Any() && t.tblUSER.Any() ? "Mitarbeiter, Benutzer" : t.tblEMPLOYEE.Any() ? "Mitarbeiter" : t.tblUSER.Any() ? "Benutzer" : "",
-                Department = t.ltblPERSON_GROUPS.Where(g => g.tblGROUP.Department && !g.Leader && !g.IsDefault && g.ValidFrom <= today && (g.ValidTo == null || g.ValidTo >= today))
-                    .Select(g => g.tblGROUP.Name).Max() ?? "",
-                IsEmployee = t.tblEMPLOYEE.Any(),
+                state = t.Terminated,
+                Roles = t.IsEmployee == 1 && t.IsUser == 1 ? "Mitarbeiter, Benutzer" : t.IsEmployee == 1 ? "Mitarbeiter" : t.IsUser == 1 ? "Benutzer" : "",
+                Department = t.Department,
+                IsEmployee = t.IsEmployee == 1,
             });
         }
 

@@ -176,6 +176,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<viewDAILY_BALANCE> viewDAILY_BALANCE { get; set; }
         public virtual DbSet<viewDAILY_ABSENCES> viewDAILY_ABSENCES { get; set; }
         public virtual DbSet<viewDAILY_INCONSISTENT> viewDAILY_INCONSISTENT { get; set; }
+        public virtual DbSet<viewPERSON_OVERVIEW> viewPERSON_OVERVIEW { get; set; }
 
         /// <summary>
         /// The signed-in user's row: none when no user is set.
