@@ -223,7 +223,9 @@ CREATE TABLE tblABSENCE (
     AllowedAbsApp BIT NOT NULL DEFAULT 1,
     AllowedAbsBooking BIT NOT NULL DEFAULT 1,
     AllowedAbsManual BIT NOT NULL DEFAULT 1,
-    WeightingType INTEGER NOT NULL DEFAULT 0
+    WeightingType INTEGER NOT NULL DEFAULT 0,
+    RGB INTEGER NOT NULL DEFAULT 0,
+    AlsoIllness BIT NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblCALCULATION (
@@ -813,7 +815,11 @@ CREATE TABLE tblCALC_ACC_PERIOD (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refCalcAccount INTEGER NOT NULL REFERENCES tblCALC_ACCOUNT (Id) ON DELETE CASCADE,
     PeriodBegin DATETIME NOT NULL,
-    Value REAL NOT NULL DEFAULT 0
+    Value REAL NOT NULL DEFAULT 0,
+    RangeMin DATETIME NOT NULL,
+    RangeMax DATETIME NOT NULL,
+    CalcDate DATETIME NOT NULL,
+    StartValue REAL NOT NULL DEFAULT 0
 );
 
 -- eAction: 1 linked, 3 unlinked; Value1 and Value2 the keys of the two linked rows.
@@ -1233,7 +1239,8 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'ZukoAlarmLockedKey' AS ZukoAlarmLockedKey,
     'ZukoAlarmInvalidAccess' AS ZukoAlarmInvalidAccess,
     'ZukoAlarmNotTransmitted' AS ZukoAlarmNotTransmitted,
-    'ZukoAlarmMessageProfile' AS ZukoAlarmMessageProfile;
+    'ZukoAlarmMessageProfile' AS ZukoAlarmMessageProfile,
+    'CloseDateComment' AS KeyCloseDateComment;
 
 -- The licences of the installation: those the licence server confirmed, with the end of their
 -- latest token.
@@ -1250,7 +1257,7 @@ CREATE VIEW viewABSAPP_ALL_WITH_NOT_FINISHED AS
     SELECT Id, refPerson, "Begin", "End" FROM tblABSAPP WHERE Finished = 0;
 
 CREATE VIEW viewEMPLOYEE AS
-    SELECT e.Id, e.refPerson AS pID, p.Firstname, p.Surname, e.RecordingBegin, e.DateOfEntry, e.DateOfTermination, e.UseEmployeeLicense
+    SELECT e.Id, e.refPerson AS pID, p.Firstname, p.Surname, e.RecordingBegin, e.DateOfEntry, e.DateOfTermination, e.UseEmployeeLicense, e.UseEAULicense
     FROM tblEMPLOYEE e JOIN tblPERSON p ON p.Id = e.refPerson;
 
 -- The supervisors of today: the person a level names, or the leaders of the department or group
@@ -1275,13 +1282,73 @@ CREATE VIEW viewSCHEDULE_CALCULATION AS
     WHERE s.Id = (SELECT s2.Id FROM tblSCHEDULE s2 WHERE s2.refTRecProfile = s.refTRecProfile AND s2.eScheduleTask = 8
         AND date(s2.ValidFrom) <= date('now', 'localtime') ORDER BY s2.ValidFrom DESC, s2.Created DESC, s2.Id DESC LIMIT 1);
 
--- A day of a person is inconsistent while it has an odd number of come and go bookings (eType 1,
--- 2, 7, 9, 13, 14): a come or a go is missing.
+-- Time recording pages (issue 13): the surcharges and discounts of a calculation's periods and the
+-- texts of schedules.
+CREATE TABLE tblCALC_PERIOD_BALANCE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCalculation INTEGER NOT NULL REFERENCES tblCALCULATION (Id) ON DELETE CASCADE,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refCalcAccPeriod INTEGER NOT NULL REFERENCES tblCALC_ACC_PERIOD (Id) ON DELETE CASCADE,
+    BalanceDate DATETIME NOT NULL,
+    Value REAL NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblSCHEDULE_STRING (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refSchedule INTEGER NOT NULL REFERENCES tblSCHEDULE (Id) ON DELETE CASCADE,
+    Value TEXT
+);
+
+-- The persons as the person lists show them: the personal number as text, whether they have left
+-- the company, are employees or users, and their department of today (as DbHelper.GetDepartment).
+CREATE VIEW viewPERSON_OVERVIEW AS
+    SELECT p.Id, p.PersonalNo,
+        CASE WHEN p.PersonalNoAlpha IS NOT NULL AND p.PersonalNoAlpha <> '' THEN p.PersonalNoAlpha ELSE CAST(p.PersonalNo AS TEXT) END AS PersonNoString,
+        p.Firstname, p.Surname, p.Deleted,
+        CASE WHEN EXISTS (SELECT 1 FROM tblEMPLOYEE e WHERE e.refPerson = p.Id AND date(e.DateOfTermination) < date('now', 'localtime')) THEN 1 ELSE 0 END AS Terminated,
+        CASE WHEN EXISTS (SELECT 1 FROM tblEMPLOYEE e WHERE e.refPerson = p.Id) THEN 1 ELSE 0 END AS IsEmployee,
+        CASE WHEN EXISTS (SELECT 1 FROM tblUSER u WHERE u.refPerson = p.Id) THEN 1 ELSE 0 END AS IsUser,
+        COALESCE((SELECT g.Name FROM ltblPERSON_GROUPS pg JOIN tblGROUP g ON g.Id = pg.refGroup
+            WHERE pg.refPerson = p.Id AND g.Department = 1 AND pg.Leader = 0 AND pg.IsDefault = 0 AND date(pg.ValidFrom) <= date('now', 'localtime')
+                AND (pg.ValidTo IS NULL OR date(pg.ValidTo) >= date('now', 'localtime'))
+            ORDER BY pg.ValidFrom DESC LIMIT 1), '') AS Department
+    FROM tblPERSON p;
+
+-- The come and go bookings (come: 1, 9, 13, 16; go: 2, 7, 14) that have no partner on their day:
+-- a come not followed by a go, a go not following a come.
 CREATE VIEW viewDAILY_INCONSISTENT AS
-    SELECT b.Id, b.refPerson, datetime(date(b.BookingTime)) AS BalanceDate, b.Id AS refTypeObject
-    FROM tblBOOKING b
-    WHERE b.eType IN (1, 2, 7, 9, 13, 14) AND (SELECT COUNT(*) FROM tblBOOKING c WHERE c.refPerson = b.refPerson
-        AND c.eType IN (1, 2, 7, 9, 13, 14) AND date(c.BookingTime) = date(b.BookingTime)) % 2 = 1;
+    SELECT x.Id, x.refPerson, datetime(date(x.BookingTime)) AS BalanceDate, x.Id AS refTypeObject, x.eType, x.BookingTime
+    FROM (SELECT b.Id, b.refPerson, b.BookingTime, b.eType,
+              CASE WHEN b.eType IN (1, 9, 13, 16) THEN 1 ELSE 2 END AS Kind,
+              LAG(CASE WHEN b.eType IN (1, 9, 13, 16) THEN 1 ELSE 2 END) OVER w AS PrevKind,
+              LEAD(CASE WHEN b.eType IN (1, 9, 13, 16) THEN 1 ELSE 2 END) OVER w AS NextKind
+          FROM tblBOOKING b WHERE b.eType IN (1, 2, 7, 9, 13, 14, 16)
+          WINDOW w AS (PARTITION BY b.refPerson, date(b.BookingTime) ORDER BY b.BookingTime, b.Id)) x
+    WHERE (x.Kind = 1 AND (x.NextKind IS NULL OR x.NextKind = 1)) OR (x.Kind = 2 AND (x.PrevKind IS NULL OR x.PrevKind = 2));
+
+-- The daily balances as the month overview reads them: the working time holds the absences'
+-- credit (so that working less target is the day's balance), with the day's first come and last go.
+CREATE VIEW viewDAILY_BALANCE AS
+    SELECT d.Id, d.refPerson, d.BalanceDate, d.refWorkingProfile, d.TargetTime AS TargetTimeInSec,
+        d.ActualTime + d.AbsenceTime AS WorkingTimeInSec, d.BreakTime AS BreakTimeInSec, d.Balance AS BalanceInSec,
+        CASE WHEN EXISTS (SELECT 1 FROM viewDAILY_INCONSISTENT i WHERE i.refPerson = d.refPerson AND i.BalanceDate = datetime(date(d.BalanceDate))) THEN 1 ELSE 0 END AS Inconsistent,
+        (SELECT MIN(b.BookingTime) FROM tblBOOKING b WHERE b.refPerson = d.refPerson AND date(b.BookingTime) = date(d.BalanceDate) AND b.eType IN (1, 9, 13, 16)) AS FirstCO,
+        (SELECT MAX(b.BookingTime) FROM tblBOOKING b WHERE b.refPerson = d.refPerson AND date(b.BookingTime) = date(d.BalanceDate) AND b.eType IN (2, 7, 14)) AS LastGO
+    FROM tblDAILY_BALANCE d;
+
+-- The absences booked on the day of a daily balance, as a share of the day and in seconds of its
+-- target time (eDurationState 1 whole day, 2 half, 3 Duration percent, 4 Duration seconds).
+CREATE VIEW viewDAILY_ABSENCES AS
+    SELECT ab.Id, d.Id AS refDailyBalance, ab.refAbsence, a.eType, a.Name,
+        CAST(CASE ab.eDurationState WHEN 1 THEN 1 WHEN 2 THEN 0.5 WHEN 3 THEN ab.Duration / 100.0
+            ELSE CASE WHEN d.TargetTime > 0 THEN ab.Duration * 1.0 / d.TargetTime ELSE 0 END END AS REAL) AS DurationInDays,
+        CAST(CASE ab.eDurationState WHEN 1 THEN d.TargetTime WHEN 2 THEN d.TargetTime / 2.0 WHEN 3 THEN d.TargetTime * ab.Duration / 100.0
+            ELSE ab.Duration END AS REAL) AS DurationInSec,
+        CAST(0 AS REAL) AS AutoBreakInSec
+    FROM tblDAILY_BALANCE d
+        JOIN tblBOOKING b ON b.refPerson = d.refPerson AND date(b.BookingTime) = date(d.BalanceDate) AND b.eType = 5
+        JOIN tblABSENCE_BOOKING ab ON ab.refBooking = b.Id
+        JOIN tblABSENCE a ON a.Id = ab.refAbsence;
 
 -- Every value a setting takes is recorded, so the version history can be read from it.
 CREATE TRIGGER trgSETTINGS_INSERT AFTER INSERT ON tblSETTINGS

@@ -203,6 +203,13 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<tblAC_BOOKING> tblAC_BOOKING { get; set; }
         public virtual DbSet<tblAC_ALARM> tblAC_ALARM { get; set; }
 
+        // The time recording pages (issue 13).
+        public virtual DbSet<tblCALC_PERIOD_BALANCE> tblCALC_PERIOD_BALANCE { get; set; }
+        public virtual DbSet<ltblSCHEDULE_STRING> ltblSCHEDULE_STRING { get; set; }
+        public virtual DbSet<viewDAILY_BALANCE> viewDAILY_BALANCE { get; set; }
+        public virtual DbSet<viewDAILY_ABSENCES> viewDAILY_ABSENCES { get; set; }
+        public virtual DbSet<viewPERSON_OVERVIEW> viewPERSON_OVERVIEW { get; set; }
+
         /// <summary>
         /// The signed-in user's row: none when no user is set.
         /// </summary>
@@ -346,6 +353,11 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<ltblAC_PROFILE>().HasRequired(t => t.tblAC_PROFILENAME).WithMany(t => t.ltblAC_PROFILE).HasForeignKey(t => t.refACProfileName);
             modelBuilder.Entity<ltblAC_PROFILE>().HasRequired(t => t.tblAC_ACCESSGROUP).WithMany(t => t.ltblAC_PROFILE).HasForeignKey(t => t.refAcAccessGroup);
             modelBuilder.Entity<ltblAC_PROFILE>().HasRequired(t => t.tblAC_PERMISSIONGROUP).WithMany(t => t.ltblAC_PROFILE).HasForeignKey(t => t.refAcPermissionGroup);
+
+            // The time recording pages (issue 13).
+            modelBuilder.Entity<ltblSCHEDULE_CALCULATION>().HasRequired(t => t.tblCALCULATION).WithMany().HasForeignKey(t => t.refCalculation);
+            modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.ltblSCHEDULE_STRING).WithRequired().HasForeignKey(t => t.refSchedule);
+            modelBuilder.Entity<tblCALC_PERIOD_BALANCE>().HasRequired(t => t.tblCALC_ACC_PERIOD).WithMany().HasForeignKey(t => t.refCalcAccPeriod);
         }
 
         /// <summary>

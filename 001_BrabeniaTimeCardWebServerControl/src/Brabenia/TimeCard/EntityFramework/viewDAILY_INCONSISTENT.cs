@@ -3,8 +3,8 @@ using System;
 namespace Brabenia.TimeCard.EntityFramework
 {
     /// <summary>
-    /// The bookings of the days that are inconsistent: days of a person with an odd number of come and
-    /// go bookings (an SQLite view; refTypeObject: the booking).
+    /// A come or go booking whose partner is missing on its day (a come with no go after it, a go
+    /// with no come before it): the person, the day and the booking (refTypeObject).
     /// </summary>
     public partial class viewDAILY_INCONSISTENT
     {
@@ -12,5 +12,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public int refPerson { get; set; }
         public DateTime BalanceDate { get; set; }
         public int refTypeObject { get; set; }
+        public int eType { get; set; }
+        public DateTime BookingTime { get; set; }
     }
 }

@@ -72,5 +72,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public string ZukoAlarmInvalidAccess { get; set; }
         public string ZukoAlarmNotTransmitted { get; set; }
         public string ZukoAlarmMessageProfile { get; set; }
+        public string KeyCloseDateComment { get; set; }
     }
 }

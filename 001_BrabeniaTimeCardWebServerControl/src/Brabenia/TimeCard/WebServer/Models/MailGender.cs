@@ -9,5 +9,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         Female = 1,
         Male = 2,
         Divers = 3,
+        Undefined = Neutral,
+        Diverse = Divers,
     }
 }

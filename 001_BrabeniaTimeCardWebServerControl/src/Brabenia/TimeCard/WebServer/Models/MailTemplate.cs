@@ -49,5 +49,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         FooterLine = 41,
         Logo = 42,
         MonthlyOverview = 43,
+        Intro = 44,
+        Outro = 45,
     }
 }

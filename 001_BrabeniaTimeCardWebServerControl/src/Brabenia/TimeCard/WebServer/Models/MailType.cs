@@ -8,5 +8,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         Subject = 1,
         BodyText = 2,
         BodyHtml = 3,
+        Text = BodyText,
+        Html = BodyHtml,
     }
 }

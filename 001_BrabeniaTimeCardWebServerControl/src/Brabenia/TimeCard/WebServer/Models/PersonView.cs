@@ -1,3 +1,5 @@
+using System;
+
 namespace Brabenia.TimeCard.WebServer.Models
 {
     /// <summary>
@@ -16,5 +18,6 @@ namespace Brabenia.TimeCard.WebServer.Models
         public int Roles { get; set; }
         public bool IsEmployee { get; set; }
         public int ParentId { get; set; }
+        public DateTime? TerminatedDate { get; set; }
     }
 }
