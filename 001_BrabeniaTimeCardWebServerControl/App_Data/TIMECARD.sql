@@ -563,6 +563,7 @@ CREATE TABLE tblEVENTLOG (
 CREATE TABLE tblABSAPP (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refAbsence INTEGER NOT NULL REFERENCES tblABSENCE (Id),
     "Begin" DATETIME NOT NULL,
     "End" DATETIME NOT NULL,
     Finished BIT NOT NULL DEFAULT 0,
@@ -573,6 +574,8 @@ CREATE TABLE tblCORRAPP (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
     BalanceDate DATETIME NOT NULL,
+    eCorrType INTEGER NOT NULL DEFAULT 1,
+    Queue INTEGER NOT NULL DEFAULT 0,
     Finished BIT NOT NULL DEFAULT 0
 );
 
@@ -1037,7 +1040,17 @@ CREATE TABLE tblABSAPP_BOOKING (
 CREATE TABLE ltblCORRAPP_BOOKING (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     refCorrApp INTEGER NOT NULL REFERENCES tblCORRAPP (Id) ON DELETE CASCADE,
-    refBooking INTEGER NOT NULL REFERENCES tblBOOKING (Id) ON DELETE CASCADE
+    -- The booking asked for exists only once the application is approved; a deleted booking
+    -- leaves the record of the change.
+    refBooking INTEGER REFERENCES tblBOOKING (Id) ON DELETE SET NULL,
+    eChangeType INTEGER NOT NULL DEFAULT 1,
+    BookingTime DATETIME NOT NULL,
+    eType INTEGER NOT NULL,
+    Description TEXT,
+    refAbsence INTEGER REFERENCES tblABSENCE (Id),
+    refProject INTEGER REFERENCES tblPROJECT (Id),
+    refWorkoperations INTEGER REFERENCES tblWORK_OPERATIONS (Id),
+    "Begin" BIT
 );
 
 CREATE TABLE tblLOG (
@@ -1201,3 +1214,83 @@ INSERT INTO tblABSENCE (Id, Name, eType, IsWorkingTime, AllowedAbsBooking) VALUE
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (1, 'Gleitzeitkonto', 1, 1, 3, 2);
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (2, 'Urlaubskonto', 2, 2, 6, 1);
 INSERT INTO ltblCALC_EXT_ABSENCE (refCalculation, refAbsence, refCode, eOutputFormat) VALUES (2, 1, 'U', 2);
+
+-- Issue 14: the absence and correction applications.
+-- The colour of an absence in the calendars (RGB).
+ALTER TABLE tblABSENCE ADD COLUMN RGB INTEGER NOT NULL DEFAULT 0;
+
+CREATE TABLE tblABSAPP_DETAILS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refAbsApp INTEGER NOT NULL REFERENCES tblABSAPP (Id) ON DELETE CASCADE,
+    eType INTEGER NOT NULL DEFAULT 1,
+    "Begin" DATETIME NOT NULL,
+    "End" DATETIME NOT NULL,
+    eTimeType INTEGER NOT NULL DEFAULT 1,
+    Duration INTEGER NOT NULL DEFAULT 0,
+    Factor INTEGER,
+    CalcOnHolidays BIT NOT NULL DEFAULT 0,
+    CalcOnLeisureTime BIT NOT NULL DEFAULT 0,
+    WeekDayMask INTEGER NOT NULL DEFAULT 127,
+    Queue INTEGER NOT NULL DEFAULT 0,
+    Finished BIT NOT NULL DEFAULT 0,
+    Approved BIT NOT NULL DEFAULT 0,
+    Created DATETIME NOT NULL
+);
+
+CREATE TABLE tblABSAPP_HISTORY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refAbsApp INTEGER NOT NULL REFERENCES tblABSAPP (Id) ON DELETE CASCADE,
+    refAbsAppDetail INTEGER REFERENCES tblABSAPP_DETAILS (Id) ON DELETE SET NULL,
+    refPerson INTEGER NOT NULL, -- who acted
+    ActionTime DATETIME NOT NULL,
+    eActionType INTEGER NOT NULL,
+    Description TEXT
+);
+
+CREATE TABLE tblCORRAPP_HISTORY (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCorrApp INTEGER NOT NULL REFERENCES tblCORRAPP (Id) ON DELETE CASCADE,
+    refPerson INTEGER NOT NULL, -- who acted
+    ActionTime DATETIME NOT NULL,
+    eActionType INTEGER NOT NULL,
+    Description TEXT
+);
+
+CREATE TABLE ltblCORRAPP_BREAKRULE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCorrApp INTEGER NOT NULL REFERENCES tblCORRAPP (Id) ON DELETE CASCADE,
+    NoPauseRule BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblCORRAPP_EVALUATION (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCorrApp INTEGER NOT NULL REFERENCES tblCORRAPP (Id) ON DELETE CASCADE,
+    Evaluation INTEGER NOT NULL DEFAULT 0,
+    "From" TEXT,
+    "To" TEXT
+);
+
+CREATE TABLE ltblCORRAPP_WORKING_PROFILE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refCorrApp INTEGER NOT NULL REFERENCES tblCORRAPP (Id) ON DELETE CASCADE,
+    refWorkingProfile INTEGER NOT NULL REFERENCES tblWORKING_PROFILE (Id)
+);
+
+-- Each correction application with its last history entry.
+CREATE VIEW viewCORRAPP_LAST_HISTORY AS
+    SELECT c.Id, c.refPerson, c.BalanceDate, c.eCorrType, c.Queue, c.Finished,
+        h.Id AS refHistory, h.eActionType, h.ActionTime
+    FROM tblCORRAPP c LEFT JOIN tblCORRAPP_HISTORY h ON h.Id =
+        (SELECT h2.Id FROM tblCORRAPP_HISTORY h2 WHERE h2.refCorrApp = c.Id ORDER BY h2.ActionTime DESC, h2.Id DESC LIMIT 1);
+
+-- The applications the installation offers: correction applications of bookings; of the
+-- evaluation, breaks and working profile not; half days of leave may be asked for.
+INSERT INTO tblSETTINGS (Key, BooleanValue) VALUES ('timecard.web.hascorrapp', 1), ('timecard.corrapp.bookings', 1),
+    ('timecard.corrapp.eval', 0), ('timecard.corrapp.pause', 0), ('timecard.corrapp.azprofil', 0), ('HalfHolidayAllowed', 1);
+
+-- The notifications of the applications' steps (NotificationType).
+INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES
+    (101, 'Abwesenheitsantrag gestellt', 1), (102, 'Abwesenheitsantrag genehmigt', 1), (103, 'Abwesenheitsantrag abgelehnt', 1),
+    (104, 'Abwesenheitsantrag weitergeleitet', 1), (105, 'Abwesenheitsantrag geändert', 1),
+    (111, 'Korrekturantrag gestellt', 1), (112, 'Korrekturantrag genehmigt', 1), (113, 'Korrekturantrag abgelehnt', 1),
+    (114, 'Korrekturantrag weitergeleitet', 1);

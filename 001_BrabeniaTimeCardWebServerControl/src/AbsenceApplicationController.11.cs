@@ -7,15 +7,12 @@ using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.AbsenceApplication;
-using Brabenia.TimeCard.AbsenceApplication.Models;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.Utilities.Core;
 using Brabenia.TimeCard.WebServer.Data;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
-using TcBase.Logging;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

@@ -1,8 +1,6 @@
 using NLog;
 using Brabenia.TimeCard.AbsenceApplication;
-using Brabenia.TimeCard.Config;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.Util;
 using Brabenia.TimeCard.WebServer.Controllers;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;

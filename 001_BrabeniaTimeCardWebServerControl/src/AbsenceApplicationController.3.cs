@@ -14,9 +14,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
   using Brabenia.TimeCard.AbsenceApplication;
   using Newtonsoft.Json;
 
-  [BrabeniaAuthorize]
-  [PerformanceTestFilter]
-  public class AbsenceApplicationController : TcDbController
+  public partial class AbsenceApplicationController : TcDbController
   {
     [TcUserAuthorizationFilter(
       Function = Function.AbsenceApplicationIndex,

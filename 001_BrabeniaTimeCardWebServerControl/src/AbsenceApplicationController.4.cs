@@ -1,9 +1,6 @@
-using Brabenia.TimeCard.AbsenceApplication.Entities;
-using Brabenia.TimeCard.Bono;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Helpers;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
@@ -14,8 +11,6 @@ using System.Web.Mvc;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
     public partial class AbsenceApplicationController : TcDbController
     {
         [TcUserAuthorizationFilter(Function = Function.ABSENCE_APPLICATION,

@@ -13,32 +13,21 @@ using Common.Logging.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
-using Brabenia.TimeCard.Common;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.Exceptions;
-using Brabenia.TimeCard.Resources;
-using Brabenia.TimeCard.DatabaseAccessLogic;
-using Brabenia.TimeCard.WebServer.Content;
 using Brabenia.TimeCard.WebServer.Security;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.AbsenceApplication;
-using Brabenia.TimeCard.LeaveGenerator;
 
-using TcBono;
 using Brabenia.TimeCard.WebServer.Services;
 
 using System.Web.Configuration;
-using Brabenia.TimeCard.WebServer.Filter.AzureAd;
-using Brabenia.TimeCard.WebServer.Models.AzureAuth;
 using Microsoft.Graph;
-using Brabenia.TimeCard.WebServer.Utility;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
+    using Brabenia.TimeCard.AbsenceApplication;
+
     public partial class AbsenceApplicationController : TcDbController
     {
         [TcUserAuthorizationFilter(Function = Function.AbsenseApplication, Operations = Operation.Read)]

@@ -4,24 +4,12 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using Duende.IdentityModel.OidcClient;
-using Brabenia.TimeCard.ActorInRole;
 using System.Security;
 using Brabenia.TimeCard.EntityFramework;
-using GridPaging;
-using Brabenia.TimeCard.Models;
 using Brabenia.TimeCard.AbsenceApplication;
-using Brabenia.TimeCard.RestModel;
-using Brabenia.TimeCard.WebServer.Common;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.WebClient.Models.CommTemplates;
-using Brabenia.WebClient.Models.WorkFlowSetting;
-using Brabenia.Misc;
 using System.Web.UI;
-using Brabenia.TimeCard.HourlyPaidEmployeeAbsenceApplication;
-using Brabenia.TimeCard.HourlyPaidEmployeeCorrectionApplication;
-using Brabenia.WebClient.Models;
-using Brabenia.TimeCard.WebServer.Constants;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

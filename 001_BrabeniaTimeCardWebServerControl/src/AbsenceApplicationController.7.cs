@@ -4,17 +4,17 @@ using System.Web;
 using System.Web.Mvc;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.EntityFramework;
-using WebClient = Brabenia.TimeCard.WebServer.Models.Webclient;
 using System.Web.SessionState;
 using Brabenia.TimeCard.AbsenceApplication;
 using Brabenia.TimeCard.WebServer.Models;
-using MainSite.Models;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using System.Resources;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
+    using WebClient = Brabenia.TimeCard.WebServer.Webclient;
+
     public partial class AbsenceApplicationController : TcDbController
     {
         [TcUserAuthorizationFilter(Function = Function.安全休暇登録, Operations = Operation.確認)]

@@ -1,12 +1,6 @@
-using Brabenia.TimeCard.AbsenceApplication;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.Models.AbsenceApplication;
-using Brabenia.TimeCard.Models.General;
-using Brabenia.TimeCard.Models.GeneralDb;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.RscTracing;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Funktionspunktanalyse;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
 using System.Collections.Generic;
@@ -22,24 +16,15 @@ using System.Data.Entity.Infrastructure;
 using Model = Brabenia.TimeCard.WebServer.Models.AbsenceApplicationView;
 using System.Security.Cryptography;
 using System.Data.Entity.SqlServer;
-using MessagingModel = Brabenia.TimeCard.WebLogic.Messaging.Model;
-using MessageType = Brabenia.TimeCard.Models.General.MessageType;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using TcDbMgr.Models.Messaging;
 using System.Net.Http;
-using TcDbMgr.Models.Persons;
-using Brabenia.TimeCard.WebServer.Logic;
-using Messaging = Brabenia.TimeCard.WebServer.Messaging.ModelFactories;
-using Brabenia.TimeCard.Entity;
-using Brabenia.TimeCard.WebServer.FluentValidation.Domain;
-using Brabenia.TimeCard.WebServer.PersonService.Model;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
-    public class AbsenceApplicationController : TcDbController
+    using Brabenia.TimeCard.AbsenceApplication;
+
+    public partial class AbsenceApplicationController : TcDbController
     {
         [TcUserAuthorizationFilter(Function = Function.Absence, Operations = Operation.View)]
         public ActionResult Display(int? id)

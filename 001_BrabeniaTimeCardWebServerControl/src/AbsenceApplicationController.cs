@@ -16,7 +16,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
     /// </summary>
     [BrabeniaAuthorize]
     [PerformanceTestFilter]
-    public class AbsenceApplicationController : TcDbController
+    public partial class AbsenceApplicationController : TcDbController
     {
         /// <summary>
         /// The Index-Action.

@@ -1,16 +1,12 @@
 using Common.Logging;
 using DevExtreme.AspNet.Mvc;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Microsoft.Ajax.Utilities;
 using Microsoft.Graph;
 using Microsoft.Kiota.Abstractions;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.TcBono.WebClient;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Data.Models.DTO;
 using Brabenia.TimeCard.WebServer.Filter;
-using Brabenia.TimeCard.WebServer.Logging;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
 using System;
@@ -19,16 +15,11 @@ using System.DirectoryServices;
 using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.Caching;
 using System.Security.Claims;
 using System.Web;
 using System.Web.Http.ModelBinding;
 using System.Web.Mvc;
 using System.Web.Security;
-using TimeCardModels.Helpers;
-using Webclient.Logging;
-using Webclient.Models;
-using Webclient.Security;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {

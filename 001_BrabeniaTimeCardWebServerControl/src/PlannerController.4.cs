@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using System.Data.Objects;
 
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
@@ -11,19 +10,15 @@ using DevExtreme.AspNet.Mvc;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.Models;
-using System.Data.Objects.SqlClient;
 using Newtonsoft.Json;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Security;
 using System.Globalization;
-using WebTerminal.Models;
 using System.Net.NetworkInformation;
 using Microsoft.Owin;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
-    [BrabeniaAuthorize]
-    [PerformanceTestFilter]
     public partial class PlannerController : TcDbController
     {
         #region GetYearAbsData

@@ -1,13 +1,9 @@
 using Newtonsoft.Json;
 using Brabenia.TimeCard.EntityFramework;
-using Brabenia.TimeCard.WebServer.Communication;
-using Brabenia.TimeCard.WebServer.Data.JobScheduling;
 using Brabenia.TimeCard.WebServer.Data.Models;
-using Brabenia.TimeCard.WebServer.Extra;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
-using Brabenia.TimeCard.WebServer.TourCalendarServices;
 using System;
 using System.Collections.Generic;
 using System.Data;

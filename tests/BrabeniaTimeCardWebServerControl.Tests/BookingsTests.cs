@@ -190,7 +190,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             // Two hours no longer fit into Friday, which the absence takes whole.
             app.Execute("UPDATE tblABSENCE SET WeightingType = 1 WHERE Id = 1");
             var full = admin.Json<List<SimpleListView>>(admin.Post("/Bookings/CheckFreeTime", new[] { new KeyValuePair<string, string>("bookingAbsenceView", "{\"Id\":1," + range + persons + ",\"AbsenceManual\":\"2:00\"}") }, true));
-            Assert.Equal(new[] { monday.AddDays(4).ToString("dd.MM.yyyy") + ": Urlaub" }, full.Select(f => f.Name));
+            Assert.Equal(new[] { "Urlaub|" + monday.AddDays(4).ToString("dd.MM.yyyy") }, full.Select(f => f.Name));
 
             app.Execute("UPDATE tblSETTINGS SET DateValue = @p0 WHERE Key = 'CloseDate'", D(monday.AddDays(4)) + " 00:00:00");
             Assert.Equal(12, Json("/Bookings/AbsenceEx", "bookingAbsence", "{\"Id\":1," + range + persons + "}").Code);

@@ -100,7 +100,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             var again = new Browser();
             again.SignIn("meier", "geheim");
             Assert.Equal(11, again.Json<ErrorResultView>(again.Get("/Home/SetDeputy?IdDeputy=2", true)).Code);
-            app.Execute("INSERT INTO tblABSAPP (refPerson, \"Begin\", \"End\", Finished, Approved) VALUES (2, @p0 || ' 00:00:00', @p0 || ' 00:00:00', 1, 1)", today);
+            app.Execute("INSERT INTO tblABSAPP (refPerson, refAbsence, \"Begin\", \"End\", Finished, Approved) VALUES (2, 1, @p0 || ' 00:00:00', @p0 || ' 00:00:00', 1, 1)", today);
             Assert.Equal(0, again.Json<ErrorResultView>(again.Get("/Home/SetDeputy?IdDeputy=2", true)).Code);
         }
 

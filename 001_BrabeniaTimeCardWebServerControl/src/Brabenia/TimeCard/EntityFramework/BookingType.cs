@@ -68,5 +68,14 @@ namespace Brabenia.TimeCard.EntityFramework
 
         HolidayBan = 32,
         HolidayBanBooking = HolidayBan,
+
+        // Issue 14: the names the correction applications give them.
+        SingleClockingIn = Coming,
+        SingleClockingOut = Going,
+        ProjectStarting = ProjectBooking,
+        AbsenceStarting = AbsenceBeginWithReason,
+        AbsenceEnding = AbsenceEndWithReason,
+        BreakBookingWithoutDuration = NoAutomaticBreakAllUsers,
+        OCTIntervall = NoEvaluation,
     }
 }

@@ -300,9 +300,10 @@ namespace Brabenia.TimeCard.EntityFramework
         /// <summary>
         /// The days from from to to, on the weekdays given ("Mon, Tue, …") and, unless freeDays, with
         /// a target time, on which an absence of percent hundredths of a percent of the target time
-        /// (or minutes, when given) does not fit beside the absences booked there already (counted
-        /// as AbsenceTime counts them): one row a day with the first absence booked there and the
-        /// date and names.
+        /// (or minutes, when given) does not fit beside the absences booked or applied for there
+        /// already (counted as AbsenceTime counts them): one row a day with the application of the
+        /// first of them (0 for an absence booked without application) and "names|date", as the
+        /// application pages read it.
         /// </summary>
         public virtual ObjectResult<checkAbsenceIsValid_Result> checkAbsenceIsValid(int personId, DateTime from, DateTime to, bool freeDays, string weekDays, int percent, int minutes)
         {
@@ -319,14 +320,14 @@ namespace Brabenia.TimeCard.EntityFramework
                 if (!freeDays && profile.TargetTime == 0)
                     continue;
                 DateTime next = day.AddDays(1);
-                var booked = tblABSENCE_BOOKING.Where(a => tblBOOKING.Any(b => b.Id == a.refBooking && b.refPerson == personId && b.eType == (int)BookingType.Absence && b.BookingTime >= day && b.BookingTime < next))
-                    .Include(a => a.tblABSENCE).ToList();
+                var booked = tblABSENCE_BOOKING.Where(a => tblBOOKING.Any(b => b.Id == a.refBooking && b.refPerson == personId && (b.eType == (int)BookingType.Absence || b.eType == (int)BookingType.AbsenceRequest) && b.BookingTime >= day && b.BookingTime < next))
+                    .Include(a => a.tblABSENCE).Include(a => a.tblABSAPP_BOOKING).ToList();
                 if (booked.Count == 0)
                     continue;
                 int used = AbsenceTime(booked, profile);
                 int asked = minutes > 0 ? minutes * 60 : (int)((long)profile.TargetTime * percent / 10000);
                 if (used + asked > profile.TargetTime)
-                    rows.Add(new checkAbsenceIsValid_Result { confAbsApp = booked[0].refAbsence, confAbsence = day.ToString("dd.MM.yyyy") + ": " + string.Join(", ", booked.Select(a => a.tblABSENCE.Name)) });
+                    rows.Add(new checkAbsenceIsValid_Result { confAbsApp = booked[0].tblABSAPP_BOOKING.Select(t => (int?)t.refAbsApp).FirstOrDefault() ?? 0, confAbsence = string.Join(", ", booked.Select(a => a.tblABSENCE.Name)) + "|" + day.ToString("dd.MM.yyyy") });
             }
             return new ObjectResultList<checkAbsenceIsValid_Result>(rows);
         }

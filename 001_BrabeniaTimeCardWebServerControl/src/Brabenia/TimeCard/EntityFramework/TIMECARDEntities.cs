@@ -164,6 +164,14 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<tblABSENCE_BOOKING> tblABSENCE_BOOKING { get; set; }
         public virtual DbSet<tblABSAPP_BOOKING> tblABSAPP_BOOKING { get; set; }
         public virtual DbSet<ltblCORRAPP_BOOKING> ltblCORRAPP_BOOKING { get; set; }
+        // Issue 14: the absence and correction applications.
+        public virtual DbSet<tblABSAPP_DETAILS> tblABSAPP_DETAILS { get; set; }
+        public virtual DbSet<tblABSAPP_HISTORY> tblABSAPP_HISTORY { get; set; }
+        public virtual DbSet<tblCORRAPP_HISTORY> tblCORRAPP_HISTORY { get; set; }
+        public virtual DbSet<ltblCORRAPP_BREAKRULE> ltblCORRAPP_BREAKRULE { get; set; }
+        public virtual DbSet<ltblCORRAPP_EVALUATION> ltblCORRAPP_EVALUATION { get; set; }
+        public virtual DbSet<ltblCORRAPP_WORKING_PROFILE> ltblCORRAPP_WORKING_PROFILE { get; set; }
+        public virtual DbSet<viewCORRAPP_LAST_HISTORY> viewCORRAPP_LAST_HISTORY { get; set; }
 
         /// <summary>
         /// The signed-in user's row: none when no user is set.
@@ -275,7 +283,21 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblBOOKING>().HasMany(t => t.tblBOOKING_EVAL).WithRequired().HasForeignKey(t => t.refBooking);
             modelBuilder.Entity<tblABSENCE_BOOKING>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
             modelBuilder.Entity<tblABSENCE_BOOKING>().HasMany(t => t.tblABSAPP_BOOKING).WithRequired().HasForeignKey(t => t.refAbsenceBooking);
-            modelBuilder.Entity<ltblCORRAPP_BOOKING>().HasRequired(t => t.tblCORRAPP).WithMany().HasForeignKey(t => t.refCorrApp);
+            modelBuilder.Entity<ltblCORRAPP_BOOKING>().HasRequired(t => t.tblCORRAPP).WithMany(t => t.ltblCORRAPP_BOOKING).HasForeignKey(t => t.refCorrApp);
+            // Issue 14: the absence and correction applications.
+            modelBuilder.Entity<tblABSAPP>().HasRequired(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblABSAPP>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
+            modelBuilder.Entity<tblABSAPP>().HasMany(t => t.tblABSAPP_DETAILS).WithRequired(t => t.tblABSAPP).HasForeignKey(t => t.refAbsApp);
+            modelBuilder.Entity<tblABSAPP>().HasMany(t => t.tblABSAPP_HISTORY).WithRequired().HasForeignKey(t => t.refAbsApp);
+            modelBuilder.Entity<tblABSAPP_HISTORY>().HasRequired(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson).WillCascadeOnDelete(false);
+            modelBuilder.Entity<tblCORRAPP>().HasRequired(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblCORRAPP>().HasMany(t => t.tblCORRAPP_HISTORY).WithRequired(t => t.tblCORRAPP).HasForeignKey(t => t.refCorrApp);
+            modelBuilder.Entity<tblCORRAPP>().HasMany(t => t.ltblCORRAPP_BREAKRULE).WithRequired().HasForeignKey(t => t.refCorrApp);
+            modelBuilder.Entity<tblCORRAPP>().HasMany(t => t.ltblCORRAPP_EVALUATION).WithRequired().HasForeignKey(t => t.refCorrApp);
+            modelBuilder.Entity<tblCORRAPP>().HasMany(t => t.ltblCORRAPP_WORKING_PROFILE).WithRequired().HasForeignKey(t => t.refCorrApp);
+            modelBuilder.Entity<ltblCORRAPP_WORKING_PROFILE>().HasRequired(t => t.tblWORKING_PROFILE).WithMany().HasForeignKey(t => t.refWorkingProfile).WillCascadeOnDelete(false);
+            modelBuilder.Entity<tblSUPERVISOR>().HasOptional(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblPERSON>().HasMany(t => t.ltblPERSON_APPLICATIONGROUPS).WithRequired().HasForeignKey(t => t.refPerson);
         }
 
         /// <summary>

@@ -18,5 +18,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public bool AllowedAbsBooking { get; set; }
         public bool AllowedAbsManual { get; set; }
         public int WeightingType { get; set; }
+        public int RGB { get; set; }
     }
 }

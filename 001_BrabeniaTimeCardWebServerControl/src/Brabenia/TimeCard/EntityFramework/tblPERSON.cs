@@ -39,5 +39,6 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual ICollection<tblFILEATTACHMENT> tblFILEATTACHMENT { get; set; } = new HashSet<tblFILEATTACHMENT>();
         public virtual ICollection<tblAUTO_RESPONDER> tblAUTO_RESPONDER { get; set; } = new HashSet<tblAUTO_RESPONDER>();
         public virtual ICollection<ltblPERSON_MESSAGEPROFILE> ltblPERSON_MESSAGEPROFILE { get; set; } = new HashSet<ltblPERSON_MESSAGEPROFILE>();
+        public virtual ICollection<ltblPERSON_APPLICATIONGROUPS> ltblPERSON_APPLICATIONGROUPS { get; set; } = new HashSet<ltblPERSON_APPLICATIONGROUPS>();
     }
 }

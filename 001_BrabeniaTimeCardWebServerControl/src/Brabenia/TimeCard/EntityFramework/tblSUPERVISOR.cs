@@ -17,5 +17,6 @@ namespace Brabenia.TimeCard.EntityFramework
 
         public virtual tblGROUP tblGROUP { get; set; }
         public virtual tblTREC_PROFILE tblTREC_PROFILE { get; set; }
+        public virtual tblPERSON tblPERSON { get; set; }
     }
 }

@@ -9,5 +9,17 @@ namespace Brabenia.TimeCard.WebServer.Models
         BookingChanged = 18,
         ProjectBookingChanged = 19,
         AbsenceChanged = 20,
+
+        // Issue 14: the steps of the absence and correction applications (a correction of the
+        // time card: CARD_…).
+        ABSAPP_CREATED = 101,
+        ABSAPP_APPROVED = 102,
+        ABSAPP_REJECTED = 103,
+        ABSAPP_FORWARDED = 104,
+        ABSAPP_CHANGED = 105,
+        CARD_CHANGED = 111,
+        CARD_CHANGING_ACCEPTED = 112,
+        CARD_CHANGING_REJECTED = 113,
+        CARD_CHANGING_FORWARDED = 114,
     }
 }

@@ -12,5 +12,6 @@ namespace Brabenia.TimeCard.WebServer.Models
         public string Lastname { get; set; }
         public string Department { get; set; }
         public int ParentId { get; set; }
+        public string Name { get; set; }
     }
 }

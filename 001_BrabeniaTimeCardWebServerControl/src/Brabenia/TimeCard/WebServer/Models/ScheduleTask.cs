@@ -11,5 +11,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         public const byte FirstDayOfMonth = 7;
         public const byte CalculationTemplate = 8;
         public const byte HolidayProfile = 9;
+        // Issue 14: the name the correction applications give it.
+        public const byte WORKING_PROFILE = WorkingProfile;
     }
 }

@@ -236,5 +236,40 @@ namespace Brabenia.TimeCard.WebServer.Security
         PRS_ProjectTimeStamp = PROJECT_BOOKINGS,
         PersonRights = PersonManagement,
         BalanceRecalculation = WorkingProfile,
+
+        // Issue 14: aliases of the absence and correction application pages and the planner. The
+        // hub and its pages are the menu's AbsenceApplication; deciding and seeing the applications
+        // of every person (and being their super administrator) is AbsApplConfColleague, the
+        // supervisors' lists AbsApplConfSupervisor; the bookings a correction names are time
+        // bookings (TIMECORRECTION), its projects project bookings; the planner is the menu's
+        // PlannerMonth.
+        ABSENCEAPPLICATION = AbsenceApplication,
+        AbsenceApplicationIndex = AbsenceApplication,
+        ABSENCE_APPLICATION = AbsenceApplication,
+        AbsenseApplication = AbsenceApplication,
+        安全休暇登録 = AbsenceApplication,
+        TimeCard_AbsenceApplication = AbsenceApplication,
+        AbsenceApplications = AbsenceApplication,
+        SEARCH_UNCONFIRMED_ABSENCE_APPLICATIONS = AbsenceApplication,
+        MESSAGE_EMAIL = AbsenceApplication,
+        WTREQUEST = AbsenceApplication,
+        CORRAPP_WORKINGTIMES_UOWN = AbsenceApplication,
+        CORRAPP_WORKINGTIMES_ALL = AbsenceApplication,
+        ALLREQUESTS = AbsApplConfColleague,
+        TimeCard_AbsenceApplication_History = AbsApplConfColleague,
+        MESSAGE_ALL_PERSONS = AbsApplConfColleague,
+        CORRAPP_WORKINGTIMES_APPROVE = AbsApplConfColleague,
+        ADMIN_GROUP = AbsApplConfColleague,
+        AdminAbsenceApplication = AbsApplConfColleague,
+        ChangeSuperAdmin = AbsApplConfColleague,
+        SUPER_ADMIN = AbsApplConfColleague,
+        SuperadminViewAllRecords = AbsApplConfColleague,
+        特別延長時間申請承認 = AbsApplConfColleague,
+        BOOKING = TIMECORRECTION,
+        RAISE_BOOKINGTIMES_ALL = TIMECORRECTION,
+        TIMERECORDING_BOOKINGTIMES_PROJECTS_UOWN = PROJECT_BOOKINGS,
+        Abwesenheiten = PlannerMonth,
+        Planner_Urlaubsplaner = PlannerMonth,
+        PlannerPersonAbsenceDays = PlannerMonth,
     }
 }

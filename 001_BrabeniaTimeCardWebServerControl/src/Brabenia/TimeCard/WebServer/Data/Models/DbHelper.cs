@@ -17,7 +17,7 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         /// The person the signed-in user works as: the represented person while acting as deputy,
         /// else the user's own person; 0 when no user is signed in.
         /// </summary>
-        public static int GetCurrentPersonId(ContextTIMECARD ctx)
+        public static int GetCurrentPersonId(this ContextTIMECARD ctx)
         {
             var login = ctx.viewLOGINDATA.FirstOrDefault();
             return login == null ? 0 : login.PersonDeputyId ?? login.PersonId;
@@ -26,7 +26,7 @@ namespace Brabenia.TimeCard.WebServer.Data.Models
         /// <summary>
         /// "Surname, Firstname" of the current person.
         /// </summary>
-        public static string GetCurrentPersonName(ContextTIMECARD ctx)
+        public static string GetCurrentPersonName(this ContextTIMECARD ctx)
         {
             int personId = GetCurrentPersonId(ctx);
             var person = ctx.tblPERSON.Where(t => t.Id == personId).Select(t => new { t.Surname, t.Firstname }).FirstOrDefault();

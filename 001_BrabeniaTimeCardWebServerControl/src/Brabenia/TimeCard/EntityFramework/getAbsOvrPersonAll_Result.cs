@@ -1,0 +1,151 @@
+using System;
+
+namespace Brabenia.TimeCard.EntityFramework
+{
+    /// <summary>
+    /// A person of a department in the absence overview of a month: the person, the department
+    /// and how long the person belongs to it, for each day what the day is (DayInfos, DayColors:
+    /// weekend, holiday) and the absence on it (CircleData: its colour, CircleInfo: its name), and
+    /// the days of leave, illness and other absences.
+    /// </summary>
+    public partial class getAbsOvrPersonAll_Result
+    {
+        public int? Id { get; set; }
+        public string Firstname { get; set; }
+        public string Lastname { get; set; }
+        public long? PersonalNo { get; set; }
+        public DateTime? RecordingBegin { get; set; }
+        public DateTime? DateOfTermination { get; set; }
+        public string Department { get; set; }
+        public int? DepId { get; set; }
+        public DateTime? DepStart { get; set; }
+        public DateTime? DepEnd { get; set; }
+        public string Day1DayInfos { get; set; }
+        public string Day1DayColors { get; set; }
+        public string Day1CircleData { get; set; }
+        public string Day1CircleInfo { get; set; }
+        public string Day2DayInfos { get; set; }
+        public string Day2DayColors { get; set; }
+        public string Day2CircleData { get; set; }
+        public string Day2CircleInfo { get; set; }
+        public string Day3DayInfos { get; set; }
+        public string Day3DayColors { get; set; }
+        public string Day3CircleData { get; set; }
+        public string Day3CircleInfo { get; set; }
+        public string Day4DayInfos { get; set; }
+        public string Day4DayColors { get; set; }
+        public string Day4CircleData { get; set; }
+        public string Day4CircleInfo { get; set; }
+        public string Day5DayInfos { get; set; }
+        public string Day5DayColors { get; set; }
+        public string Day5CircleData { get; set; }
+        public string Day5CircleInfo { get; set; }
+        public string Day6DayInfos { get; set; }
+        public string Day6DayColors { get; set; }
+        public string Day6CircleData { get; set; }
+        public string Day6CircleInfo { get; set; }
+        public string Day7DayInfos { get; set; }
+        public string Day7DayColors { get; set; }
+        public string Day7CircleData { get; set; }
+        public string Day7CircleInfo { get; set; }
+        public string Day8DayInfos { get; set; }
+        public string Day8DayColors { get; set; }
+        public string Day8CircleData { get; set; }
+        public string Day8CircleInfo { get; set; }
+        public string Day9DayInfos { get; set; }
+        public string Day9DayColors { get; set; }
+        public string Day9CircleData { get; set; }
+        public string Day9CircleInfo { get; set; }
+        public string Day10DayInfos { get; set; }
+        public string Day10DayColors { get; set; }
+        public string Day10CircleData { get; set; }
+        public string Day10CircleInfo { get; set; }
+        public string Day11DayInfos { get; set; }
+        public string Day11DayColors { get; set; }
+        public string Day11CircleData { get; set; }
+        public string Day11CircleInfo { get; set; }
+        public string Day12DayInfos { get; set; }
+        public string Day12DayColors { get; set; }
+        public string Day12CircleData { get; set; }
+        public string Day12CircleInfo { get; set; }
+        public string Day13DayInfos { get; set; }
+        public string Day13DayColors { get; set; }
+        public string Day13CircleData { get; set; }
+        public string Day13CircleInfo { get; set; }
+        public string Day14DayInfos { get; set; }
+        public string Day14DayColors { get; set; }
+        public string Day14CircleData { get; set; }
+        public string Day14CircleInfo { get; set; }
+        public string Day15DayInfos { get; set; }
+        public string Day15DayColors { get; set; }
+        public string Day15CircleData { get; set; }
+        public string Day15CircleInfo { get; set; }
+        public string Day16DayInfos { get; set; }
+        public string Day16DayColors { get; set; }
+        public string Day16CircleData { get; set; }
+        public string Day16CircleInfo { get; set; }
+        public string Day17DayInfos { get; set; }
+        public string Day17DayColors { get; set; }
+        public string Day17CircleData { get; set; }
+        public string Day17CircleInfo { get; set; }
+        public string Day18DayInfos { get; set; }
+        public string Day18DayColors { get; set; }
+        public string Day18CircleData { get; set; }
+        public string Day18CircleInfo { get; set; }
+        public string Day19DayInfos { get; set; }
+        public string Day19DayColors { get; set; }
+        public string Day19CircleData { get; set; }
+        public string Day19CircleInfo { get; set; }
+        public string Day20DayInfos { get; set; }
+        public string Day20DayColors { get; set; }
+        public string Day20CircleData { get; set; }
+        public string Day20CircleInfo { get; set; }
+        public string Day21DayInfos { get; set; }
+        public string Day21DayColors { get; set; }
+        public string Day21CircleData { get; set; }
+        public string Day21CircleInfo { get; set; }
+        public string Day22DayInfos { get; set; }
+        public string Day22DayColors { get; set; }
+        public string Day22CircleData { get; set; }
+        public string Day22CircleInfo { get; set; }
+        public string Day23DayInfos { get; set; }
+        public string Day23DayColors { get; set; }
+        public string Day23CircleData { get; set; }
+        public string Day23CircleInfo { get; set; }
+        public string Day24DayInfos { get; set; }
+        public string Day24DayColors { get; set; }
+        public string Day24CircleData { get; set; }
+        public string Day24CircleInfo { get; set; }
+        public string Day25DayInfos { get; set; }
+        public string Day25DayColors { get; set; }
+        public string Day25CircleData { get; set; }
+        public string Day25CircleInfo { get; set; }
+        public string Day26DayInfos { get; set; }
+        public string Day26DayColors { get; set; }
+        public string Day26CircleData { get; set; }
+        public string Day26CircleInfo { get; set; }
+        public string Day27DayInfos { get; set; }
+        public string Day27DayColors { get; set; }
+        public string Day27CircleData { get; set; }
+        public string Day27CircleInfo { get; set; }
+        public string Day28DayInfos { get; set; }
+        public string Day28DayColors { get; set; }
+        public string Day28CircleData { get; set; }
+        public string Day28CircleInfo { get; set; }
+        public string Day29DayInfos { get; set; }
+        public string Day29DayColors { get; set; }
+        public string Day29CircleData { get; set; }
+        public string Day29CircleInfo { get; set; }
+        public string Day30DayInfos { get; set; }
+        public string Day30DayColors { get; set; }
+        public string Day30CircleData { get; set; }
+        public string Day30CircleInfo { get; set; }
+        public string Day31DayInfos { get; set; }
+        public string Day31DayColors { get; set; }
+        public string Day31CircleData { get; set; }
+        public string Day31CircleInfo { get; set; }
+        public int? absSumCol1 { get; set; }
+        public int? absSumCol2 { get; set; }
+        public int? absSumCol3 { get; set; }
+    }
+}

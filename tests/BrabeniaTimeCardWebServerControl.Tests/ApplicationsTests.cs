@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Brabenia.TimeCard.WebServer.Models;
+using Brabenia.TimeCard.WebServer.Security;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BrabeniaTimeCardWebServerControl.Tests
+{
+    /// <summary>
+    /// Absence and correction applications and the planner, for an employee (Erik) whose
+    /// time-recording profile names a supervisor (Vera) as its first level, both made on the persons
+    /// page, who work Monday to Friday 8 hours; applications are for the next week.
+    /// </summary>
+    public class ApplicationsTests
+    {
+        private readonly WebApplication app = WebApplication.Instance;
+        private readonly Browser admin = new Browser(), erik = new Browser(), vera = new Browser();
+        private static readonly DateTime monday = DateTime.Today.AddDays(7 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
+        private readonly int employee, supervisor;
+
+        public ApplicationsTests()
+        {
+            app.NewInstallation();
+            admin.SignIn("admin", "admin");
+            int pause = admin.Send("/Breaktime/Update", "Id=-1", "Name=Mittag", "Type=1", "FirstTime=06:00", "Duration=30", "IsActive=true").Id;
+            int profile = admin.Send("/WorkingProfile/Update", WorkingTimeTests.Profile(-1, "Gleitzeit", "GZ", pause)).Id;
+            app.Execute("INSERT INTO tblUSERPROFILE (Id, Name) VALUES (2, 'Mitarbeiter'), (3, 'Vorgesetzter')");
+            foreach (var function in new[] { Function.AbsenceApplication, Function.Absence, Function.TIMECORRECTION, Function.PlannerMonth })
+                app.Execute("INSERT INTO ltblUSERPROFILE_FUNCTION (refUserProfile, refFunction, CanSelect, CanInsert, CanUpdate, OnlySelfEntries, OnlyInferiorEntries) VALUES (2, @p0, 1, 1, 1, 1, 0), (3, @p0, 1, 1, 1, 0, 1)", (int)function);
+            supervisor = Person("Vera", profile, 3);
+            employee = Person("Erik", profile, 2, "TimeRecording.Supervisor1Used=true", "TimeRecording.Supervisor1Type=2", "TimeRecording.Supervisor1Person=" + supervisor, "TimeRecording.MessageProfileIdAbsAppApprove=2");
+            erik.SignIn("erik", "Geheim-123");
+            vera.SignIn("vera", "Geheim-123");
+        }
+
+        /// <summary>
+        /// A person from the persons page with a user of the rights profile, the time-recording
+        /// licence set behind its check.
+        /// </summary>
+        private int Person(string name, int workingProfile, int userProfile, params string[] fields)
+        {
+            string begin = D(monday.AddDays(-14));
+            int id = admin.Send("/Persons/Change", new[] { "Id=-1", "Firstname=" + name, "Lastname=Muster", "Region=1", "IsEmployee=true", "DateOfEntry=" + begin, "RecordingBegin=" + begin,
+                "TimeRecording.WorkingProfileId=" + workingProfile, "TimeRecording.HolidayProfileId=1", "IsTimecardUser=true", "UserName=" + name.ToLower(), "Password=Geheim-123",
+                "UserProfile=" + userProfile }.Concat(fields).ToArray()).Id;
+            app.Execute("UPDATE tblEMPLOYEE SET UseEmployeeLicense = 1 WHERE refPerson = @p0", id);
+            return id;
+        }
+
+        private static string D(DateTime day) => day.ToString("yyyy-MM-dd");
+
+        private ErrorResultView Apply(DateTime from, DateTime to) => erik.Send("/AbsenceApplication/CreateAbsApp", "PersonId=" + employee, "AbsenceId=1", "From=" + D(from), "To=" + D(to));
+
+        private int Version(int appId) => int.Parse(app.Rows("SELECT MAX(Id) FROM tblABSAPP_DETAILS WHERE refAbsApp = @p0", appId).Single());
+
+        /// <summary>
+        /// The absence bookings of an application: day, kind (5 absence, 6 requested).
+        /// </summary>
+        private string[] Bookings(int appId)
+        {
+            return app.Rows("SELECT date(b.BookingTime), b.eType FROM tblBOOKING b JOIN tblABSENCE_BOOKING a ON a.refBooking = b.Id JOIN tblABSAPP_BOOKING x ON x.refAbsenceBooking = a.Id WHERE x.refAbsApp = @p0 ORDER BY 1", appId);
+        }
+
+        private List<AbsenceApplicationView> Listed(Browser browser, string url) => browser.Read<PagedData<AbsenceApplicationView>>(url).data;
+
+        [Fact]
+        public void LeaveOverSeveralDaysIsAppliedForAndADayTakenIsRefused()
+        {
+            Assert.Contains("/AbsenceApplication/CreateAbsApp", erik.Get("/AbsenceApplication/Create").Text);
+            var created = Apply(monday, monday.AddDays(2));
+            Assert.Equal(0, created.Code);
+            Assert.Equal(new[] { D(monday) + "|6", D(monday.AddDays(1)) + "|6", D(monday.AddDays(2)) + "|6" }, Bookings(created.Id));
+
+            string overlap = "Überlappung mit Anträgen " + created.Id;
+            Assert.Equal(overlap, Apply(monday.AddDays(2), monday.AddDays(4)).Text);
+            Assert.Equal(overlap, erik.Send("/AbsenceApplication/checkAbsenceOverflow", "PersonId=" + employee, "AbsenceId=1", "From=" + D(monday.AddDays(2)), "To=" + D(monday.AddDays(4))).Text);
+            // A day off alone books nothing; a day an absence is booked on is taken.
+            Assert.Equal(103, Apply(monday.AddDays(5), monday.AddDays(6)).Code);
+            app.Execute("INSERT INTO tblBOOKING (Id, refPerson, BookingTime, eType, eSubSystem) VALUES (900, @p0, @p1, 5, 3)", employee, D(monday.AddDays(4)) + " 17:59:59");
+            app.Execute("INSERT INTO tblABSENCE_BOOKING (refBooking, refAbsence, eDurationState) VALUES (900, 1, 1)");
+            Assert.Equal("Am " + monday.AddDays(4).ToString("dd.MM.yyyy") + " ist bereits eine Abwesenheit gebucht.", Apply(monday.AddDays(3), monday.AddDays(4)).Text);
+        }
+
+        [Fact]
+        public void SupervisorApprovesOneAndRejectsAnotherAndTheEmployeeSeesBothWithTheirHistory()
+        {
+            int granted = Apply(monday, monday.AddDays(1)).Id, refused = Apply(monday.AddDays(3), monday.AddDays(4)).Id;
+            Assert.Contains("(2)", vera.Get("/AbsenceApplication").Text);
+            var queue = Listed(vera, "/AbsenceApplication/GetAbsAppToApprove");
+            Assert.Equal(new[] { "Zur Genehmigung bereit" }, queue.Select(a => a.Status).Distinct());
+            Assert.Empty(Listed(erik, "/AbsenceApplication/GetAbsAppToApprove"));
+
+            Assert.Equal(0, vera.Send("/AbsenceApplication/ApproveAbsApp", "id=" + Version(granted), "description=Gern").Code);
+            Assert.Equal(0, vera.Send("/AbsenceApplication/RejectAbsApp", "id=" + Version(refused), "description=Messe").Code);
+            Assert.Equal(new[] { D(monday) + "|5", D(monday.AddDays(1)) + "|5" }, Bookings(granted));
+            Assert.Empty(Bookings(refused));
+            // The balance counts the leave as the working day's target.
+            Assert.Equal("28800|28800|0", app.Rows("SELECT TargetTime, AbsenceTime, Balance FROM tblDAILY_BALANCE WHERE refPerson = @p0 AND date(BalanceDate) = @p1", employee, D(monday)).Single());
+            Assert.Equal(25, vera.Send("/AbsenceApplication/ApproveAbsApp", "id=" + Version(refused)).Code);
+
+            var mine = Listed(erik, "/AbsenceApplication/GetAbsAppToDisplay?dayStart=" + D(monday));
+            Assert.Equal(new[] { "Genehmigt", "Abgelehnt" }, mine.OrderBy(a => a.AppId).Select(a => a.Status));
+            var history = erik.Read<PagedData<AbsenceApplicationHistoryView>>("/AbsenceApplication/AbsAppHistory?appId=" + refused).data;
+            Assert.Equal(new[] { "Gestellt Erik Muster ", "Abgelehnt Vera Muster Messe" }, history.Select(h => h.Action + " " + h.PersonName + " " + h.Description));
+        }
+
+        [Fact]
+        public void LevelsDecideOneAfterTheOtherAndOnlyTheirSupervisors()
+        {
+            app.Execute("INSERT INTO tblPERSON (Id, Firstname, Surname, refRegion) VALUES (9, 'Otto', 'Ober', 1)");
+            app.Execute("INSERT INTO tblUSER (UserName, refPerson, PasswordHash, refUserProfile) VALUES ('otto', 9, @p0, 3)", Brabenia.TimeCard.EntityFramework.UserPassword.Hash("geheim"));
+            app.Execute("INSERT INTO tblSUPERVISOR (refTRecProfile, refPerson, eType, ValidationQueueNo) SELECT refTRecProfile, 9, 3, 1 FROM tblSUPERVISOR");
+            var otto = new Browser();
+            otto.SignIn("otto", "geheim");
+            int id = Apply(monday, monday).Id, version = Version(id);
+
+            Assert.Equal(27, otto.Send("/AbsenceApplication/ApproveAbsApp", "id=" + version).Code);
+            Assert.Equal(26, erik.Send("/AbsenceApplication/ApproveAbsApp", "id=" + version).Code);
+            Assert.Equal("Der Antrag wurde an den nächsten Vorgesetzten weitergeleitet.", vera.Send("/AbsenceApplication/ApproveAbsApp", "id=" + version).Text);
+            Assert.Equal(new[] { D(monday) + "|6" }, Bookings(id));
+            Assert.Empty(Listed(vera, "/AbsenceApplication/GetAbsAppToApprove"));
+            Assert.Equal("Zur Genehmigung bereit", Listed(otto, "/AbsenceApplication/GetAbsAppToApprove").Single().Status);
+            Assert.Equal("Der Antrag wurde genehmigt.", otto.Send("/AbsenceApplication/ApproveAbsApp", "id=" + version).Text);
+            Assert.Equal(new[] { D(monday) + "|5" }, Bookings(id));
+        }
+
+        [Fact]
+        public void ApplicationsAreChangedCancelledUndoneDeletedAndGivenAsCalendarFile()
+        {
+            int open = Apply(monday, monday).Id;
+            Assert.Equal(0, erik.Send("/AbsenceApplication/CreateChangeAbsApp", "AbsAppId=" + open, "AbsenceId=1", "From=" + D(monday), "To=" + D(monday.AddDays(1))).Code);
+            Assert.Equal("2 Tage", Listed(erik, "/AbsenceApplication/GetAbsAppToChange").Single().CalcTime);
+            Assert.Equal("Der Antrag wurde storniert.", erik.Send("/AbsenceApplication/CreateCancelAbsApp", "id=" + open, "personId=" + employee).Text);
+            Assert.Empty(Bookings(open));
+
+            int granted = Apply(monday.AddDays(2), monday.AddDays(3)).Id;
+            vera.Send("/AbsenceApplication/ApproveAbsApp", "id=" + Version(granted));
+            Assert.Equal("Die Stornierung des Antrags wurde beantragt.", erik.Send("/AbsenceApplication/CreateCancelAbsApp", "id=" + granted, "personId=" + employee).Text);
+            Assert.Equal("Stornierung beantragt", Listed(erik, "/AbsenceApplication/GetAbsAppToChange").Single().Status);
+            Assert.Equal(0, erik.Send("/AbsenceApplication/UndoAbsApp", "detailsId=" + Version(granted)).Code);
+            Assert.Equal(23, erik.Send("/AbsenceApplication/UndoAbsApp", "detailsId=" + Version(granted)).Code);
+            var mine = Listed(erik, "/AbsenceApplication/GetAbsAppToDisplay?dayStart=" + D(monday)).ToDictionary(a => a.AppId, a => a.Status);
+            Assert.Equal(new[] { "Storniert", "Genehmigt" }, new[] { mine[open], mine[granted] });
+
+            var ics = erik.Get("/AbsenceApplication/CalendarFile/" + granted).Body;
+            Assert.Contains("DTSTART; VALUE = DATE:" + monday.AddDays(2).ToString("yyyyMMdd"), ics);
+            Assert.Contains("DTEND; VALUE = DATE:" + monday.AddDays(4).ToString("yyyyMMdd"), ics);
+
+            Assert.Equal(0, admin.Send("/AbsenceApplication/DeleteAbsApp", "id=" + granted).Code);
+            Assert.Empty(Bookings(granted));
+            Assert.Equal("0", app.Rows("SELECT AbsenceTime FROM tblDAILY_BALANCE WHERE refPerson = @p0 AND date(BalanceDate) = @p1", employee, D(monday.AddDays(2))).Single());
+        }
+
+        [Fact]
+        public void CorrectionForAMissingBookingIsApprovedAndAnotherRejected()
+        {
+            DateTime day = monday.AddDays(-7);
+            Assert.Contains("/CorrectionApplication/CreateCorrApp", erik.Get("/CorrectionApplication/Create?date=" + D(day)).Text);
+            string[] Correction(DateTime date, int type, int hour) => new[] { "PersonId=" + employee, "Date=" + D(date), "Type=1", "CorrAppBookings[0].ChangeType=1",
+                "CorrAppBookings[0].BookingType=" + type, "CorrAppBookings[0].Bookingtime=" + date.AddHours(hour).ToString("s") };
+            Assert.Equal(0, erik.Send("/CorrectionApplication/CreateCorrApp", Correction(day, 1, 8)).Code);
+            Assert.Equal(1008, erik.Send("/CorrectionApplication/CreateCorrApp", Correction(day, 2, 17)).Code);
+            Assert.Equal(0, erik.Send("/CorrectionApplication/CreateCorrApp", Correction(day.AddDays(1), 2, 17)).Code);
+
+            var queue = Listed(vera, "/AbsenceApplication/GetAbsAppToApprove").OrderByDescending(a => a.AppId).ToList();
+            Assert.Equal(new[] { "Korrekturantrag" }, queue.Select(a => a.Typ).Distinct());
+            Assert.Equal(0, vera.Send("/CorrectionApplication/Approve", "id=" + -queue[0].DetailsId).Code);
+            Assert.Equal(0, vera.Send("/CorrectionApplication/Reject", "id=" + -queue[1].DetailsId).Code);
+            Assert.Equal(new[] { day.AddHours(8).ToString("yyyy-MM-dd HH:mm:ss") + "|1" }, app.Rows("SELECT datetime(BookingTime), eType FROM tblBOOKING WHERE refPerson = @p0", employee));
+            Assert.Equal(new[] { "True", "True" }, app.Rows("SELECT Finished FROM tblCORRAPP"));
+        }
+
+        [Fact]
+        public void PlannerShowsTheAbsencesInMonthAndYearAndWalksThePersons()
+        {
+            int granted = Apply(monday, monday.AddDays(1)).Id;
+            vera.Send("/AbsenceApplication/ApproveAbsApp", "id=" + Version(granted));
+            Apply(monday.AddDays(3), monday.AddDays(3));
+
+            string Day(DateTime day) => (string)admin.Read<PagedData<Dictionary<string, JToken>>>("/Planner/GetMonthAbsData?date=" + D(day)).data
+                .Single(p => (int)p["Id"] == employee)["Day" + day.Day]["AbsenceInfo"];
+            Assert.Equal(new[] { "Urlaub", "Urlaub (beantragt)" }, new[] { Day(monday), Day(monday.AddDays(3)) });
+            string Code(DateTime day) => (string)admin.Read<PagedData<Dictionary<string, JToken>>>("/Planner/GetYearAbsData?id=" + employee + "&year=" + day.Year).data[day.Month - 1]["D" + day.Day];
+            Assert.Equal(new[] { "U", "U?" }, new[] { Code(monday), Code(monday.AddDays(3)) });
+
+            Assert.Equal(supervisor, admin.Read<SimpleListView>("/Planner/GetNextPerson?currentPersonId=" + employee).Id);
+            Assert.Equal(employee, admin.Read<SimpleListView>("/Planner/GetPreviousPerson?currentPersonId=" + supervisor).Id);
+            Assert.Contains("var id = " + employee, erik.Get("/Planner/Month").Text);
+            Assert.Contains("Sie haben keine Rechte", Uri.UnescapeDataString(erik.Get("/Planner/Year?id=" + supervisor + "&year=" + monday.Year).Location ?? "").Replace('+', ' '));
+        }
+    }
+}
