@@ -127,18 +127,19 @@ namespace Brabenia.TimeCard.EntityFramework
 
         /// <summary>
         /// Notifies of a step of an application (the event, see NotificationType) of the person:
-        /// a notification of the day the application concerns, naming the application (objectId)
-        /// and the text, when the event is enabled (see uspAddNotification).
+        /// a notification of the day the application concerns (today for other objects), naming the
+        /// object (objectId) and the text, when the event is enabled (see uspAddNotification).
         /// </summary>
         public virtual void uspGenerateUserNotifications(int personId, int eventType, int objectId, string text)
         {
-            bool corrApp = eventType >= (int)NotificationType.CARD_CHANGED && eventType <= (int)NotificationType.CARD_CHANGING_FORWARDED;
-            DateTime day = (corrApp
-                ? tblCORRAPP.Where(t => t.Id == objectId).Select(t => (DateTime?)t.BalanceDate).FirstOrDefault()
-                : tblABSAPP.Where(t => t.Id == objectId).Select(t => (DateTime?)t.Begin).FirstOrDefault()) ?? DateTime.Today;
+            DateTime? day = null;
+            if (eventType >= (int)NotificationType.CARD_CHANGED && eventType <= (int)NotificationType.CARD_CHANGING_FORWARDED)
+                day = tblCORRAPP.Where(t => t.Id == objectId).Select(t => (DateTime?)t.BalanceDate).FirstOrDefault();
+            else if (eventType >= (int)NotificationType.ABSAPP_CREATED && eventType <= (int)NotificationType.ABSAPP_CHANGED)
+                day = tblABSAPP.Where(t => t.Id == objectId).Select(t => (DateTime?)t.Begin).FirstOrDefault();
             string name = tblNOTIFICATION_EVENT.Where(t => t.eType == eventType).Select(t => t.Name).FirstOrDefault();
             string message = name + " (Nr. " + objectId + ")" + (string.IsNullOrEmpty(text) ? string.Empty : ": " + text);
-            uspAddNotification(eventType, personId, day, message, objectId.ToString());
+            uspAddNotification(eventType, personId, day ?? DateTime.Today, message, objectId.ToString());
         }
 
         /// <summary>
