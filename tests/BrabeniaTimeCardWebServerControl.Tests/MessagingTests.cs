@@ -247,7 +247,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         [Fact]
         public void LinksOfMailsLeadToTheirPages()
         {
-            app.Execute("INSERT INTO tblABSAPP (Id, refPerson, \"Begin\", \"End\", Finished) VALUES (1, 3, @p0, @p0, 0), (2, 3, @p0, @p0, 1)", today);
+            app.Execute("INSERT INTO tblABSAPP (Id, refPerson, refAbsence, \"Begin\", \"End\", Finished) VALUES (1, 3, 1, @p0, @p0, 0), (2, 3, 1, @p0, @p0, 1)", today);
+            app.Execute("INSERT INTO tblABSAPP_DETAILS (refAbsApp, \"Begin\", \"End\", Created) VALUES (1, @p0, @p0, @p0)", today);
             app.Execute("INSERT INTO tblCORRAPP (Id, refPerson, BalanceDate, Queue) VALUES (7, 3, @p0, 1)", today);
             app.Execute("INSERT INTO tblBOOKING (Id, refPerson, BookingTime, eType) VALUES (5, 3, @p0, 1)", today.AddHours(8));
             Assert.Equal("/AbsenceApplication/Approve?id=1", admin.Get("/MessageLinkRouter?id=1&category=1").Location);

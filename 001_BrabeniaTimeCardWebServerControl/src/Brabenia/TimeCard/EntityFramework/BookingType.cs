@@ -75,5 +75,13 @@ namespace Brabenia.TimeCard.EntityFramework
         LeaveTime = Going,
         ProjectStop = ProjectEnd,
         BenefitsInKind = 15,
+        // Issue 14: the names the correction applications give them.
+        SingleClockingIn = Coming,
+        SingleClockingOut = Going,
+        ProjectStarting = ProjectBooking,
+        AbsenceStarting = AbsenceBeginWithReason,
+        AbsenceEnding = AbsenceEndWithReason,
+        BreakBookingWithoutDuration = NoAutomaticBreakAllUsers,
+        OCTIntervall = NoEvaluation,
     }
 }

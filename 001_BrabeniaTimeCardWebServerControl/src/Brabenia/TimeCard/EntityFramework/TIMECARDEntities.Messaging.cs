@@ -83,23 +83,6 @@ namespace Brabenia.TimeCard.EntityFramework
         }
 
         /// <summary>
-        /// The supervisor levels (tblSUPERVISOR) at which the supervisor decides for the person:
-        /// the levels of the time-recording profile and of the person's application groups that
-        /// name the supervisor, or a department or group the supervisor leads (today, when current
-        /// is set; else at any time).
-        /// </summary>
-        public virtual IEnumerable<int?> uspGetSupervisorFrom(int supervisorId, int trecProfileId, int personId, bool current)
-        {
-            DateTime today = DateTime.Today;
-            var applicationGroups = ltblPERSON_APPLICATIONGROUPS.Where(t => t.refPerson == personId).Select(t => (int?)t.refGroup).ToList();
-            var ledGroups = ltblPERSON_GROUPS.Where(t => t.refPerson == supervisorId && t.Leader && (!current || (t.ValidFrom <= today && (t.ValidTo == null || t.ValidTo >= today))))
-                .Select(t => (int?)t.refGroup).ToList();
-            return tblSUPERVISOR.Where(t => (t.refTrecProfile == trecProfileId || applicationGroups.Contains(t.refApplGroup))
-                    && ((t.eType == 3 && t.refPerson == supervisorId) || (t.eType != 3 && ledGroups.Contains(t.refGroup))))
-                .Select(t => (int?)t.Id).ToList();
-        }
-
-        /// <summary>
         /// Tells the browsers that data of the type changed for the person (0: no person).
         /// </summary>
         public void NotifyClients(Type type, int personId)

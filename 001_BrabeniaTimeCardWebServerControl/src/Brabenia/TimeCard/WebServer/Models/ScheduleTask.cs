@@ -34,5 +34,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         public const byte HourlyRate = 3;
         public const byte NumberExportFormat = 4;
         public const byte TerminalText = 6;
+        // Issue 14: the name the correction applications give it.
+        public const byte WORKING_PROFILE = WorkingProfile;
     }
 }
