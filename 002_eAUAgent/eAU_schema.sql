@@ -53,7 +53,9 @@ CREATE TABLE tblREQUEST (
     FileName NVARCHAR(100),
     Created DATETIME NOT NULL,
     Sent DATETIME,
-    Error BIT NOT NULL DEFAULT 0
+    Error BIT NOT NULL DEFAULT 0,
+    -- The time recording took the sent request over as the illness's state.
+    Transferred BIT NOT NULL DEFAULT 0
 );
 
 CREATE TABLE tblRESPONSE (
@@ -63,5 +65,17 @@ CREATE TABLE tblRESPONSE (
     Code INTEGER NOT NULL,
     Message NVARCHAR,
     "From" DATETIME,
-    "To" DATETIME
+    "To" DATETIME,
+    -- The certificate's data: follow-up certificate, day of diagnosis, accident, work accident,
+    -- accident doctor, its cancellation; a hospital stay.
+    FollowUp BIT,
+    DiagnoseDate DATETIME,
+    Accident BIT,
+    WorkAccident BIT,
+    DArzt BIT,
+    StornoDate DATETIME,
+    KHFrom DATETIME,
+    KHTo DATETIME,
+    -- The time recording took the reply over as the illness's state.
+    Transferred BIT NOT NULL DEFAULT 0
 );

@@ -1099,7 +1099,13 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'ExchangeSyncBodyExternal' AS KeyExchangeSyncBodyExternal,
     'ExchangeSyncSignatureExternal' AS KeyExchangeSyncSignatureExternal,
     'BalanceFuture' AS KeyBalanceFuture,
-    'CalculationCurrentlyRunning' AS CalculationCurrentlyRunning;
+    'CalculationCurrentlyRunning' AS CalculationCurrentlyRunning,
+    -- Issue 16: the illness settings.
+    'eAUOverdue' AS eAUOverdue,
+    'eAUMessageProfile' AS eAUMessageProfile,
+    'eAUErrorMessageProfile' AS eAUErrorMessageProfile,
+    'eAUInconsistent' AS eAUInconsistent,
+    'eAUPort' AS eAUPort;
 
 -- The licences of the installation: those the licence server confirmed, with the end of their
 -- latest token.
@@ -1201,3 +1207,87 @@ INSERT INTO tblABSENCE (Id, Name, eType, IsWorkingTime, AllowedAbsBooking) VALUE
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (1, 'Gleitzeitkonto', 1, 1, 3, 2);
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (2, 'Urlaubskonto', 2, 2, 6, 1);
 INSERT INTO ltblCALC_EXT_ABSENCE (refCalculation, refAbsence, refCode, eOutputFormat) VALUES (2, 1, 'U', 2);
+
+-- Issue 16: illnesses. An illness of a person is booked as its absence day by day (the sick days,
+-- tblABSENCE_BOOKING.refIllness, each with the state of its certificate, eAUState); its reports
+-- (a first report, changes of the period, a cancellation without dates) and the states of its
+-- certificates (eState, see AuState), with the images of paper certificates.
+CREATE TABLE tblILLNESS (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refPerson INTEGER NOT NULL REFERENCES tblPERSON (Id) ON DELETE CASCADE,
+    refAbsence INTEGER NOT NULL REFERENCES tblABSENCE (Id),
+    "From" DATETIME,
+    "To" DATETIME,
+    eAUAllowed BIT,
+    eAUAvailable BIT NOT NULL DEFAULT 0,
+    Cancellation BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ltblILLNESS_MESSAGE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refIllness INTEGER NOT NULL REFERENCES tblILLNESS (Id) ON DELETE CASCADE,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL,
+    Created DATETIME NOT NULL,
+    "From" DATETIME,
+    "To" DATETIME,
+    Description TEXT
+);
+
+CREATE TABLE ltblILLNESS_STATE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    refIllness INTEGER NOT NULL REFERENCES tblILLNESS (Id) ON DELETE CASCADE,
+    refPerson INTEGER REFERENCES tblPERSON (Id) ON DELETE SET NULL,
+    Created DATETIME NOT NULL,
+    eState INTEGER NOT NULL,
+    "From" DATETIME,
+    "To" DATETIME,
+    FollowUp BIT,
+    Description TEXT,
+    DiagnoseDate DATETIME,
+    Unfall BIT,
+    ArbeitsUnfall BIT,
+    DArzt BIT,
+    Storno BIT NOT NULL DEFAULT 0,
+    StornoDate DATETIME,
+    KHFrom DATETIME,
+    KHTo DATETIME
+);
+
+CREATE TABLE ltblILLNESS_STATE_FILEATTACHMENT (
+    refIllnessState INTEGER NOT NULL REFERENCES ltblILLNESS_STATE (Id) ON DELETE CASCADE,
+    refFileAttachment INTEGER NOT NULL REFERENCES tblFILEATTACHMENT (Id) ON DELETE CASCADE,
+    PRIMARY KEY (refIllnessState, refFileAttachment)
+);
+
+ALTER TABLE tblABSENCE ADD COLUMN RGB INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE tblABSENCE ADD COLUMN AlsoIllness BIT NOT NULL DEFAULT 0;
+ALTER TABLE tblABSENCE_BOOKING ADD COLUMN refIllness INTEGER REFERENCES tblILLNESS (Id) ON DELETE SET NULL;
+ALTER TABLE tblABSENCE_BOOKING ADD COLUMN eAUState INTEGER;
+ALTER TABLE tblMESSAGEPROFILE ADD COLUMN SendToPerson BIT NOT NULL DEFAULT 0;
+ALTER TABLE tblMESSAGEPROFILE ADD COLUMN SendToSupervisor BIT NOT NULL DEFAULT 0;
+ALTER TABLE tblMESSAGEPROFILE ADD COLUMN SendToDepartment BIT NOT NULL DEFAULT 0;
+ALTER TABLE tblMESSAGEPROFILE ADD COLUMN SendToDepartmentLeader BIT NOT NULL DEFAULT 0;
+ALTER TABLE tblMESSAGEPROFILE ADD COLUMN SendToGroup BIT NOT NULL DEFAULT 0;
+ALTER TABLE tblMESSAGEPROFILE ADD COLUMN SendToGroupLeader BIT NOT NULL DEFAULT 0;
+
+-- The absence bookings (one a day) of illness: absences of the kind illness (11) or that also
+-- count as illness.
+CREATE VIEW viewABSENCE_BOOKING_ILL AS
+    SELECT ab.Id, b.refPerson, b.BookingTime, ab.refAbsence, ab.refIllness, ab.eAUState
+    FROM tblBOOKING b JOIN tblABSENCE_BOOKING ab ON ab.refBooking = b.Id JOIN tblABSENCE a ON a.Id = ab.refAbsence
+    WHERE b.eType = 5 AND (a.eType = 11 OR a.AlsoIllness = 1);
+
+-- The absence bookings booked directly, and those of absence applications.
+CREATE VIEW viewABSENCE_BOOKING_DIRECT AS
+    SELECT ab.Id, b.refPerson, b.BookingTime, ab.refAbsence, ab.eDurationState, ab.Duration
+    FROM tblBOOKING b JOIN tblABSENCE_BOOKING ab ON ab.refBooking = b.Id
+    WHERE b.eType = 5 AND NOT EXISTS (SELECT 1 FROM tblABSAPP_BOOKING x WHERE x.refAbsenceBooking = ab.Id);
+
+CREATE VIEW viewABSENCE_BOOKING_APP AS
+    SELECT x.Id, b.refPerson, b.BookingTime, ab.refAbsence, x.Temporary, ab.eDurationState, ab.Duration
+    FROM tblBOOKING b JOIN tblABSENCE_BOOKING ab ON ab.refBooking = b.Id JOIN tblABSAPP_BOOKING x ON x.refAbsenceBooking = ab.Id;
+
+-- The absence the illness page books (Id 6), and the events of a sick note (13) and of a
+-- certificate's state (14).
+INSERT INTO tblABSENCE (Id, Name, eType, IsWorkingTime, AllowedAbsApp, RGB, AlsoIllness) VALUES (6, 'Krankheit', 11, 1, 0, 16711680, 1);
+INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES (13, 'Krankmeldung', 1), (14, 'Arbeitsunfähigkeitsbescheinigung', 1);

@@ -9,11 +9,9 @@ using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Data.Models;
 using Brabenia.TimeCard.WebServer.EAU;
-using Brabenia.TimeCard.WebServer.Extensions;
 using Brabenia.TimeCard.WebServer.Filter;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
-using Brabenia.TimeCard.WebServer.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -2256,7 +2254,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         Directory.CreateDirectory(documentSettings);
                     }
 
-                    documentPath = documentSettings + "\\" + fileName;
+                    documentPath = Path.Combine(documentSettings, fileName);
 
                     // An empty upload writes no file but still records the attachment.
                     if (container.file.ContentLength > 0)
@@ -2322,7 +2320,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
                 if (tblAttachmentPath != null)
                 {
-                    AttachmentPath = tblAttachmentPath.StringValue + "\\Person\\" + person.Id.ToString() + "_" + person.Firstname + person.Surname;
+                    AttachmentPath = Path.Combine(tblAttachmentPath.StringValue, "Person", person.Id.ToString() + "_" + person.Firstname + person.Surname);
                 }
             }
 

@@ -165,7 +165,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             row = admin.Read<PagedData<WageExportParameterView>>("/WageExportProfile/GetWageExportParameters?Id=" + profile.Id).data.Single();
             Assert.Equal((0, 2, 200), (row.ExportAccountTyp, row.AccountId, row.Lohnartnummer.Value));
             Assert.Empty(admin.Read<WageExportProfileDetailsView>("/WageExportProfile/GetWageExportProfileDetails?Id=" + profile.Id).PersonIDs);
-            Assert.Equal("Urlaub", admin.Read<PagedData<List<WageExportAccount>>>("/WageExportProfile/GetAccountData").data[0].Single().Name);
+            Assert.Equal(new[] { "Urlaub", "Krankheit" }, admin.Read<PagedData<List<WageExportAccount>>>("/WageExportProfile/GetAccountData").data[0].Select(a => a.Name));
 
             Assert.True(admin.Read<WageExportClientSettingsView>("/WageExportClientSettings/GetWageExportClientDetails?Id=" + client.Id).IsUsedInProfile);
             Assert.Equal(99, admin.Read<ErrorResultView>("/WageExportClientSettings/Delete?Id=" + client.Id).Code);

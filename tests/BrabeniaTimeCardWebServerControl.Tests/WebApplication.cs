@@ -80,6 +80,13 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         /// <summary>
+        /// Changes and reads the eAU database (eAU.db beside the application's database) directly.
+        /// </summary>
+        public void ExecuteEAU(string sql, params object[] values) => host.Execute(Path.Combine(DataFolder, "eAU.db"), sql, values);
+
+        public string[] RowsEAU(string sql, params object[] values) => host.Query(Path.Combine(DataFolder, "eAU.db"), sql, values);
+
+        /// <summary>
         /// Gives a rights profile the operations on a function, as the user profile page stores them.
         /// </summary>
         public void Grant(int userProfile, Brabenia.TimeCard.WebServer.Security.Function function, Brabenia.TimeCard.WebServer.Security.Operation operations)

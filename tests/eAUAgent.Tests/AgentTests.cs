@@ -122,6 +122,23 @@ namespace eAUAgent.Tests
             Assert.True(File.Exists(Dakota("Eingang", "Antwort_1.xml")));
         }
 
+        [Fact]
+        public void ReplyCarriesTheCertificatesDataAndAHospitalStay()
+        {
+            AddSickLeave(41);
+            Program.RunOnce(Program.Tasks());
+            File.WriteAllText(Dakota("Eingang", "Antwort_1.xml"), "<eAUResponse Request=\"1\" Code=\"0\"><Certificate From=\"2026-01-05\" To=\"2026-01-09\" Diagnosed=\"2026-01-04\" "
+                + "FollowUp=\"true\" WorkAccident=\"true\" Storno=\"2026-01-07\" /><Hospital From=\"2026-01-06\" /></eAUResponse>");
+            Program.RunOnce(Program.Tasks());
+
+            using (var ctx = new eAU_TIMECARDEntities(App.ConnectionString))
+            {
+                var reply = ctx.tblRESPONSEs.Single();
+                Assert.Equal(new object[] { new DateTime(2026, 1, 4), true, null, true, new DateTime(2026, 1, 7), new DateTime(2026, 1, 6), null, false },
+                    new object[] { reply.DiagnoseDate, reply.FollowUp, reply.Accident, reply.WorkAccident, reply.StornoDate, reply.KHFrom, reply.KHTo, reply.Transferred });
+            }
+        }
+
         [Theory]
         [InlineData(101, true, false)]
         [InlineData(200, false, true)]

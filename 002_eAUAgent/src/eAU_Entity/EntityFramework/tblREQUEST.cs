@@ -17,6 +17,11 @@ namespace eAU_Entity.EntityFramework
         public DateTime? Sent { get; set; }
         public bool Error { get; set; }
 
+        /// <summary>
+        /// The time recording took the sent request over as the illness's state.
+        /// </summary>
+        public bool Transferred { get; set; }
+
         [ForeignKey(nameof(refSickLeave))]
         public virtual tblSICKLEAVE tblSICKLEAVE { get; set; }
         public virtual ICollection<tblRESPONSE> tblRESPONSE { get; set; } = new HashSet<tblRESPONSE>();

@@ -1,9 +1,13 @@
 // An insurer's reply as dakota receives it, a file *.xml that names its request by the request's
 // Id. Code 0 means no error; any other code is the insurer's error code, explained in Message.
-// Certificate holds the certified period when the insurer sends one:
+// Certificate holds the certified period when the insurer sends one, with the day of diagnosis,
+// whether it is a follow-up certificate, an accident, a work accident or one of an accident doctor
+// (DArzt), and the day it was cancelled (Storno); Hospital a stay in hospital (To: none yet):
 //   <eAUResponse Request="12" Code="0">
 //     <Message>AU liegt vor</Message>
-//     <Certificate From="2026-01-05" To="2026-01-09" />
+//     <Certificate From="2026-01-05" To="2026-01-09" Diagnosed="2026-01-05" FollowUp="false"
+//                  Accident="false" WorkAccident="false" DArzt="false" Storno="2026-01-07" />
+//     <Hospital From="2026-01-06" To="2026-01-08" />
 //   </eAUResponse>
 using System;
 using System.Linq;
@@ -41,6 +45,7 @@ namespace eAU_Manager.core
                     else
                     {
                         XElement certificate = reply.Element("Certificate");
+                        XElement hospital = reply.Element("Hospital");
                         request.tblRESPONSE.Add(new tblRESPONSE
                         {
                             Received = DateTime.Now,
@@ -48,6 +53,14 @@ namespace eAU_Manager.core
                             Message = (string)reply.Element("Message"),
                             From = (DateTime?)certificate?.Attribute("From"),
                             To = (DateTime?)certificate?.Attribute("To"),
+                            DiagnoseDate = (DateTime?)certificate?.Attribute("Diagnosed"),
+                            FollowUp = (bool?)certificate?.Attribute("FollowUp"),
+                            Accident = (bool?)certificate?.Attribute("Accident"),
+                            WorkAccident = (bool?)certificate?.Attribute("WorkAccident"),
+                            DArzt = (bool?)certificate?.Attribute("DArzt"),
+                            StornoDate = (DateTime?)certificate?.Attribute("Storno"),
+                            KHFrom = (DateTime?)hospital?.Attribute("From"),
+                            KHTo = (DateTime?)hospital?.Attribute("To"),
                         });
                         ctx.SaveChanges();
                     }

@@ -10,5 +10,9 @@ namespace Brabenia.TimeCard.EntityFramework
         HalfDay = 2,
         Percent = 3,
         Minute = 4,
+
+        // Issue 16: the names of the illness page.
+        HalfADay = HalfDay,
+        Hour = Minute,
     }
 }

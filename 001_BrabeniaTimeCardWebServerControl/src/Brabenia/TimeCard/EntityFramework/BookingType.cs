@@ -68,5 +68,12 @@ namespace Brabenia.TimeCard.EntityFramework
 
         HolidayBan = 32,
         HolidayBanBooking = HolidayBan,
+
+        // Issue 16: the time bookings (come, go, come with a reason) and project bookings the
+        // illness page looks for on the days of a sick note.
+        Clock = Coming,
+        GoGo = Going,
+        Training = PresentReason,
+        ProjectSwitch = ProjectBooking,
     }
 }

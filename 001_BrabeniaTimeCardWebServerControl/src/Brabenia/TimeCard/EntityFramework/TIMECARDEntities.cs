@@ -165,6 +165,14 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<tblABSAPP_BOOKING> tblABSAPP_BOOKING { get; set; }
         public virtual DbSet<ltblCORRAPP_BOOKING> ltblCORRAPP_BOOKING { get; set; }
 
+        // Issue 16: illnesses, their reports and certificate states, the absence bookings by kind.
+        public virtual DbSet<tblILLNESS> tblILLNESS { get; set; }
+        public virtual DbSet<ltblILLNESS_MESSAGE> ltblILLNESS_MESSAGE { get; set; }
+        public virtual DbSet<ltblILLNESS_STATE> ltblILLNESS_STATE { get; set; }
+        public virtual DbSet<viewABSENCE_BOOKING_ILL> viewABSENCE_BOOKING_ILL { get; set; }
+        public virtual DbSet<viewABSENCE_BOOKING_DIRECT> viewABSENCE_BOOKING_DIRECT { get; set; }
+        public virtual DbSet<viewABSENCE_BOOKING_APP> viewABSENCE_BOOKING_APP { get; set; }
+
         /// <summary>
         /// The signed-in user's row: none when no user is set.
         /// </summary>
@@ -276,6 +284,13 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblABSENCE_BOOKING>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
             modelBuilder.Entity<tblABSENCE_BOOKING>().HasMany(t => t.tblABSAPP_BOOKING).WithRequired().HasForeignKey(t => t.refAbsenceBooking);
             modelBuilder.Entity<ltblCORRAPP_BOOKING>().HasRequired(t => t.tblCORRAPP).WithMany().HasForeignKey(t => t.refCorrApp);
+
+            // Issue 16: illnesses.
+            modelBuilder.Entity<tblILLNESS>().HasRequired(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson);
+            modelBuilder.Entity<tblILLNESS>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
+            modelBuilder.Entity<tblILLNESS>().HasMany(t => t.ltblILLNESS_MESSAGE).WithRequired().HasForeignKey(t => t.refIllness);
+            modelBuilder.Entity<tblILLNESS>().HasMany(t => t.ltblILLNESS_STATE).WithRequired(t => t.tblILLNESS).HasForeignKey(t => t.refIllness);
+            modelBuilder.Entity<ltblILLNESS_STATE>().HasMany(t => t.tblFILEATTACHMENT).WithMany().Map(m => m.ToTable("ltblILLNESS_STATE_FILEATTACHMENT").MapLeftKey("refIllnessState").MapRightKey("refFileAttachment"));
         }
 
         /// <summary>

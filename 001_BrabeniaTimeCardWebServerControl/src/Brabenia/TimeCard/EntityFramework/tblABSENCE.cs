@@ -18,5 +18,9 @@ namespace Brabenia.TimeCard.EntityFramework
         public bool AllowedAbsBooking { get; set; }
         public bool AllowedAbsManual { get; set; }
         public int WeightingType { get; set; }
+
+        // The illness pages: the absence's colour (RGB) and whether it also counts as illness.
+        public int RGB { get; set; }
+        public bool AlsoIllness { get; set; }
     }
 }

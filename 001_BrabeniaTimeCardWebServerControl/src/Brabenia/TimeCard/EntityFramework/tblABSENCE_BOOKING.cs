@@ -20,6 +20,11 @@ namespace Brabenia.TimeCard.EntityFramework
         public string StartTimeText { get; set; }
         [NotMapped]
         public TimeSpan? StartTime { get => TimeColumn.ReadNullable(StartTimeText); set => StartTimeText = TimeColumn.Write(value); }
+
+        // The illness pages: the illness a sick day was booked for, and the state of its
+        // certificate on that day (see AuState).
+        public int? refIllness { get; set; }
+        public int? eAUState { get; set; }
         public virtual tblABSENCE tblABSENCE { get; set; }
         public virtual ICollection<tblABSAPP_BOOKING> tblABSAPP_BOOKING { get; set; } = new HashSet<tblABSAPP_BOOKING>();
     }

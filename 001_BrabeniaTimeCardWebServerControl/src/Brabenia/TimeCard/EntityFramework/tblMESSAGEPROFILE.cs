@@ -10,5 +10,14 @@ namespace Brabenia.TimeCard.EntityFramework
         public int Id { get; set; }
         public string Name { get; set; }
         public int SystemDefaultProfile { get; set; }
+
+        // The illness settings: whom the profile tells (the person, the supervisor, the
+        // department or group and their leaders).
+        public bool SendToPerson { get; set; }
+        public bool SendToSupervisor { get; set; }
+        public bool SendToDepartment { get; set; }
+        public bool SendToDepartmentLeader { get; set; }
+        public bool SendToGroup { get; set; }
+        public bool SendToGroupLeader { get; set; }
     }
 }

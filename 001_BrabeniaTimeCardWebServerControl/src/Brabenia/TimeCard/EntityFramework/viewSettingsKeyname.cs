@@ -52,5 +52,12 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeyExchangeSyncSignatureExternal { get; set; }
         public string KeyBalanceFuture { get; set; }
         public string CalculationCurrentlyRunning { get; set; }
+
+        // The illness settings (issue 16).
+        public string eAUOverdue { get; set; }
+        public string eAUMessageProfile { get; set; }
+        public string eAUErrorMessageProfile { get; set; }
+        public string eAUInconsistent { get; set; }
+        public string eAUPort { get; set; }
     }
 }

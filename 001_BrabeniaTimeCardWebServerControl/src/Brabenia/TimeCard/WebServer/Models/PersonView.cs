@@ -12,5 +12,13 @@ namespace Brabenia.TimeCard.WebServer.Models
         public string Lastname { get; set; }
         public string Department { get; set; }
         public int ParentId { get; set; }
+
+        // The illness page: full name, sex, state and roles, and GKV when the person is insured
+        // with a statutory insurer.
+        public string Name { get; set; }
+        public int Sex { get; set; }
+        public int State { get; set; }
+        public int Roles { get; set; }
+        public bool GKV { get; set; }
     }
 }

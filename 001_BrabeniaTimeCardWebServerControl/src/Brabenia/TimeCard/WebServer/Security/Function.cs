@@ -236,5 +236,9 @@ namespace Brabenia.TimeCard.WebServer.Security
         PRS_ProjectTimeStamp = PROJECT_BOOKINGS,
         PersonRights = PersonManagement,
         BalanceRecalculation = WorkingProfile,
+
+        // Issue 16: the illness pages (sick notes, illness settings, eAU manager), which the
+        // menu gates as AttestationSickNote.
+        AUManager = AttestationSickNote,
     }
 }

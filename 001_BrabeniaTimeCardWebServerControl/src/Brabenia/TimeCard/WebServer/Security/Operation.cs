@@ -120,5 +120,12 @@ namespace Brabenia.TimeCard.WebServer.Security
         Show_Edit_Add_Delete = READ | Edit_Add_Delete,
         Show_Edit_Add_Delete_Confirmation = Show_Edit_Add_Delete | Confirmation,
         Recalc_Execute = Recalc | Execute,
+
+        // Issue 16: the illness pages. Their settings and the eAU manager are confirmed under
+        // the sick notes' right (as the menu gates them); the scope of the persons a sick note
+        // may concern: the teams the user leads (the right to read), all departments.
+        Configure = Confirmation,
+        SelectAllTeams = READ,
+        SelectAllDepartments = AllEntries,
     }
 }
