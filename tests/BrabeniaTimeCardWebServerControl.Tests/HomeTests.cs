@@ -54,8 +54,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             var meier = new Browser();
             meier.SignIn("meier", "geheim");
             var refused = meier.Post("/Home/ChangeFavorite", new { id = 4, info = "", state = 0 });
-            Assert.Equal("/Home/MissingRights?function=NTFC_HOMEPAGEFAVORITESETTINGS&operation=%C3%84ndern", refused.Location);
-            Assert.Contains("NTFC_HOMEPAGEFAVORITESETTINGS", meier.Get(refused.Location).Text);
+            // The name is the runtime's name of the function's number, which has several.
+            Assert.Equal("/Home/MissingRights?function=" + Function.NTFC_HOMEPAGEFAVORITESETTINGS + "&operation=%C3%84ndern", refused.Location);
+            Assert.Contains(Function.NTFC_HOMEPAGEFAVORITESETTINGS.ToString(), meier.Get(refused.Location).Text);
             Assert.Equal(403, meier.Post("/Home/ChangeFavorite", new { id = 4, info = "", state = 0 }, true).Status);
 
             Assert.StartsWith("/Home/Login", new Browser().Get("/Home/Homepage").Location);

@@ -280,11 +280,12 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Get("/PersonMessage/SetRead?Id=1");
             Get("/ApplicationMessage/SetDone?Id=1");
             Post("/Breaktime/Update", "Id", "-1", "Name", "Mittag", "Type", "1", "FirstTime", "06:00", "Duration", "30", "IsActive", "true");
-            string day = today.ToString("yyyy-MM-dd");
+            // Yesterday's booking, which is never in the future.
+            string day = today.AddDays(-1).ToString("yyyy-MM-dd");
             int max = (int)Post("/Persons/Change", "Id", "-1", "Firstname", "Max", "Lastname", "Gleit", "Region", "1", "IsEmployee", "true", "DateOfEntry", day, "RecordingBegin", day,
                 "TimeRecording.WorkingProfileId", "1", "TimeRecording.HolidayProfileId", "1", "IsTimecardUser", "false")["Id"];
             app.Execute("UPDATE tblEMPLOYEE SET UseEmployeeLicense = 1 WHERE refPerson = @p0", max);
-            Post("/Bookings/AddBooking", "PersonId", max.ToString(), "Type", "1", "BookingDate", day, "BookingTime", today.AddHours(8).ToString("s"));
+            Post("/Bookings/AddBooking", "PersonId", max.ToString(), "Type", "1", "BookingDate", day, "BookingTime", today.AddDays(-1).AddHours(8).ToString("s"));
             var sent = app.HubMessages().Skip(before).ToList();
             Assert.Contains("broadcastMessage: TimeCardHub PersonalMessageHub#2", sent);
             Assert.Contains("broadcastMessage: TimeCardHub AlarmHub", sent);

@@ -14,5 +14,9 @@ namespace Brabenia.TimeCard.EntityFramework
         halfDay = HalfDay,
         part = Percent,
         notSpecifiedYet = Minute,
+
+        // Issue 16: the names of the illness page.
+        HalfADay = HalfDay,
+        Hour = Minute,
     }
 }

@@ -83,5 +83,11 @@ namespace Brabenia.TimeCard.EntityFramework
         AbsenceEnding = AbsenceEndWithReason,
         BreakBookingWithoutDuration = NoAutomaticBreakAllUsers,
         OCTIntervall = NoEvaluation,
+        // Issue 16: the time bookings (come, go, come with a reason) and project bookings the
+        // illness page looks for on the days of a sick note.
+        Clock = Coming,
+        GoGo = Going,
+        Training = PresentReason,
+        ProjectSwitch = ProjectBooking,
     }
 }

@@ -128,7 +128,8 @@ namespace Brabenia.TimeCard.EntityFramework
         /// <summary>
         /// Notifies of a step of an application (the event, see NotificationType) of the person:
         /// a notification of the day the application concerns (today for other objects), naming the
-        /// object (objectId) and the text, when the event is enabled (see uspAddNotification).
+        /// object (objectId) and the text, when the event is enabled (see uspAddNotification). A sick
+        /// note (13, objectId its report) or a certificate's state (14) tells of its first day.
         /// </summary>
         public virtual void uspGenerateUserNotifications(int personId, int eventType, int objectId, string text)
         {
@@ -137,6 +138,10 @@ namespace Brabenia.TimeCard.EntityFramework
                 day = tblCORRAPP.Where(t => t.Id == objectId).Select(t => (DateTime?)t.BalanceDate).FirstOrDefault();
             else if (eventType >= (int)NotificationType.ABSAPP_CREATED && eventType <= (int)NotificationType.ABSAPP_CHANGED)
                 day = tblABSAPP.Where(t => t.Id == objectId).Select(t => (DateTime?)t.Begin).FirstOrDefault();
+            else if (eventType == 13)
+                day = ltblILLNESS_MESSAGE.Where(t => t.Id == objectId).Select(t => t.From).FirstOrDefault();
+            else if (eventType == 14)
+                day = ltblILLNESS_STATE.Where(t => t.Id == objectId).Select(t => t.From ?? t.To).FirstOrDefault();
             string name = tblNOTIFICATION_EVENT.Where(t => t.eType == eventType).Select(t => t.Name).FirstOrDefault();
             string message = name + " (Nr. " + objectId + ")" + (string.IsNullOrEmpty(text) ? string.Empty : ": " + text);
             uspAddNotification(eventType, personId, day ?? DateTime.Today, message, objectId.ToString());

@@ -73,5 +73,12 @@ namespace Brabenia.TimeCard.EntityFramework
         public string ZukoAlarmNotTransmitted { get; set; }
         public string ZukoAlarmMessageProfile { get; set; }
         public string KeyCloseDateComment { get; set; }
+
+        // The illness settings (issue 16).
+        public string eAUOverdue { get; set; }
+        public string eAUMessageProfile { get; set; }
+        public string eAUErrorMessageProfile { get; set; }
+        public string eAUInconsistent { get; set; }
+        public string eAUPort { get; set; }
     }
 }

@@ -19,5 +19,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         public bool IsEmployee { get; set; }
         public int ParentId { get; set; }
         public DateTime? TerminatedDate { get; set; }
+        public int Sex { get; set; }
+        public bool GKV { get; set; }
     }
 }

@@ -337,5 +337,9 @@ namespace Brabenia.TimeCard.WebServer.Security
         Abwesenheiten = PlannerMonth,
         Planner_Urlaubsplaner = PlannerMonth,
         PlannerPersonAbsenceDays = PlannerMonth,
+
+        // Issue 16: the illness pages (sick notes, illness settings, eAU manager), which the
+        // menu gates as AttestationSickNote.
+        AUManager = AttestationSickNote,
     }
 }

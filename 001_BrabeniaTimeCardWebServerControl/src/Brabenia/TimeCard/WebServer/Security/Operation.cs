@@ -198,5 +198,11 @@ namespace Brabenia.TimeCard.WebServer.Security
         TimeMgmt = AllEntries,
         RecordingAdmin = AllEntries,
         Exit = AllEntries,
+        // Issue 16: the illness pages. Their settings and the eAU manager are confirmed under
+        // the sick notes' right (as the menu gates them); the scope of the persons a sick note
+        // may concern: the teams the user leads (the right to read), all departments.
+        Configure = Confirmation,
+        SelectAllTeams = READ,
+        SelectAllDepartments = AllEntries,
     }
 }
