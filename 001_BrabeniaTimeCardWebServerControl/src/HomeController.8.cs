@@ -265,7 +265,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     break;
                 case Favorite.MessageProfile:
                     item.Text = Home.Home.MessageProfileTitle;
-                    item.Url = "/Messageprofile";
+                    item.Url = "/MessageProfile";
                     item.Tooltip = Home.Home.MessageProfileHint;
                     item.Category = (int)Cat.STAFF;
                     item.State = 3;
@@ -565,7 +565,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     // The text and tooltip here are literal strings, not resources, so they read
                     // the same in every UI language.
                     item.Text = "Lohnprofile";
-                    item.Url = "/WageExportProfile/index";
+                    item.Url = "/WageExportProfile/Index";
                     item.Tooltip = "Lohnprofile";
                     item.Category = (int)Cat.LOHN;
                     item.State = 3;
@@ -574,7 +574,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     // This tile also uses a literal text that does not change with the UI
                     // language.
                     item.Text = "Lohnmandanten";
-                    item.Url = "/WageExportClientSettings/index";
+                    item.Url = "/WageExportClientSettings/Index";
                     item.Tooltip = "Lohnmandanten";
                     item.Category = (int)Cat.LOHN;
                     item.State = 3;
