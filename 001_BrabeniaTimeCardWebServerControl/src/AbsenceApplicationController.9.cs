@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Mvc;
+using TcUICore.Helpers;
 using TC_Text = Brabenia.TimeCard.Timerecording.Timerecording;
 using TC_General = Brabenia.TimeCard.General.General;
 using TC_AbsenceApplication = Brabenia.TimeCard.AbsenceApplication.AbsenceApplication;

@@ -5,6 +5,7 @@ using Brabenia.TimeCard.AbsenceApplication;
 using Brabenia.TimeCard.DbMgr;
 using Brabenia.TimeCard.EntityFramework;
 using Brabenia.TimeCard.WebServer.Data.Models;
+using TcUICore.Helpers;
 using Res = Brabenia.TimeCard.AbsenceApplication.AbsenceApplication;
 
 namespace Brabenia.TimeCard.WebServer.Models
