@@ -1438,7 +1438,7 @@ INSERT INTO tblMAIL_TEMPLATE (eMailTemplate, eMailType, LCID, eMailGender, Text)
 INSERT INTO tblWORKING_PROFILE (Id, Name, Active, eTargetType) VALUES (1, 'Standard', 1, 1);
 INSERT INTO tblHOLIDAY_PROFILE (Id, Name) VALUES (1, 'Standard');
 INSERT INTO tblABSENCE (Id, Name, eType, IsWorkingTime, AllowedAbsBooking) VALUES (1, 'Urlaub', 10, 1, 0);
-INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (1, 'Gleitzeitkonto', 1, 1, 3, 2);
+INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (1, 'Gleitzeitkonto', 1, 1, 1, 2);
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (2, 'Urlaubskonto', 2, 2, 6, 1);
 INSERT INTO ltblCALC_EXT_ABSENCE (refCalculation, refAbsence, refCode, eOutputFormat) VALUES (2, 1, 'U', 2);
 

@@ -27,11 +27,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             int pause = admin.Send("/Breaktime/Update", "Id=-1", "Name=Mittag", "Type=1", "FirstTime=06:00", "Duration=30", "IsActive=true").Id;
             profile = admin.Send("/WorkingProfile/Update", WorkingTimeTests.Profile(-1, "Gleitzeit", "GZ", pause)).Id;
             flexi = admin.Send("/CalculationTemplate/Update", "Id=-1", "Name=Gleitzeit täglich", "OrderNo=3", "Type=1", "Period=1", "TargetType=1", "IsActive=true").Id;
-            max = Employee("Max", "Gleit", "PersonalNo=1001", "TimeRecording.CalculationTemplateId[0]=" + flexi, "TimeRecording.CalculationTemplateChanged=true",
+            max = Employee("Max", "Gleit", "PersonalNo=1001", "TimeRecording.CalculationTemplateId[0]=" + flexi, "TimeRecording.CalculationTemplateId[1]=1", "TimeRecording.CalculationTemplateChanged=true",
                 "TimeRecording.DateOfCalculationTemplate=" + D(first), "TimeRecording.HolidayType=2");
             erika = Employee("Erika", "Muster");
-            // No page makes a person's flexitime account; it is set here.
-            app.Execute("INSERT INTO tblCALC_ACCOUNT (refPerson, refCalculation) VALUES (@p0, @p1)", max, flexi);
         }
 
         private int Employee(string firstname, string lastname, params string[] fields)
@@ -49,7 +47,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             return admin.Send("/Bookings/AddBooking", "PersonId=" + person, "Type=" + type, "BookingDate=" + D(time), "BookingTime=" + time.ToString("s"));
         }
 
-        private List<BalanceListView> Month() => admin.Read<PagedData<BalanceListView>>("/Timerecording/GetMonthOverview?personId=" + max + "&date=" + D(first) + "&calculation_id=" + flexi).data;
+        private List<BalanceListView> Month(int calculation = 0) => admin.Read<PagedData<BalanceListView>>("/Timerecording/GetMonthOverview?personId=" + max + "&date=" + D(first) + "&calculation_id=" + (calculation > 0 ? calculation : flexi)).data;
 
         private List<SummaryView> Summary() => admin.Read<PagedData<SummaryView>>("/Timerecording/GetMonthSummary?personId=" + max + "&date=" + D(first) + "&calculationId=" + flexi).data;
 
@@ -88,9 +86,13 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             admin.Send("/Bookings/AbsenceEx", "bookingAbsence={\"Id\":1,\"From\":\"" + D(monday.AddDays(2)) + "\",\"To\":\"" + D(monday.AddDays(2)) + "\"," + week + "}");
             Assert.Contains("Max Gleit", admin.Get("/Timerecording/MonthOverview/" + max + "?date=" + D(first)).Text);
 
+            // The daily balance calculation keeps Max's flexitime accounts: his own template's and the
+            // seeded daily "Gleitzeitkonto" list the booked days.
             var days = Month();
-            Assert.Equal(new[] { "8:00|8:30|0:30|", "8:00|6:30|-1:30|", "8:00|8:00|0:00|Urlaub" },
-                Enumerable.Range(0, 3).Select(i => days.Single(d => d.FullDate == D(monday.AddDays(i)))).Select(d => d.TargetTime + "|" + d.Present + "|" + d.FlexitimeDay + "|" + d.Absence));
+            Assert.Equal(new[] { "08:00|17:00|0:30|8:00|8:30|0:30|", "08:00|15:00|0:30|8:00|6:30|-1:30|", "||0:00|8:00|8:00|0:00|Urlaub" },
+                Enumerable.Range(0, 3).Select(i => days.Single(d => d.FullDate == D(monday.AddDays(i)))).Select(d => d.COBooking + "|" + d.GOBooking + "|" + d.Break + "|" + d.TargetTime + "|" + d.Present + "|" + d.FlexitimeDay + "|" + d.Absence));
+            var seeded = Month(1).Single(d => d.FullDate == D(monday));
+            Assert.Equal("08:00|17:00|8:30|0:30", seeded.COBooking + "|" + seeded.GOBooking + "|" + seeded.Present + "|" + seeded.FlexitimeDay);
             // The month's sum: every working day's target, the time worked and the difference.
             int workingDays = Enumerable.Range(0, DateTime.DaysInMonth(first.Year, first.Month)).Count(i => first.AddDays(i).DayOfWeek != DayOfWeek.Saturday && first.AddDays(i).DayOfWeek != DayOfWeek.Sunday);
             var sum = days.Last();

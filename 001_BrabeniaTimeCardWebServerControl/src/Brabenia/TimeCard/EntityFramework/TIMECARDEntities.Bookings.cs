@@ -49,8 +49,12 @@ namespace Brabenia.TimeCard.EntityFramework
                 .Include(t => t.tblABSENCE_BOOKING).Include(t => t.tblBOOKING_EVAL).OrderBy(t => t.BookingTime).ToList();
 
             DateTime now = DateTime.Now;
+            var trecProfiles = new HashSet<int>();
             for (DateTime day = begin; day <= end; day = day.AddDays(1))
             {
+                var trecProfile = DbHelper.GetTRecProfile(this, person, day);
+                if (trecProfile != null)
+                    trecProfiles.Add(trecProfile.Id);
                 var balance = CalculateDay(person, day, bookings);
                 total += balance.Balance;
                 balance.TotalBalance = total;
@@ -61,6 +65,16 @@ namespace Brabenia.TimeCard.EntityFramework
             {
                 total += later.Balance;
                 later.TotalBalance = total;
+            }
+            // The person's account of each flexitime calculation in the flexitime schedules of the
+            // days calculated, which the month overview lists the days of.
+            foreach (int calculation in tblSCHEDULE.Where(s => trecProfiles.Contains(s.refTRecProfile) && s.eScheduleTask == (int)eScheduleTask.CalcFlextime
+                                                               && s.ValidFrom <= end && (s.ValidTo == null || s.ValidTo >= begin))
+                .SelectMany(s => s.tblSCHEDULE_MULTIPLE).SelectMany(m => m.ltblSCHEDULE_CALCULATION)
+                .Where(c => c.tblCALCULATION.eType == (int)eCalculationType.Flexitime).Select(c => c.refCalculation).Distinct().ToList())
+            {
+                if (!tblCALC_ACCOUNT.Any(t => t.refPerson == personId && t.refCalculation == calculation))
+                    tblCALC_ACCOUNT.Add(new tblCALC_ACCOUNT { refPerson = personId, refCalculation = calculation });
             }
             SaveChanges();
         }
