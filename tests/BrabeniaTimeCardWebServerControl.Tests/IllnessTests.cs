@@ -140,12 +140,13 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(0, admin.Read<ErrorResultView>("/Illness/Transfer").Code);
             Assert.All(SickDays(illness), d => Assert.EndsWith("|1", d));
 
-            Eau("INSERT INTO tblRESPONSE (refRequest, Received, Code, Message, \"From\", \"To\", DiagnoseDate, FollowUp) VALUES (1, @p0, 0, 'AU liegt vor', @p1, @p2, @p1, 0)", DateTime.Now, monday, friday);
+            Eau("INSERT INTO tblRESPONSE (refRequest, Received, Code, Message, \"From\", \"To\", DiagnoseDate, FollowUp) VALUES (1, @p0, 0, 'AU liegt vor', @p1, @p2, @p1, 0)", DateTime.Now, monday, friday.AddDays(-1));
             admin.Read<ErrorResultView>("/Illness/Transfer");
             admin.Read<ErrorResultView>("/Illness/Transfer");
-            Assert.Equal(new[] { "Erstmeldung", "eAU angefragt", "eAU erhalten|" + monday.ToString("dd.MM.yyyy") + " - " + friday.ToString("dd.MM.yyyy") },
+            Assert.Equal(new[] { "Erstmeldung", "eAU angefragt", "eAU erhalten|" + monday.ToString("dd.MM.yyyy") + " - " + friday.AddDays(-1).ToString("dd.MM.yyyy") },
                 Details(illness).Select(n => n.MessageStatetext + (n.IdeAU > 0 ? "|" + n.Period : "")));
-            Assert.All(SickDays(illness), d => Assert.EndsWith("|2", d));
+            // The day the certificate does not cover has none: the request has had its reply.
+            Assert.Equal(new[] { "2", "2", "2", "2", "3" }, SickDays(illness).Select(d => d.Split('|')[2]));
 
             Assert.True(Details(illness).All(n => n.SendAgainPossible));
             Assert.Equal(0, admin.Read<ErrorResultView>("/Illness/SendAgain?id=" + illness).Code);

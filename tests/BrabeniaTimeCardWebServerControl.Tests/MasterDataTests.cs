@@ -77,6 +77,13 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             int outing = admin.Read<PagedData<HolidayDetailsView>>("/Holiday/GetHolidays?onlyholidays=true&holidayProfileId=" + created.Id + "&year=2026").data.Single(h => h.Name == "Betriebsausflug").Id;
             Assert.Equal(0, admin.Send("/Holiday/ChangeHoliday", "Id=" + outing, "name=Ausflug", "calendarDate=2026-05-25", "changeAllYears=true", "percent=50").Code);
             Assert.Contains("06-09 Ausflug 1/2 Arbeitstag", Holidays(2025));
+            // The page's own forms with boxes left unticked: a fixed day on 20 years, changed in one year.
+            string page = admin.Get("/HolidayProfile").Text;
+            Assert.Equal(0, admin.Send("/Holiday/AddHoliday", MasterDataRequests.PageForm(page, "add", "Id=" + created.Id, "name=Firmenfest", "calendarDate=2025-07-01", "repeat=true")).Code);
+            int party = admin.Read<PagedData<HolidayDetailsView>>("/Holiday/GetHolidays?onlyholidays=true&holidayProfileId=" + created.Id + "&year=2027").data.Single(h => h.Name == "Firmenfest").Id;
+            Assert.Equal(0, admin.Send("/Holiday/ChangeHoliday", MasterDataRequests.PageForm(page, "holiday", "Id=" + party, "name=Firmenfest", "calendarDate=2027-07-02", "percent=50")).Code);
+            Assert.Equal(new[] { "07-01 Firmenfest Arbeitsfrei", "07-02 Firmenfest 1/2 Arbeitstag", "07-01 Firmenfest Arbeitsfrei" },
+                new[] { 2026, 2027, 2044 }.Select(y => Holidays(y).Split(new[] { ", " }, StringSplitOptions.None).Single(h => h.Contains("Firmenfest"))));
             Assert.Equal(0, admin.Read<ErrorResultView>("/Holiday/Delete?changeAllYears=true&Id=" + outing).Code);
             Assert.DoesNotContain("Ausflug", Holidays(2030));
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Brabenia.TimeCard.WebServer.Models;
 using Xunit;
 
@@ -218,5 +219,32 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         public static T Read<T>(this Browser browser, string url) => browser.Json<T>(browser.Get(url, true));
+
+        /// <summary>
+        /// The fields a form of the page posts, as a browser does: its named inputs with the page's
+        /// values, check boxes only when ticked. The first input of a name given ("name=value")
+        /// takes that value, a check box of that name is ticked.
+        /// </summary>
+        public static string[] PageForm(string page, string form, params string[] values)
+        {
+            var given = values.ToDictionary(v => v.Substring(0, v.IndexOf('=')), v => v.Substring(v.IndexOf('=') + 1));
+            var fields = new List<string>();
+            foreach (Match input in Regex.Matches(
+                Regex.Match(page, "<form id=\"" + form + "\".*?</form>", RegexOptions.Singleline).Value, "<input [^>]*>"))
+            {
+                string Attribute(string name) => Regex.Match(input.Value, " " + name + "=\"([^\"]*)\"").Groups[1].Value;
+                string field = Attribute("name");
+                if (field.Length == 0)
+                    continue;
+                if (given.TryGetValue(field, out string value))
+                    given.Remove(field);
+                else if (Attribute("type") == "checkbox")
+                    continue;
+                else
+                    value = Attribute("value");
+                fields.Add(field + "=" + value);
+            }
+            return fields.ToArray();
+        }
     }
 }

@@ -208,8 +208,8 @@ namespace Brabenia.TimeCard.WebServer.EAU
                 return null;
             }
 
-            // The last request or reply: a request still awaits its reply.
-            ltblILLNESS_STATE last = illness.ltblILLNESS_STATE.Where(s => s.eState == (int)AuState.Requested || s.eState == (int)AuState.NotAvailable || s.eState == (int)AuState.Rejected)
+            // The last request or reply: a request still awaits its reply when no reply followed it.
+            ltblILLNESS_STATE last = illness.ltblILLNESS_STATE.Where(s => s.eState == (int)AuState.Requested || s.eState == (int)AuState.Received || s.eState == (int)AuState.NotAvailable || s.eState == (int)AuState.Rejected)
                 .OrderBy(s => s.Created).LastOrDefault();
             return last != null && last.eState == (int)AuState.Requested ? (int)AuState.Requested : (int)AuState.NotAvailable;
         }
