@@ -571,6 +571,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 				            {
 					            refPerson = person.Id,
 					            refGroup = personDetails.Department.Value,
+					            tblGROUP = department,
 					            IsDefault = false,
 					            Leader = false,
 					            ValidFrom = departmentChangeDate.Value,
@@ -655,6 +656,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 					        var newGroupPerson = new ltblPERSON_GROUPS()
 					        {
 						        refGroup = g,
+						        tblGROUP = context.tblGROUP.Find(g),
 						        refPerson = person.Id,
 						        IsDefault = false,
 						        Leader = false,

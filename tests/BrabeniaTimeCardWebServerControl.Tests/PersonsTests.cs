@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Brabenia.TimeCard.WebServer.Models;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrabeniaTimeCardWebServerControl.Tests
@@ -83,6 +87,53 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             var erika = new Browser();
             erika.SignIn("emuster", "Geheim-123");
             Assert.True(erika.SignedIn);
+        }
+
+        /// <summary>
+        /// The fields of the persons page's form, filled from the details as its script fills them.
+        /// </summary>
+        private List<KeyValuePair<string, string>> PageForm(JObject details)
+        {
+            string page = admin.Get("/Persons/Details").Body;
+            page = page.Substring(page.IndexOf("<form id=\"person\""));
+            return Regex.Matches(page.Substring(0, page.IndexOf("</form>")), "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).Distinct()
+                .SelectMany(n => (details.SelectToken(n) as JArray ?? new JArray(details.SelectToken(n))).Where(v => v.Type != JTokenType.Null)
+                    .Select(v => new KeyValuePair<string, string>(n, Convert.ToString(((JValue)v).Value, CultureInfo.InvariantCulture)))).ToList();
+        }
+
+        private string DetailsJson(int id) => admin.Get("/Persons/GetDetails?Id=" + id, true).Body;
+
+        private static JObject Parse(string json) => JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+
+        [Fact]
+        public void NewEmployeeIsSavedWithDepartmentAndGroup()
+        {
+            var form = Employee("Muster");
+            form["Department"] = "10";
+            form["DepartmentChangeDate"] = today;
+            form["Groups"] = "11";
+            form["GroupChangeDate"] = today;
+            var person = Details(Post("/Persons/Change", form).Id);
+            Assert.Equal(new object[] { 10, 11 }, new object[] { person.Department, person.Groups.Single() });
+        }
+
+        [Fact]
+        public void PersonSavedUnchangedFromThePageKeepsItsProfileSupervisorsAndAuPeriod()
+        {
+            var details = Parse(DetailsJson(-1));
+            details.Merge(JObject.FromObject(new
+            {
+                Firstname = "Erika", Lastname = "Muster", IsEmployee = true, DateOfEntry = today, RecordingBegin = today, AUPeriodPerson = 3,
+                TimeRecording = new { HolidayType = 2, NumberHolidays = 30, Supervisor1Used = true, Supervisor1Department = 10, Supervisor2Used = true, Supervisor2Type = 2, Supervisor2Person = 1, Supervisor2Global = true }
+            }));
+            int id = Post("/Persons/Change", PageForm(details)).Id;
+            string saved = DetailsJson(id);
+            Assert.Equal(0, Post("/Persons/Change", PageForm(Parse(saved))).Code);
+            Assert.Equal(saved, DetailsJson(id));
+
+            var t = JsonConvert.DeserializeObject<PersonDetailsView>(saved);
+            Assert.Equal(new object[] { 1, "1,2", 30f, 3, 10, 1, true }, new object[] { t.TimeRecording.FirstDayOfMonth, string.Join(",", t.TimeRecording.CalculationTemplateId),
+                t.TimeRecording.NumberHolidays, t.AUPeriodPerson, t.TimeRecording.Supervisor1Department, t.TimeRecording.Supervisor2Person, t.TimeRecording.Supervisor2Global });
         }
 
         [Fact]
