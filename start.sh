@@ -8,7 +8,9 @@ state="$top/.run"
 port="${PORT:-8080}"
 fcgi_port="${FCGI_PORT:-9000}"
 [ -f "$web/bin/Brabenia.TimeCard.WebServer.dll" ] || dotnet build "$top/BrabeniaTimeCard.sln" -c Debug
-mkdir -p "$state/tmp" "$state/logs"
+mkdir -p "$state/tmp" "$state/logs" "$state/data/WebTerminal"
+# The web terminal's web.config in the installation folder (.run/data): its stand-in when the web terminal is not installed.
+[ -f "$state/data/WebTerminal/web.config" ] || cp "$top/stubs/WebTerminal/web.config" "$state/data/WebTerminal/"
 cat > "$state/nginx.conf" <<CONF
 daemon off;
 worker_processes 1;

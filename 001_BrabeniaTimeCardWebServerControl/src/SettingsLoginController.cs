@@ -15,6 +15,7 @@ using System.Linq;
 using System.Net;
 using System.Web;
 using System.Web.Mvc;
+using System.Xml;
 
 namespace Brabenia.TimeCard.WebServer.Controllers
 {
@@ -243,47 +244,38 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     Operations = Operation.Create | Operation.Update)]
     public void UpdateWebConfigLDAPConnection(string connection, string username, string password)
     {
-      System.Configuration.Configuration wObj = System.Web.Configuration.WebConfigurationManager.OpenWebConfiguration("~");
+      // Mono's configuration API drops a provider's parameters and other sections when it saves, so Web.config is changed as XML.
+      XmlDocument wObj = new XmlDocument { PreserveWhitespace = true };
+      wObj.Load(Server.MapPath("~/Web.config"));
 
       //1. Update Connectionstring
-      var section = (System.Configuration.ConnectionStringsSection)wObj.GetSection("connectionStrings");
-      var memberShip = (System.Web.Configuration.MembershipSection)wObj.GetSection("system.web/membership");
+      var section = (XmlElement)wObj.SelectSingleNode("/configuration/connectionStrings/add[@name='ADConnectionString']");
       // get value from connection string
-      System.Configuration.ProviderSettings membershipSettings = memberShip.Providers["AspNetActiveDirectoryMembershipProvider"];
-      string currentConnectionUsername = membershipSettings.Parameters["connectionUsername"];
-      string currentConnectionPassword = membershipSettings.Parameters["connectionPassword"];
+      var membershipSettings = (XmlElement)wObj.SelectSingleNode("/configuration/system.web/membership/providers/add[@name='AspNetActiveDirectoryMembershipProvider']");
+      string currentConnectionUsername = membershipSettings.GetAttribute("connectionUsername");
+      string currentConnectionPassword = membershipSettings.GetAttribute("connectionPassword");
       // update value of connection string
       if (currentConnectionUsername != username)
       {
         if (username == null || username.Equals(""))
-          membershipSettings.Parameters.Remove("connectionUsername");
+          membershipSettings.RemoveAttribute("connectionUsername");
         else
-        {
-          if (currentConnectionUsername == null)
-            membershipSettings.Parameters.Add("connectionUsername", username);
-
-          membershipSettings.Parameters["connectionUsername"] = username;
-        }
+          membershipSettings.SetAttribute("connectionUsername", username);
       }
       if (currentConnectionPassword != password)
       {
         if (password == null || password.Equals(""))
-          membershipSettings.Parameters.Remove("connectionPassword");
+          membershipSettings.RemoveAttribute("connectionPassword");
         else
-        {
-          if (currentConnectionPassword == null)
-            membershipSettings.Parameters.Add("connectionPassword", password);
-
-          membershipSettings.Parameters["connectionPassword"] = password;
-        }
+          membershipSettings.SetAttribute("connectionPassword", password);
       }
 
       //2. Update LDAP connection string
-      if (section.ConnectionStrings["ADConnectionString"].ConnectionString != connection)
-        section.ConnectionStrings["ADConnectionString"].ConnectionString = connection;
+      if (section.GetAttribute("connectionString") != connection)
+        section.SetAttribute("connectionString", connection);
 
       //3. Save web.config
-      wObj.Save();
+      wObj.Save(Server.MapPath("~/Web.config"));
 
     }
 

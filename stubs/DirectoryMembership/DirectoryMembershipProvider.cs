@@ -3,7 +3,8 @@
 // name and password, and GetAllUsers, which lists the directory's users. The directory is the
 // connection string named by connectionStringName ("LDAP://host:port/base"); userDnFormat turns a
 // user name into the name the directory signs in ("{0}" is the user name), and the attribute it
-// names ("uid" in "uid={0},ou=people,...") holds the user names that GetAllUsers lists.
+// names ("uid" in "uid={0},ou=people,...") holds the user names that GetAllUsers lists, signed in
+// as connectionUsername with connectionPassword when they are given (anonymously otherwise).
 using System;
 using System.Collections.Specialized;
 using System.Configuration;
@@ -18,12 +19,16 @@ namespace DirectoryMembership
         private string directory;
         private string userDnFormat;
         private string userAttribute;
+        private string connectionUsername;
+        private string connectionPassword;
 
         public override void Initialize(string name, NameValueCollection config)
         {
             directory = ConfigurationManager.ConnectionStrings[config["connectionStringName"]].ConnectionString;
             userDnFormat = config["userDnFormat"] ?? "{0}";
             userAttribute = userDnFormat.Contains("={0}") ? userDnFormat.Substring(0, userDnFormat.IndexOf("={0}")) : "userPrincipalName";
+            connectionUsername = config["connectionUsername"];
+            connectionPassword = config["connectionPassword"];
             config.Remove("connectionStringName");
             config.Remove("userDnFormat");
             base.Initialize(name, config);
@@ -50,7 +55,7 @@ namespace DirectoryMembership
         public override MembershipUserCollection GetAllUsers(int pageIndex, int pageSize, out int totalRecords)
         {
             var users = new MembershipUserCollection();
-            using (var entry = new DirectoryEntry(directory, null, null, AuthenticationTypes.None))
+            using (var entry = new DirectoryEntry(directory, connectionUsername, connectionPassword, AuthenticationTypes.None))
             using (var searcher = new DirectorySearcher(entry, "(" + userAttribute + "=*)", new[] { userAttribute }, SearchScope.Subtree))
             using (var found = searcher.FindAll())
             {

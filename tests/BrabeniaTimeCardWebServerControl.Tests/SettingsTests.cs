@@ -47,7 +47,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             app.Execute("INSERT INTO tblFREE_FIELD (Id, Name, eType, Active) VALUES (7, 'Kostenstelle', 9, 1)");
             string terminal = Path.Combine(app.DataFolder, "WebTerminal", "web.config");
             Directory.CreateDirectory(Path.GetDirectoryName(terminal));
-            File.WriteAllText(terminal, "<configuration><system.webServer><httpProtocol><customHeaders><add name=\"Content-Security-Policy\" value=\"\" /></customHeaders></httpProtocol></system.webServer></configuration>");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../stubs/WebTerminal/web.config"), terminal);
 
             string[] settings = { "ManualServerURL", "https://zeit.firma.example/", "ReminderDays", "5", "BookingPictures", "true", "HalfHolidayAllowed", "false",
                 "PartnerSupportLink", "mailto:hilfe@partner.example", "FreeFields[0].FreeFieldId", "7", "FreeFields[0].Value", "4711" };
@@ -113,6 +113,30 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(100, entra.Code);
             Assert.StartsWith("Die Verbindung zu Entra ID war nicht erfolgreich", entra.Text);
         }
+
+        [Fact]
+        public void SavedDirectoryPathGoesIntoWebConfigAndChecksWindowsPasswords()
+        {
+            Assert.Contains("/SettingsLogin/UpdateWebConfigLDAPConnection", admin.Get("/SettingsLogin").Text);
+            app.Execute("INSERT INTO tblUSER (UserName, refPerson, DomainUserName) VALUES ('meier', 2, 'mmeier')");
+            string user = "uid=mmeier,ou=people,dc=firma,dc=example";
+            // Saved as the page saves them, the application restarts and signs in against the saved tree.
+            foreach (string tree in new[] { "dc=andere,dc=example", "dc=firma,dc=example" })
+            {
+                string path = "LDAP://127.0.0.1:" + app.Ldap.Port + "/" + tree;
+                admin.SignIn("admin", "admin");
+                Assert.Equal(999, Post("/SettingsLogin/UpdateSettings", "LoginMode", "2", "LDAPConnectionString", path, "LDAPUsername", user, "LDAPPassword", LdapServer.UserPassword).Code);
+                Assert.Equal(200, admin.Post("/SettingsLogin/UpdateWebConfigLDAPConnection", Form("connection", path, "username", user, "password", LdapServer.UserPassword)).Status);
+                app.Restarted();
+                var browser = new Browser();
+                browser.Get("/");
+                browser.Post("/Home/CheckLoginByUsername", new { Username = "mmeier" });
+                browser.Post("/Home/CheckLoginLDAPPassword", new { Username = "mmeier", Password = LdapServer.UserPassword });
+                Assert.Equal(tree == "dc=firma,dc=example", browser.SignedIn);
+            }
+            Assert.Contains("connectionUsername=\"" + user + "\"", File.ReadAllText(Path.Combine(app.DataFolder, "../app/Web.config")));
+        }
+
         [Fact]
         public void RegistrationDataAndPartnerAccountAreSavedAndReadBackThoughTheServerRefusesThem()
         {

@@ -17,7 +17,11 @@ namespace BrabeniaTimeCardWebServerControl.Tests
     {
         public static readonly WebApplication Instance = new WebApplication();
 
-        private readonly RequestHost host;
+        private readonly string root;
+
+        private RequestHost host;
+
+        private readonly System.Threading.ManualResetEvent unloaded = new System.Threading.ManualResetEvent(false);
 
         public string DataFolder { get; }
 
@@ -28,7 +32,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             string project = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../001_BrabeniaTimeCardWebServerControl"));
             string folder = Path.Combine(Path.GetTempPath(), "timecard-tests-" + Guid.NewGuid().ToString("N"));
             // The data folder lies beside the application's folder, as .run/data beside the web project.
-            string root = Path.Combine(folder, "app");
+            root = Path.Combine(folder, "app");
             Copy(Path.Combine(project, "bin"), Path.Combine(root, "bin"));
             Copy(Path.Combine(project, "Views"), Path.Combine(root, "Views"));
             Copy(Path.Combine(project, "Content"), Path.Combine(root, "Content"));
@@ -38,7 +42,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             File.WriteAllText(Path.Combine(root, "Web.config"), File.ReadAllText(Path.Combine(project, "Web.config"))
                 .Replace("value=\"~/../.run/", "value=\"~/../")
                 .Replace("LDAP://127.0.0.1:389/", "LDAP://127.0.0.1:" + Ldap.Port + "/"));
-            host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", root);
+            host = Host();
             AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
             {
                 try { Directory.Delete(folder, true); } catch (IOException) { }
@@ -53,6 +57,23 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
+        }
+
+        /// <summary>
+        /// Waits until ASP.NET unloads the application after a change of its Web.config, and hosts it anew.
+        /// </summary>
+        public void Restarted()
+        {
+            if (unloaded.WaitOne(10000))
+                host = Host();
+        }
+
+        private RequestHost Host()
+        {
+            unloaded.Reset();
+            var created = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", root);
+            created.OnUnload(unloaded);
+            return created;
         }
 
         /// <summary>
@@ -150,6 +171,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         public string[] HubMessages() => HubRecorder.Instance.Sent.ToArray();
+
+        public void OnUnload(System.Threading.ManualResetEvent unloaded) => AppDomain.CurrentDomain.DomainUnload += (sender, args) => unloaded.Set();
 
         public string[] Process(string method, string pathAndQuery, byte[] body, string cookies, bool ajax, string userAgent, string contentType)
         {
