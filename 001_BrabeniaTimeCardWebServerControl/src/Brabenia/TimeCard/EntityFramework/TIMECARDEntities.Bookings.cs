@@ -52,10 +52,10 @@ namespace Brabenia.TimeCard.EntityFramework
             var trecProfiles = new HashSet<int>();
             for (DateTime day = begin; day <= end; day = day.AddDays(1))
             {
-                var trecProfile = DbHelper.GetTRecProfile(this, person, day);
-                if (trecProfile != null)
-                    trecProfiles.Add(trecProfile.Id);
-                var balance = CalculateDay(person, day, bookings);
+                var profile = GetDayProfile(person, day);
+                if (profile.TrecProfile != null)
+                    trecProfiles.Add(profile.TrecProfile.Id);
+                var balance = CalculateDay(person, day, profile, bookings);
                 total += balance.Balance;
                 balance.TotalBalance = total;
                 balance.Calculated = now;
@@ -80,12 +80,13 @@ namespace Brabenia.TimeCard.EntityFramework
         }
 
         /// <summary>
-        /// The working day and holiday a person has on a day: the day of the working profile in
+        /// The time-recording profile, working day and holiday a person has on a day: the day of the working profile in
         /// force (its day begin, BeginAddHours) for the weekday and its target time, the holiday of
         /// the holiday profile in force, and the target time they leave (in seconds).
         /// </summary>
         public sealed class DayProfile
         {
+            public tblTREC_PROFILE TrecProfile;
             public tblWORKING_PROFILE WorkingProfile;
             public tblWORKING_DAY WorkingDay;
             public tblHOLIDAY Holiday;
@@ -102,7 +103,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public DayProfile GetDayProfile(tblPERSON person, DateTime day)
         {
             var result = new DayProfile { Begin = day.Date };
-            var trecProfile = DbHelper.GetTRecProfile(this, person, day.Date);
+            var trecProfile = result.TrecProfile = DbHelper.GetTRecProfile(this, person, day.Date);
             if (trecProfile == null)
                 return result;
             result.WorkingProfile = DbHelper.GetLastCreatedSchedule(this, trecProfile.Id, day.Date, ScheduleTask.WorkingProfile)?.tblWORKING_PROFILE.FirstOrDefault();
@@ -144,11 +145,10 @@ namespace Brabenia.TimeCard.EntityFramework
         }
 
         /// <summary>
-        /// The balance of one day from the person's bookings around it.
+        /// The balance of one day, with its working day and holiday, from the person's bookings around it.
         /// </summary>
-        private tblDAILY_BALANCE CalculateDay(tblPERSON person, DateTime day, List<tblBOOKING> bookings)
+        private tblDAILY_BALANCE CalculateDay(tblPERSON person, DateTime day, DayProfile profile, List<tblBOOKING> bookings)
         {
-            var profile = GetDayProfile(person, day);
             DateTime dayEnd = profile.Begin.AddDays(1);
             var dayBookings = bookings.Where(t => t.BookingTime >= profile.Begin && t.BookingTime < dayEnd).ToList();
 
