@@ -91,11 +91,15 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             var days = Month();
             Assert.Equal(new[] { "08:00|17:00|0:30|8:00|8:30|0:30|", "08:00|15:00|0:30|8:00|6:30|-1:30|", "||0:00|8:00|8:00|0:00|Urlaub" },
                 Enumerable.Range(0, 3).Select(i => days.Single(d => d.FullDate == D(monday.AddDays(i)))).Select(d => d.COBooking + "|" + d.GOBooking + "|" + d.Break + "|" + d.TargetTime + "|" + d.Present + "|" + d.FlexitimeDay + "|" + d.Absence));
-            var seeded = Month(1).Single(d => d.FullDate == D(monday));
+            var seededDays = Month(1);
+            var seeded = seededDays.Single(d => d.FullDate == D(monday));
             Assert.Equal("08:00|17:00|8:30|0:30", seeded.COBooking + "|" + seeded.GOBooking + "|" + seeded.Present + "|" + seeded.FlexitimeDay);
-            // The month's sum: every working day's target, the time worked and the difference.
+            // The flexitime account sums its days: the week's row and the month's sum take every
+            // working day's target, the time worked and the difference.
+            var weekRow = seededDays.SkipWhile(d => d.FullDate != D(monday.AddDays(6))).ElementAt(1);
+            Assert.Equal("True|40:00|23:00|-17:00", weekRow.IsSummary + "|" + weekRow.TargetTime + "|" + weekRow.Present + "|" + weekRow.FlexitimeDay);
             int workingDays = Enumerable.Range(0, DateTime.DaysInMonth(first.Year, first.Month)).Count(i => first.AddDays(i).DayOfWeek != DayOfWeek.Saturday && first.AddDays(i).DayOfWeek != DayOfWeek.Sunday);
-            var sum = days.Last();
+            var sum = seededDays.Last();
             Assert.Equal(new[] { workingDays * 8 + ":00", "23:00", 23 - workingDays * 8 + ":00" }, new[] { sum.TargetTime, sum.Present, sum.FlexitimeDay });
             var leave = Summary().Single(s => s.Type == 2);
             Assert.Equal("Urlaub|28800|1 Tag", leave.Name + "|" + leave.Value + "|" + leave.Comment);

@@ -10,7 +10,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         CreditHours = 2,
         PresenceTime = 3,
         Manual = 4,
-        // Target and working time of each day count (the month overview's sums).
-        Day = PaidWorkingTime,
+        // The flexitime target type: target and working time of each day count (the month overview's sums).
+        Day = CreditHours,
     }
 }
