@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using Brabenia.TimeCard.WebServer.Models;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrabeniaTimeCardWebServerControl.Tests
@@ -89,6 +91,63 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                 Assert.Equal(rsa.ToXmlString(false), app.Rows("SELECT StringValue FROM tblSETTINGS WHERE Key = 'timecard.zuko.publickey'").Single());
             }
             Assert.Equal(500, admin.Upload("/Device/ImportKey", new KeyValuePair<string, string>[0], "file", "tc6.key", "kein Schlüssel").Status);
+        }
+
+        /// <summary>
+        /// The fields of the device page's form, filled from the device's details as its script
+        /// fills them; a type that the page's type list does not offer goes as none.
+        /// </summary>
+        private List<KeyValuePair<string, string>> DeviceForm(int id, string name, string value)
+        {
+            string page = admin.Get("/Device").Body;
+            var types = admin.Read<PagedData<TerminalItem>>(Regex.Match(page, "/Device/GetTerminals[^']*").Value).data.Select(t => (long)t.ID);
+            var details = JObject.Parse(admin.Get("/Device/GetDeviceDetails?deviceId=" + id, true).Body);
+            var paths = new Dictionary<string, string> { ["DeviceId"] = "Id", ["DeviceType"] = "Device.Type", ["DeviceName"] = "Device.Name",
+                ["RestartTimeAsString"] = "NewDevice.RestartTime", ["TerminalTextLeft"] = "DisplayLine.TextLeft", ["TerminalTextRight"] = "DisplayLine.TextRight" };
+            page = page.Substring(page.IndexOf("<form id=\"device\""));
+            var form = new List<KeyValuePair<string, string>>();
+            foreach (string field in Regex.Matches(page.Substring(0, page.IndexOf("</form>")), "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).Distinct())
+            {
+                JToken v = paths.ContainsKey(field) ? details.SelectToken(paths[field]) : new[] { "Device.", "Bonobox.", "ACSettings.", "" }.Select(p => details.SelectToken(p + field)).FirstOrDefault(t => t != null);
+                if (field == "DeviceType" && !types.Contains((long)v) || field == name)
+                    v = field == name ? value : "";
+                foreach (JToken one in (v as JArray ?? new JArray(v)).Where(t => t.Type != JTokenType.Null))
+                    form.Add(new KeyValuePair<string, string>(field, Convert.ToString(((JValue)one).Value, System.Globalization.CultureInfo.InvariantCulture)));
+            }
+            return form;
+        }
+
+        [Fact]
+        public void DeviceSavedFromThePageKeepsItsProjectDoorSettingsAndGroupsAndATerminal3ItsTypeAndNewText()
+        {
+            app.Execute("INSERT INTO tblPROJECT (Id, Number, Name, \"Create\") VALUES (1, 1, 'Bau', '2020-01-01'); INSERT INTO tblGROUP (Id, Name, Department) VALUES (4, 'Lager', 0), (5, 'Technik', 1)");
+            app.Execute("INSERT INTO tblDEVICE (Id, Name, eType, Active, MaxInterruptionTimeInSec) VALUES (1, 'Tor', 2, 1, 300); INSERT INTO tblDEVICE_TCBONO (refDevice, Ip, Port) VALUES (1, '10.0.0.5', 3001)");
+            app.Execute("INSERT INTO ltblDEVICE_PROJECT VALUES (1, 1); INSERT INTO ltblDEVICE_GROUP VALUES (1, 4), (1, 5); INSERT INTO tblDEVICE_AC_SETTINGS (refDevice, DoorSensorOpenTime, Relais1, Relais2, VCCGND, "
+                + "Relais2BlockingTime, Relais2OpenCase, Relais2OpenDoor, AlarmOpenCase, AlarmOpenDoor) VALUES (1, 7, 2, 3, 1, 0, 1, 1, 1, 1)");
+            app.Execute("UPDATE tblDEVICE_TSERVER SET Restart = '04:30:00'");
+            string[] Stored() => app.Rows("SELECT 'P' || refProject FROM ltblDEVICE_PROJECT UNION ALL SELECT 'G' || refGroup FROM ltblDEVICE_GROUP UNION ALL SELECT DoorSensorOpenTime || Relais1 || Relais2 || "
+                + "CAST(VCCGND AS INTEGER) || CAST(Relais2BlockingTime AS INTEGER) || CAST(Relais2OpenCase AS INTEGER) || CAST(Relais2OpenDoor AS INTEGER) || CAST(AlarmOpenCase AS INTEGER) || CAST(AlarmOpenDoor AS INTEGER) "
+                + "FROM tblDEVICE_AC_SETTINGS WHERE refDevice = 1 UNION ALL SELECT eType || '|' || Name || '|' || ifnull(TextLeft, '') FROM tblDEVICE LEFT JOIN tblDEVICE_DISPLAYLINE ON refDevice = tblDEVICE.Id UNION ALL SELECT Restart FROM tblDEVICE_TSERVER");
+            Assert.Equal(new[] { "P1", "G4", "G5", "723101111", "2|Tor|", "1|Empfang|", "04:30:00" }, Stored());
+
+            Assert.Equal(0, admin.Json<ErrorResultView>(admin.Post("/Device/SaveDeviceSettings", DeviceForm(1, "", ""), true)).Code);
+            Assert.Equal(0, admin.Json<ErrorResultView>(admin.Post("/Device/SaveDeviceSettings", DeviceForm(50, "TerminalTextLeft", "Willkommen"), true)).Code);
+            Assert.Equal(new[] { "P1", "G4", "G5", "723101111", "2|Tor|", "1|Empfang|Willkommen", "04:30:00" }, Stored());
+        }
+
+        [Fact]
+        public void DevicePageListsAHubsLocksAndRemovesOne()
+        {
+            app.Execute("INSERT INTO tblDEVICE (Id, Name, eType, Active, Version) VALUES (60, 'Hub', 6, 1, '3'), (61, 'Tür 1', 6, 1, '3'), (62, 'Tür 2', 6, 1, '3')");
+            app.Execute("INSERT INTO tblDEVICE_TCBONO (refDevice, Ip, eCommuType) VALUES (60, '10.0.0.60', 4); INSERT INTO tblSUBDEVICE (refDevice, refHostDevice, Name, Address) VALUES (61, 60, 'Tür 1', '01'), (62, 60, 'Tür 2', '02')");
+            string page = admin.Get("/Device").Body;
+            Assert.Contains("fetch('/Device/GetSubDevices?parentDeviceId=' + id", page);
+            Assert.Contains("tcPost('/Device/DeleteSubDevice', { parentDeviceId: id, childDeviceId: d.Id }", page);
+            Assert.Equal(new[] { "Empfang", "Hub" }, admin.Read<List<DeviceView>>("/Device/GetDevices").Select(d => d.Name));
+            Assert.Equal(new[] { "Tür 1", "Tür 2" }, admin.Read<List<DeviceView>>("/Device/GetSubDevices?parentDeviceId=60").Select(d => d.Name));
+            Assert.Equal(0, admin.Send("/Device/DeleteSubDevice", "parentDeviceId=60", "childDeviceId=61").Code);
+            Assert.Equal(new[] { "Tür 2" }, admin.Read<List<DeviceView>>("/Device/GetSubDevices?parentDeviceId=60").Select(d => d.Name));
+            Assert.Equal(new[] { "50", "60", "62" }, app.Rows("SELECT Id FROM tblDEVICE ORDER BY Id"));
         }
 
         [Fact]
