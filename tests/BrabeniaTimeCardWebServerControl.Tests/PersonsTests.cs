@@ -118,22 +118,57 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         [Fact]
-        public void PersonSavedUnchangedFromThePageKeepsItsProfileSupervisorsAndAuPeriod()
+        public void PersonSavedUnchangedFromThePageKeepsItsFieldsProfilesAndGroups()
         {
-            var details = Parse(DetailsJson(-1));
-            details.Merge(JObject.FromObject(new
+            // Group 11 has a time-recording profile and message profiles (an application group).
+            app.Execute("INSERT INTO tblTREC_PROFILE (Id, refGroup, ValidFrom) VALUES (1, 11, '2020-01-01')");
+            app.Execute("INSERT INTO tblSCHEDULE (Id, refTRecProfile, eScheduleTask, ValidFrom, Created) VALUES (1, 1, 1, '2020-01-01', '2020-01-01')");
+            app.Execute("INSERT INTO ltblSCHEDULE_WORKING_PROFILE (refSchedule, refWorkingProfile) VALUES (1, 1)");
+            app.Execute("INSERT INTO ltblPERSON_MESSAGEPROFILE (refGroup, refMessageProfile, Category) VALUES (11, 1, 1)");
+            var people = new object[]
             {
-                Firstname = "Erika", Lastname = "Muster", IsEmployee = true, DateOfEntry = today, RecordingBegin = today, AUPeriodPerson = 3,
-                TimeRecording = new { HolidayType = 2, NumberHolidays = 30, Supervisor1Used = true, Supervisor1Department = 10, Supervisor2Used = true, Supervisor2Type = 2, Supervisor2Person = 1, Supervisor2Global = true }
-            }));
-            int id = Post("/Persons/Change", PageForm(details)).Id;
-            string saved = DetailsJson(id);
-            Assert.Equal(0, Post("/Persons/Change", PageForm(Parse(saved))).Code);
-            Assert.Equal(saved, DetailsJson(id));
+                new { AUPeriodPerson = 3, PersonalFile = "P-7", GpsTrackingRequired = true, NoBookingImagesAllowed = true, TimeRecording = new { HolidayType = 2, NumberHolidays = 30,
+                    Supervisor1Used = true, Supervisor1Department = 10, Supervisor2Used = true, Supervisor2Type = 2, Supervisor2Person = 1, Supervisor2Global = true, MessageProfileIdAbsAppApprove = 4 } },
+                new { IsGroupProfile = true, GroupId = 11, ApplicationGroup = 11 },
+            };
+            var saved = people.Select(fields =>
+            {
+                var details = Parse(DetailsJson(-1));
+                details.Merge(JObject.FromObject(new { Firstname = "Erika", Lastname = "Muster", NamePrefix = "von", Sex = 3, Birthday = "1980-05-17", IsEmployee = true, DateOfEntry = today, RecordingBegin = today }));
+                details.Merge(JObject.FromObject(fields));
+                int id = Post("/Persons/Change", PageForm(details)).Id;
+                string json = DetailsJson(id);
+                Assert.Equal(0, Post("/Persons/Change", PageForm(Parse(json))).Code);
+                Assert.Equal(json, DetailsJson(id));
+                return JsonConvert.DeserializeObject<PersonDetailsView>(json);
+            }).ToList();
 
-            var t = JsonConvert.DeserializeObject<PersonDetailsView>(saved);
-            Assert.Equal(new object[] { 1, "1,2", 30f, 3, 10, 1, true }, new object[] { t.TimeRecording.FirstDayOfMonth, string.Join(",", t.TimeRecording.CalculationTemplateId),
-                t.TimeRecording.NumberHolidays, t.AUPeriodPerson, t.TimeRecording.Supervisor1Department, t.TimeRecording.Supervisor2Person, t.TimeRecording.Supervisor2Global });
+            var t = saved[0];
+            Assert.Equal(new object[] { "von", 3, "1980-05-17", "P-7", true, true, 1, "1,2", 30f, 3, 10, 1, true, 4, 1 }, new object[] { t.NamePrefix, t.Sex, t.Birthday, t.PersonalFile, t.GpsTrackingRequired, t.NoBookingImagesAllowed,
+                t.TimeRecording.FirstDayOfMonth, string.Join(",", t.TimeRecording.CalculationTemplateId), t.TimeRecording.NumberHolidays, t.AUPeriodPerson, t.TimeRecording.Supervisor1Department,
+                t.TimeRecording.Supervisor2Person, t.TimeRecording.Supervisor2Global, t.TimeRecording.MessageProfileIdAbsAppApprove, t.TimeRecording.MessageProfileIdAbsAppCreate });
+            Assert.Equal(new object[] { "von", "1980-05-17", true, 11, 11 }, new object[] { saved[1].NamePrefix, saved[1].Birthday, saved[1].IsGroupProfile, saved[1].GroupId, saved[1].ApplicationGroup });
+        }
+
+        [Fact]
+        public void WorkingProfileChangedOnThePageFromADateIsInForceFromThatDate()
+        {
+            DateTime monday = DateTime.Today.AddDays(-7 - ((int)DateTime.Today.DayOfWeek + 6) % 7), wednesday = monday.AddDays(2);
+            int pause = admin.Send("/Breaktime/Update", "Id=-1", "Name=Mittag", "Type=1", "FirstTime=06:00", "Duration=30", "IsActive=true").Id;
+            int profile = admin.Send("/WorkingProfile/Update", WorkingTimeTests.Profile(-1, "Gleitzeit", "GZ", pause)).Id;
+            var details = Parse(DetailsJson(-1));
+            details.Merge(JObject.FromObject(new { Firstname = "Erika", Lastname = "Muster", IsEmployee = true, DateOfEntry = monday.ToString("yyyy-MM-dd"), RecordingBegin = monday.ToString("yyyy-MM-dd"), TimeRecording = new { HolidayType = 2 } }));
+            int id = Post("/Persons/Change", PageForm(details)).Id;
+
+            // The page marks the working profile changed when the user chooses another one.
+            var opened = Parse(DetailsJson(id));
+            opened.Merge(JObject.FromObject(new { TimeRecording = new { WorkingProfileId = profile, DateOfWorkingProfile = wednesday.ToString("yyyy-MM-dd"), WorkingProfileChanged = true } }));
+            Assert.Equal(0, Post("/Persons/Change", PageForm(opened)).Code);
+
+            var t = Details(id).TimeRecording;
+            Assert.Equal(new object[] { profile, wednesday.ToString("yyyy-MM-dd") }, new object[] { t.WorkingProfileId, t.DateOfWorkingProfile });
+            string target = "SELECT TargetTime FROM tblDAILY_BALANCE WHERE refPerson = @p0 AND date(BalanceDate) = @p1";
+            Assert.Equal(new[] { "0", "28800" }, new[] { app.Rows(target, id, monday.AddDays(1).ToString("yyyy-MM-dd")).Single(), app.Rows(target, id, monday.AddDays(3).ToString("yyyy-MM-dd")).Single() });
         }
 
         [Fact]
