@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Brabenia.TimeCard.WebServer.Models;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrabeniaTimeCardWebServerControl.Tests
@@ -79,6 +82,36 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             appClient.Post("/Home/CheckLoginByUsername", new { Username = "admin", Password = "admin" });
             int now = appClient.Send("/Bookings/AddBookingWithoutCalculation", "PersonId=" + person, "Type=1", "BookingDate=" + D(DateTime.Today), "BookingTime=" + DateTime.Now.ToString("s")).Id;
             Assert.StartsWith("Administrator per App", admin.Read<BookingDetailsView>("/Bookings/GetDetails?Id=" + now).Creator);
+        }
+
+        /// <summary>
+        /// The fields a form of the time recording page sends: its named inputs and selects, with the
+        /// value given, else the page's.
+        /// </summary>
+        private static string[] PageForm(string page, string form, Func<string, string> value)
+        {
+            return Regex.Matches(Regex.Match(page, "<form id=\"" + form + "\".*?</form>", RegexOptions.Singleline).Value, "<(?:input|select) [^>]*?name=\"([^\"]+)\"[^>]*>").Cast<Match>()
+                .Select(m => m.Groups[1].Value + "=" + (value(m.Groups[1].Value) ?? Regex.Match(m.Value, " value=\"([^\"]*)\"").Groups[1].Value)).ToArray();
+        }
+
+        [Fact]
+        public void TimeRecordingPageAddsChangesAndDeletesABookingWithItsForms()
+        {
+            string page = admin.Get("/Timerecording?date=" + D(monday)).Text;
+            var add = new Dictionary<string, string> { ["PersonId"] = person.ToString(), ["Type"] = "1", ["BookingTime"] = "08:00" };
+            Assert.Equal(0, admin.Send("/Bookings/AddBooking", PageForm(page, "add", n => add.TryGetValue(n, out string v) ? v : null)).Code);
+            add["Type"] = "2";
+            add["BookingTime"] = "16:30";
+            int go = admin.Send("/Bookings/AddBooking", PageForm(page, "add", n => add.TryGetValue(n, out string v) ? v : null)).Id;
+            Assert.Equal("28800|28800|1800|0|0|0", Day(monday));
+
+            var details = JsonConvert.DeserializeObject<JObject>(admin.Get("/Bookings/GetDetails?Id=" + go, true).Body, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            Assert.Equal(0, admin.Send("/Bookings/Update", PageForm(page, "change", n => n == "BookingTime" ? "17:30:00" : (string)details[n])).Code);
+            Assert.Equal("28800|32400|1800|0|3600|3600", Day(monday));
+
+            Assert.Equal(0, admin.Read<ErrorResultView>("/Bookings/Delete?" + string.Join("&", PageForm(page, "delete", n => go.ToString()))).Code);
+            Assert.Equal("8:00 Kommen", admin.Read<PagedData<BookingView>>("/Bookings/GetBookings?employeeID=" + person + "&date=" + monday.ToString("yyyy/MM/dd")).data.Select(b => b.Time + " " + b.Info).Single());
+            Assert.Equal("28800|0|0|0|-28800|-28800", Day(monday));
         }
 
         [Fact]
