@@ -189,6 +189,18 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         [Fact]
+        public void CalculationTemplateSavedUnchangedFromThePageKeepsItsFields()
+        {
+            int id = admin.Send("/CalculationTemplate/Update", "Id=-1", "Name=Mehrarbeit", "OrderNo=-1", "Type=1", "Period=3", "TargetType=1", "IsActive=true", "LimitMax=36000", "DynamicLimitMax=true",
+                "SubtractIfLess=true", "SubtractIfEqual=true", "SubtractIfMore=true", "UseScript=true", "Script=value*2", "HasCarry=true", "OutputCalculationId=1", "OutputPeriodValue=3", "BalanceDateAdd=5", "NegativValue=true").Id;
+            string saved = admin.Get("/CalculationTemplate/GetDetails?Id=" + id, true).Body;
+            Assert.Equal(0, admin.Send("/CalculationTemplate/Update", MasterDataRequests.FilledForm(admin.Get("/CalculationTemplate").Body, "edit", saved)).Code);
+            Assert.Equal(saved, admin.Get("/CalculationTemplate/GetDetails?Id=" + id, true).Body);
+            var t = admin.Read<CalculationTemplateDetailsView>("/CalculationTemplate/GetDetails?Id=" + id);
+            Assert.Equal("True True True True True value*2 3 5 True", string.Join(" ", t.DynamicLimitMax, t.SubtractIfLess, t.SubtractIfEqual, t.SubtractIfMore, t.UseScript, t.Script, (int)t.OutputPeriodValue, t.BalanceDateAdd, t.NegativValue));
+        }
+
+        [Fact]
         public void ProjectsAndWorkOperationsAreKeptAndTheirNumbersUnique()
         {
             var assembly = admin.Send("/WorkOperations/Update", "Id=-1", "Name=Montage", "Number=10", "IsActive=true", "BrowserAllowed=true");

@@ -103,6 +103,19 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         [Fact]
+        public void GroupSavedUnchangedFromThePageKeepsItsParent()
+        {
+            int leaders = Group("Leitung", "Changes=group-leaders");
+            int team = Group("Team A", "Changes=group-leaders", "ParentId=" + leaders);
+            string saved = admin.Get("/Group/GetDetails?Id=" + team, true).Body;
+            // The page's form filled from the details, and its hidden field naming the change.
+            var form = MasterDataRequests.FilledForm(admin.Get("/Group").Body, "form", saved).Concat(new[] { "Changes=group-leaders" }).ToArray();
+            Assert.Equal(0, (int)Post("/Group/Change", form)["Code"]);
+            Assert.Equal(saved, admin.Get("/Group/GetDetails?Id=" + team, true).Body);
+            Assert.Equal(leaders, (int)Get("/Group/GetDetails?Id=" + team)["ParentId"]);
+        }
+
+        [Fact]
         public void GroupChangesAgainstTheRulesAreRefused()
         {
             // The profile needs its dates; a refused new group is not kept.

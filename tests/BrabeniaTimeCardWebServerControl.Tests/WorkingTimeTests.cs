@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Brabenia.TimeCard.WebServer.Models;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrabeniaTimeCardWebServerControl.Tests
@@ -245,6 +248,20 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                 fields.Add(field + "=" + value);
             }
             return fields.ToArray();
+        }
+
+        /// <summary>
+        /// The fields a form of the page posts once its script has filled it from a load action's
+        /// JSON answer: each named input and select of the form with the answer's value of that
+        /// name ("A.B", "A[0].B"), a list as one field per entry.
+        /// </summary>
+        public static string[] FilledForm(string page, string form, string details)
+        {
+            var answer = JsonConvert.DeserializeObject<JObject>(details, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            return Regex.Matches(Regex.Match(page, "<form id=\"" + form + "\".*?</form>", RegexOptions.Singleline).Value, "<(?:input|select) [^>]*name=\"([^\"]+)\"")
+                .Cast<Match>().Select(m => m.Groups[1].Value).Distinct()
+                .SelectMany(n => (answer.SelectToken(n) as JArray ?? new JArray(answer.SelectToken(n))).Where(v => v.Type != JTokenType.Null)
+                    .Select(v => n + "=" + Convert.ToString(((JValue)v).Value, CultureInfo.InvariantCulture))).ToArray();
         }
     }
 }
