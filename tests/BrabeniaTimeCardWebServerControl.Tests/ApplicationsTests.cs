@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Brabenia.TimeCard.WebServer.Models;
 using Brabenia.TimeCard.WebServer.Security;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -151,6 +152,27 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(0, admin.Send("/AbsenceApplication/DeleteAbsApp", "id=" + granted).Code);
             Assert.Empty(Bookings(granted));
             Assert.Equal("0", app.Rows("SELECT AbsenceTime FROM tblDAILY_BALANCE WHERE refPerson = @p0 AND date(BalanceDate) = @p1", employee, D(monday.AddDays(2))).Single());
+        }
+
+        [Fact]
+        public void WeekdaysAndShareOfTheDayAreKeptWhenTheChangePageChangesOnlyTheEnd()
+        {
+            string Stored(int appId) => app.Rows("SELECT eTimeType, Factor, WeekDayMask, date(End) FROM tblABSAPP_DETAILS WHERE refAbsApp = @p0 ORDER BY Id DESC LIMIT 1", appId).Single();
+            int id = erik.Send("/AbsenceApplication/CreateAbsApp", MasterDataRequests.PageForm(erik.Get("/AbsenceApplication/Create").Text, "create",
+                "AbsenceId=1", "From=" + D(monday), "To=" + D(monday.AddDays(4)), "Monday=true", "Wednesday=true", "Factor=2500")).Id;
+            Assert.Equal("4|2500|10|" + D(monday.AddDays(4)), Stored(id));
+
+            // The Change page fills its form with the chosen version's details; only the end is changed.
+            int version = Listed(erik, "/AbsenceApplication/GetAbsAppToChange").Single().DetailsId;
+            var details = JsonConvert.DeserializeObject<JObject>(erik.Post("/AbsenceApplication/GetAbsAppDetails", new { detailsId = version }, true).Body,
+                new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            details["To"] = D(monday.AddDays(9));
+            var filled = details.Properties().Where(p => p.Value.Type == JTokenType.Boolean ? (bool)p.Value : p.Value.Type != JTokenType.Null)
+                .Select(p => p.Name + "=" + (p.Value.Type == JTokenType.Boolean ? "true" : p.Value.ToString().Replace("T00:00:00", ""))).ToArray();
+            Assert.Equal(0, erik.Send("/AbsenceApplication/CreateChangeAbsApp", MasterDataRequests.PageForm(erik.Get("/AbsenceApplication/Change").Text, "change", filled)).Code);
+            Assert.Equal("4|2500|10|" + D(monday.AddDays(9)), Stored(id));
+            Assert.Equal(new[] { 0, 2, 7, 9 }.Select(d => D(monday.AddDays(d)) + "|6"), Bookings(id));
+            Assert.Equal(new[] { "3|25" }, app.Rows("SELECT DISTINCT eDurationState, Duration FROM tblABSENCE_BOOKING"));
         }
 
         [Fact]

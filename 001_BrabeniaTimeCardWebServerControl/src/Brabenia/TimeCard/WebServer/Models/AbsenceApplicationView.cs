@@ -144,11 +144,13 @@ namespace Brabenia.TimeCard.WebServer.Models
         }
 
         /// <summary>
-        /// The person's granted applications, which may be modified.
+        /// The person's granted applications, which may be modified (DetailsId: the granted version).
         /// </summary>
         public static List<AbsenceApplicationView> GetAbsAppsForModification2(ContextTIMECARD ctx, int personId)
         {
-            return ctx.tblABSAPP.Where(t => t.refPerson == personId && t.Finished && t.Approved).ToList().Select(t => Row(ctx, t, null, false)).ToList();
+            var rows = ctx.tblABSAPP.Where(t => t.refPerson == personId && t.Finished && t.Approved).ToList().Select(t => Row(ctx, t, null, false)).ToList();
+            rows.ForEach(r => r.DetailsId = ctx.tblABSAPP_DETAILS.Where(t => t.refAbsApp == r.AppId && t.Approved).Max(t => t.Id));
+            return rows;
         }
 
         /// <summary>
