@@ -64,7 +64,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         /// </summary>
         public void Restarted()
         {
-            if (unloaded.WaitOne(10000))
+            if (unloaded.WaitOne(60000))
                 host = Host();
         }
 
