@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Brabenia.TimeCard.WebServer.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -92,14 +90,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         /// <summary>
         /// The fields of the persons page's form, filled from the details as its script fills them.
         /// </summary>
-        private List<KeyValuePair<string, string>> PageForm(JObject details)
-        {
-            string page = admin.Get("/Persons/Details").Body;
-            page = page.Substring(page.IndexOf("<form id=\"person\""));
-            return Regex.Matches(page.Substring(0, page.IndexOf("</form>")), "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).Distinct()
-                .SelectMany(n => (details.SelectToken(n) as JArray ?? new JArray(details.SelectToken(n))).Where(v => v.Type != JTokenType.Null)
-                    .Select(v => new KeyValuePair<string, string>(n, Convert.ToString(((JValue)v).Value, CultureInfo.InvariantCulture)))).ToList();
-        }
+        private string[] PageForm(JObject details) => MasterDataRequests.FilledForm(admin.Get("/Persons/Details").Body, "person", details.ToString(Formatting.None));
 
         private string DetailsJson(int id) => admin.Get("/Persons/GetDetails?Id=" + id, true).Body;
 
@@ -136,9 +127,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
                 var details = Parse(DetailsJson(-1));
                 details.Merge(JObject.FromObject(new { Firstname = "Erika", Lastname = "Muster", NamePrefix = "von", Sex = 3, Birthday = "1980-05-17", IsEmployee = true, DateOfEntry = today, RecordingBegin = today }));
                 details.Merge(JObject.FromObject(fields));
-                int id = Post("/Persons/Change", PageForm(details)).Id;
+                int id = admin.Send("/Persons/Change", PageForm(details)).Id;
                 string json = DetailsJson(id);
-                Assert.Equal(0, Post("/Persons/Change", PageForm(Parse(json))).Code);
+                Assert.Equal(0, admin.Send("/Persons/Change", PageForm(Parse(json))).Code);
                 Assert.Equal(json, DetailsJson(id));
                 return JsonConvert.DeserializeObject<PersonDetailsView>(json);
             }).ToList();
@@ -158,12 +149,12 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             int profile = admin.Send("/WorkingProfile/Update", WorkingTimeTests.Profile(-1, "Gleitzeit", "GZ", pause)).Id;
             var details = Parse(DetailsJson(-1));
             details.Merge(JObject.FromObject(new { Firstname = "Erika", Lastname = "Muster", IsEmployee = true, DateOfEntry = monday.ToString("yyyy-MM-dd"), RecordingBegin = monday.ToString("yyyy-MM-dd"), TimeRecording = new { HolidayType = 2 } }));
-            int id = Post("/Persons/Change", PageForm(details)).Id;
+            int id = admin.Send("/Persons/Change", PageForm(details)).Id;
 
             // The page marks the working profile changed when the user chooses another one.
             var opened = Parse(DetailsJson(id));
             opened.Merge(JObject.FromObject(new { TimeRecording = new { WorkingProfileId = profile, DateOfWorkingProfile = wednesday.ToString("yyyy-MM-dd"), WorkingProfileChanged = true } }));
-            Assert.Equal(0, Post("/Persons/Change", PageForm(opened)).Code);
+            Assert.Equal(0, admin.Send("/Persons/Change", PageForm(opened)).Code);
 
             var t = Details(id).TimeRecording;
             Assert.Equal(new object[] { profile, wednesday.ToString("yyyy-MM-dd") }, new object[] { t.WorkingProfileId, t.DateOfWorkingProfile });
