@@ -21,8 +21,6 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
         private RequestHost host;
 
-        private readonly System.Threading.ManualResetEvent unloaded = new System.Threading.ManualResetEvent(false);
-
         public string DataFolder { get; }
 
         public LdapServer Ldap { get; } = new LdapServer();
@@ -42,6 +40,10 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             File.WriteAllText(Path.Combine(root, "Web.config"), File.ReadAllText(Path.Combine(project, "Web.config"))
                 .Replace("value=\"~/../.run/", "value=\"~/../")
                 .Replace("LDAP://127.0.0.1:389/", "LDAP://127.0.0.1:" + Ldap.Port + "/"));
+            // Under Mono, ASP.NET unloads the application on its own when its Web.config changes, and an
+            // application hosted anew while the old one still unloads crashes or hangs Mono: without file
+            // watchers, Restarted unloads it to the end before hosting it again.
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
             host = Host();
             AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
             {
@@ -60,21 +62,15 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         /// <summary>
-        /// Waits until ASP.NET unloads the application after a change of its Web.config, and hosts it anew.
+        /// Restarts the application after a change of its Web.config, as ASP.NET does: unloads it and hosts it anew.
         /// </summary>
         public void Restarted()
         {
-            if (unloaded.WaitOne(60000))
-                host = Host();
+            AppDomain.Unload(host.Domain);
+            host = Host();
         }
 
-        private RequestHost Host()
-        {
-            unloaded.Reset();
-            var created = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", root);
-            created.OnUnload(unloaded);
-            return created;
-        }
+        private RequestHost Host() => (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", root);
 
         /// <summary>
         /// Starts again from a new installation's database.
@@ -172,7 +168,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
         public string[] HubMessages() => HubRecorder.Instance.Sent.ToArray();
 
-        public void OnUnload(System.Threading.ManualResetEvent unloaded) => AppDomain.CurrentDomain.DomainUnload += (sender, args) => unloaded.Set();
+        public AppDomain Domain => AppDomain.CurrentDomain;
 
         public string[] Process(string method, string pathAndQuery, byte[] body, string cookies, bool ajax, string userAgent, string contentType)
         {
