@@ -40,9 +40,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             File.WriteAllText(Path.Combine(root, "Web.config"), File.ReadAllText(Path.Combine(project, "Web.config"))
                 .Replace("value=\"~/../.run/", "value=\"~/../")
                 .Replace("LDAP://127.0.0.1:389/", "LDAP://127.0.0.1:" + Ldap.Port + "/"));
-            // Under Mono, ASP.NET unloads the application on its own when its Web.config changes, and an
-            // application hosted anew while the old one still unloads crashes or hangs Mono: without file
-            // watchers, Restarted unloads it to the end before hosting it again.
+            // Under Mono, ASP.NET unloads the application on its own when its Web.config changes, and unloading
+            // an application's domain now and then crashes or hangs Mono: without file watchers no domain is
+            // unloaded, and Restarted hosts the application anew beside the old, idle one.
             Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
             host = Host();
             AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
@@ -62,11 +62,10 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         /// <summary>
-        /// Restarts the application after a change of its Web.config, as ASP.NET does: unloads it and hosts it anew.
+        /// Restarts the application after a change of its Web.config, as ASP.NET does: hosts it anew, so it reads that Web.config.
         /// </summary>
         public void Restarted()
         {
-            AppDomain.Unload(host.Domain);
             host = Host();
         }
 
@@ -167,8 +166,6 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         public string[] HubMessages() => HubRecorder.Instance.Sent.ToArray();
-
-        public AppDomain Domain => AppDomain.CurrentDomain;
 
         public string[] Process(string method, string pathAndQuery, byte[] body, string cookies, bool ajax, string userAgent, string contentType)
         {
