@@ -439,7 +439,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 {
                     result.Text = "Es muss mindestens jeweils eine Person oder Personengruppe, ein Eingang oder Eingangsgruppe und eine Berechtigung oder Berechrechtigungsgruppe ausgewählt werden.";
                     result.Code = 10;
-                    result.Id = acProfile.Id;
+                    result.Id = profileDetails.Id;
+                    return this.Content(JsonConvert.SerializeObject(result), "application/json");
                 }
 
                 // The first save stores the profile rows and assigns the Ids that the rename below
@@ -1017,8 +1018,11 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             DbHelper.SaveChanges(this.timecardDB, result, "Fehler beim Einfügen oder Ändern der Eingangsgruppe", true);
             result.Id = acGroup.Id;
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                log.Fatal(JsonConvert.SerializeObject(exc));
+                result.Code = 1;
+                result.Text = "Fehler beim Einfügen oder Ändern der Eingangsgruppe";
                 result.Id = groupDetails.Id;
             }
 
@@ -1076,8 +1080,11 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             DbHelper.SaveChanges(this.timecardDB, result, "Fehler beim Einfügen oder Ändern der Eingangsgruppe", true);
             result.Id = permissionGroup.Id;
                 }
-            catch (Exception)
+            catch (Exception exc)
             {
+                log.Fatal(JsonConvert.SerializeObject(exc));
+                result.Code = 1;
+                result.Text = "Fehler beim Einfügen oder Ändern der Berechtigungsgruppe";
                 result.Id = groupDetails.Id;
         }
 

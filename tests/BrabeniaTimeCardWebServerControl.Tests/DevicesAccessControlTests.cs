@@ -244,6 +244,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal("Zutritt erlaubt", Check(monday.AddDays(1).AddHours(10)));
             var refused = admin.Send("/AC/UpdateACProfile", "Id=" + profile, "Name=Büro-Zutritt", "AccessGroups=" + entrances);
             Assert.Equal(10, refused.Code);
+            Assert.Equal(profile, refused.Id);
+            Assert.Equal("Zutritt erlaubt", Check(monday.AddDays(1).AddHours(10)));
             app.Execute("INSERT INTO tblGROUP (Id, Name) VALUES (7, 'Verwaltung')");
             profile = admin.Send("/AC/UpdateACProfile", "Id=" + refused.Id, "Name=Büro-Zutritt", "Accesses=" + entrance, "Permissions=" + weekdays, "PersonGroups=7").Id;
             Assert.Equal(new[] { "Büro-Zutritt" }, app.Rows("SELECT Name FROM tblAC_PROFILENAME"));
