@@ -48,6 +48,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 }); ;
 
             var ret = datas.FirstOrDefault();
+            if (ret == null)
+            {
+                return Content(Newtonsoft.Json.JsonConvert.SerializeObject(null), "application/json");
+            }
             ret.SetWeekdaysFromMask();
             ret.SetDurationAsString();
             if (timecardDB.tblABSENCE.Any(t => t.Id == ret.AbsenceId && t.WeightingType == (int)AbsenceWeightingType.FIXED && ret.Typ != (int)AbsAppTyp.CLEARANCE_TYP))
