@@ -91,7 +91,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 if(bookingAbs.SelectedPersons != null && bookingAbs.SelectedPersons.Count() > 0)
                 {
                     IEnumerable<PersonSelectionView> rows = null;
-                    if(bookingAbs.FilteredRows != null)
+                    if(bookingAbs.FilteredRows != null && bookingAbs.FilteredRows.Count() > 0)
                     {
                         // The && binds tighter than ||, so an Id of -1 always passes; any other Id
                         // must be both in FilteredRows and in the permitted persons.
@@ -106,11 +106,11 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         List<int> tofilter = new List<int>();
                         tofilter.Add(row.Id);
                         // A negative Id (only -1 gets past the filter) stands for every permitted
-                        // person, narrowed to FilteredRows when that list is given, instead of a
-                        // single person.
+                        // person, narrowed to FilteredRows when that list is given and not empty,
+                        // instead of a single person.
                         if (row.Id < 0)
                         {
-                            if (bookingAbs.FilteredRows != null)
+                            if (bookingAbs.FilteredRows != null && bookingAbs.FilteredRows.Count() > 0)
                             {
                                 tofilter = persons.Intersect(bookingAbs.FilteredRows).ToList();
                             }
@@ -380,7 +380,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 if (bookingAbsence.SelectedPersons != null && bookingAbsence.SelectedPersons.Count() > 0)
                 {
                     IEnumerable<PersonSelectionView> rows = null;
-                    // Unlike CheckHolidayBan, an empty FilteredRows list is treated like a missing
+                    // As in CheckHolidayBan, an empty FilteredRows list is treated like a missing
                     // one, so it doesn't filter every person out.
                     if (bookingAbsence.FilteredRows != null && bookingAbsence.FilteredRows.Count() > 0)
                     {
