@@ -42,9 +42,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 return Content(JsonConvert.SerializeObject(result), application_json);
             }
 
-            // The month-end check applies only to the person-list path. Calendar cells are checked
-            // per day in DeleteOneAbsence only against the From..To range.
-            if (bookingAbsence.From <= lastKeyCloseDate.Value && bookingAbsence.PersonIds is { } && bookingAbsence.PersonIds.Count() > 0)
+            // The month-end check applies to both the person-list path and the calendar path.
+            if (bookingAbsence.From <= lastKeyCloseDate.Value)
             {
                 result.Code = 12;
                 result.Text = Timerecording.Timerecording.AbsenceBookingClosed;

@@ -227,6 +227,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
             app.Execute("UPDATE tblSETTINGS SET DateValue = @p0 WHERE Key = 'CloseDate'", D(monday.AddDays(4)) + " 00:00:00");
             Assert.Equal(12, Json("/Bookings/AbsenceEx", "bookingAbsence", "{\"Id\":1," + range + persons + "}").Code);
+            // Nor are absences of a closed month deleted from the calendar.
+            Assert.Equal(12, Json("/Bookings/DeleteAbsencesEx", "bookingAbsence", "{\"Id\":1," + range + "\"SelectedPersons\":[{\"Id\":" + person + ",\"Date\":\"" + D(monday.AddDays(4)) + "\"}]}").Code);
+            Assert.Equal("2", app.Rows("SELECT COUNT(*) FROM tblBOOKING WHERE eType = 5").Single());
         }
 
         [Fact]
