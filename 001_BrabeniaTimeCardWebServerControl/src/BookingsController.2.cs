@@ -712,13 +712,13 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
             catch (Exception ex)
             {
-                // The whole serialized exception is logged and also returned in Text, always with
-                // Code 99.
+                // The whole serialized exception is logged, and a generic message is returned in
+                // Text, always with Code 99.
                 string errorString = "Error adding booking: " + JsonConvert.SerializeObject(ex);
                 log.Fatal(errorString);
 
                 result.Code = 99;
-                result.Text = errorString;
+                result.Text = Brabenia.TimeCard.Timerecording.Timerecording.ErrorAddingBooking;
 
                 return Content(JsonConvert.SerializeObject(result), application_json);
             }
