@@ -157,6 +157,12 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 // per-day schedules written by OneOptionalTrProfile.
                 var newSchedule = new tblSCHEDULE { refTRecProfile = trecID2, Created = DateTime.Now, ValidFrom = curOWP.From, ValidTo = curOWP.To, eScheduleTask = 1 };
                 var newActiveProfile = timecardDB.tblWORKING_PROFILE.Where(t => t.Id == curOWP.refWorkingProfile).FirstOrDefault();
+                if (newActiveProfile != null && newActiveProfile.eTargetType != targetType)
+                {
+                    result.Code = 16;
+                    result.Text = Brabenia.TimeCard.Timerecording.Timerecording.ErrorWrongTRType;
+                    continue;
+                }
                 newSchedule.tblWORKING_PROFILE.Add(newActiveProfile);
                 timecardDB.tblSCHEDULE.Add(newSchedule);
             }
@@ -305,9 +311,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
             while (current <= validTo)
             {
-                // The existing daily profile is removed first so each day ends up with only the
-                // schedule added below.
-                this.timecardDB.uspRemoveDailyWorkingProfile(personId, current, current);
                 var workingProfile = timecardDB.tblWORKING_PROFILE.Where(t => t.Id == profileView.Id).FirstOrDefault();
                 tblPERSON p = timecardDB.tblPERSON.Where(t => t.Id == personId).FirstOrDefault();
                 tblTREC_PROFILE timeRecordingDefault = null;
@@ -356,6 +359,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         result.Text = Brabenia.TimeCard.Timerecording.Timerecording.ErrorWrongTRType; 
                         return false;
                     }
+                    // The existing daily profile is removed once the checks pass so each day ends
+                    // up with only the schedule added below.
+                    this.timecardDB.uspRemoveDailyWorkingProfile(personId, current, current);
                     // Each day gets its own schedule with ValidFrom equal to ValidTo.
                     var schedule = new tblSCHEDULE { refTRecProfile = timeRecordingDefault.Id, Created = DateTime.Now, ValidFrom = (DateTime) current, ValidTo = (DateTime)current, eScheduleTask = 1 };
                     schedule.tblWORKING_PROFILE.Add(workingProfile);
@@ -363,6 +369,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     // Saving per day means earlier days stay saved if a later day fails.
                     DbHelper.SaveChanges(timecardDB, result, Brabenia.TimeCard.Timerecording.Timerecording.ErrorSetOptionalTRProfile, true);
                  }
+                else
+                {
+                    this.timecardDB.uspRemoveDailyWorkingProfile(personId, current, current);
+                }
                     current = current.AddDays(1);
             }
             if (validFrom <= DateTime.Today)

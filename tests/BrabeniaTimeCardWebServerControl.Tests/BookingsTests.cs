@@ -199,6 +199,10 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             // Thursday by the standard profile (no working days), Friday too for the span set.
             Assert.Equal(0, admin.Send("/Bookings/SetOptionalTRProfile", "Id=1", "From=" + D(monday.AddDays(3)), "To=" + D(monday.AddDays(3)), "PersonIds=" + person).Code);
             Assert.StartsWith("0|", Day(monday.AddDays(3)));
+            // A profile of another target type is refused, and the day keeps the profile it has.
+            app.Execute("INSERT INTO tblWORKING_PROFILE (Id, Name, eTargetType) VALUES (9, 'Stunden', 2)");
+            Assert.Equal(16, admin.Send("/Bookings/SetOptionalTRProfile", "Id=9", "From=" + D(monday.AddDays(3)), "To=" + D(monday.AddDays(3)), "PersonIds=" + person).Code);
+            Assert.Equal("1", app.Rows("SELECT COUNT(*) FROM tblSCHEDULE WHERE date(ValidFrom) = @p0 AND date(ValidTo) = @p0", D(monday.AddDays(3))).Single());
             Assert.Equal(0, Json("/Bookings/SetOptionalWorkingProfileEx", "profileView", "[{\"Id\":" + person + ",\"From\":\"" + D(monday.AddDays(4)) + "\",\"To\":\"" + D(monday.AddDays(4)) + "\",\"refWorkingProfile\":1}]").Code);
             admin.Read<ErrorResultView>("/Bookings/Recalculate?Id=" + person);
             Assert.Equal(new[] { "0|0|0|0|0|-61200", "0|0|0|0|0|-61200", "28800|0|0|0|-28800|-90000" }, new[] { 3, 4, 7 }.Select(d => Day(monday.AddDays(d))));
