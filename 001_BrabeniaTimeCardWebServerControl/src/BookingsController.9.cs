@@ -149,7 +149,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 }
 
                 //prüfen ob Projekt aktiv
-                if (!IsProjektActive(prjBooking.refProject, prjBooking.refWorkOperations))
+                if (!IsProjektActive(bookingDetails.Project, (bookingDetails.WorkOperation <= 0) ? (int?)null : bookingDetails.WorkOperation))
                 {
                     result.Code = 22;
                     result.Text = Timerecording.Timerecording.ErrorProjectInactive;
