@@ -86,9 +86,9 @@ namespace Brabenia.TimeCard.WebServer.ReportDesigner
             {
                 report.Name = query.Name;
                 report.SaveLayoutToXml(ms);
-                // GetBuffer returns the whole internal buffer, which can be longer than the
-                // written length, so trailing zero bytes may end up in the Base64.
-                var bytes = ms.GetBuffer(); 
+                // ToArray returns only the written length of the stream, so no trailing
+                // buffer bytes end up in the Base64.
+                var bytes = ms.ToArray(); 
                 query.ReportTemplate = Convert.ToBase64String(bytes);
             }
             // DisplayName is set only after the save succeeds, so a failed save leaves the
@@ -125,7 +125,7 @@ namespace Brabenia.TimeCard.WebServer.ReportDesigner
                 query.Name = name;
                 report.Name = name;
                 report.SaveLayoutToXml(ms);
-                var bytes = ms.GetBuffer(); 
+                var bytes = ms.ToArray(); 
                 query.ReportTemplate = Convert.ToBase64String(bytes);
             }
             // Only new rows are added; existing rows are tracked and updated by SaveChanges.
