@@ -971,7 +971,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                             result.Text = "Es ist keine gültige Nachkalkulation angegeben bei Typ Nachkalkulation.";
                             return Content(JsonConvert.SerializeObject(result), "application/json");
                         }
-                        else if ((!inputCalc.Active) && (inputCalc.Id != calcCalculation.Id))
+                        else if ((!inputCalc.Active) && (inputCalc.Id != calcCalculation.refInputCalculation))
                         {
                             result.Code = 21;
                             result.Text = "Das Eingangskonto für die Nachkalkulation muss aktiv sein.";
