@@ -165,12 +165,12 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
 
             // The name lookup runs only when no person with that id exists. It uses the
-            // access-control rights, not the badge rights, to decide which persons it searches.
+            // badge rights to decide which persons it searches.
             if (tPerson == null && !string.IsNullOrEmpty(card.Name))
             {
                 Webclient webclient = HttpContext.Session["Webclient"] as Webclient;
-                bool canReadFromAll = webclient.IsFunctionAllowed(Function.ACCESS_CONTROL, Operation.READ_FROM_ALL);
-                bool canReadFromPublic = webclient.IsFunctionAllowed(Function.ACCESS_CONTROL, Operation.READ_FROM_PUBLIC);
+                bool canReadFromAll = webclient.IsFunctionAllowed(Function.ACCESS_CONTROL_CARDS, Operation.READ_FROM_ALL);
+                bool canReadFromPublic = webclient.IsFunctionAllowed(Function.ACCESS_CONTROL_CARDS, Operation.READ_FROM_PUBLIC);
 
                 List<int> allowedPersonIds = DbHelper.GetAllowedPersons(timecardDB, canReadFromAll, canReadFromPublic, true);
 
@@ -240,10 +240,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             if (person != null)
             {
                 Webclient webclient = HttpContext.Session["Webclient"] as Webclient;
-                // These are the access-control rights, unlike the badge rights that Delete and
-                // GetDetails check.
-                bool canReadFromAll = webclient.IsFunctionAllowed(Function.ACCESS_CONTROL, Operation.READ_FROM_ALL);
-                bool canReadFromPublic = webclient.IsFunctionAllowed(Function.ACCESS_CONTROL, Operation.READ_FROM_PUBLIC);
+                // These are the badge rights, the same that Delete and GetDetails check.
+                bool canReadFromAll = webclient.IsFunctionAllowed(Function.ACCESS_CONTROL_CARDS, Operation.READ_FROM_ALL);
+                bool canReadFromPublic = webclient.IsFunctionAllowed(Function.ACCESS_CONTROL_CARDS, Operation.READ_FROM_PUBLIC);
 
                 List<int> allowedPersonIds = DbHelper.GetAllowedPersons(timecardDB, canReadFromAll, canReadFromPublic, true);
 
