@@ -66,6 +66,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             // A refused new department leaves no placeholder behind.
             Assert.Equal(15, (int)Post("/Department/Change", "Id=-1", "Name=Vertrieb", "IsActive=true", "Changes=group-leaders")["Code"]);
             Assert.Equal(2, Tree().Count());
+            Assert.Equal(10, (int)Post("/Department/Change", "Id=-1", "Name=", "IsActive=true", "Changes=group-leaders")["Code"]);
 
             Assert.Equal(11, (int)Post("/Department/Change", "Id=" + sales, "Name=Vertrieb", "ParentId=" + inside, "IsActive=true", "Changes=group-leaders")["Code"]);
             Assert.Equal(1, (int)Get("/Department/CheckHierarchy?Id=" + sales + "&parentId=" + inside)["Code"]);

@@ -616,7 +616,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
                 Id = groupDetails.Id,
             };
 
-            groupDetails.Name = groupDetails.Name.Trim();
+            groupDetails.Name = (groupDetails.Name ?? string.Empty).Trim();
 
             // Search for temporary group record...
             var initgroup = timecardDB.tblGROUP.FirstOrDefault(t => t.Name == "init");
