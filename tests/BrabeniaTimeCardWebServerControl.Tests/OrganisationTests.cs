@@ -98,6 +98,10 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             string leave = DateTime.Today.AddDays(7).ToString("yyyy-MM-dd");
             Assert.Equal(0, (int)Post("/Group/Change", "Id=" + team, "Name=Team A", "IsActive=true", "Changes=group-leaders", "GroupLeaders=2", "GroupMembersChanged=true", "GroupMembersChangeDate=" + leave)["Code"]);
             Assert.Equal(DateTime.Today.AddDays(6), (DateTime)Get("/Group/GetGroupHistory?id=3").Single()["To"]);
+            // A later change leaves the ended membership as it ended.
+            string later = DateTime.Today.AddDays(14).ToString("yyyy-MM-dd");
+            Assert.Equal(0, (int)Post("/Group/Change", "Id=" + team, "Name=Team A", "IsActive=true", "Changes=group-leaders", "GroupLeaders=2", "GroupMembersChanged=true", "GroupMembersChangeDate=" + later)["Code"]);
+            Assert.Equal(DateTime.Today.AddDays(6), (DateTime)Get("/Group/GetGroupHistory?id=3").Single()["To"]);
 
             Assert.Equal(10, (int)Get("/Group/Delete?Id=" + team)["Code"]);
             Assert.Equal(0, (int)Get("/Group/Delete?Id=" + Group("Team B", "Changes=group-leaders"))["Code"]);
@@ -123,6 +127,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             var refused = Post("/Group/Change", "Id=-1", "Name=Team A", "IsActive=true", "HasTrProfile=true", "TimeRecording.WorkingProfileId=1");
             Assert.Equal(13, (int)refused["Code"]);
             Assert.Empty(Get("/Group/GetGroups")["data"]);
+            Assert.Equal(10, (int)Post("/Group/Change", "Id=-1", "Name=", "IsActive=true")["Code"]);
 
             int team = Group("Team A", "Changes=group-leaders");
             int leaders = Group("Leitung", "Changes=group-leaders", "GroupLeaders=2");

@@ -437,7 +437,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
     {
       ErrorResultView errorResult = new ErrorResultView { Code = 0, Text = "Die ausgewählte Gruppe wurde geändert.", Id = groupDetails.Id };
 
-      groupDetails.Name = groupDetails.Name.Trim();
+      groupDetails.Name = (groupDetails.Name ?? string.Empty).Trim();
 
       tblGROUP grp = this.timecardDB.tblGROUP.Where(t => t.Name == "init").FirstOrDefault();
       tblGROUP group = this.timecardDB.tblGROUP.Find(groupDetails.Id);
@@ -797,7 +797,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
         }
 
         // delete entries not in list
-        List<ltblPERSON_GROUPS> entityPersonGroupsList = group.ltblPERSON_GROUPS.Where(s => s.refGroup == group.Id && !s.Leader && !s.IsDefault && !s.tblGROUP.Generated).ToList();
+        List<ltblPERSON_GROUPS> entityPersonGroupsList = group.ltblPERSON_GROUPS.Where(s => s.refGroup == group.Id && !s.Leader && !s.IsDefault && !s.tblGROUP.Generated && !s.ValidTo.HasValue).ToList();
         List<int> members = new List<int>();
         if (groupDetails.GroupMembers != null)
         {
