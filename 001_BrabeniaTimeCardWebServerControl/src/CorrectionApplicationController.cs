@@ -214,6 +214,23 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 			//----------------------------------------------------------------------------
 		}
 		//****************************************************************************
+		private bool CanHandleCorrApp(Webclient wc, tblCORRAPP corrApp)
+		{
+			int currentPersonId = DbHelper.GetCurrentPersonId(timecardDB);
+			if (corrApp.refPerson == currentPersonId)
+			{
+				return true;
+			}
+			if (wc.IsFunctionAllowed(Function.CORRAPP_WORKINGTIMES_APPROVE, Operation.Create) &&
+				DbHelper.GetAllowedPersons(timecardDB, wc.IsFunctionAllowed(Function.CORRAPP_WORKINGTIMES_APPROVE, Operation.Leader), wc.IsFunctionAllowed(Function.CORRAPP_WORKINGTIMES_APPROVE, Operation.RecordingAdmin), false).Contains(corrApp.refPerson))
+			{
+				return true;
+			}
+			tblTREC_PROFILE trecProfile = DbHelper.GetTRecProfile((TIMECARDEntities)timecardDB, corrApp.tblPERSON, corrApp.BalanceDate.Date);
+			int trecProfileId = trecProfile != null ? trecProfile.Id : 0;
+			return timecardDB.uspGetSupervisorFrom(currentPersonId, trecProfileId, corrApp.refPerson, true).ToList().Any();
+		}
+		//****************************************************************************
 		[HttpPost]
 		//----------------------------------------------------------------------------
 		public ActionResult CreateCorrApp(CorrAppRequestView request)
@@ -304,7 +321,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 										corrResult.Text = CorrectionApplication.CorrectionApplication.ErrorBookingTime;
 										return Content(JsonConvert.SerializeObject(corrResult), "application/json");
 									}
-									if (!timecardDB.tblBOOKING.Where(t => t.Id == booking.BookingId).Any())
+									if (!timecardDB.tblBOOKING.Where(t => t.Id == booking.BookingId && t.refPerson == myPersonId).Any())
 									{
 										corrResult.Code = 1006;
 										corrResult.Text = CorrectionApplication.CorrectionApplication.ErrorBookingChangeNotExisting;
@@ -313,7 +330,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 									corrAppBooking.refBooking = booking.BookingId;
 									break;
 								case CorrAppChangeType.Delete:
-									if (!timecardDB.tblBOOKING.Where(t => t.Id == booking.BookingId).Any())
+									if (!timecardDB.tblBOOKING.Where(t => t.Id == booking.BookingId && t.refPerson == myPersonId).Any())
 									{
 										corrResult.Code = 1007;
 										corrResult.Text = CorrectionApplication.CorrectionApplication.ErrorBookingDeleteNotExisting;
@@ -643,7 +660,13 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 			{
 				bool hasRecordingAdminMultiUserRead = wc.IsFunctionAllowed(Function.CORRAPP_WORKINGTIMES_APPROVE, Operation.Leader);
 				bool hasRecordingAdminSingleUserUpdate = wc.IsFunctionAllowed(Function.CORRAPP_WORKINGTIMES_APPROVE, Operation.RecordingAdmin);
-				DbHelper.GetAllowedPersons(timecardDB, hasRecordingAdminMultiUserRead, hasRecordingAdminSingleUserUpdate, false);
+				List<int> allowedPersons = DbHelper.GetAllowedPersons(timecardDB, hasRecordingAdminMultiUserRead, hasRecordingAdminSingleUserUpdate, false);
+				if (!allowedPersons.Contains(myPersonId))
+				{
+					corrResult.Code = 1106;
+					corrResult.Text = CorrectionApplication.CorrectionApplication.ErrorApproveNotAllowed;
+					return Content(JsonConvert.SerializeObject(corrResult), "application/json");
+				}
 			}
 			else
 			{
@@ -1094,6 +1117,12 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 				corrResult.Text = CorrectionApplication.CorrectionApplication.ErrorInvalidCorrApp;
 				return Content(JsonConvert.SerializeObject(corrResult), "application/json");
 			}
+			if (!CanHandleCorrApp(wc, oCorrApp))
+			{
+				corrResult.Code = 1;
+				corrResult.Text = CorrectionApplication.CorrectionApplication.MissingRightsCorrApp;
+				return Content(JsonConvert.SerializeObject(corrResult), "application/json");
+			}
 			int myPersonId = DbHelper.GetCurrentPersonId(timecardDB);
 			tblCORRAPP_HISTORY corrComment = new tblCORRAPP_HISTORY()
 			{
@@ -1143,6 +1172,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 			}
 			tblCORRAPP corrApp = timecardDB.tblCORRAPP.Where(t => t.Id == id).FirstOrDefault();
 			if (corrApp == null)
+			{
+				return Content(JsonConvert.SerializeObject(details), "application/json");
+			}
+			if (!CanHandleCorrApp(wc, corrApp))
 			{
 				return Content(JsonConvert.SerializeObject(details), "application/json");
 			}

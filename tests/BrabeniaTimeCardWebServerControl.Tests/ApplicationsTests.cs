@@ -192,6 +192,12 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(0, vera.Send("/CorrectionApplication/Reject", "id=" + -queue[1].DetailsId).Code);
             Assert.Equal(new[] { day.AddHours(8).ToString("yyyy-MM-dd HH:mm:ss") + "|1" }, app.Rows("SELECT datetime(BookingTime), eType FROM tblBOOKING WHERE refPerson = @p0", employee));
             Assert.Equal(new[] { "True", "True" }, app.Rows("SELECT Finished FROM tblCORRAPP"));
+
+            // A booking of another person is not one the applicant may ask to delete.
+            DateTime third = day.AddDays(2);
+            app.Execute("INSERT INTO tblBOOKING (Id, refPerson, BookingTime, eType) VALUES (901, @p0, @p1, 1)", supervisor, D(third) + " 08:00:00");
+            Assert.Equal(1007, erik.Send("/CorrectionApplication/CreateCorrApp", "PersonId=" + employee, "Date=" + D(third), "Type=1", "CorrAppBookings[0].ChangeType=3",
+                "CorrAppBookings[0].BookingId=901", "CorrAppBookings[0].BookingType=1", "CorrAppBookings[0].Bookingtime=" + third.AddHours(8).ToString("s")).Code);
         }
 
         [Fact]
