@@ -124,7 +124,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             if (deviceId > 0)
             {
                 model = GetDeviceInfo(deviceId);
-                model.Id = deviceId;
+                if (model != null)
+                    model.Id = deviceId;
             }
             else
             {
@@ -255,6 +256,15 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         return Content(JsonConvert.SerializeObject(result), "application/json");
                     }
 
+                    IPAddress address;
+                    if (!IPAddress.TryParse(settings.Ip, out address))
+                    {
+                        result.Code = 11;
+                        result.Text = "Beim Speichern der Terminaleinstellungen ist ein Fehler aufgetreten, die IP-Adresse hat ein falsches Format.";
+
+                        return Content(JsonConvert.SerializeObject(result), "application/json");
+                    }
+
                     device = new tblDEVICE();
                     device.Name = settings.DeviceName;
                     device.Description = settings.Description;
@@ -288,14 +298,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         device.tblDEVICE_TCBONO.Add(tcBonoDb);
                     }
 
-                    IPAddress address;
-                    if (!IPAddress.TryParse(settings.Ip, out address))
-                    {
-                        result.Code = 11;
-                        result.Text = "Beim Speichern der Terminaleinstellungen ist ein Fehler aufgetreten, die IP-Adresse hat ein falsches Format.";
-
-                        return Content(JsonConvert.SerializeObject(result), "application/json");
-                    }
                     tcBonoDb.Ip = settings.Ip;
                     tcBonoDb.Port = settings.Port;
                 }
@@ -687,6 +689,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             catch (Exception e)
             {
                 log.Fatal("Fehler beim Löschen des mit dem Hub verbundenen Geräts.", e);
+                result.Code = 1;
+                result.Text = "Fehler beim Löschen des mit dem Hub verbundenen Geräts.";
             }
 
             return Content(JsonConvert.SerializeObject(result), "application/json");
@@ -766,7 +770,11 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             {
                 //New Gen3 terminals understand xml format
                 tblSETTINGS.InsertOrCreate(tblSETTINGS.TIMECARD_ZUKO_PRIVATE, inputString, ctx);
-                tblSETTINGS.InsertOrCreate(tblSETTINGS.TIMECARD_ZUKO_PUBLIC, inputString, ctx);
+                using (var zukoRSA = new System.Security.Cryptography.RSACryptoServiceProvider())
+                {
+                    zukoRSA.FromXmlString(inputString);
+                    tblSETTINGS.InsertOrCreate(tblSETTINGS.TIMECARD_ZUKO_PUBLIC, zukoRSA.ToXmlString(false), ctx);
+                }
            
                 ctx.SaveChangesWithoutNotify();
             }
@@ -1007,7 +1015,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     string privKeyXml = zukoRSA.ToXmlString(true);
 
                     tblSETTINGS.InsertOrCreate(tblSETTINGS.TIMECARD_ZUKO_PRIVATE, privKeyXml, ctx);
-                    tblSETTINGS.InsertOrCreate(tblSETTINGS.TIMECARD_ZUKO_PUBLIC, privKeyXml, ctx);
+                    tblSETTINGS.InsertOrCreate(tblSETTINGS.TIMECARD_ZUKO_PUBLIC, zukoRSA.ToXmlString(false), ctx);
 
                     ctx.SaveChangesWithoutNotify();
                 }

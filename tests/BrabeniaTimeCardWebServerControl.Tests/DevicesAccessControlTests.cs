@@ -78,7 +78,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.StartsWith("<RSAKeyValue><Modulus>", exported);
             app.Execute("DELETE FROM tblSETTINGS WHERE Key LIKE 'timecard.zuko.%'");
             Assert.Equal(200, admin.Upload("/Device/ImportKey", new KeyValuePair<string, string>[0], "file", "zuko10.xml", exported).Status);
-            Assert.Equal(new[] { exported, exported }, app.Rows("SELECT StringValue FROM tblSETTINGS WHERE Key LIKE 'timecard.zuko.%'"));
+            string publicKey;
+            using (var rsa = new RSACryptoServiceProvider()) { rsa.FromXmlString(exported); publicKey = rsa.ToXmlString(false); }
+            Assert.Equal(new[] { exported, publicKey }, app.Rows("SELECT StringValue FROM tblSETTINGS WHERE Key LIKE 'timecard.zuko.%' ORDER BY Key"));
 
             // A TC6 key file: PKCS#8 in hexadecimal, spread over lines 1, 2, 4 and 5.
             using (var rsa = new RSACryptoServiceProvider(1024))
