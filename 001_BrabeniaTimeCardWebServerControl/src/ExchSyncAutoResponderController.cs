@@ -41,7 +41,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
             Webclient Webclient = HttpContext.Session["Webclient"] as Webclient;
 
-            if (!Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Write) && Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Read))
+            if (Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Write))
             { 
                 ViewBag.IsUpdateAllowed = true;
             } 
@@ -63,7 +63,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
             Webclient Webclient = HttpContext.Session["Webclient"] as Webclient;
 
-            if (Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Write) || Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Read))
+            if (Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Write))
             {
                 ViewBag.IsUpdateAllowed = true;
             }
@@ -246,7 +246,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         /// <summary>
         /// Grundeinstellung speichern
         /// </summary>
-        [TcUserAuthorizationFilter(Function = Function.ExchSyncAutoResponder, Operations = Operation.Read)]
+        [TcUserAuthorizationFilter(Function = Function.ExchSyncAutoResponder, Operations = Operation.Write)]
         [HttpPost]
         public ActionResult ChangeBasicSettings(ExchSyncAutoResponderView Settings)
         {
@@ -266,7 +266,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 Webclient Webclient = HttpContext.Session["Webclient"] as Webclient;
                 using (var ctx = Webclient.CreateAgentCtx())
                 {
-                    if (!Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Write) && !Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Read))
+                    if (!Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Write))
                     {
                         throw new Exception("Sie haben keine Rechte die Einstellungen des ExchangeSync AutoResponders zu ändern.");
                     }
@@ -297,7 +297,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         /// <summary>
         /// Individualeinstellung für Person speichern
         /// </summary>
-        [TcUserAuthorizationFilter(Function = Function.ExchSyncAutoResponder, Operations = Operation.Read)]
+        [TcUserAuthorizationFilter(Function = Function.ExchSyncAutoResponder, Operations = Operation.Write)]
         [HttpPost]
         public ActionResult ChangeIndividualSettings(ExchSyncAutoResponderView Settings)
         {
@@ -317,7 +317,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 Webclient Webclient = HttpContext.Session["Webclient"] as Webclient;
                 using (var ctx = Webclient.CreateAgentCtx())
                 {
-                    if (!Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Write) && !Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Read))
+                    if (!Webclient.IsFunctionAllowed(Function.ExchSyncAutoResponder, Operation.Write))
                     {
                         throw new Exception("Sie haben keine Rechte die Einstellungen des ExchangeSync AutoResponders zu ändern.");
                     }
