@@ -73,6 +73,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             {
                 personIdInt = Convert.ToInt32(personId);
                 var person = timecardDB.tblPERSON.Where(t => t.Id == personIdInt).FirstOrDefault();
+                if (!IsPersonAllowed(personIdInt))
+                {
+                    return new HttpStatusCodeResult(HttpStatusCode.Forbidden, "Keine Berechtigung für den Zugriff!");
+                }
                 HttpPostedFileBase file = Request.Files["file0"]; //Uploaded file
                 string fileName = Path.GetFileName(file.FileName);
                 string AttachmentPath = GetAttachmentPath(person.Id);
@@ -81,6 +85,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     Directory.CreateDirectory(AttachmentPath);
                 }
                 string pathFilename = Path.Combine(AttachmentPath, fileName);
+                if (System.IO.File.Exists(pathFilename))
+                {
+                    return new HttpStatusCodeResult(System.Net.HttpStatusCode.InternalServerError, "Fehler beim Hochladen. Eine Datei mit diesem Namen existiert bereits.");
+                }
 
                 string fileExtension = Path.GetExtension(fileName).Substring(1).ToLower();
                 string[] allowedOfficeExtension = { "doc", "docx", "xlsx", "xls", "pptx", "ppt", "txt", "odt", "ods" };
@@ -153,7 +161,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         {
             ErrorResultView ErrorResult = new ErrorResultView() { Code = 0, Text = "Der Anhang wurde erfolgreich geändert.", Id = attachmentDetails.Id };
             var attachmentFile = timecardDB.tblFILEATTACHMENT.Where(t => t.Id == attachmentDetails.Id).FirstOrDefault();
-            if (attachmentFile != null)
+            if (attachmentFile != null && attachmentFile.tblPERSON.All(p => IsPersonAllowed(p.Id)))
             {
                 attachmentFile.eDocumentType = attachmentDetails.Filetype;
                 attachmentFile.Description = attachmentDetails.Filedescription;
@@ -171,6 +179,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         [HttpPost]
         public ActionResult GetAttachmentDetails(int Id)
         {
+            if (timecardDB.tblFILEATTACHMENT.Find(Id)?.tblPERSON.All(p => IsPersonAllowed(p.Id)) == false)
+            {
+                return Content(JsonConvert.SerializeObject(null), "application/json");
+            }
             var attachmentFile = timecardDB.tblFILEATTACHMENT
                 .Select(t => new FileAttachmentView
                 {
@@ -311,7 +323,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             List<FileAttachmentView> attachments = new List<FileAttachmentView>();
 
             var person = timecardDB.tblPERSON.AsNoTracking().Where(p => p.Id == PersonId).FirstOrDefault();
-            if (person != null)
+            if (person != null && IsPersonAllowed(person.Id))
             {
                 attachments = person.tblFILEATTACHMENT.Select(t =>
                 new FileAttachmentView
@@ -405,6 +417,12 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 ErrorResult.Text = "Zu löschender Anhang existiert in der Datenbank nicht mehr.";
                 return Content(JsonConvert.SerializeObject(ErrorResult), "application/json");
             }
+            if (!FileAttachmentFile.tblPERSON.All(p => IsPersonAllowed(p.Id)))
+            {
+                ErrorResult.Code = 11;
+                ErrorResult.Text = "Keine Berechtigung für den Zugriff!";
+                return Content(JsonConvert.SerializeObject(ErrorResult), "application/json");
+            }
             try
             {
                 string[] Folderpath = Directory.GetFiles(GetAttachmentPath(FileAttachmentFile.tblPERSON.FirstOrDefault().Id), FileAttachmentFile.Filename);
@@ -440,6 +458,16 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
 
             return lPath;
+        }
+
+        private bool IsPersonAllowed(int personId)
+        {
+            Webclient webclient = Session["Webclient"] as Webclient;
+            bool isFunctionDFWEditAllowed = webclient.IsFunctionAllowed(Function.FileAttachment_Dateianhaenge,
+                 (Brabenia.TimeCard.WebServer.Security.Operation.DFWEdit));
+            bool isFunctionDFWAllowed = webclient.IsFunctionAllowed(Function.FileAttachment_Dateianhaenge,
+                   (Brabenia.TimeCard.WebServer.Security.Operation.DFWSearch));
+            return DbHelper.GetAllowedPersons(timecardDB, isFunctionDFWEditAllowed, isFunctionDFWAllowed, false).Contains(personId);
         }
 
         private string GetAttachmentPath(int personId)

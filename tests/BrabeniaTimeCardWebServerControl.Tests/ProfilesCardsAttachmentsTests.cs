@@ -177,6 +177,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Contains("var person = '3'", admin.Get(uploaded.Location).Text);
             string file = Path.Combine(app.DataFolder, "Attachments", "Person", "3_MariaMeier", "vertrag.txt");
             Assert.True(File.Exists(file));
+            // The same name once more leaves the stored file and its entry alone.
+            Assert.Equal(500, admin.Upload("/FileAttachment/UploadFile", form, "file0", "vertrag.txt", "Neu").Status);
 
             var attachment = admin.Json<Rows<FileAttachmentView>>(admin.Get("/FileAttachment/GetFileAttachments?PersonId=3", true)).data.Single();
             Assert.Equal("Vertragsdokument", attachment.FiletypeString);
