@@ -198,10 +198,14 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             // field being saved is placed right after the row whose Id equals the submitted
             // OrderNo, so OrderNo is read as "insert after this Id". Example: rows A(1), B(2),
             // C(3) and OrderNo = B's Id give A=1, B=2, field=3, C=4.
+            var isPlaced = freeFieldDetails.OrderNo <= 0 || timecardDB.tblFREE_FIELD.Any(t => t.Id == freeFieldDetails.OrderNo);
             foreach (var tmpEntity in timecardDB.tblFREE_FIELD.OrderBy(t => t.OrderNo))
             {
-                tmpEntity.OrderNo = newOrderNo;
-                ++newOrderNo;
+                if (tmpEntity != entity || !isPlaced)
+                {
+                    tmpEntity.OrderNo = newOrderNo;
+                    ++newOrderNo;
+                }
                 // If no row has an Id equal to OrderNo and OrderNo is positive, a new field keeps
                 // OrderNo 0 and so sorts before every other field.
                 if (tmpEntity.Id == freeFieldDetails.OrderNo)
