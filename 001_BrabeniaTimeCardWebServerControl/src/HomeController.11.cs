@@ -144,6 +144,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 				{
 					log.Error(Home.ErrorSessionManagement);
 					errorLoginSession = Home.ErrorSessionManagement;
+					return ViewLoginHtml(string.Empty, errorLoginSession, string.Empty);
                 }
 
 				try
@@ -203,8 +204,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 								return LoggingIn(webclient, webclient._timeCardUsername, returnUrl);
 							}
 
-						// The error text is empty unless the session lookup failed on this
-						// attempt.
+						// Any other mode shows the sign-in page again without an error text.
 						default:
 							return ViewLoginHtml(string.Empty, errorLoginSession, string.Empty);
 					}
