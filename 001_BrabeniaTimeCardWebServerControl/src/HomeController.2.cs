@@ -141,10 +141,11 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                                         {
                                             ViewBag.ShowToken = true;
                                             ViewBag.Message = Brabenia.TimeCard.Home.Home.TotpWrong;
-                                            // The fail count lives in the session, so a new
-                                            // session starts counting again from zero. The stored
+                                            // The fail count is the user's stored count of wrong
+                                            // codes, so a new session continues it. The stored
                                             // procedure gets the running total for this user.
-                                            webclient._failedLogins++;
+                                            tbluserTotp.FailCounter++;
+                                            webclient._failedLogins = tbluserTotp.FailCounter;
                                             timecardDB.uspSetLoginFailure(user.Username, webclient._failedLogins);
                                             return View();
                                         }
@@ -188,7 +189,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         // The app browser goes to the booking terminal. ReturnUrl is honoured only
                         // when it is a local URL, to avoid open redirects.
                         if (userAgent.Browser == "timeCard7App")
-                            return Redirect(ReturnUrl == null || !Url.IsLocalUrl(ReturnUrl) ? Url.Action("BookingTerminal", "Index") : ReturnUrl);
+                            return Redirect(ReturnUrl == null || !Url.IsLocalUrl(ReturnUrl) ? Url.Action("Index", "BookingTerminal") : ReturnUrl);
                         
 
                         foreach (var header in Request.Headers)

@@ -96,6 +96,27 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.False(again.SignedIn);
         }
 
+        [Fact]
+        public void WrongCodesCountOnAcrossSessionsUntilTheSignInIsLocked()
+        {
+            new Browser().Get("/");
+            string secret = Base32.Random(20);
+            app.Execute("INSERT INTO tblUSER_TOTP (refUser, Secret, Required) SELECT Id, @p0, 1 FROM tblUSER WHERE UserName = 'admin'", secret);
+            var totp = new Totp(secret);
+            var valid = new[] { -30, 0, 30, 60 }.Select(s => totp.At(DateTime.UtcNow.AddSeconds(s))).ToList();
+            string wrongCode = new[] { "111111", "222222", "333333", "444444", "555555" }.First(c => !valid.Contains(c));
+            for (int i = 0; i < 5; i++)
+            {
+                var browser = new Browser();
+                browser.Get("/");
+                Assert.Contains(Home.TotpWrong, browser.Post("/Home/Login", new { Username = "admin", Password = "admin", Token = wrongCode }).Text);
+            }
+            var last = new Browser();
+            last.Get("/");
+            Assert.Contains(Home.LoginInvalidCount, last.Post("/Home/Login", new { Username = "admin", Password = "admin", Token = totp.At(DateTime.UtcNow) }).Text);
+            Assert.False(last.SignedIn);
+        }
+
         private int AppCode(Browser browser, string user, string password, string token = null)
         {
             return browser.Json<ErrorResultView>(browser.Post("/Home/LoginAPI", new { user, password, token })).Code;
