@@ -147,6 +147,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         var tblUserTOTP = dbSetting.tblUSER_TOTP.FirstOrDefault();
                         if (tblUserTOTP != null && !string.IsNullOrEmpty(tblUserTOTP.Secret) && tblUserTOTP.Required)
                         {
+                            wcSession._password = null;
                             error.Code = 14;
                             error.Text = Home.LoginTOTPNotSupported;
                             return Content(JsonConvert.SerializeObject(error), "application/json");
