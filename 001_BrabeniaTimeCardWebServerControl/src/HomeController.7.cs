@@ -105,10 +105,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 allFavs.Add(CreateFavorite(Favorite.Import, settings, 0));
             #endregion
             #region TK-873
-            // Users with ShowTasks but without ChangeStandardSetting get both the basic and the
-            // individual Exchange tiles. Users with ChangeStandardSetting, alone or together with
-            // ShowTasks, get only the individual tile.
-            if (!session.IsFunctionAllowed(Function.ExchangeSynchronization, Operation.ChangeStandardSetting)
+            // Users with both ChangeStandardSetting and ShowTasks get both the basic and the
+            // individual Exchange tiles. Users with only one of the two get only the individual
+            // tile.
+            if (session.IsFunctionAllowed(Function.ExchangeSynchronization, Operation.ChangeStandardSetting)
                 && session.IsFunctionAllowed(Function.ExchangeSynchronization, Operation.ShowTasks))
             {
                 allFavs.Add(CreateFavorite(Favorite.ExchSyncARBasic, settings, 0));
