@@ -914,7 +914,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     else if ((note.State == (int)AuState.HospitalPeriod || note.State == (int)AuState.RehaPeriod) && note.KHTo != null)
                     {
                         note.Period = GetPeriod(note.From, note.KHTo);
-                        conflictDates.Add(note.From.Value);
+                        if (note.From.HasValue)
+                        {
+                            conflictDates.Add(note.From.Value);
+                        }
                     }
                     else
                     {
@@ -1665,6 +1668,18 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         {
             Webclient cl = HttpContext.Session["Webclient"] as Webclient;
             ErrorResultView result = new ErrorResultView() { Code = 0, Text = Brabenia.TimeCard.Illness.Illness.SendAgainOK, Id = id };
+
+            bool allowAllTeams = cl.IsFunctionAllowed(Function.AUManager, Operation.SelectAllTeams);
+            bool allowAllDepartments = cl.IsFunctionAllowed(Function.AUManager, Operation.SelectAllDepartments);
+            List<int> allowedPersons = DbHelper.GetAllowedPersons(timecardDB, allowAllTeams, allowAllDepartments, true);
+            tblILLNESS illness = timecardDB.tblILLNESS.Where(t => t.Id == id).FirstOrDefault();
+
+            if (illness == null || !allowedPersons.Contains(illness.refPerson))
+            {
+                result.Code = 4004;
+                result.Text = Brabenia.TimeCard.Illness.Illness.MissingRights;
+                return Content(JsonConvert.SerializeObject(result), "application/json");
+            }
 
             try
             {
