@@ -103,6 +103,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     var bookings = db.tblBOOKING_EXT.Where(x => bookingIds.Contains(x.refBooking)).ToList();
 
                     bookings.ForEach(y => y.Image = null);
+                    bookings.ForEach(y => System.IO.File.Delete(Path.Combine(Webclient.App.Config.Get(Settings.BookingDoc), "Terminal", "BookingImage", y.refBooking.ToString())));
 
                     db.SaveChanges();
                 }
