@@ -52,7 +52,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         {
             int defaultHolidayProfile;
             tblHOLIDAY_PROFILE _holidayProfile;
-            tblWORKING_PROFILE _workingProfile;
+            tblWORKING_PROFILE _workingProfile = null;
             bool _holidayProfileSecondColumnActive;
             bool _workingProfileSecondColumnActive;
             var _trecProfile = DbHelper.GetTRecProfile(timecardDB, person, changeDate);
@@ -363,10 +363,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 if (_leave != null && numberOfHolidays >= 0)
                 {
                     var value = numberOfHolidays;
-                    // The stored unit decides the conversion, while the new entry takes the
-                    // imported leaveType. A unit change can therefore store seconds under a day
-                    // type, or the reverse.
-                    if (_leave.eType == (byte)eLeaveType.Hours)
+                    // The imported leaveType decides the conversion, matching the type the new
+                    // entry is stored under.
+                    if (leaveType == (byte)eLeaveType.Hours)
                     {
                         // "Hours" are saved in seconds
                         value = value * 3600;
@@ -512,7 +511,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             if (_ProfileRecognition != null && logic != null)
             {
                 tblWORKING_PROFILE workingProfile = null;
-                workingProfile = logic.tblWORKING_PROFILE.FirstOrDefault();
+                workingProfile = _workingProfile ?? logic.tblWORKING_PROFILE.FirstOrDefault();
                 // Profile recognition cannot be combined with a working profile whose
                 // BeginAddHours is set. The import of this person stops with an exception naming
                 // them.

@@ -223,6 +223,18 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         [Fact]
+        public void LeaveChangedFromDaysToHoursIsStoredInSeconds()
+        {
+            var row = new ImportView { Id = -1, PersonalNo = "301", Firstname = "Jonas", Lastname = "Weiß", Sex = 3, NumberOfHolidays = 30, LeaveType = 2 };
+            Assert.Equal(0, Import(row, "PersonalNo", "Firstname", "Lastname", "NumberOfHolidays", "LeaveType").Code);
+            row.Id = int.Parse(app.Rows("SELECT Id FROM tblPERSON WHERE Firstname = 'Jonas'").Single());
+            row.NumberOfHolidays = 200;
+            row.LeaveType = 1;
+            Assert.Equal(0, Import(row, "PersonalNo", "Firstname", "Lastname", "NumberOfHolidays", "LeaveType").Code);
+            Assert.Equal("720000|1", app.Rows("SELECT Leave, eType FROM ltblSCHEDULE_LEAVE ORDER BY Id DESC").First());
+        }
+
+        [Fact]
         public void ApiImportsAListInOneGoAndABadListChangesNothing()
         {
             app.Execute("INSERT INTO tblGROUP (Id, Name, Department) VALUES (10, 'Vertrieb', 1)");
