@@ -402,6 +402,13 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
             if (columns != null)
             {
+                // Zuordnungen dieser Spaltennamen zu Typen, die nicht mehr gewählt sind, entfernen
+                var assignedKeys = columns.Where(t => t.ColumnType != 0).Select(t => "ImportColumn." + t.ColumnType.ToString() + ".Text").ToList();
+                var names = columns.Select(t => t.Name).ToList();
+                var stale = timecardDB.tblUSERSETTINGS.Where(t => t.refPerson == person_id && t.Key.StartsWith("ImportColumn.")).ToList()
+                    .Where(t => names.Contains(t.StringValue) && !assignedKeys.Contains(t.Key)).ToList();
+                timecardDB.tblUSERSETTINGS.RemoveRange(stale);
+
                 //Speichern der Spaltenzuordnung -> Persönliche Einstellung
                 foreach (var column in columns.Where(t => t.ColumnType != 0))
                 {
