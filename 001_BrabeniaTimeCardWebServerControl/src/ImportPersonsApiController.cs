@@ -327,6 +327,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 {
                     log.Fatal("Fehler bei dem Import von Personen ist aufgetreten. " + ex.Message);
                     dbTransaction.Rollback();
+                    result.Code = 99;
+                    result.Text = "Fehler bei dem Import von Personen ist aufgetreten. " + ex.Message;
                 }
             }
             return Content(JsonConvert.SerializeObject(result), "application/json");
