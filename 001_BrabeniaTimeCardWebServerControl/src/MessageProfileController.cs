@@ -186,10 +186,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         [TcUserAuthorizationFilter(Function = Security.Function.MessageProfiles, Operations = Security.Operation.Read, Order = 0)]
         public ActionResult GetMessageCategorys()
         {
-            // Only the first message category is serialized, not the whole list.
+            // The whole message category list is serialized.
             var categoryList = ((TIMECARDEntities)timecardDB).eMessageCategory.ToList();
 
-            return Content(JsonConvert.SerializeObject(categoryList.FirstOrDefault()), "application/json");
+            return Content(JsonConvert.SerializeObject(categoryList), "application/json");
         }
 
         [HttpPost]
@@ -244,6 +244,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         /// Returns only the e-mail strings of the profile's special list, in the form UpdateMails
         /// receives them back.
         /// </summary>
+        [TcUserAuthorizationFilter(Function = Security.Function.MessageProfiles, Operations = Security.Operation.Read, Order = 0)]
         public ActionResult LoadMails(int profileId)
         {
             var result = ((TIMECARDEntities)timecardDB).tblMESSAGEPROFILESPECIALLIST
@@ -350,7 +351,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         public ActionResult GetEmailAdress(int personId)
         {
             // Takes the person's first address with eMailAddressType 1.
-            var email = ((TIMECARDEntities)timecardDB).tblPERSON.Where(p => p.Id.Equals(personId)).FirstOrDefault().tblEMAIL.Where(t => t.eMailAddressType == 1).FirstOrDefault().Email;
+            var person = ((TIMECARDEntities)timecardDB).tblPERSON.Where(p => p.Id.Equals(personId)).FirstOrDefault();
+            var mailEntry = person == null ? null : person.tblEMAIL.Where(t => t.eMailAddressType == 1).FirstOrDefault();
+            var email = mailEntry == null ? null : mailEntry.Email;
 
             return Content(JsonConvert.SerializeObject(email), "application/json");
         }
