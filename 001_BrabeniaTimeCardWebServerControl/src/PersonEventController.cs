@@ -255,9 +255,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             text1 += @"SUMMARY:" + name + ": " + text + Environment.NewLine;
             text1 += @"DESCRIPTION:timeCard " + PersonEvents.EmployeeEvent + " " + text + Environment.NewLine;
             text1 += @"CLASS: PUBLIC" + Environment.NewLine;
-            text1 += @"DTSTART; VALUE = DATE:" + startdate.ToString("yyyyMMdd") + Environment.NewLine; // 19970101T180000
-            text1 += @"DTEND; VALUE = DATE:" + enddate.ToString("yyyyMMdd") + Environment.NewLine;
-            text1 += @"DTSTAMP: " + DateTime.Now.ToString("yyyyMMddTHHmmss") + Environment.NewLine;
+            text1 += @"DTSTART;VALUE=DATE:" + startdate.ToString("yyyyMMdd") + Environment.NewLine; // 19970101T180000
+            text1 += @"DTEND;VALUE=DATE:" + enddate.ToString("yyyyMMdd") + Environment.NewLine;
+            text1 += @"DTSTAMP:" + DateTime.Now.ToString("yyyyMMddTHHmmss") + Environment.NewLine;
             text1 += @"END:VEVENT" + Environment.NewLine;
             text1 += @"END:VCALENDAR" + Environment.NewLine;
             // ASCII encoding turns non-ASCII characters in names or text into '?'.

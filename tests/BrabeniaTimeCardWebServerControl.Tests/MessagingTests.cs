@@ -231,7 +231,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             string day = today.AddDays(3).ToString("yyyy-MM-dd");
             string ics = admin.Get("/PersonEvent/CalendarFile?id=3&date=" + day + "&text=30.%20Geburtstag").Body;
             Assert.Contains("SUMMARY:Erika Muster: 30. Geburtstag", ics);
-            Assert.Contains("DTSTART; VALUE = DATE:" + day.Replace("-", ""), ics);
+            Assert.Contains("DTSTART;VALUE=DATE:" + day.Replace("-", ""), ics);
             Assert.Equal("/Home/Error?Error=" + Uri.EscapeDataString(PersonEvents.ErrorMissingRights), admin.Get("/PersonEvent/CalendarFile?id=99&date=" + day + "&text=x").Location);
         }
 
