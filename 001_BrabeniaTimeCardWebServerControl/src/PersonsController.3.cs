@@ -82,6 +82,13 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 ret.Text = "Zugehöriges Kalkulationskonto nicht gefunden.";
                 return Content(JsonConvert.SerializeObject(ret), "application/json");
             }
+            // an existing balance in a calculated period (already closed) must not be changed or moved
+            if (balance != null && balance.BalanceDate <= dateCloseDate)
+            {
+                ret.Code = 12;
+                ret.Text = "Der manuelle Übertrag liegt liegt im Zeitraum der bereits abgeschlossen ist und kann daher nicht hinzugefügt oder geändert werden.";
+                return Content(JsonConvert.SerializeObject(ret), "application/json");
+            }
             if (balance == null)
             {
 
@@ -217,7 +224,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
 
             // recalulate for the period between the change before today
-            timecardDB.uspCalculateDailyBalance(balanceView.PersonId, balance.BalanceDate.AddDays(-1), DateTime.Today, false);
+            DateTime recalcFrom = (addOperation && oldDate < balance.BalanceDate) ? oldDate : balance.BalanceDate;
+            timecardDB.uspCalculateDailyBalance(balanceView.PersonId, recalcFrom.AddDays(-1), DateTime.Today, false);
 
             return Content(JsonConvert.SerializeObject(ret), "application/json");
         }
