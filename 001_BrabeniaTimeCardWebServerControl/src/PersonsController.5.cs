@@ -31,10 +31,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                            pgrou.IsDefault
                        };
 
-            // Distinct runs over rows that still carry Leader and IsDefault, so one group joined
-            // to several leader rows stays duplicated until the final projection; the list may
-            // hold the same Id more than once.
-            dbReadResults = data.Distinct().Where(t => t.Department && !t.Generated && t.Active && t.Leader).OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToList();
+            // Distinct runs after projecting to Id and Name, so one group joined to several
+            // leader rows appears only once in the list.
+            dbReadResults = data.Where(t => t.Department && !t.Generated && t.Active && t.Leader).Select(t => new { t.Id, t.Name }).Distinct().OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToList();
 
             // Filtering, sorting and paging from the grid run in memory on the materialized list,
             // not in the database.
@@ -61,7 +60,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
             // Same as departments but with Department false, so each group appears in exactly one
             // of the two lists.
-            dbReadResults = data.Distinct().Where(t => !t.Department && !t.Generated && t.Active && t.Leader).OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToList();
+            dbReadResults = data.Where(t => !t.Department && !t.Generated && t.Active && t.Leader).Select(t => new { t.Id, t.Name }).Distinct().OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToList();
 
             return Content(JsonConvert.SerializeObject(DataSourceLoader.Load(dbReadResults, loadOptions)), "application/json");
         }
