@@ -559,7 +559,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 			        }
 
 			        foreach (var groupPersonSpecific in person.ltblPERSON_GROUPS.Where(t =>
-				                 !t.tblGROUP.Generated && t.tblGROUP.Department))
+				                 !t.tblGROUP.Generated && t.tblGROUP.Department &&
+				                 (t.ValidTo == null || t.ValidTo >= departmentChangeDate)))
 			        {
 				        groupPersonSpecific.ValidTo = departmentChangeDate.Value.AddDays(-1);
 			        }
@@ -586,7 +587,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 		        else
 		        {
 			        foreach (var groupPersonSpecific in person.ltblPERSON_GROUPS.Where(t =>
-				                 t.tblGROUP.Department && t.tblGROUP.Generated))
+				                 t.tblGROUP.Department && t.tblGROUP.Generated &&
+				                 (t.ValidTo == null || t.ValidTo >= departmentChangeDate)))
 			        {
 				        groupPersonSpecific.ValidTo = departmentChangeDate.Value.AddDays(-1);
 			        }
@@ -1462,7 +1464,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 		        {
 			        if (!string.IsNullOrEmpty(personDetails.DomainUserName) && personDetails.DomainUserName != "Auswählen..." || !string.IsNullOrEmpty(personDetails.EntraUserName) && personDetails.EntraUserName != "Auswählen...")
 			        {
-					    if (!string.IsNullOrEmpty(personDetails.DomainUserName))
+					    if (!string.IsNullOrEmpty(personDetails.DomainUserName) && personDetails.DomainUserName != "Auswählen...")
 						{
 							personDetails.UserName = personDetails.DomainUserName;
 						}
