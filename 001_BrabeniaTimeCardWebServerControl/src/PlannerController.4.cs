@@ -333,10 +333,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     }
                     else
                     {
-                        esumme += holidays_;
-                        hsumme += ill_;
-                        aotsumme += absent_;
-                        oabsumme += working_;
+                        esumme += ill_;
+                        hsumme += holidays_;
+                        aotsumme += working_;
+                        oabsumme += absent_;
                         Office += office_;
                         HomeOfficesumme += homeoffice_;
                     }

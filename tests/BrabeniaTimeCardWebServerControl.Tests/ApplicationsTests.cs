@@ -212,6 +212,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(new[] { "Urlaub", "Urlaub (beantragt)" }, new[] { Day(monday), Day(monday.AddDays(3)) });
             string Code(DateTime day) => (string)admin.Read<PagedData<Dictionary<string, JToken>>>("/Planner/GetYearAbsData?id=" + employee + "&year=" + day.Year).data[day.Month - 1]["D" + day.Day];
             Assert.Equal(new[] { "U", "U?" }, new[] { Code(monday), Code(monday.AddDays(3)) });
+            // The year's totals built in code count the granted days as holidays, none as illness.
+            var sum = admin.Read<PagedData<Dictionary<string, JToken>>>("/Planner/GetYearAbsData?id=" + employee + "&year=" + monday.Year + "&oldVersion=1").data.Single(r => (int)r["Id"] == 0);
+            Assert.Equal("2|", (string)sum["Holidays"] + "|" + (string)sum["Ill"]);
 
             Assert.Equal(supervisor, admin.Read<SimpleListView>("/Planner/GetNextPerson?currentPersonId=" + employee).Id);
             Assert.Equal(employee, admin.Read<SimpleListView>("/Planner/GetPreviousPerson?currentPersonId=" + supervisor).Id);
