@@ -199,9 +199,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
 
             regionObj.LCID = regionDetails.LCID;
-            regionObj.eDateFormat = 1;
-            regionObj.AmPm = false;
-            regionObj.eStartOfWeek = 1;
+            regionObj.eDateFormat = regionDetails.DateFormat;
+            regionObj.AmPm = regionDetails.AmPm;
+            regionObj.eStartOfWeek = regionDetails.StartOfWeek;
             regionObj.Active = regionDetails.Active;
 
             DbHelper.SaveChanges(timecardDB, errorView, Region.Region.RegionUpdateError, true);

@@ -96,9 +96,10 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         {
             var created = admin.Send("/Region/Update", "Id=-1", "Name=Österreich", "LCID=3079", "Active=true");
             Assert.Equal(0, created.Code);
-            Assert.Equal(0, admin.Send("/Region/Update", "Id=" + created.Id, "Name=Österreich", "Description=Wien", "LCID=3079", "Active=false").Code);
+            Assert.Equal(0, admin.Send("/Region/Update", "Id=" + created.Id, "Name=Österreich", "Description=Wien", "LCID=3079", "DateFormat=2", "AmPm=true", "StartOfWeek=2", "Active=false").Code);
             var details = admin.Read<RegionDetailsView>("/Region/GetRegionDetails?Id=" + created.Id);
             Assert.Equal("Wien", details.Description);
+            Assert.Equal("2|True|2", details.DateFormat + "|" + details.AmPm + "|" + details.StartOfWeek);
             Assert.False(details.Active);
             Assert.Single(admin.Read<PagedData<RegionView>>("/Region/GetActiveRegions").data);
             Assert.Contains("Region", admin.Get("/Region").Text);
