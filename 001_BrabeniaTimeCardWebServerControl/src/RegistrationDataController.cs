@@ -259,14 +259,14 @@ namespace Brabenia.TimeCard.WebServer.Controllers
       catch (Http409ConfictException e)
       {
         result.Code = 12;
-        // The serialized exception is put into the message shown to the client.
-        result.Text = "Beim Speichern der Registrierungsdaten ist ein Fehler aufgetreten (Http409ConflicException). Grund: \n" + Newtonsoft.Json.JsonConvert.SerializeObject(e);
+        // The exception message is put into the message shown to the client.
+        result.Text = "Beim Speichern der Registrierungsdaten ist ein Fehler aufgetreten (Http409ConflicException). Grund: \n" + e.Message;
         return Content(Newtonsoft.Json.JsonConvert.SerializeObject(result));
       }
       catch (Exception e)
       {
         result.Code = 14;
-        result.Text = "Beim Speichern der Registrierungsdaten ist ein Fehler aufgetreten. Grund: \n" + Newtonsoft.Json.JsonConvert.SerializeObject(e);
+        result.Text = "Beim Speichern der Registrierungsdaten ist ein Fehler aufgetreten. Grund: \n" + e.Message;
         return Content(Newtonsoft.Json.JsonConvert.SerializeObject(result), "application/json");
       }
 
