@@ -161,8 +161,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 {
                     if (!report.ltblREPORTPERMISSION.Where(s => s.refGroup == gId).Select(p => p.Id).Any())
                     {
-                        ltblREPORTPERMISSION permission = new ltblREPORTPERMISSION { refGroup = gId, refReport = reportDetails.ID };
-                        timecardDB.ltblREPORTPERMISSION.Add(permission);
+                        ltblREPORTPERMISSION permission = new ltblREPORTPERMISSION { refGroup = gId, refReport = report.Id };
+                        report.ltblREPORTPERMISSION.Add(permission);
                     }
                 }
             }
@@ -172,8 +172,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 {
                     if (!report.ltblREPORTPERMISSION.Where(s => s.refPerson == pId).Select(p => p.Id).Any())
                     {
-                        ltblREPORTPERMISSION permission = new ltblREPORTPERMISSION { refPerson = pId, refReport = reportDetails.ID };
-                        timecardDB.ltblREPORTPERMISSION.Add(permission);
+                        ltblREPORTPERMISSION permission = new ltblREPORTPERMISSION { refPerson = pId, refReport = report.Id };
+                        report.ltblREPORTPERMISSION.Add(permission);
                     }
                 }
             }
@@ -214,7 +214,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
             else
             {
-                string fileName = "reportTemplateExport.xml";
+                string fileName = "reportTemplateExport.trps";
                 byte[] encryptedTemplate = null;
 
                 try
