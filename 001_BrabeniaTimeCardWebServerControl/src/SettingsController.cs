@@ -305,9 +305,13 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 return Content(JsonConvert.SerializeObject(result), "application/json");
             }
 
-            // The Uri constructor throws on a malformed address, and this call sits outside the
-            // try block below.
-            Uri webServerUri = new Uri(settings.ManualServerURL);
+            // A malformed address is rejected here, before the try block below.
+            if (!Uri.TryCreate(settings.ManualServerURL, UriKind.Absolute, out Uri webServerUri))
+            {
+                result.Code = 10;
+                result.Text = "Die Einstellungen konnten nicht gespeichert werden.";
+                return Content(JsonConvert.SerializeObject(result), "application/json");
+            }
 
             UriHostNameType hostNameType = webServerUri.HostNameType;
 
