@@ -44,6 +44,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
 
         [ValidateInput(false)]
+        [TcUserAuthorizationFilter(Function = Function.DatabaseSettings, Operations = Operation.READ, Order = 0)]
         public ActionResult FileManagerPartial()
         {
             return PartialView("_FileManagerPartial", SettingsDatabaseControllerFileManagerSettings.Model);
