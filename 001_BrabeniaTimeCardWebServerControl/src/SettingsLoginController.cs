@@ -42,6 +42,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
     {
       SettingsLoginView settings = new SettingsLoginView();
       settings.WebserverUrlKnown = true;
+      var currentWebClient = (Webclient)HttpContext.Session["Webclient"];
+      bool mayEditSettings = currentWebClient.IsFunctionAllowed(Function._100, Operation.Create) || currentWebClient.IsFunctionAllowed(Function._100, Operation.Update);
       using (TIMECARDEntities dbService = ((Webclient)HttpContext.Session["Webclient"]).CreateAgentCtx())
       {
         string keyStrongPassword = dbService.viewSettingsKeyname.FirstOrDefault().KeyRequireStrongPassword;
@@ -110,7 +112,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
           settings.LDAPUsername = ldapUserSetting.StringValue;
 
         var ldapPasswordSetting = dbService.tblSETTINGS.FirstOrDefault(s => s.Key.Equals(keyLDAPPassword));
-        if (ldapPasswordSetting == null)
+        if (ldapPasswordSetting == null || !mayEditSettings)
           settings.LDAPPassword = "";
         else
           settings.LDAPPassword = ldapPasswordSetting.StringValue;
@@ -128,7 +130,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
           settings.TimeCardGOAppID = timecardGOAppIDSetting.StringValue;
 
         var azureAppSecretSetting = dbService.tblSETTINGS.FirstOrDefault(s => s.Key.Equals(keyAzureAppSecret));
-        if (azureAppSecretSetting == null)
+        if (azureAppSecretSetting == null || !mayEditSettings)
           settings.AzureAppSecret = "";
         else
           settings.AzureAppSecret = azureAppSecretSetting.StringValue;
