@@ -132,7 +132,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 }
                 else
                 {
-                    smtpSettings.Password = settings.StringValue ?? "";
+                    smtpSettings.Password = "";
                 }
                 
                 // Sender MailAdress
@@ -210,7 +210,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 }
                 else
                 {
-                    smtpSettings.ClientSecret365 = settings.StringValue ?? "";
+                    smtpSettings.ClientSecret365 = "";
                 }
 
                 // Tenant
@@ -276,8 +276,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         settings.Username, ctx);
 
                     // UserPassword
-                    tblSETTINGS.InsertOrCreate(ctx.viewSettingsKeyname.FirstOrDefault().KeySmtpPassword, 
-                        settings.Password, ctx);
+                    if (!string.IsNullOrEmpty(settings.Password))
+                        tblSETTINGS.InsertOrCreate(ctx.viewSettingsKeyname.FirstOrDefault().KeySmtpPassword, 
+                            settings.Password, ctx);
 
                     // Send MailAdress
                     tblSETTINGS.InsertOrCreate(ctx.viewSettingsKeyname.FirstOrDefault().KeySmtpSender, 
@@ -286,6 +287,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     // Certifiacte key
                     tblSETTINGS.InsertOrCreate(ctx.viewSettingsKeyname.FirstOrDefault().KeySmtpCert, 
                         settings.Certificate, ctx);
+
+                    // Certificate Path
+                    tblSETTINGS.InsertOrCreate(ctx.viewSettingsKeyname.FirstOrDefault().KeySmtpCertPath,
+                        settings.CertificatePath ?? "", ctx);
                     
                     if(settings.AuthMode < 1)
                     {
@@ -301,8 +306,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         settings.AppId365, ctx);
 
                     // Client Secret Key
-                    tblSETTINGS.InsertOrCreate(ctx.viewSettingsKeyname.FirstOrDefault().KeySmtp365ClientSecret,
-                        settings.ClientSecret365, ctx);
+                    if (!string.IsNullOrEmpty(settings.ClientSecret365))
+                        tblSETTINGS.InsertOrCreate(ctx.viewSettingsKeyname.FirstOrDefault().KeySmtp365ClientSecret,
+                            settings.ClientSecret365, ctx);
 
                     // Tenant
                     tblSETTINGS.InsertOrCreate(ctx.viewSettingsKeyname.FirstOrDefault().KeySmtp365tenantId,

@@ -85,6 +85,12 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.True((bool)settings["Enabled"]);
             Assert.Equal(1, (int)settings["AuthMode"]);
             Assert.Equal("zeit@firma.example", (string)settings["SenderMailAdress"]);
+            // The stored password is not sent back, and a save with the field left empty keeps it.
+            Post("/SettingsSMTP/UpdateSettings", new { Serveradress = "smtp.firma.example", Port = 587, Username = "zeit", Password = "geheim", CertificatePath = "/etc/ssl/smtp.pem" });
+            Post("/SettingsSMTP/UpdateSettings", new { Serveradress = "smtp.firma.example", Port = 587, Username = "zeit", Password = "", CertificatePath = "/etc/ssl/smtp.pem" });
+            settings = Get("/SettingsSMTP/GetSettings");
+            Assert.Equal("|/etc/ssl/smtp.pem", (string)settings["Password"] + "|" + (string)settings["CertificatePath"]);
+            Assert.Equal(new[] { "geheim" }, app.Rows("SELECT StringValue FROM tblSETTINGS WHERE Key = 'SmtpPassword'"));
             Assert.Equal(10, (int)Post("/SettingsSMTP/UpdateSettings", new { Port = 25 })["Code"]);
 
             Assert.StartsWith("Email-Sendungsversuch", (string)Post("/SettingsSMTP/SendTestMail", new { Serveradress = "smtp.firma.example", Port = 587, TestMailAdress = "test@firma.example" })["Text"]);
