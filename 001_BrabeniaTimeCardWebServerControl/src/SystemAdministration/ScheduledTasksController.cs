@@ -16,7 +16,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.SystemAdministration
     [BrabeniaAuthorize]
     public class ScheduledTasksController : TcDbController
     {
-        [TcUserAuthorizationFilter(Function = Function.PositionProgress, Operations = Operation.Read)]
+        [TcUserAuthorizationFilter(Function = Function.ScheduledTasks, Operations = Operation.Read)]
         public ActionResult Index()
         {
             ViewBag.PageName = "Automatische Systemaufgaben";
@@ -31,7 +31,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.SystemAdministration
             return View();
         }
 
-        [TcUserAuthorizationFilter(Function = Function.PositionProgress, Operations = Operation.Read)]
+        [TcUserAuthorizationFilter(Function = Function.ScheduledTasks, Operations = Operation.Read)]
         public ActionResult GetScheduledTasks(DataSourceLoadOptions loadOptions)
         {
             var scheduledTasks = timecardDB.tblSCHEDULED_TASK.ToList();
@@ -58,7 +58,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.SystemAdministration
 
         }
 
-        [TcUserAuthorizationFilter(Function = Function.PositionProgress, Operations = Operation.Read)]
+        [TcUserAuthorizationFilter(Function = Function.ScheduledTasks, Operations = Operation.Read)]
         public ActionResult GetScheduledTasksDetails(int id)
         {
             var scheduledTask = timecardDB.tblSCHEDULED_TASK.FirstOrDefault(x=>x.Id == id);
