@@ -201,6 +201,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         }
 
 
+        [TcUserAuthorizationFilter(Function = Function.TERMINAL_OFFLINEIMPORT, Operations = Operation.WRITE)]
         public ActionResult MultiSelectionUpload([ModelBinder(typeof(MultiFileSelectionBinder))] IEnumerable<UploadedFile> ucMultiSelection)
         {
             ReadFilesToDatabase(timecardDB, ucMultiSelection);
@@ -219,7 +220,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
             catch (Exception ex)
             {
-                Content(ex.ToString(), "application/json");
+                return Content(ex.ToString(), "application/json");
             }
             return new HttpStatusCodeResult(System.Net.HttpStatusCode.OK);
         }
@@ -235,7 +236,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
             catch (Exception ex)
             {
-                Content(ex.ToString(), "application/json");
+                return Content(ex.ToString(), "application/json");
             }
             return new HttpStatusCodeResult(System.Net.HttpStatusCode.OK);
         }
