@@ -385,6 +385,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     // The first schedule integer is used as the first day of the accounting month.
                     // When the schedule has no values it falls back to day 1.
                     int iFromDay = sched.ltblSCHEDULE_INT.Select(t => t.Value).DefaultIfEmpty(1).FirstOrDefault();
+                    if (iFromDay <= 0)
+                        iFromDay = 1;
                     emp2.FirstDate = string.Format("{0:D4}-{1:D2}-{2:D2}", dayToSearch.Year, dayToSearch.Month, iFromDay);
 
                 }
