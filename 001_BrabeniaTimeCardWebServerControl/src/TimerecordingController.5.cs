@@ -48,7 +48,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
             // The ids are expected as a bracketed list such as "[12,40,7]". Entries that do not
             // parse, or that are not among the persons this user may see, are dropped.
-            var key = ids.Trim(new char[] { '[', ']' });
+            var key = (ids ?? string.Empty).Trim(new char[] { '[', ']' });
             var idArray = key.Split(',');
             if (idArray.Length > 0)
             {
