@@ -78,8 +78,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
             this.ViewBag.HasWorkOperations = this.timecardDB.tblWORK_OPERATIONS.AsNoTracking().Where(t => t.Active).Any();
             this.ViewBag.IsApp = IsApp;
-            // hh is the 12-hour clock, so 14:05 shows as 02:05.
-            this.ViewBag.Timestamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss");
+            this.ViewBag.Timestamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
             // One calendar month back, e.g. on 31 March this gives 28 or 29 February, as AddMonths
             // clamps to the month's last day.
