@@ -166,7 +166,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             var allowedPersonIds = DbHelper.GetAllowedPersons(timecardDB, viewPersonalData, editPersonalData, true);
 
             tblPERSON person = timecardDB.tblPERSON.Where(t => t.Id == id).FirstOrDefault();
-            if (person != null && allowedPersonIds.Contains(id))
+            if (person != null && editPersonalData && allowedPersonIds.Contains(id))
             {
                 tblUSER user = person.tblUSER.FirstOrDefault();
                 if (user != null)
