@@ -429,9 +429,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                                 res.Code = 13;
                                 res.Text = UserProfile.UserProfile.ElevateWait;
                                 tcClient.Elevated = false;
-                                tot.FailCounter += 1;
-                                tot.LastToken = string.Empty;
-                                tot.LastLogin = DateTime.Now;
                                 DbHelper.SaveChanges(timecardDB, res, "Fehler beim Verwalten des Token");
                                 return Content(JsonConvert.SerializeObject(res), "application/json");
                             }
@@ -440,7 +437,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         string tokenBack = totp.At(DateTime.Now.AddSeconds(-30).ToUniversalTime());
                         string tokenThis = totp.At(DateTime.Now.ToUniversalTime());
                         string tokenNext = totp.At(DateTime.Now.AddSeconds(30).ToUniversalTime());
-                        if (token == tokenBack || token == tokenThis || token == tokenNext)
+                        if ((token == tokenBack || token == tokenThis || token == tokenNext) && token != tot.LastToken)
                         {
                             res.Code = 0;
                             tcClient.Elevated = true;
@@ -453,7 +450,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         else
                         {
                             tot.FailCounter += 1;
-                            tot.LastToken = string.Empty;
                             tcClient.Elevated = false;
                             res.Code = 1;
                             DateTime nextLogin = DateTime.Now.AddSeconds(Math.Pow(2, tot.FailCounter));

@@ -129,6 +129,10 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
             Assert.Equal(1, Result(meier, meier.Get("/UserProfile/TOTP?token=x", true)).Code);
             Assert.Equal(13, Result(meier, meier.Get("/UserProfile/TOTP?token=" + new Totp(secret).At(DateTime.UtcNow), true)).Code);
+            // Tries during the wait don't lengthen it.
+            Assert.Equal(13, Result(meier, meier.Get("/UserProfile/TOTP?token=x", true)).Code);
+            System.Threading.Thread.Sleep(2100);
+            Assert.Equal(0, Result(meier, meier.Get("/UserProfile/TOTP?token=" + new Totp(secret).At(DateTime.UtcNow.AddSeconds(30)), true)).Code);
         }
 
         [Fact]
