@@ -212,6 +212,11 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     log.Fatal(JsonConvert.SerializeObject("Es wurde kein Lohnprofil mit dieser Id gefunden: " + Id + "  Fehler:" + (e==null?null:e.ToString())));
                 }
 
+                if (wageExportProfile == null)
+                {
+                    return Content(JsonConvert.SerializeObject(wageExportProfileDetails), "application/json");
+                }
+
                 wageExportProfileDetails = timecardDB.tblWAGEEXPORTPROFILE
                                 .AsNoTracking() // Change Tracking ausschalten
                                 .Where(t => t.Id == Id).
