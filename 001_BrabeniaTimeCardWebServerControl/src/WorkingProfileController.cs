@@ -608,7 +608,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
 
         [HttpGet]
-        [TcUserAuthorizationFilter(Function = Function.UserManagement_WorkingTimeProfile, Operations = Security.Operation.View)]
+        [TcUserAuthorizationFilter(Function = Function.UserManagement_WorkingTimeProfile, Operations = Security.Operation.Edit)]
         public ActionResult SetMonthlyAverage(int average)
         {
             ErrorResultView erv = new ErrorResultView() { Code = 0, Text = "Der Zeitraum für die Durchschnittsberechnung wurde gesetzt." };
@@ -859,8 +859,14 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     if ( sameAs >= 0 )
                     {
                         var backSameAs = workingProfileDetails.WorkingDays[sameAs % 7].SameAsDay;
+                        int steps = 0;
                         while (backSameAs >= 0)
                         {
+                            if (++steps > 7)
+                            { // loop in the sameAs IDs, keep this day as its own day
+                                workingProfileDetails.WorkingDays[j % 7].SameAsDay = -1;
+                                break;
+                            }
                             workingProfileDetails.WorkingDays[j % 7].SameAsDay = backSameAs;
                             backSameAs = workingProfileDetails.WorkingDays[backSameAs % 7].SameAsDay;
                         }
