@@ -59,7 +59,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.ZuKo
             return Content(JsonConvert.SerializeObject(settings), "application/json");
         }
 
-        [Brabenia.TimeCard.WebServer.Filter.TcUserAuthorizationFilter(Function = Brabenia.TimeCard.WebServer.Security.Function.RT_AC, Operations = Brabenia.TimeCard.WebServer.Security.Operation.View)]
+        [Brabenia.TimeCard.WebServer.Filter.TcUserAuthorizationFilter(Function = Brabenia.TimeCard.WebServer.Security.Function.RT_AC, Operations = Brabenia.TimeCard.WebServer.Security.Operation.Update)]
         [HttpPost]
         public ActionResult SetAlarmSettings(ZuKoSettingsView settings)
         {
@@ -118,6 +118,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.ZuKo
             return View();
         }
 
+        [Brabenia.TimeCard.WebServer.Filter.TcUserAuthorizationFilter(Function = Brabenia.TimeCard.WebServer.Security.Function.MAINTENANCE, Operations = Brabenia.TimeCard.WebServer.Security.Operation.Update)]
         [HttpGet]
         public ActionResult UpdateFiles()
         {
