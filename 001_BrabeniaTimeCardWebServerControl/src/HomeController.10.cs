@@ -301,10 +301,11 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                                         ctxTcPublic.SaveChanges();
                                         return LoggingIn(webclient, webclient._timeCardUsername, ReturnUrl);
                                     }
-                                    // A wrong code raises the session's failure count and passes
-                                    // the new total to the database, so failures build up across
-                                    // attempts within the same session.
-                                    webclient._failedLogins++;
+                                    // A wrong code raises the user's stored count of wrong codes
+                                    // and passes it to the database as the running total, so
+                                    // failures build up across sessions.
+                                    userTotp.FailCounter++;
+                                    webclient._failedLogins = userTotp.FailCounter;
                                     ctxTcPublic.uspSetLoginFailure(username, webclient._failedLogins);
                                     return ViewLoginHtml("", Home.Home.TotpWrong, "");
                                 }
