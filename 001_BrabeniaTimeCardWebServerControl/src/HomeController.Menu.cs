@@ -301,12 +301,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     categoryFavorites.Add(CreateFavorite(Favorite.NotificationManager, userSettings, 0, "", ""));
                 }
 
-                // ExecutePartial without ExecuteReverse gives both the basic and the individual
-                // sync entries. Any other combination that includes ExecuteReverse or
-                // ExecutePartial gives only the individual entry. The else branch is reached only
-                // when the first test fails, so holding ExecuteReverse always hides the basic
-                // entry.
-                if (!webclient.IsFunctionAllowed(Security.Function.ExchangeSyncAR, Security.Operation.ExecuteReverse) && webclient.IsFunctionAllowed(Security.Function.ExchangeSyncAR, Security.Operation.ExecutePartial))
+                // ExecuteReverse together with ExecutePartial gives both the basic and the
+                // individual sync entries. Only one of the two gives only the individual entry.
+                if (webclient.IsFunctionAllowed(Security.Function.ExchangeSyncAR, Security.Operation.ExecuteReverse) && webclient.IsFunctionAllowed(Security.Function.ExchangeSyncAR, Security.Operation.ExecutePartial))
                 {
                     categoryFavorites.Add(CreateFavorite(Favorite.ExchSyncARBasic, userSettings, 0, "", ""));
                     categoryFavorites.Add(CreateFavorite(Favorite.ExchSyncARIndividual, userSettings, 0, "", ""));
