@@ -165,9 +165,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             VEVENT = VEVENT + "SUMMARY:" + firstName + ": " + type + Environment.NewLine;
             VEVENT = VEVENT + "DESCRIPTION:timeCard Antrag " + id.ToString() + Environment.NewLine;
             VEVENT = VEVENT + "CLASS: PUBLIC" + Environment.NewLine;
-            VEVENT = VEVENT + "DTSTART; VALUE = DATE:" + begin.ToString("yyyyMMdd") + Environment.NewLine;
-            VEVENT = VEVENT + "DTEND; VALUE = DATE:" + end.ToString("yyyyMMdd") + Environment.NewLine;
-            VEVENT = VEVENT + "DTSTAMP: " + DateTime.Now.ToString("yyyyMMddTHHmmss") + Environment.NewLine;
+            VEVENT = VEVENT + "DTSTART;VALUE=DATE:" + begin.ToString("yyyyMMdd") + Environment.NewLine;
+            VEVENT = VEVENT + "DTEND;VALUE=DATE:" + end.ToString("yyyyMMdd") + Environment.NewLine;
+            VEVENT = VEVENT + "DTSTAMP:" + DateTime.Now.ToString("yyyyMMddTHHmmss") + Environment.NewLine;
             VEVENT = VEVENT + "END:VEVENT" + Environment.NewLine;
             VEVENT = VEVENT + "END:VCALENDAR" + Environment.NewLine;
 

@@ -146,8 +146,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(new[] { "Storniert", "Genehmigt" }, new[] { mine[open], mine[granted] });
 
             var ics = erik.Get("/AbsenceApplication/CalendarFile/" + granted).Body;
-            Assert.Contains("DTSTART; VALUE = DATE:" + monday.AddDays(2).ToString("yyyyMMdd"), ics);
-            Assert.Contains("DTEND; VALUE = DATE:" + monday.AddDays(4).ToString("yyyyMMdd"), ics);
+            Assert.Contains("DTSTART;VALUE=DATE:" + monday.AddDays(2).ToString("yyyyMMdd"), ics);
+            Assert.Contains("DTEND;VALUE=DATE:" + monday.AddDays(4).ToString("yyyyMMdd"), ics);
 
             Assert.Equal(0, admin.Send("/AbsenceApplication/DeleteAbsApp", "id=" + granted).Code);
             Assert.Empty(Bookings(granted));
