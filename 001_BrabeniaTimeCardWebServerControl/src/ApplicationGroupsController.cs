@@ -50,11 +50,11 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
             PersonUIView view = new PersonUIView();
             // These are groups that have at least one leader and are selectable as supervisor
-            // groups. Distinct over the anonymous projection can still yield the same group twice
-            // if its leaders differ in IsDefault. The final projection keeps only id and name.
-            view.SupervisorGroups = (from grou in timecardDB.tblGROUP.AsNoTracking() join pgrou in timecardDB.ltblPERSON_GROUPS on grou.Id equals pgrou.refGroup where grou.Department == false && grou.Generated == false && grou.Active == true && pgrou.Leader == true select new { Id = grou.Id, Name = grou.Name, Department = grou.Department, Active = grou.Active, Generated = grou.Generated, Leader = pgrou.Leader, IsDefault = pgrou.IsDefault }).Distinct().OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToArray();
+            // groups. Distinct over the anonymous projection yields each group once. The final
+            // projection keeps only id and name.
+            view.SupervisorGroups = (from grou in timecardDB.tblGROUP.AsNoTracking() join pgrou in timecardDB.ltblPERSON_GROUPS on grou.Id equals pgrou.refGroup where grou.Department == false && grou.Generated == false && grou.Active == true && pgrou.Leader == true select new { Id = grou.Id, Name = grou.Name, Department = grou.Department, Active = grou.Active, Generated = grou.Generated, Leader = pgrou.Leader }).Distinct().OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToArray();
             // Same as the group list, but restricted to departments.
-            view.SupervisorDepartments = (from grou in timecardDB.tblGROUP.AsNoTracking() join pgrou in timecardDB.ltblPERSON_GROUPS on grou.Id equals pgrou.refGroup where grou.Department == true && grou.Generated == false && grou.Active == true && pgrou.Leader == true select new { Id = grou.Id, Name = grou.Name, Department = grou.Department, Active = grou.Active, Generated = grou.Generated, Leader = pgrou.Leader, IsDefault = pgrou.IsDefault }).Distinct().OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToArray();
+            view.SupervisorDepartments = (from grou in timecardDB.tblGROUP.AsNoTracking() join pgrou in timecardDB.ltblPERSON_GROUPS on grou.Id equals pgrou.refGroup where grou.Department == true && grou.Generated == false && grou.Active == true && pgrou.Leader == true select new { Id = grou.Id, Name = grou.Name, Department = grou.Department, Active = grou.Active, Generated = grou.Generated, Leader = pgrou.Leader }).Distinct().OrderBy(t => t.Name).Select(t => new SimpleListView { Id = t.Id, Name = t.Name }).ToArray();
             // Only persons not deleted and not hidden can be chosen. Names are shown as "Surname,
             // Firstname".
             view.SupervisorPersons = (from t in timecardDB.tblPERSON where t.Deleted == false && t.Hidden == false orderby t.Surname, t.Firstname select new SimpleListView() { Id = t.Id, Name = t.Surname + ", " + t.Firstname }).ToArray();
