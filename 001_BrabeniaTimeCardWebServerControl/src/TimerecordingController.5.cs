@@ -158,6 +158,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         // from. With no value the day is 1. For example, a value of 15 for March
                         // 2024 gives 15 March 2024.
                         var scheduleDay = scheduleDb.ltblSCHEDULE_INT.Select(t => t.Value).DefaultIfEmpty(1).FirstOrDefault();
+                        if (scheduleDay <= 0)
+                            scheduleDay = 1;
                         date2 = new DateTime(date1.Year, date1.Month, scheduleDay);
                     }
                 }
