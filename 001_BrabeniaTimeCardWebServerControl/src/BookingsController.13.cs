@@ -76,7 +76,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 if (bookingAbsence.SelectedPersons is { } && bookingAbsence.SelectedPersons.Count() > 0)
                 {
                     IEnumerable<PersonSelectionView> selectPersonList = null;
-                    if (bookingAbsence.FilteredRows is { })
+                    if (bookingAbsence.FilteredRows is { } && bookingAbsence.FilteredRows.Count() > 0)
                     {
                         // A row with Id -1 is always kept. It stands for every allowed person and
                         // is expanded below.
@@ -91,10 +91,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         var currentPersons = new List<int>();
                         currentPersons.Add(pp.Id);
                         // A negative Id is replaced by all allowed persons, narrowed to
-                        // FilteredRows when those are given.
+                        // FilteredRows when those are given and not empty.
                         if (pp.Id < 0)
                         {
-                            if (bookingAbsence.FilteredRows is { })
+                            if (bookingAbsence.FilteredRows is { } && bookingAbsence.FilteredRows.Count() > 0)
                             {
                                 currentPersons = persons.Intersect(bookingAbsence.FilteredRows).ToList();
                             }
