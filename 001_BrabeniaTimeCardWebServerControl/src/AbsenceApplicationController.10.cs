@@ -83,27 +83,27 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             var supervisorId = DbHelper.GetCurrentPersonId(timecardDB);
             var overview = new List<AbsenceApplicationView>();
             List<AbsenceApplicationView> absAppsToDisplay = AbsenceApplicationView.GetAbsAppsToDisplay(timecardDB, supervisorId, allowedPersons, false, dayStart.Date).ToList();
-            int iDum1 = int.MaxValue;
+            int lastAppId = int.MaxValue;
             foreach (var c in absAppsToDisplay.OrderBy(t => t.AppId))
             {
                 // Remove duplicates, if i am global supervisor and my questionee uses my user slot as subsitute
-                if (iDum1 != c.AppId)
+                if (lastAppId != c.AppId)
                 {
                     overview.Add(c);
                 }
-                iDum1 = c.AppId;
+                lastAppId = c.AppId;
             }
 
             List<AbsenceApplicationView> correctApps = AbsenceApplicationView.GetCorrApplicationToDisplay(timecardDB, supervisorId, allowedPersons, false, dayStart.Date).ToList();
-            iDum1 = int.MaxValue;
+            lastAppId = int.MaxValue;
             foreach (var c in correctApps.OrderByDescending(t => t.AppId))
             {
                 // Remove duplicates, if i am global supervisor and my questionee uses my user slot as subsitute
-                if (iDum1 != c.AppId)
+                if (lastAppId != c.AppId)
                 {
                     overview.Add(c);
                 }
-                iDum1 = c.AppId;
+                lastAppId = c.AppId;
             }
 
             return Content(JsonConvert.SerializeObject(DataSourceLoader.Load(overview, loadOptions)), "application/json");

@@ -76,30 +76,30 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             return Content(Newtonsoft.Json.JsonConvert.SerializeObject(ret), "application/json");
         }
 
-        private string makeHtmlStringFromData(List<SimpleListView> smp)
+        private string makeHtmlStringFromData(List<SimpleListView> entries)
         {
-            string hmltRet = "<div>";
+            string html = "<div>";
             bool other = false;
-            foreach (SimpleListView smpl in smp)
+            foreach (SimpleListView entry in entries)
             {
-                int id = smpl.Id;
-                string data = smpl.Name;
+                int id = entry.Id;
+                string data = entry.Name;
                 if (other)
                 {
-                    hmltRet += "<br>";
+                    html += "<br>";
                 }
                 if (id > 0)
                 {
-                    hmltRet += "Überbuchung  am " + data.Split('|')[1] + " durch Antrag_"+ id + "</a>";
+                    html += "Überbuchung  am " + data.Split('|')[1] + " durch Antrag_"+ id + "</a>";
                 }
                 else
                 {
-                    hmltRet += "Überbuchung  am " + data.Split('|')[1] + " durch " + data.Split('|')[0];
+                    html += "Überbuchung  am " + data.Split('|')[1] + " durch " + data.Split('|')[0];
                 }
                 other = true;
             }
-            hmltRet += "</div>";
-            return hmltRet;
+            html += "</div>";
+            return html;
         }
 
 

@@ -247,24 +247,24 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 		{
 			List<AbsenceApplicationView> allAbsAppList = AbsenceApplicationView.GetAbsAppsToDelete(timecardDB, dayStart.Date);
 
-			// Sichtbarkeit einschränken durch Aufgabe 1967; Aufgabe 1998 
+			// Sichtbarkeit einschränken
 			// HierarchieSupervisor: Nur Anträge, bei denen gerade ich der Supervisor bin
 			// ObererHierarchieSupervisor, Deputy: Nur Anträge, für die zutreffender Supervisor ist
 
-			// zugeordnet über Aufgabe 1998
+			// zugeordnet über die Rechte der Anträge
 			Webclient webclient = HttpContext.Session["Webclient"] as Webclient;
 			bool isPersonHistoryAllowed = webclient.IsFunctionAllowed(Function.TimeCard_AbsenceApplication_History, Operation.Delete);
 			bool onlySupervisor = webclient.IsFunctionAllowed(Function.TimeCard_AbsenceApplication, Operation.OtherMasks);
 			bool onlyDeputy = webclient.IsFunctionAllowed(Function.TimeCard_AbsenceApplication, Operation.Exit);
 			List<int> allowedPersonIds = DbHelper.GetAllowedPersons(timecardDB, onlySupervisor, onlyDeputy);
 
-			// Supervisor über Aufgabe 1967
+			// Supervisor über die Rechte der Antragshistorie
 			List<int> supervisorPersonIds = new List<int>();
 			if (isPersonHistoryAllowed)
 			{
-				bool onlyChief1967 = webclient.IsFunctionAllowed(Function.TimeCard_AbsenceApplication_History, Operation.OtherMasks);
-				bool onlyDeputy1967 = webclient.IsFunctionAllowed(Function.TimeCard_AbsenceApplication_History, Operation.Exit);
-				supervisorPersonIds = DbHelper.GetAllowedPersons(timecardDB, onlyChief1967, onlyDeputy1967);
+				bool onlySupervisorHistory = webclient.IsFunctionAllowed(Function.TimeCard_AbsenceApplication_History, Operation.OtherMasks);
+				bool onlyDeputyHistory = webclient.IsFunctionAllowed(Function.TimeCard_AbsenceApplication_History, Operation.Exit);
+				supervisorPersonIds = DbHelper.GetAllowedPersons(timecardDB, onlySupervisorHistory, onlyDeputyHistory);
 			}
 
 			var results = new List<AbsenceApplicationView>();
@@ -285,7 +285,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 		{
 			int CurrentPersonId = DbHelper.GetCurrentPersonId(timecardDB);
 
-			List<AbsenceApplicationView> allAbsAppList = AbsenceApplicationView.GetAbsAppsForCancellation2(timecardDB, CurrentPersonId);
+			List<AbsenceApplicationView> allAbsAppList = AbsenceApplicationView.GetAbsAppsForCancellation(timecardDB, CurrentPersonId);
 
 			return Content(JsonConvert.SerializeObject(DevExtreme.AspNet.Data.DataSourceLoader.Load(allAbsAppList, loadOptions)), "application/json");
 		}
@@ -296,7 +296,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 		{
 			int CurrentPersonId = DbHelper.GetCurrentPersonId(timecardDB);
 
-			List<AbsenceApplicationView> allAbsAppList = AbsenceApplicationView.GetAbsAppsForModification2(timecardDB, CurrentPersonId);
+			List<AbsenceApplicationView> allAbsAppList = AbsenceApplicationView.GetAbsAppsForModification(timecardDB, CurrentPersonId);
 
 			return Content(JsonConvert.SerializeObject(DevExtreme.AspNet.Data.DataSourceLoader.Load(allAbsAppList, loadOptions)), "application/json");
 		}
@@ -313,7 +313,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 			// - die letzte Queue aktiv ist
 			// - der Antragsteller auch der Supervisor ist
 			// - und es gibt min. ein Tag mit dem eDurationState = delta
-			List<AbsenceApplicationView> allAbsAppList = AbsenceApplicationView.GetAbsAppsToChange2(timecardDB, currentPersonId);
+			List<AbsenceApplicationView> allAbsAppList = AbsenceApplicationView.GetAbsAppsToChange(timecardDB, currentPersonId);
 
 			return Content(JsonConvert.SerializeObject(DevExtreme.AspNet.Data.DataSourceLoader.Load(allAbsAppList, loadOptions)), "application/json");
 		}

@@ -29,12 +29,12 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             int startValue = 0;
 
 
-            tblPERSON perschon = timecardDB.tblPERSON.Where(t => t.Id == personId).FirstOrDefault();
-            if (perschon == null)
+            tblPERSON person = timecardDB.tblPERSON.Where(t => t.Id == personId).FirstOrDefault();
+            if (person == null)
             {
                 return 0;
             }
-            tblTREC_PROFILE trecProfile = DbHelper.GetTRecProfile(timecardDB, perschon, date);
+            tblTREC_PROFILE trecProfile = DbHelper.GetTRecProfile(timecardDB, person, date);
 
             tblSCHEDULE schedule = DbHelper.GetLastCreatedSchedule(timecardDB, trecProfile.Id, date, (int)WorkingProfileType.Default);
             if (schedule == null)

@@ -106,8 +106,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             DbHelper.GetBookingTimeLimits((TIMECARDEntities)timecardDB, Id, DateTime.Today, out limitStart, out limitEnd);
             // Code 1 with Id 0 tells the caller that there is no attendance booking in today's
             // window. This differs from the plain "no active project" answer with Code 0.
-            var checkvar1 = ((TIMECARDEntities)timecardDB).tblBOOKING.Where(t => t.refPerson == Id && t.BookingTime >= limitStart && t.BookingTime < limitEnd && (t.eType == 1 || t.eType == 2 || t.eType == 7 || t.eType == 9)).Any();
-            if(checkvar1 == false)
+            var hasAttendanceBooking = ((TIMECARDEntities)timecardDB).tblBOOKING.Where(t => t.refPerson == Id && t.BookingTime >= limitStart && t.BookingTime < limitEnd && (t.eType == 1 || t.eType == 2 || t.eType == 7 || t.eType == 9)).Any();
+            if(hasAttendanceBooking == false)
             {
                 view.Code = 1;
                 view.Id = 0;

@@ -99,99 +99,99 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 }
 
                 var _keyExchangeSyncOffset = ((TIMECARDEntities)ctx).viewSettingsKeyname.FirstOrDefault().KeyExchangeSyncOffset;
-                var tblSetttings = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncOffset));
-                if (tblSetttings == null)
+                var offsetSetting = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncOffset));
+                if (offsetSetting == null)
                 {
                     exchSyncAutoResponderView.Offset = "0;0";
                 }
                 else
                 {
-                    exchSyncAutoResponderView.Offset = tblSetttings.StringValue;
+                    exchSyncAutoResponderView.Offset = offsetSetting.StringValue;
                 }
 
                 var _keyExchangeSyncUseInternal = ((TIMECARDEntities)ctx).viewSettingsKeyname.FirstOrDefault().KeyExchangeSyncUseInternal;
-                var tblSetttingsy = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncUseInternal));
-                if (tblSetttingsy == null)
+                var useInternalSetting = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncUseInternal));
+                if (useInternalSetting == null)
                 {
                     exchSyncAutoResponderView.UseInternal = false;
                 }
                 else
                 {
-                    if (!tblSetttingsy.BooleanValue.HasValue)
+                    if (!useInternalSetting.BooleanValue.HasValue)
                     {
                         exchSyncAutoResponderView.UseInternal = false;
                     }
                     else
                     {
-                        exchSyncAutoResponderView.UseInternal = tblSetttingsy.BooleanValue.Value;
+                        exchSyncAutoResponderView.UseInternal = useInternalSetting.BooleanValue.Value;
                     }
                 }
 
                 var _keyExchangeSyncSubjectInternal = ((TIMECARDEntities)ctx).viewSettingsKeyname.FirstOrDefault().KeyExchangeSyncSubjectInternal;
-                var tblSetttingsnfs = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncSubjectInternal));
-                if (tblSetttingsnfs == null)
+                var subjectInternalSetting = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncSubjectInternal));
+                if (subjectInternalSetting == null)
                 {
                     exchSyncAutoResponderView.SubjectInternal = string.Empty;
                 }
                 else
                 {
-                    exchSyncAutoResponderView.SubjectInternal = tblSetttingsnfs.StringValue;
+                    exchSyncAutoResponderView.SubjectInternal = subjectInternalSetting.StringValue;
                 }
 
                 var _keyExchangeSyncBodyInternal = ((TIMECARDEntities)ctx).viewSettingsKeyname.FirstOrDefault().KeyExchangeSyncBodyInternal;
-                var tblSetttingsfdd = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncBodyInternal));
-                if (tblSetttingsfdd == null)
+                var bodyInternalSetting = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncBodyInternal));
+                if (bodyInternalSetting == null)
                 {
                     exchSyncAutoResponderView.BodyInternal = string.Empty;
                 }
                 else
                 {
-                    exchSyncAutoResponderView.BodyInternal = tblSetttingsfdd.StringValue;
+                    exchSyncAutoResponderView.BodyInternal = bodyInternalSetting.StringValue;
                 }
 
                 var _keyExchangeSyncSignatureInternal = ((TIMECARDEntities)ctx).viewSettingsKeyname.FirstOrDefault().KeyExchangeSyncSignatureInternal;
-                var tblSetttings2 = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncSignatureInternal));
-                if (tblSetttings2 == null)
+                var signatureInternalSetting = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncSignatureInternal));
+                if (signatureInternalSetting == null)
                 {
                     exchSyncAutoResponderView.SignatureInternal = string.Empty;
                 }
                 else
                 {
-                    exchSyncAutoResponderView.SignatureInternal = tblSetttings2.StringValue;
+                    exchSyncAutoResponderView.SignatureInternal = signatureInternalSetting.StringValue;
                 }
 
 
                 var _keyExchangeSyncSubjectExternal = ((TIMECARDEntities)ctx).viewSettingsKeyname.FirstOrDefault().KeyExchangeSyncSubjectExternal;
-                var tblSetttingsf = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncSubjectExternal));
-                if (tblSetttingsf == null)
+                var subjectExternalSetting = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncSubjectExternal));
+                if (subjectExternalSetting == null)
                 {
                     exchSyncAutoResponderView.SubjectExternal = string.Empty;
                 }
                 else
                 {
-                    exchSyncAutoResponderView.SubjectExternal = tblSetttingsf.StringValue;
+                    exchSyncAutoResponderView.SubjectExternal = subjectExternalSetting.StringValue;
                 }
 
                 var _keyExchangeSyncBodyExternal = ((TIMECARDEntities)ctx).viewSettingsKeyname.FirstOrDefault().KeyExchangeSyncBodyExternal;
-                var tblSetttings12 = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncBodyExternal));
-                if (tblSetttings12 == null)
+                var bodyExternalSetting = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncBodyExternal));
+                if (bodyExternalSetting == null)
                 {
                     exchSyncAutoResponderView.BodyExternal = string.Empty;
                 }
                 else
                 {
-                    exchSyncAutoResponderView.BodyExternal = tblSetttings12.StringValue;
+                    exchSyncAutoResponderView.BodyExternal = bodyExternalSetting.StringValue;
                 }
 
                 var _keyExchangeSyncSignatureExternal = ((TIMECARDEntities)ctx).viewSettingsKeyname.FirstOrDefault().KeyExchangeSyncSignatureExternal;
-                var tblSetttings1 = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncSignatureExternal));
-                if (tblSetttings1 == null)
+                var signatureExternalSetting = ((TIMECARDEntities)ctx).tblSETTINGS.FirstOrDefault(s => s.Key.Equals(_keyExchangeSyncSignatureExternal));
+                if (signatureExternalSetting == null)
                 {
                     exchSyncAutoResponderView.SignatureExternal = string.Empty;
                 }
                 else
                 {
-                    exchSyncAutoResponderView.SignatureExternal = tblSetttings1.StringValue;
+                    exchSyncAutoResponderView.SignatureExternal = signatureExternalSetting.StringValue;
                 }
             }
 

@@ -64,8 +64,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             // The setting name is read from the first row of viewSettingsKeyname. When the setting
             // row or its BooleanValue is missing, staff numbers are treated as numeric.
             var keyEmployeeIdAlpha = timecardDB.viewSettingsKeyname.FirstOrDefault().KeyEmployeeIdAlpha;
-            var pmsVal = timecardDB.tblSETTINGS.FirstOrDefault(s => s.Key.Equals(keyEmployeeIdAlpha));
-            if (pmsVal != null && pmsVal.BooleanValue != null) employeeIdAlpha = pmsVal.BooleanValue.Value;
+            var employeeIdAlphaSetting = timecardDB.tblSETTINGS.FirstOrDefault(s => s.Key.Equals(keyEmployeeIdAlpha));
+            if (employeeIdAlphaSetting != null && employeeIdAlphaSetting.BooleanValue != null) employeeIdAlpha = employeeIdAlphaSetting.BooleanValue.Value;
 
             var isExistingPerson = false;
             // A positive Id marks an existing person. If no row matches, person stays null and the

@@ -243,7 +243,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 filterContext.HttpContext.Response.StatusCode = 500;
                 filterContext.Result = new JsonResult
                 {
-                    Data = new cl<bool, string, string, string>(false, "An error occured while processing request", filterContext.Exception.GetType().Name, E.Message),
+                    Data = new ScriptValues<bool, string, string, string>(false, "An error occured while processing request", filterContext.Exception.GetType().Name, E.Message),
                     JsonRequestBehavior = JsonRequestBehavior.AllowGet
                 };
             }

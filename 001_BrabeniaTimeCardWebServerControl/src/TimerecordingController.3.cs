@@ -29,10 +29,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 
             if (id.HasValue && id.Value > 0)
             {
-                Webclient temp = HttpContext.Session["Webclient"] as Webclient;
+                Webclient webclient = HttpContext.Session["Webclient"] as Webclient;
 
-                bool isViewOperationAllowed = temp.IsFunctionAllowed(Function.VIEW_TIMERECORDING, Operation.PRINT);
-                bool isExportOperationAllowed = temp.IsFunctionAllowed(Function.VIEW_TIMERECORDING, Operation.EXPORT);
+                bool isViewOperationAllowed = webclient.IsFunctionAllowed(Function.VIEW_TIMERECORDING, Operation.PRINT);
+                bool isExportOperationAllowed = webclient.IsFunctionAllowed(Function.VIEW_TIMERECORDING, Operation.EXPORT);
                 List<int> allowedPersons = DbHelper.GetAllowedPersons(timecardDB, isViewOperationAllowed, isExportOperationAllowed, false);
 
                 // The requested person must be within the set this client may print or export;
@@ -154,8 +154,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     }
                 }
 
-                bool isViewDepartmentAllowed = temp.IsFunctionAllowed(Function.VIEW_ALL_PERSONS, Operation.PRINT);
-                bool isExportDepartmentAllowed = temp.IsFunctionAllowed(Function.VIEW_ALL_PERSONS, Operation.EXPORT);
+                bool isViewDepartmentAllowed = webclient.IsFunctionAllowed(Function.VIEW_ALL_PERSONS, Operation.PRINT);
+                bool isExportDepartmentAllowed = webclient.IsFunctionAllowed(Function.VIEW_ALL_PERSONS, Operation.EXPORT);
                 List<int> allowedDepartments = DbHelper.GetAllowedPersons(timecardDB, isViewDepartmentAllowed, isExportDepartmentAllowed, false);
 
                 ViewBag.Departments = departments;

@@ -293,12 +293,12 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                                 xr.Parameters["ShowGOEvaluated"].Value = properties.ShowGOEvaluated;
 
                                 // The absence and profile columns each come in two variants chosen
-                                // by GetAbsenceWidth2. When a column is shown, exactly one of its
+                                // by IsAbsenceColumnWide. When a column is shown, exactly one of its
                                 // two flags is true.
-                                xr.Parameters["ShowAbsence1"].Value = properties.ShowAbsence && !GetAbsenceWidth2(properties);
-                                xr.Parameters["ShowAbsence2"].Value = properties.ShowAbsence && GetAbsenceWidth2(properties);
-                                xr.Parameters["ShowTRProfile1"].Value = properties.ShowTRProfile && !GetAbsenceWidth2(properties);
-                                xr.Parameters["ShowTRProfile2"].Value = properties.ShowTRProfile && GetAbsenceWidth2(properties);
+                                xr.Parameters["ShowAbsence1"].Value = properties.ShowAbsence && !IsAbsenceColumnWide(properties);
+                                xr.Parameters["ShowAbsence2"].Value = properties.ShowAbsence && IsAbsenceColumnWide(properties);
+                                xr.Parameters["ShowTRProfile1"].Value = properties.ShowTRProfile && !IsAbsenceColumnWide(properties);
+                                xr.Parameters["ShowTRProfile2"].Value = properties.ShowTRProfile && IsAbsenceColumnWide(properties);
                                 xr.Parameters["ShowBreak"].Value = properties.ShowBreak;
                                 xr.Parameters["ShowTargetTime"].Value = properties.ShowTargetTime;
                                 xr.Parameters["ShowPresent"].Value = properties.ShowPresent;

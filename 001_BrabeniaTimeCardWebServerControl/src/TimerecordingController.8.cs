@@ -441,7 +441,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
     [TcUserAuthorizationFilter(Function = Function.TIMERECORDING_MonthOverview, Operations = Operation.read, Order = 0)]
     public ActionResult GetInconsistentBookings(DataSourceLoadOptions loadOptions, DateTime startDate, DateTime endDate, bool includeInconsistentBooking, bool includeNotBooked, bool includeTimeViolation)
     {
-      var data = GetInconsitentBooking2(startDate, endDate, includeInconsistentBooking, includeNotBooked, includeTimeViolation);
+      var data = ListInconsistentBookings(startDate, endDate, includeInconsistentBooking, includeNotBooked, includeTimeViolation);
       // DataSourceLoader applies the grid's paging, sorting and filtering to the inconsistent
       // bookings between startDate and endDate.
       return Content(JsonConvert.SerializeObject(DataSourceLoader.Load<InconsistentBookingView>(data, loadOptions)), "application/json");

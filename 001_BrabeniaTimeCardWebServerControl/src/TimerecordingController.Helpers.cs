@@ -37,7 +37,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         /// whose come and go bookings do not pair (Type 1), past working days without any booking or
         /// absence (Type 2), days whose working time exceeds the legal maximum (Type 3).
         /// </summary>
-        private List<InconsistentBookingView> GetInconsitentBooking2(DateTime startDate, DateTime endDate, bool includeInconsistentBooking, bool includeNotBooked, bool includeTimeViolation)
+        private List<InconsistentBookingView> ListInconsistentBookings(DateTime startDate, DateTime endDate, bool includeInconsistentBooking, bool includeNotBooked, bool includeTimeViolation)
         {
             var webclient = HttpContext.Session["Webclient"] as Webclient;
             bool allEmployees = webclient.IsFunctionAllowed(Function.TIMERECORDING_MonthOverview, Operation._039);
@@ -99,7 +99,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         /// Whether the month report draws the absence and profile columns wide: each takes the room
         /// of one more column, so they are wide when at least two of the other columns are hidden.
         /// </summary>
-        private bool GetAbsenceWidth2(MonthOverviewColumnsView columns)
+        private bool IsAbsenceColumnWide(MonthOverviewColumnsView columns)
         {
             bool[] others = { columns.ShowCOBooking, columns.ShowCORounded, columns.ShowCOEvaluated, columns.ShowGOBooking, columns.ShowGORounded, columns.ShowGOEvaluated,
                 columns.ShowBreak, columns.ShowTargetTime, columns.ShowPresent, columns.ShowFlexitimeDay, columns.ShowTimeAdd, columns.ShowFlexitimeAdd, columns.ShowFlexitimeMonth, columns.ShowFlexitimeTotal };

@@ -152,8 +152,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers.ZuKo
 
             // The colon is escaped because it is a literal in a custom format string, so 7:05 is
             // rendered "7:05" without a leading zero.
-            string zpde = pm.From.ToString("h\\:mm");
-            string zpes = pm.To.ToString("h\\:mm");
+            string fromText = pm.From.ToString("h\\:mm");
+            string toText = pm.To.ToString("h\\:mm");
 
             switch (pm.Iteration)
             {
@@ -202,7 +202,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers.ZuKo
                     break;
             }
 
-            return its + ": " + zpde + " - " + zpes;
+            return its + ": " + fromText + " - " + toText;
         }
     }
 }

@@ -135,7 +135,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         /// The person's applications that may be cancelled: the open ones (asked for or changed)
         /// and the granted ones without a modification or cancellation asked for.
         /// </summary>
-        public static List<AbsenceApplicationView> GetAbsAppsForCancellation2(ContextTIMECARD ctx, int personId)
+        public static List<AbsenceApplicationView> GetAbsAppsForCancellation(ContextTIMECARD ctx, int personId)
         {
             return ctx.tblABSAPP.Where(t => t.refPerson == personId && (!t.Finished || t.Approved)).ToList()
                 .Select(t => new { app = t, pending = AbsenceApplicationDetailsView.PendingVersion(t) })
@@ -146,7 +146,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         /// <summary>
         /// The person's granted applications, which may be modified (DetailsId: the granted version).
         /// </summary>
-        public static List<AbsenceApplicationView> GetAbsAppsForModification2(ContextTIMECARD ctx, int personId)
+        public static List<AbsenceApplicationView> GetAbsAppsForModification(ContextTIMECARD ctx, int personId)
         {
             var rows = ctx.tblABSAPP.Where(t => t.refPerson == personId && t.Finished && t.Approved).ToList().Select(t => Row(ctx, t, null, false)).ToList();
             rows.ForEach(r => r.DetailsId = ctx.tblABSAPP_DETAILS.Where(t => t.refAbsApp == r.AppId && t.Approved).Max(t => t.Id));
@@ -158,7 +158,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         /// modifications and cancellations asked for withdrawn (AppTyp tells which, DetailsId the
         /// version).
         /// </summary>
-        public static List<AbsenceApplicationView> GetAbsAppsToChange2(ContextTIMECARD ctx, int personId)
+        public static List<AbsenceApplicationView> GetAbsAppsToChange(ContextTIMECARD ctx, int personId)
         {
             return ctx.tblABSAPP.Where(t => t.refPerson == personId && !t.Finished).ToList()
                 .Select(t => Row(ctx, t, AbsenceApplicationDetailsView.PendingVersion(t), false)).Where(t => t.DetailsId > 0).ToList();

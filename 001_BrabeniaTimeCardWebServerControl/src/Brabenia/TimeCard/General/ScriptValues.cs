@@ -3,9 +3,9 @@ namespace Brabenia.TimeCard.General
     /// <summary>
     /// Four values sent together to a script.
     /// </summary>
-    public class cl<T1, T2, T3, T4>
+    public class ScriptValues<T1, T2, T3, T4>
     {
-        public cl(T1 item1, T2 item2, T3 item3, T4 item4)
+        public ScriptValues(T1 item1, T2 item2, T3 item3, T4 item4)
         {
             Item1 = item1;
             Item2 = item2;
