@@ -1246,14 +1246,14 @@ CREATE VIEW viewSettingsKeyname AS SELECT
     'Smtp365AppId' AS KeySmtp365AppId,
     'Smtp365ClientSecret' AS KeySmtp365ClientSecret,
     'Smtp365TenantId' AS KeySmtp365tenantId,
-    -- Issue 15: the access control's settings.
+    -- The access control's settings.
     'ZukoUpdateTime' AS ZukoUpdateTime,
     'ZukoAlarmLockedKey' AS ZukoAlarmLockedKey,
     'ZukoAlarmInvalidAccess' AS ZukoAlarmInvalidAccess,
     'ZukoAlarmNotTransmitted' AS ZukoAlarmNotTransmitted,
     'ZukoAlarmMessageProfile' AS ZukoAlarmMessageProfile,
     'CloseDateComment' AS KeyCloseDateComment,
-    -- Issue 16: the illness settings.
+    -- The illness settings.
     'eAUOverdue' AS eAUOverdue,
     'eAUMessageProfile' AS eAUMessageProfile,
     'eAUErrorMessageProfile' AS eAUErrorMessageProfile,
@@ -1300,7 +1300,7 @@ CREATE VIEW viewSCHEDULE_CALCULATION AS
     WHERE s.Id = (SELECT s2.Id FROM tblSCHEDULE s2 WHERE s2.refTRecProfile = s.refTRecProfile AND s2.eScheduleTask = 8
         AND date(s2.ValidFrom) <= date('now', 'localtime') ORDER BY s2.ValidFrom DESC, s2.Created DESC, s2.Id DESC LIMIT 1);
 
--- Time recording pages (issue 13): the surcharges and discounts of a calculation's periods and the
+-- Time recording pages: the surcharges and discounts of a calculation's periods and the
 -- texts of schedules.
 CREATE TABLE tblCALC_PERIOD_BALANCE (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -1442,7 +1442,7 @@ INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) 
 INSERT INTO tblCALCULATION (Id, Name, eType, OrderNo, ePeriodType, eTargetType) VALUES (2, 'Urlaubskonto', 2, 2, 6, 1);
 INSERT INTO ltblCALC_EXT_ABSENCE (refCalculation, refAbsence, refCode, eOutputFormat) VALUES (2, 1, 'U', 2);
 
--- Issue 15: devices, terminal updates, offline bookings and the access control.
+-- Devices, terminal updates, offline bookings and the access control.
 -- Devices are not driven from here: the pages queue commands for them (tblDEVICE_COMMAND), which
 -- they fetch; times of day are text (hh:mm:ss).
 CREATE TABLE tblDEVICE (
@@ -1669,7 +1669,7 @@ INSERT INTO tblSETTINGS (Key, BooleanValue) VALUES ('ZukoAlarmNotTransmitted', 0
 INSERT INTO tblSETTINGS (Key, IntValue) VALUES ('ZukoAlarmMessageProfile', -1);
 INSERT INTO tblSETTINGS (Key, StringValue) VALUES ('Terminal3_Update_Path', @DataFolder || '/TerminalUpdate');
 
--- Issue 14: the absence and correction applications.
+-- The absence and correction applications.
 
 CREATE TABLE tblABSAPP_DETAILS (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -1747,7 +1747,7 @@ INSERT INTO tblNOTIFICATION_EVENT (eType, Name, Enabled) VALUES
     (111, 'Korrekturantrag gestellt', 1), (112, 'Korrekturantrag genehmigt', 1), (113, 'Korrekturantrag abgelehnt', 1),
     (114, 'Korrekturantrag weitergeleitet', 1);
 
--- Issue 16: illnesses. An illness of a person is booked as its absence day by day (the sick days,
+-- Illnesses. An illness of a person is booked as its absence day by day (the sick days,
 -- tblABSENCE_BOOKING.refIllness, each with the state of its certificate, eAUState); its reports
 -- (a first report, changes of the period, a cancellation without dates) and the states of its
 -- certificates (eState, see AuState), with the images of paper certificates.

@@ -30,14 +30,14 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             ViewBag.SelfId = iCurrentPersonId;
             // Webclient comes from the session with no null check, so a session without it throws
             // here.
-            ViewBag.isSuperAdmin = Webclient.IsFunctionAllowed(Function.ADMIN_GROUP, Operation.VIEW); // #9023
+            ViewBag.isSuperAdmin = Webclient.IsFunctionAllowed(Function.ADMIN_GROUP, Operation.VIEW);
 
             var sApplicantsListForAbsApp = new List<int>();
             var sApplicantsListForCorrApp = new List<int>();
 
             // Super administrators and person ids below 2 skip the lookup, so both applicant lists
             // reach the view as "[]".
-            if (iCurrentPersonId >= 2 && !ViewBag.isSuperAdmin) //#6705
+            if (iCurrentPersonId >= 2 && !ViewBag.isSuperAdmin)
             {
                 List<fctgetAllApplicantsForSupervisor_Result> lApplicationsAbsApp = new List<fctgetAllApplicantsForSupervisor_Result>();
                 List<fctgetAllApplicantsForSupervisor_Result> lApplicationsCorrApp = new List<fctgetAllApplicantsForSupervisor_Result>();

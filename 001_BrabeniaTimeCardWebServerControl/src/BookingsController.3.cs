@@ -267,12 +267,11 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 return Content(JsonConvert.SerializeObject(model), "application/json");
             }
 
-            // ticket #2132
             int numberOfDayToCalculateInFuture = (from sett in timecardDB.tblSETTINGS
                                                   where sett.Key.Equals(timecardDB.viewSettingsKeyname.FirstOrDefault().KeyBalanceFuture)
                                                   select sett.IntValue).FirstOrDefault() ?? 30;
 
-            // Ticket #2139 recalculate on manual balance tuning adds wrong booking to calculate
+            // recalculate on manual balance tuning adds wrong booking to calculate
             timecardDB.uspCalculateDailyBalance(Id, new DateTime(2000, 1, 1), DateTime.Today.AddDays(numberOfDayToCalculateInFuture), false);
             return Content(JsonConvert.SerializeObject(model), "application/json");
         }

@@ -86,25 +86,25 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 allFavs.Add(CreateFavorite(Favorite.UserProfile, settings, 0));
             #endregion
 
-            #region VF-288
+            #region Meldeprofile
             if (session.IsFunctionAllowed(Function.MessageProfile, Operation.Show_Edit_Add_Delete))
                 allFavs.Add(CreateFavorite(Favorite.MessageProfile, settings, 0));
             #endregion
-            #region VF- 499
+            #region Antragsgruppen
 
             if (session.IsFunctionAllowed(Function.ApplicationGroups, Operation.Edit_Add_Delete_Execute))
                 allFavs.Add(CreateFavorite(Favorite.ApplicationGroups, settings, 0));
             #endregion
 
-            #region TK-809
+            #region Benachrichtigungen
             if (session.IsFunctionAllowed(Function.Notifications, Operation.Show_Edit_Add_Delete))
                 allFavs.Add(CreateFavorite(Favorite.Notifications, settings, 0));
             #endregion
-            #region TK-793
+            #region Import
             if (session.IsFunctionAllowed(Function.Import, Operation.Show))
                 allFavs.Add(CreateFavorite(Favorite.Import, settings, 0));
             #endregion
-            #region TK-873
+            #region ExchangeSync Autoresponder
             // Users with both ChangeStandardSetting and ShowTasks get both the basic and the
             // individual Exchange tiles. Users with only one of the two get only the individual
             // tile.
@@ -120,7 +120,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 allFavs.Add(CreateFavorite(Favorite.ExchSyncARIndividual, settings, 0));
             }
             #endregion
-            #region TK-913
+            #region Einwilligungen
             // This tile depends on the contact person flag of the session, not on a function
             // permission.
             if (session._isContactPerson)
@@ -128,7 +128,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 allFavs.Add(CreateFavorite(Favorite.Consents, settings, 0));
             }
             #endregion
-            #region TK-974
+            #region Buchungsübersicht
             if(session.IsFunctionAllowed(Function.BookingsOverview, Operation.Show))
             {
                 allFavs.Add(CreateFavorite(Favorite.BookingsOverview, settings, 0));
@@ -188,7 +188,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 allFavs.Add(CreateFavorite(Favorite.PlannerMonth, settings, 0));
 
             #endregion
-            #region VF-301
+            #region Schichtplanung
             if (session.IsFunctionAllowed(Function.ShiftPlanning, Operation.Show))
                 allFavs.Add(CreateFavorite(Favorite.ShiftPlanung, settings, 0));
             #endregion
@@ -300,7 +300,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             if (session.IsFunctionAllowed(Function.MonthEndClosing, Operation.Recalc_Execute))
                 allFavs.Add(CreateFavorite(Favorite.MonthEndClosing, settings, 0));
             #endregion
-            #region VF-610
+            #region Terminalimport
             if (session.IsFunctionAllowed(Function.TerminalImport, Operation.Edit_Add_Delete))
                 allFavs.Add(CreateFavorite(Favorite.TerminalImport, settings, 0));
             #endregion
@@ -312,7 +312,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 allFavs.Add(CreateFavorite(Favorite.RecalculateBalance, settings, 0));
             #endregion
 
-            #region TNT-89 Gerätemanager
+            #region Gerätemanager
             if (session.IsFunctionAllowed(Function.BackOffice, Operation.Show))
             {
                 allFavs.Add(CreateFavorite(Favorite.Devices, settings, 0));

@@ -23,7 +23,7 @@ namespace Brabenia.TimeCard.Core
         DataBaseName,
         DataBaseInstance,
         BookingDoc,
-        // Issue 15: the folder of the Terminal 3 firmware (kept in the database).
+        // The folder of the Terminal 3 firmware (kept in the database).
         Terminal3_Update_Path,
     }
 }

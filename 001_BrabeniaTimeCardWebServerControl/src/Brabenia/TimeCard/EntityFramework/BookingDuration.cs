@@ -15,7 +15,7 @@ namespace Brabenia.TimeCard.EntityFramework
         part = Percent,
         notSpecifiedYet = Minute,
 
-        // Issue 16: the names of the illness page.
+        // The names of the illness page.
         HalfADay = HalfDay,
         Hour = Minute,
     }

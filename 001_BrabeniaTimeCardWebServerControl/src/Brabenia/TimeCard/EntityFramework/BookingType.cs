@@ -69,13 +69,13 @@ namespace Brabenia.TimeCard.EntityFramework
         HolidayBan = 32,
         HolidayBanBooking = HolidayBan,
 
-        // Names of the time recording page (issue 13): come, go, the end of a project, and a
+        // Names of the time recording page: come, go, the end of a project, and a
         // benefit in kind booked at a terminal.
         ComeTime = Coming,
         LeaveTime = Going,
         ProjectStop = ProjectEnd,
         BenefitsInKind = 15,
-        // Issue 14: the names the correction applications give them.
+        // The names the correction applications give them.
         SingleClockingIn = Coming,
         SingleClockingOut = Going,
         ProjectStarting = ProjectBooking,
@@ -83,7 +83,7 @@ namespace Brabenia.TimeCard.EntityFramework
         AbsenceEnding = AbsenceEndWithReason,
         BreakBookingWithoutDuration = NoAutomaticBreakAllUsers,
         OCTIntervall = NoEvaluation,
-        // Issue 16: the time bookings (come, go, come with a reason) and project bookings the
+        // The time bookings (come, go, come with a reason) and project bookings the
         // illness page looks for on the days of a sick note.
         Clock = Coming,
         GoGo = Going,

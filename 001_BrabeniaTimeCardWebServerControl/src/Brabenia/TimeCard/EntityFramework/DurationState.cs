@@ -9,7 +9,7 @@ namespace Brabenia.TimeCard.EntityFramework
     {
         CreatedAutomatically = 1,
         Changed = 1,
-        // Issue 14: a reason of a come or go asked for by a correction application.
+        // A reason of a come or go asked for by a correction application.
         NoDurationSet = 1,
     }
 }

@@ -181,7 +181,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<tblPERSONMESSAGE> tblPERSONMESSAGE { get; set; }
         public virtual DbSet<viewDAILY_INCONSISTENT> viewDAILY_INCONSISTENT { get; set; }
 
-        // Issue 15: devices, terminal updates, offline bookings and the access control.
+        // Devices, terminal updates, offline bookings and the access control.
         public virtual DbSet<tblDEVICE> tblDEVICE { get; set; }
         public virtual DbSet<tblDEVICE_TSERVER> tblDEVICE_TSERVER { get; set; }
         public virtual DbSet<tblDEVICE_TCBONO> tblDEVICE_TCBONO { get; set; }
@@ -203,14 +203,14 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<tblAC_BOOKING> tblAC_BOOKING { get; set; }
         public virtual DbSet<tblAC_ALARM> tblAC_ALARM { get; set; }
 
-        // The time recording pages (issue 13).
+        // The time recording pages.
         public virtual DbSet<tblCALC_PERIOD_BALANCE> tblCALC_PERIOD_BALANCE { get; set; }
         public virtual DbSet<ltblSCHEDULE_STRING> ltblSCHEDULE_STRING { get; set; }
         public virtual DbSet<viewDAILY_BALANCE> viewDAILY_BALANCE { get; set; }
         public virtual DbSet<viewDAILY_ABSENCES> viewDAILY_ABSENCES { get; set; }
         public virtual DbSet<viewPERSON_OVERVIEW> viewPERSON_OVERVIEW { get; set; }
 
-        // Issue 14: the absence and correction applications.
+        // The absence and correction applications.
         public virtual DbSet<tblABSAPP_DETAILS> tblABSAPP_DETAILS { get; set; }
         public virtual DbSet<tblABSAPP_HISTORY> tblABSAPP_HISTORY { get; set; }
         public virtual DbSet<tblCORRAPP_HISTORY> tblCORRAPP_HISTORY { get; set; }
@@ -219,7 +219,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public virtual DbSet<ltblCORRAPP_WORKING_PROFILE> ltblCORRAPP_WORKING_PROFILE { get; set; }
         public virtual DbSet<viewCORRAPP_LAST_HISTORY> viewCORRAPP_LAST_HISTORY { get; set; }
 
-        // Issue 16: illnesses, their reports and certificate states, the absence bookings by kind.
+        // Illnesses, their reports and certificate states, the absence bookings by kind.
         public virtual DbSet<tblILLNESS> tblILLNESS { get; set; }
         public virtual DbSet<ltblILLNESS_MESSAGE> ltblILLNESS_MESSAGE { get; set; }
         public virtual DbSet<ltblILLNESS_STATE> ltblILLNESS_STATE { get; set; }
@@ -349,7 +349,7 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblNOTIFICATION>().HasMany(t => t.ltblNOTIFICATION_HISTORY).WithRequired().HasForeignKey(t => t.refNotification);
             modelBuilder.Entity<tblAPPLICATIONMESSAGE>().HasOptional(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refStatePerson);
 
-            // Issue 15: devices, offline bookings and the access control.
+            // Devices, offline bookings and the access control.
             modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblDEVICE_TSERVER).WithRequired(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
             modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblDEVICE_TCBONO).WithRequired(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
             modelBuilder.Entity<tblDEVICE>().HasMany(t => t.tblDEVICE_DISPLAYLINE).WithRequired(t => t.tblDEVICE).HasForeignKey(t => t.refDevice);
@@ -370,13 +370,13 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<ltblAC_PROFILE>().HasRequired(t => t.tblAC_ACCESSGROUP).WithMany(t => t.ltblAC_PROFILE).HasForeignKey(t => t.refAcAccessGroup);
             modelBuilder.Entity<ltblAC_PROFILE>().HasRequired(t => t.tblAC_PERMISSIONGROUP).WithMany(t => t.ltblAC_PROFILE).HasForeignKey(t => t.refAcPermissionGroup);
 
-            // The time recording pages (issue 13).
+            // The time recording pages.
             modelBuilder.Entity<ltblSCHEDULE_CALCULATION>().HasRequired(t => t.tblCALCULATION).WithMany().HasForeignKey(t => t.refCalculation);
             modelBuilder.Entity<tblSCHEDULE>().HasMany(t => t.ltblSCHEDULE_STRING).WithRequired().HasForeignKey(t => t.refSchedule);
             modelBuilder.Entity<tblCALC_PERIOD_BALANCE>().HasRequired(t => t.tblCALC_ACC_PERIOD).WithMany().HasForeignKey(t => t.refCalcAccPeriod);
 
             modelBuilder.Entity<ltblCORRAPP_BOOKING>().HasRequired(t => t.tblCORRAPP).WithMany(t => t.ltblCORRAPP_BOOKING).HasForeignKey(t => t.refCorrApp);
-            // Issue 14: the absence and correction applications.
+            // The absence and correction applications.
             modelBuilder.Entity<tblABSAPP>().HasRequired(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson);
             modelBuilder.Entity<tblABSAPP>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
             modelBuilder.Entity<tblABSAPP>().HasMany(t => t.tblABSAPP_DETAILS).WithRequired(t => t.tblABSAPP).HasForeignKey(t => t.refAbsApp);
@@ -391,7 +391,7 @@ namespace Brabenia.TimeCard.EntityFramework
             modelBuilder.Entity<tblSUPERVISOR>().HasOptional(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson);
             modelBuilder.Entity<tblPERSON>().HasMany(t => t.ltblPERSON_APPLICATIONGROUPS).WithRequired().HasForeignKey(t => t.refPerson);
 
-            // Issue 16: illnesses.
+            // Illnesses.
             modelBuilder.Entity<tblILLNESS>().HasRequired(t => t.tblPERSON).WithMany().HasForeignKey(t => t.refPerson);
             modelBuilder.Entity<tblILLNESS>().HasRequired(t => t.tblABSENCE).WithMany().HasForeignKey(t => t.refAbsence).WillCascadeOnDelete(false);
             modelBuilder.Entity<tblILLNESS>().HasMany(t => t.ltblILLNESS_MESSAGE).WithRequired().HasForeignKey(t => t.refIllness);

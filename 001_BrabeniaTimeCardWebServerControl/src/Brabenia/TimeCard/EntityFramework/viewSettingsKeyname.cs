@@ -66,7 +66,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public string KeySmtp365ClientSecret { get; set; }
         public string KeySmtp365tenantId { get; set; }
 
-        // Issue 15: the access control's settings.
+        // The access control's settings.
         public string ZukoUpdateTime { get; set; }
         public string ZukoAlarmLockedKey { get; set; }
         public string ZukoAlarmInvalidAccess { get; set; }
@@ -74,7 +74,7 @@ namespace Brabenia.TimeCard.EntityFramework
         public string ZukoAlarmMessageProfile { get; set; }
         public string KeyCloseDateComment { get; set; }
 
-        // The illness settings (issue 16).
+        // The illness settings.
         public string eAUOverdue { get; set; }
         public string eAUMessageProfile { get; set; }
         public string eAUErrorMessageProfile { get; set; }

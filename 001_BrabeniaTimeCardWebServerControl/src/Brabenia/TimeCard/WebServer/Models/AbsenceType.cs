@@ -7,7 +7,7 @@ namespace Brabenia.TimeCard.WebServer.Models
     {
         public const int Leave = 10;
 
-        // The time recording pages (issue 13): public holidays, and the kinds of absence the
+        // The time recording pages: public holidays, and the kinds of absence the
         // month summary leaves out of its sums (formulas, late credit, flexitime reduction).
         public const int PublicHoliday = 13;
         public const int Formula = 14;

@@ -13,7 +13,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         public bool IsActive { get; set; }
         public bool disabled { get; set; }
 
-        // Issue 15: the current members, as the access profile page lists them.
+        // The current members, as the access profile page lists them.
         public string Members { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         ProjectBookingChanged = 19,
         AbsenceChanged = 20,
 
-        // Issue 14: the steps of the absence and correction applications (a correction of the
+        // The steps of the absence and correction applications (a correction of the
         // time card: CARD_…).
         ABSAPP_CREATED = 101,
         ABSAPP_APPROVED = 102,

@@ -25,7 +25,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         public const byte CalculationTemplate = 8;
         public const byte HolidayProfile = 9;
 
-        // Other names of the time recording pages (issue 13): the tasks of a profile's history,
+        // Other names of the time recording pages: the tasks of a profile's history,
         // and the calculation schedule of the month summary.
         public const byte WorkingTimeProfile = WorkingProfile;
         public const byte VacationPerYear = Holidays;
@@ -34,7 +34,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         public const byte HourlyRate = 3;
         public const byte NumberExportFormat = 4;
         public const byte TerminalText = 6;
-        // Issue 14: the name the correction applications give it.
+        // The name the correction applications give it.
         public const byte WORKING_PROFILE = WorkingProfile;
     }
 }

@@ -7,7 +7,7 @@ namespace Brabenia.TimeCard.WebServer.Models
     {
         public const int Daily = 1;
         public const int Monthly = 2;
-        // Issue 14: the target of a day from its bookings, as a profile without another has it.
+        // The target of a day from its bookings, as a profile without another has it.
         public const int BOOKINGTIMES = Daily;
     }
 }

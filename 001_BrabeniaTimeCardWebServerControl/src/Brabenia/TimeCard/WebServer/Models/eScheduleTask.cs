@@ -12,7 +12,7 @@ namespace Brabenia.TimeCard.WebServer.Models
         nameProfile = ScheduleTask.HolidayProfile,
         standBy = 12,
 
-        // The month overview (issue 13): the month's first day, the calculation templates whose
+        // The month overview: the month's first day, the calculation templates whose
         // flexitime it shows, and the holiday profile.
         Export = ScheduleTask.FirstDayOfMonth,
         CalcFlextime = ScheduleTask.CalculationTemplate,

@@ -252,7 +252,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         TIME_RECORDING = Bookings,
         CORR_INCONSISTENT_DAYS = Bookings,
 
-        // Issue 15 (devices, terminal updates and imports, card reader, access control): the
+        // Devices, terminal updates and imports, card reader, access control: the
         // planning mode that may also list the devices, and the names of the pages the menu gates
         // under another member: the terminals (Device), terminal updates (TERMINAL, or the office's
         // right, BackOffice), the offline import (TerminalImport), card initialisation
@@ -274,7 +274,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         RT_AC = ACAlarmConfigModule,
         AC_DOOR_OPENER = ACDoorOpenerPage,
 
-        // Added for the time recording pages (issue 13): the month overview, its list of
+        // Added for the time recording pages: the month overview, its list of
         // employees, the yearly overview flag, the crew balance and correction applications; then
         // the other names these pages use for pages the menu gates and for functions of the same
         // meaning.
@@ -303,7 +303,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         calculationTemplates = CalcTemplate,
         globalReports = ReportViewer,
 
-        // Issue 14: aliases of the absence and correction application pages and the planner. The
+        // Aliases of the absence and correction application pages and the planner. The
         // hub and its pages are the menu's AbsenceApplication; deciding and seeing the applications
         // of every person (and being their super administrator) is AbsApplConfColleague, the
         // supervisors' lists AbsApplConfSupervisor; the bookings a correction names are time
@@ -338,7 +338,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         Planner_Urlaubsplaner = PlannerMonth,
         PlannerPersonAbsenceDays = PlannerMonth,
 
-        // Issue 16: the illness pages (sick notes, illness settings, eAU manager), which the
+        // The illness pages (sick notes, illness settings, eAU manager), which the
         // menu gates as AttestationSickNote.
         AUManager = AttestationSickNote,
     }

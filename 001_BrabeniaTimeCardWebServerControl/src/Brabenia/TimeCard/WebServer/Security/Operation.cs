@@ -124,7 +124,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         MonadminChange = AllEntries,
         AdminsReadAll = AllEntries,
 
-        // Issue 15: the names of the device and access-control pages; of the persons an action
+        // The names of the device and access-control pages; of the persons an action
         // may concern, those of the user's own employees (the led persons) are the right to read,
         // all persons AllEntries.
         Display = READ,
@@ -148,7 +148,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         Show_Edit_Add_Delete_Confirmation = Show_Edit_Add_Delete | Confirmation,
         Recalc_Execute = Recalc | Execute,
 
-        // Names of the time recording pages (issue 13): reading, changing, confirming, printing
+        // Names of the time recording pages: reading, changing, confirming, printing
         // and customizing, and the scope of the persons an action may concern (those the user
         // leads: the right to read; all: AllEntries).
         VIEW = READ,
@@ -171,7 +171,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         _039 = AllEntries,
         _040 = AllEntries,
         procedure = AllEntries,
-        // Issue 14: names of the absence application and planner pages: showing, changing,
+        // Names of the absence application and planner pages: showing, changing,
         // approving (Confirmation), and the scope of the persons concerned (the own and led
         // persons: the right to read; all persons: AllEntries).
         DISPLAY = READ,
@@ -198,7 +198,7 @@ namespace Brabenia.TimeCard.WebServer.Security
         TimeMgmt = AllEntries,
         RecordingAdmin = AllEntries,
         Exit = AllEntries,
-        // Issue 16: the illness pages. Their settings and the eAU manager are confirmed under
+        // The illness pages. Their settings and the eAU manager are confirmed under
         // the sick notes' right (as the menu gates them); the scope of the persons a sick note
         // may concern: the teams the user leads (the right to read), all departments.
         Configure = Confirmation,
