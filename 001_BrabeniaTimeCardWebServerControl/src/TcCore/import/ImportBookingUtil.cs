@@ -5,6 +5,7 @@ using System.Linq;
 using Brabenia.TimeCard.Core.Terminal.Terminal3;
 using Brabenia.TimeCard.EntityFramework;
 using TcCore.terminal;
+using Brabenia.TimeCard.WebServer.Models;
 
 namespace TcCore.import
 {
@@ -51,7 +52,7 @@ namespace TcCore.import
                 return false;
             if (ctx.tblSHADOW_BOOKING.Any(t => t.TerminalName == terminalName && t.AccessKey == accessKey && t.BookingTime == bookingTime && t.eType == kind))
                 return true;
-            int? personId = ctx.tblACCESS_KEY.Where(t => t.AccessKey == accessKey && t.eType == 1 && !t.Deleted && t.ValidFrom <= bookingTime
+            int? personId = ctx.tblACCESS_KEY.Where(t => t.AccessKey == accessKey && t.eType == AccessKey.cARD && !t.Deleted && t.ValidFrom <= bookingTime
                 && (t.ValidTo == null || t.ValidTo >= bookingTime)).Select(t => (int?)t.refPerson).FirstOrDefault();
             ctx.tblSHADOW_BOOKING.Add(new tblSHADOW_BOOKING
             {

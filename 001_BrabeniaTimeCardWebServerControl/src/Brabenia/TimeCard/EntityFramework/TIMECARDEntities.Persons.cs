@@ -4,6 +4,7 @@ using System.Data.Entity;
 using System.Data.Entity.Core.Objects;
 using System.Globalization;
 using System.Linq;
+using Brabenia.TimeCard.WebServer.Models;
 
 namespace Brabenia.TimeCard.EntityFramework
 {
@@ -110,7 +111,7 @@ namespace Brabenia.TimeCard.EntityFramework
             if (profile == null)
                 return;
             DateTime day = date.Date;
-            var schedule = tblSCHEDULE.Where(s => s.refTRecProfile == profile.Id && s.eScheduleTask == 8 && s.ValidFrom <= day)
+            var schedule = tblSCHEDULE.Where(s => s.refTRecProfile == profile.Id && s.eScheduleTask == ScheduleTask.CalculationTemplate && s.ValidFrom <= day)
                 .OrderByDescending(s => s.ValidFrom).ThenByDescending(s => s.Created).ThenByDescending(s => s.Id).FirstOrDefault();
             used.Value = schedule != null && schedule.tblSCHEDULE_MULTIPLE.Any(m => m.ltblSCHEDULE_CALCULATION.Any(c => c.refCalculation == account.refCalculation));
         }
