@@ -3,7 +3,7 @@
 # All state (nginx config, temp files, pid, logs) lives in .run/. Both servers stop when this script ends.
 set -eu
 top=$(cd "$(dirname "$0")" && pwd)
-web="$top/001_BrabeniaTimeCardWebServerControl"
+web="$top/BrabeniaTimeCardWebServerControl"
 state="$top/.run"
 port="${PORT:-8080}"
 fcgi_port="${FCGI_PORT:-9000}"

@@ -27,7 +27,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
         private WebApplication()
         {
-            string project = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../001_BrabeniaTimeCardWebServerControl"));
+            string project = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../BrabeniaTimeCardWebServerControl"));
             string folder = Path.Combine(Path.GetTempPath(), "timecard-tests-" + Guid.NewGuid().ToString("N"));
             // The data folder lies beside the application's folder, as .run/data beside the web project.
             root = Path.Combine(folder, "app");
