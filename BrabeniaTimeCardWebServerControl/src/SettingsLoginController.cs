@@ -44,7 +44,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
       settings.WebserverUrlKnown = true;
       var currentWebClient = (Webclient)HttpContext.Session["Webclient"];
       bool mayEditSettings = currentWebClient.IsFunctionAllowed(Function._100, Operation.Create) || currentWebClient.IsFunctionAllowed(Function._100, Operation.Update);
-      using (TIMECARDEntities dbService = ((Webclient)HttpContext.Session["Webclient"]).CreateAgentCtx())
+      using (TIMECARDEntities dbService = currentWebClient.CreateAgentCtx())
       {
         string keyStrongPassword = dbService.viewSettingsKeyname.FirstOrDefault().KeyRequireStrongPassword;
         string keyWinAuthActive = dbService.viewSettingsKeyname.FirstOrDefault().KeyWinAuthActive;

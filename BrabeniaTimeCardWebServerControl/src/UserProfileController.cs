@@ -429,7 +429,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                                 res.Code = 13;
                                 res.Text = UserProfile.UserProfile.ElevateWait;
                                 tcClient.Elevated = false;
-                                DbHelper.SaveChanges(timecardDB, res, "Fehler beim Verwalten des Token");
                                 return Content(JsonConvert.SerializeObject(res), "application/json");
                             }
                         }
