@@ -171,7 +171,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             VEVENT = VEVENT + "END:VEVENT" + Environment.NewLine;
             VEVENT = VEVENT + "END:VCALENDAR" + Environment.NewLine;
 
-            var encoding = new ASCIIEncoding();
+            var encoding = new UTF8Encoding();
             var byteArray = encoding.GetBytes(VEVENT);
             var filename = AbsenceApplication.Request + id.ToString() + ".ics";
 

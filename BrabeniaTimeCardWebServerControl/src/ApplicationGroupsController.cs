@@ -203,20 +203,20 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             // The category numbers must match those used in Change: absence requests use 1 to 5
             // and 15 to 16, correction requests use 6 to 9 and 17 to 18, and 10 is general
             // notifications. A missing link yields 0 from FirstOrDefault.
-            vg.MessageProfileIdAbsAppCreate = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(1) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdAbsAppCreateReminder = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(15) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdAbsAppApprove = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(3) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdAbsAppReject = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(2) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdInconsistent = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(4) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdAbsAppNextSupervisor = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(5) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdAbsAppNextSupervisorReminder = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(16) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdCorrAppCreate = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(6) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdCorrAppCreateReminder = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(17) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdCorrAppApprove = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(7) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdCorrAppReject = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(8) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdCorrAppNextSupervisor = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(9) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdCorrAppNextSupervisorReminder = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(18) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
-            vg.MessageProfileIdNotifications = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(10) && m.refGroup == @group.Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdAbsAppCreate = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(1) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdAbsAppCreateReminder = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(15) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdAbsAppApprove = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(3) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdAbsAppReject = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(2) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdInconsistent = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(4) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdAbsAppNextSupervisor = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(5) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdAbsAppNextSupervisorReminder = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(16) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdCorrAppCreate = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(6) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdCorrAppCreateReminder = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(17) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdCorrAppApprove = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(7) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdCorrAppReject = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(8) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdCorrAppNextSupervisor = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(9) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdCorrAppNextSupervisorReminder = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(18) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
+            vg.MessageProfileIdNotifications = (from m in timecardDB.ltblPERSON_MESSAGEPROFILE where m.Category.Equals(10) && m.refGroup == Id select m.refMessageProfile).FirstOrDefault();
             return Content(JsonConvert.SerializeObject(vg), "application/json");
         }        
 
@@ -609,7 +609,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             }
         }
 
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         [TcUserAuthorizationFilter(Function = Function.MANAGE_APPLICATION_GROUPS, Operations = Operation.DELETE, Order = 0)]
         public ActionResult Delete(int Id)
         {

@@ -279,8 +279,10 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         [Authorize]
         public ActionResult StartProjectBooking(int projectID, int? working, string date = null)
         {
-            // The response is "success" in every case. Exceptions are only logged.
+            // The response is "success" when both rows are stored; on an exception nothing is
+            // stored and the error is answered.
             var personId = DbHelper.GetCurrentPersonId(timecardDB);
+            using var transaction = timecardDB.Database.BeginTransaction();
             try
             {
                 // The booking is saved first so that its generated Id can be referenced by the
@@ -317,11 +319,12 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 };
                 timecardDB.tblPROJECT_BOOKING.Add(projectBooking);
                 timecardDB.SaveChanges();
-
+                transaction.Commit();
             }
             catch (Exception e)
             {
-                log.Debug("Book Project failed", e);
+                log.Error("Book Project failed", e);
+                return Content(JsonConvert.SerializeObject(new ErrorResultView { Code = 99, Text = e.Message }), application_json);
             }
             return Content(JsonConvert.SerializeObject("success"), application_json);
         }

@@ -1021,7 +1021,6 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 						ltblCORRAPP_WORKING_PROFILE workingProfile = oCorrApp.ltblCORRAPP_WORKING_PROFILE.FirstOrDefault();
 						if (workingProfile != null)
 						{
-							timecardDB.uspRemoveDailyWorkingProfile(myPersonId, oCorrApp.BalanceDate, oCorrApp.BalanceDate);
 							tblWORKING_PROFILE wp = timecardDB.tblWORKING_PROFILE.Where(t => t.Id == workingProfile.refWorkingProfile).FirstOrDefault();
 							tblTREC_PROFILE trProfile = null;
 							if (myPerson != null && wp != null)
@@ -1049,6 +1048,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
 									corrResult.Text = Timerecording.Timerecording.ErrorWrongTRType;
 									return Content(JsonConvert.SerializeObject(corrResult), "application/json");
 								}
+								// The day's profile is removed only once the checks have passed.
+								timecardDB.uspRemoveDailyWorkingProfile(myPersonId, oCorrApp.BalanceDate, oCorrApp.BalanceDate);
 								tblSCHEDULE tmpSchedule = new tblSCHEDULE()
 								{
 									refTRecProfile = trProfile.Id,

@@ -405,7 +405,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                 return HttpNotFound("Die Datei konnte nicht im angegebenen Pfad gefunden werden.");
             }
         }
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         [TcUserAuthorizationFilter(Function = Function.FileAttachment_Dateianhaenge, Operations = Operation.Delete)]
         public ActionResult DeleteFileAttachment(int AttachmentId)
         {

@@ -99,7 +99,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         }
 
 
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         [TcUserAuthorizationFilter(Function = Function.TimecardFreeFields, Operations = Operation.Delete)]
         public ActionResult Delete(int Id)
         {

@@ -171,9 +171,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         {
                             if (webclient.IsFunctionAllowed(Function.CustomReportDesigner, Operation.Read) == true && String.IsNullOrWhiteSpace(webclient._timeCardUsername) == false)
                             {
-                                // The report storage is registered globally, not per request. The
-                                // last user to log in with designer rights decides which username
-                                // it carries.
+                                // The report storage is registered globally, not per request; it
+                                // works as the user of each request's session.
                                 ReportStorageWebExtension.RegisterExtensionGlobal(new TimeCardReportStorageWebExtension(webclient._timeCardUsername));
                             }
                         }

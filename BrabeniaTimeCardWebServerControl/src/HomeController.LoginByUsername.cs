@@ -55,11 +55,13 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                             personId = tblUserModeB.refPerson;
 
                             // check, if this user has TOTP required
+                            tblUSER_TOTP userTotp = tblUserModeB.tblUSER_TOTP.FirstOrDefault();
+                            if (userTotp is not null && userTotp.Required is true && String.IsNullOrEmpty(userTotp.Secret) is false) timeCardLoginMode = 4; // LDAP-Authentication + TOTP
                             if (winAuthActive == true)
                             {
-                                // With Windows sign-in active, mode 3 is always replaced by 5 or
-                                // 6, so plain LDAP mode 3 is only returned when Windows sign-in is
-                                // off.
+                                // With Windows sign-in active, modes 3 and 4 are always replaced by
+                                // 5 or 6, so LDAP modes 3 and 4 are only returned when Windows
+                                // sign-in is off.
                                 timeCardLoginMode = 5; // LDAP- or Windows-Authentication
                                 tblUSER_TOTP tblUSER_TOTP = tblUserModeB.tblUSER_TOTP.FirstOrDefault();
                                 // TOTP is only enforced when it is required and a secret is
@@ -231,10 +233,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                         ViewBag.WinAuthURL = webclient._winAUthURL;
                         return View("LoginChooseWinAuth");
 
-                    // GetUserLoginData never returns 4, so this case is only reached if that value
-                    // is produced by other code.
-                    case 4: // TOTP Verify Mode - Password
-                        return View("LoginPassword");
+                    case 4: // LDAP-Authentication + TOTP
+                        return View("LoginLDAPPassword");
 
                     case 7:
                         ViewBag.EntraAuthURL = webclient._entraIDURL;

@@ -285,11 +285,14 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     }
 
                     // Benutzeraccounts im TIMECARD anlegen
+                    string passwords = string.Empty;
                     foreach (KeyValuePair<int, string> entry in userToCreate)
                     {
                         try
                         {
-                            timecardDB.uspAddOrUpdateUser(entry.Key, entry.Value, "1234", null, DateTime.Now, null, false, true, false, null, null, true);
+                            string password = TcCore.utils.RandomDomainsavePasswordGenerator.GetSavePassword(12);
+                            timecardDB.uspAddOrUpdateUser(entry.Key, entry.Value, password, null, DateTime.Now, null, false, true, false, null, null, true);
+                            passwords += " " + entry.Value + ": " + password;
                         }
                         catch (Exception exUser)
                         {
@@ -319,7 +322,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                     }
                     if (userToCreate.Any())
                     {
-                        result.Text += " Das Kennwort zum Anmelden der timeCard Benutzer wurde auf 1234 gesetzt.";
+                        result.Text += " Die Kennwörter zum ersten Anmelden der timeCard Benutzer:" + passwords;
                     }
                     dbTransaction.Commit();
                 }

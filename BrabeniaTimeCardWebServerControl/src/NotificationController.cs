@@ -470,8 +470,9 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         /// </summary>
         /// <returns></returns>
         //-------------------------------------------------------------------
-        [HttpGet]
-        [TcUserAuthorizationFilter(Function = Security.Function.NOTIFICATION_MANAGER, Operations = (Security.Operation.READ))]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        [TcUserAuthorizationFilter(Function = Security.Function.NOTIFICATION_MANAGER, Operations = (Security.Operation.READ | Security.Operation.CREATE))]
         public ActionResult AddComment(int id, string comment, bool confirmed)
         {
             var result = new ErrorResultView();

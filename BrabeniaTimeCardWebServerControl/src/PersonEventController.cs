@@ -260,8 +260,7 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             text1 += @"DTSTAMP:" + DateTime.Now.ToString("yyyyMMddTHHmmss") + Environment.NewLine;
             text1 += @"END:VEVENT" + Environment.NewLine;
             text1 += @"END:VCALENDAR" + Environment.NewLine;
-            // ASCII encoding turns non-ASCII characters in names or text into '?'.
-            byte[] array = new ASCIIEncoding().GetBytes(text1);
+            byte[] array = new UTF8Encoding().GetBytes(text1);
             // The file is named after the event kind and the person id, for example an anniversary
             // for person 17.
             string fileName = (id > 0 ? PersonEvents.Birthday : PersonEvents.Anniversary) + idPositiv.ToString() + ".ics";

@@ -260,7 +260,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
             return Content(res, "application/json");
         }
 
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         [TcUserAuthorizationFilter(Function = Function.Report_WageExport, Operations = Operation.Delete, Order = 0)]
         public ActionResult Delete(int Id)
         {

@@ -281,7 +281,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers
         }
 
         [TcUserAuthorizationFilter(Function = Function.WorkOperations, Operations = Security.Operation.DELETE, Order = 0)]
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(int Id)
         {
             ErrorResultView errorResultView = new ErrorResultView

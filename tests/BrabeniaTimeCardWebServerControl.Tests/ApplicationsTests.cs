@@ -145,7 +145,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             var mine = Listed(erik, "/AbsenceApplication/GetAbsAppToDisplay?dayStart=" + D(monday)).ToDictionary(a => a.AppId, a => a.Status);
             Assert.Equal(new[] { "Storniert", "Genehmigt" }, new[] { mine[open], mine[granted] });
 
+            app.Execute("UPDATE tblPERSON SET Surname = 'Müller' WHERE Id = @p0", employee);
             var ics = erik.Get("/AbsenceApplication/CalendarFile/" + granted).Body;
+            Assert.Contains("SUMMARY:Erik Müller: ", ics);
             Assert.Contains("DTSTART;VALUE=DATE:" + monday.AddDays(2).ToString("yyyyMMdd"), ics);
             Assert.Contains("DTEND;VALUE=DATE:" + monday.AddDays(4).ToString("yyyyMMdd"), ics);
 
@@ -198,6 +200,14 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             app.Execute("INSERT INTO tblBOOKING (Id, refPerson, BookingTime, eType) VALUES (901, @p0, @p1, 1)", supervisor, D(third) + " 08:00:00");
             Assert.Equal(1007, erik.Send("/CorrectionApplication/CreateCorrApp", "PersonId=" + employee, "Date=" + D(third), "Type=1", "CorrAppBookings[0].ChangeType=3",
                 "CorrAppBookings[0].BookingId=901", "CorrAppBookings[0].BookingType=1", "CorrAppBookings[0].Bookingtime=" + third.AddHours(8).ToString("s")).Code);
+
+            // A working profile of another target type is refused on approval, and the day keeps its own.
+            DateTime fourth = day.AddDays(3);
+            Assert.Equal(0, admin.Send("/Bookings/SetOptionalTRProfile", "Id=1", "From=" + D(fourth), "To=" + D(fourth), "PersonIds=" + employee).Code);
+            app.Execute("INSERT INTO tblWORKING_PROFILE (Id, Name, eTargetType) VALUES (9, 'Stunden', 2)");
+            Assert.Equal(0, erik.Send("/CorrectionApplication/CreateCorrApp", "PersonId=" + employee, "Date=" + D(fourth), "Type=4", "WorkingProfile=9").Code);
+            Assert.Equal(1108, vera.Send("/CorrectionApplication/Approve", "id=" + -Listed(vera, "/AbsenceApplication/GetAbsAppToApprove").Single().DetailsId).Code);
+            Assert.Equal("1", app.Rows("SELECT COUNT(*) FROM tblSCHEDULE WHERE date(ValidFrom) = @p0 AND date(ValidTo) = @p0", D(fourth)).Single());
         }
 
         [Fact]

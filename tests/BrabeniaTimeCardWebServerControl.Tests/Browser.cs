@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace BrabeniaTimeCardWebServerControl.Tests
@@ -32,6 +33,16 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         {
             string body = string.Join("&", form.Select(p => HttpUtility.UrlEncode(p.Key) + "=" + HttpUtility.UrlEncode(p.Value ?? string.Empty)));
             return Send("POST", url, body, ajax);
+        }
+
+        /// <summary>
+        /// Posts form fields as the page's script does, with the anti-forgery token the page holds.
+        /// </summary>
+        public Response PostFromPage(string page, string url, object form)
+        {
+            string token = Regex.Match(Get(page).Body, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value;
+            return Post(url, form.GetType().GetProperties().Select(p => new KeyValuePair<string, string>(p.Name, p.GetValue(form)?.ToString()))
+                .Concat(new[] { new KeyValuePair<string, string>("__RequestVerificationToken", token) }), true);
         }
 
         /// <summary>

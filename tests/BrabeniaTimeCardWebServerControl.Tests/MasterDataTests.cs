@@ -223,13 +223,17 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal("Neubau Halle", Assert.Single(admin.Read<PagedData<ProjectView>>("/Projects/GetProjectsPerson?personId=2&day=2025-03-04").data).Name);
             Assert.Equal(new[] { -1, assembly.Id }, admin.Read<PagedData<WorkOperationView>>("/WorkOperations/GetWorkOperationsForProject?projectId=" + project.Id).data.Select(w => w.Id));
 
+            // Starting an unknown project stores no booking and tells of the failure.
+            Assert.Equal(99, admin.Read<ErrorResultView>("/Bookings/StartProjectBooking?projectID=999").Code);
+            Assert.Empty(app.Rows("SELECT Id FROM tblBOOKING"));
             Assert.Contains("id=\"autoEnd\" checked", admin.Get("/Projects").Body);
             Assert.Equal(0, admin.Read<ErrorResultView>("/Projects/SetAutoEnd?autoEnd=false").Code);
             Assert.DoesNotContain("id=\"autoEnd\" checked", admin.Get("/Projects").Body);
             Assert.Contains("Tätigkeiten", admin.Get("/WorkOperations").Text);
 
             Assert.Equal(0, admin.Read<ErrorResultView>("/Projects/Delete?Id=" + project.Id).Code);
-            Assert.Equal(0, admin.Read<ErrorResultView>("/WorkOperations/Delete?Id=" + assembly.Id).Code);
+            Assert.Equal(404, admin.Get("/WorkOperations/Delete?Id=" + assembly.Id, true).Status);
+            Assert.Equal(0, admin.Json<ErrorResultView>(admin.PostFromPage("/WorkOperations", "/WorkOperations/Delete", new { assembly.Id })).Code);
             Assert.Empty(admin.Read<PagedData<ProjectView>>("/Projects/GetProjects?showInactiveProjects=true").data);
         }
 

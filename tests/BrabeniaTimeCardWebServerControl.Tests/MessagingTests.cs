@@ -37,6 +37,11 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             return JToken.Parse(admin.Post(url, form, true).Body);
         }
 
+        private Brabenia.TimeCard.WebServer.Models.ErrorResultView AddComment(int id, string comment, bool confirmed)
+        {
+            return admin.Json<Brabenia.TimeCard.WebServer.Models.ErrorResultView>(admin.PostFromPage("/Notification/NotificationManager", "/Notification/AddComment", new { id, comment, confirmed }));
+        }
+
         private void SendTestMail(string address)
         {
             Post("/SettingsSMTP/SendTestMail", new { Serveradress = "smtp.firma.example", Port = 25, TestMailAdress = address });
@@ -169,7 +174,15 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal("Ein Saldo wurde geändert.\nAlter Wert: 1\nNeuer Wert: 2", ((string)raised["Text"]).Replace("\r", ""));
 
             int id = (int)raised["Id"];
-            Assert.Equal(0, (int)Get("/Notification/AddComment?id=" + id + "&comment=Gepr%C3%BCft&confirmed=true")["Code"]);
+            // A link comments on nothing, nor does a user who may only read the notifications.
+            Assert.Equal(404, admin.Get("/Notification/AddComment?id=" + id + "&comment=x&confirmed=true", true).Status);
+            app.Execute("INSERT INTO tblUSERPROFILE (Id, Name) VALUES (2, 'Leser')");
+            app.Grant(2, Brabenia.TimeCard.WebServer.Security.Function.NOTIFICATION_MANAGER, Brabenia.TimeCard.WebServer.Security.Operation.READ);
+            app.Execute("INSERT INTO tblUSER (UserName, refPerson, PasswordHash, refUserProfile) VALUES ('muster', 3, @p0, 2)", Brabenia.TimeCard.EntityFramework.UserPassword.Hash("geheim"));
+            var reader = new Browser();
+            reader.SignIn("muster", "geheim");
+            Assert.Equal(403, reader.PostFromPage("/Notification/NotificationManager", "/Notification/AddComment", new { id, comment = "x", confirmed = false }).Status);
+            Assert.Equal(0, AddComment(id, "Geprüft", true).Code);
             var details = Get("/Notification/GetNotificationDetails?id=" + id);
             Assert.True((bool)details["Confirmed"]);
             Assert.Equal("Geprüft", (string)details["Comments"][0]["Text"]);
@@ -179,7 +192,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal("Saldo geändert", (string)mail["Subject"]);
             Assert.Equal(new[] { "erika@firma.example (Erika Muster)", "personal@firma.example" }, mail["Receiver"].Select(t => (string)t["Address"]));
             Assert.Contains("<p>Ein Saldo wurde geändert.<br/>Alter Wert: 1<br/>Neuer Wert: 2</p>", (string)mail["Html"]);
-            Assert.Equal(10, (int)Get("/Notification/AddComment?id=99&comment=x&confirmed=false")["Code"]);
+            Assert.Equal(10, AddComment(99, "x", false).Code);
         }
 
         [Fact]
@@ -189,7 +202,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(1, (int)Get("/Notification/Get")["Notification"].Single(t => (int)t["EventId"] == 21)["RestrictionGroups"].Single());
             Raise();
             int id = (int)Get("/Notification/GetNotifications?id=0&firstDay=" + today.ToString("yyyy-MM-dd")).Single()["Id"];
-            Get("/Notification/AddComment?id=" + id + "&comment=x&confirmed=false");
+            AddComment(id, "x", false);
             Assert.Null((string)Get("/MailTemplate/GetMailDetails?Id=1")["Subject"]);
 
             Configure(false);
@@ -235,8 +248,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(today.AddDays(3), (DateTime)events[0]["Date"]);
 
             string day = today.AddDays(3).ToString("yyyy-MM-dd");
+            app.Execute("UPDATE tblPERSON SET Surname = 'Müller' WHERE Id = 3");
             string ics = admin.Get("/PersonEvent/CalendarFile?id=3&date=" + day + "&text=30.%20Geburtstag").Body;
-            Assert.Contains("SUMMARY:Erika Muster: 30. Geburtstag", ics);
+            Assert.Contains("SUMMARY:Erika Müller: 30. Geburtstag", ics);
             Assert.Contains("DTSTART;VALUE=DATE:" + day.Replace("-", ""), ics);
             Assert.Equal("/Home/Error?Error=" + Uri.EscapeDataString(PersonEvents.ErrorMissingRights), admin.Get("/PersonEvent/CalendarFile?id=99&date=" + day + "&text=x").Location);
         }

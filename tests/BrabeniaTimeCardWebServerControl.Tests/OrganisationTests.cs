@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Brabenia.TimeCard.WebServer.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -30,6 +31,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         }
 
         private int Department(string name, int parent = 0) => (int)Post("/Department/Change", "Id=-1", "Name=" + name, "ParentId=" + parent, "IsActive=true", "Changes=group-leaders")["Id"];
+
+        private ErrorResultView Delete(string page, string url, int id) => admin.Json<ErrorResultView>(admin.PostFromPage(page, url, new { Id = id }));
 
         private JToken Tree() => Get("/Department/GetDepartmentsTree?isDepartment=true")["data"];
 
@@ -103,8 +106,12 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(0, (int)Post("/Group/Change", "Id=" + team, "Name=Team A", "IsActive=true", "Changes=group-leaders", "GroupLeaders=2", "GroupMembersChanged=true", "GroupMembersChangeDate=" + later)["Code"]);
             Assert.Equal(DateTime.Today.AddDays(6), (DateTime)Get("/Group/GetGroupHistory?id=3").Single()["To"]);
 
-            Assert.Equal(10, (int)Get("/Group/Delete?Id=" + team)["Code"]);
-            Assert.Equal(0, (int)Get("/Group/Delete?Id=" + Group("Team B", "Changes=group-leaders"))["Code"]);
+            Assert.Equal(10, Delete("/Group", "/Group/Delete", team).Code);
+            int teamB = Group("Team B", "Changes=group-leaders");
+            // A link, or a post without the page's token, deletes nothing.
+            Assert.Equal(404, admin.Get("/Group/Delete?Id=" + teamB, true).Status);
+            Assert.Equal(500, admin.Post("/Group/Delete", new { Id = teamB }, true).Status);
+            Assert.Equal(0, Delete("/Group", "/Group/Delete", teamB).Code);
         }
 
         [Fact]
@@ -134,7 +141,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal(15, (int)Post("/Group/Change", "Id=-1", "Name=Leitung", "IsActive=true", "Changes=group-leaders")["Code"]);
             Assert.Equal(0, (int)Post("/ApplicationGroups/Change", "Id=" + team, "Supervisor1Used=true", "Supervisor1Type=1", "Supervisor1Group=" + leaders)["Code"]);
             Assert.Equal(19, (int)Post("/Group/Change", "Id=" + leaders, "Name=Leitung", "IsActive=true", "Changes=group-leaders")["Code"]);
-            Assert.Equal(12, (int)Get("/Group/Delete?Id=" + leaders)["Code"]);
+            Assert.Equal(12, Delete("/Group", "/Group/Delete", leaders).Code);
         }
 
         [Fact]
@@ -156,11 +163,13 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.True((bool)details["Supervisor2Global"]);
             Assert.Equal(2, (int)details["MessageProfileIdAbsAppApprove"]);
             Assert.Equal(2001, (int)Post("/ApplicationGroups/Change", "Id=999")["Code"]);
+            Assert.Equal(-1, (int)Get("/ApplicationGroups/GetDetails?Id=999")["Id"]);
 
             app.Execute("INSERT INTO ltblPERSON_APPLICATIONGROUPS (refPerson, refGroup) VALUES (3, @p0)", team);
-            Assert.Equal(2101, (int)Get("/ApplicationGroups/Delete?Id=" + team)["Code"]);
+            Assert.Equal(2101, Delete("/ApplicationGroups", "/ApplicationGroups/Delete", team).Code);
             app.Execute("DELETE FROM ltblPERSON_APPLICATIONGROUPS");
-            Assert.Equal(0, (int)Get("/ApplicationGroups/Delete?Id=" + team)["Code"]);
+            Assert.Equal(404, admin.Get("/ApplicationGroups/Delete?Id=" + team, true).Status);
+            Assert.Equal(0, Delete("/ApplicationGroups", "/ApplicationGroups/Delete", team).Code);
             Assert.Empty(Get("/ApplicationGroups/GetApplicationGroups")["data"]);
             // Its supervisor levels go with it.
             Assert.False((bool)Get("/ApplicationGroups/GetDetails?Id=" + team)["Supervisor1Used"]);

@@ -187,7 +187,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             var attachment = admin.Json<Rows<FileAttachmentView>>(admin.Get("/FileAttachment/GetFileAttachments?PersonId=3", true)).data.Single();
             Assert.Equal("Vertragsdokument", attachment.FiletypeString);
             Assert.Equal("Inhalt", admin.Get("/FileAttachment/GetAttachment?AttachmentId=" + attachment.Id).Body);
-            Assert.Equal(0, Result(admin, admin.Get("/FileAttachment/DeleteFileAttachment?AttachmentId=" + attachment.Id, true)).Code);
+            Assert.Equal(404, admin.Get("/FileAttachment/DeleteFileAttachment?AttachmentId=" + attachment.Id, true).Status);
+            Assert.Equal(0, Result(admin, admin.PostFromPage("/FileAttachment", "/FileAttachment/DeleteFileAttachment", new { AttachmentId = attachment.Id })).Code);
             Assert.False(File.Exists(file));
 
             Assert.Equal(500, admin.Upload("/FileAttachment/UploadFile", form, "file0", "programm.exe", "MZ").Status);
@@ -213,8 +214,9 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.Equal("Schuhe,Jacke,Parkplatz", Order());
 
             app.Execute("INSERT INTO tblFREEFIELD_PERSON (refFreeField, refPerson, Value) VALUES (@p0, 3, '42')", shoe);
-            Assert.Equal(2, Result(admin, admin.Get("/FreeFields/Delete?Id=" + shoe, true)).Code);
-            Assert.Equal(0, Result(admin, admin.Get("/FreeFields/Delete?Id=" + parking, true)).Code);
+            Assert.Equal(2, Result(admin, admin.PostFromPage("/FreeFields", "/FreeFields/Delete", new { Id = shoe })).Code);
+            Assert.Equal(404, admin.Get("/FreeFields/Delete?Id=" + parking, true).Status);
+            Assert.Equal(0, Result(admin, admin.PostFromPage("/FreeFields", "/FreeFields/Delete", new { Id = parking })).Code);
             Assert.Equal("Schuhe,Jacke", Order());
         }
     }

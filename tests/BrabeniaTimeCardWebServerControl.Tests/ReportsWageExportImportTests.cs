@@ -169,7 +169,8 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
             Assert.True(admin.Read<WageExportClientSettingsView>("/WageExportClientSettings/GetWageExportClientDetails?Id=" + client.Id).IsUsedInProfile);
             Assert.Equal(99, admin.Read<ErrorResultView>("/WageExportClientSettings/Delete?Id=" + client.Id).Code);
-            Assert.Equal(0, admin.Read<ErrorResultView>("/WageExportProfile/Delete?Id=" + profile.Id).Code);
+            Assert.Equal(404, admin.Get("/WageExportProfile/Delete?Id=" + profile.Id, true).Status);
+            Assert.Equal(0, admin.Json<ErrorResultView>(admin.PostFromPage("/WageExportProfile", "/WageExportProfile/Delete", new { profile.Id })).Code);
             Assert.Equal(0, admin.Read<ErrorResultView>("/WageExportClientSettings/Delete?Id=" + client.Id).Code);
         }
 
@@ -239,9 +240,13 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         {
             app.Execute("INSERT INTO tblGROUP (Id, Name, Department) VALUES (10, 'Vertrieb', 1)");
             var persons = new object[] { new { PersonNo = 301, Firstname = "Tom", Lastname = "Kraus", Department = "Vertrieb", AccessKey = "6001", LoginName = "tkraus" }, new { PersonNo = 302, Firstname = "Ida", Lastname = "Lang" } };
-            Assert.Equal(0, admin.Json<ErrorResultView>(admin.PostJson("/ImportPersonsApi/ImportPersons", persons)).Code);
+            var imported = admin.Json<ErrorResultView>(admin.PostJson("/ImportPersonsApi/ImportPersons", persons));
+            Assert.Equal(0, imported.Code);
+            // The new user signs in with the password of their own that the answer tells.
+            string password = imported.Text.Substring(imported.Text.IndexOf("tkraus: ") + "tkraus: ".Length);
+            Assert.NotEqual("1234", password);
             var tom = new Browser();
-            tom.SignIn("tkraus", "1234");
+            tom.SignIn("tkraus", password);
             Assert.True(tom.SignedIn);
 
             var duplicate = new object[] { new { PersonNo = 303, Firstname = "Max", Lastname = "Neu" }, new { PersonNo = 301, Firstname = "Doppelt", Lastname = "Nummer" } };

@@ -177,6 +177,17 @@ namespace BrabeniaTimeCardWebServerControl.Tests
             Assert.False(browser.SignedIn);
             Assert.Equal("/Home/Homepage", browser.Post("/Home/CheckLoginLDAPPassword", new { Username = "mmeier", Password = LdapServer.UserPassword }).Location);
             Assert.True(browser.SignedIn);
+
+            // A required second factor follows the directory password.
+            string secret = Base32.Random(20);
+            app.Execute("INSERT INTO tblUSER_TOTP (refUser, Secret, Required) SELECT Id, @p0, 1 FROM tblUSER WHERE UserName = 'admin'", secret);
+            var second = new Browser();
+            second.Get("/");
+            Assert.Contains("/Home/CheckLoginLDAPPassword", second.Post("/Home/CheckLoginByUsername", new { Username = "mmeier" }).Text);
+            Assert.Contains("/Home/CheckLoginTOTP", second.Post("/Home/CheckLoginLDAPPassword", new { Username = "mmeier", Password = LdapServer.UserPassword }).Text);
+            Assert.False(second.SignedIn);
+            Assert.Equal(302, second.Post("/Home/CheckLoginTOTP", new { Username = "mmeier", Token = new Totp(secret).At(DateTime.UtcNow) }).Status);
+            Assert.True(second.SignedIn);
         }
 
         [Fact]

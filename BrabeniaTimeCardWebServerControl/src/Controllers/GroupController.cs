@@ -1026,7 +1026,8 @@ namespace Brabenia.TimeCard.WebServer.Controllers.Controllers
 
     #region GroupController Delete
     [TcUserAuthorizationFilter(Function = Function.DnGroup, Operations = Operation.Delete)]
-    [HttpGet]
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public ActionResult Delete(int Id)
     {
       ErrorResultView errorResult = new ErrorResultView { Code = 0, Text = "Die ausgewählte Gruppe wurde gelöscht." };

@@ -19,7 +19,7 @@ namespace Brabenia.TimeCard.WebServer.ReportDesigner
     public class TimeCardReportStorageWebExtension : ReportStorageWebExtension
     {
         /// <summary>
-        /// Passed to SetCurrentUser on every context this class opens.
+        /// Passed to SetCurrentUser on a context this class opens outside a signed-in session.
         /// </summary>
         public string user = string.Empty;
     	/// <summary>
@@ -50,9 +50,17 @@ namespace Brabenia.TimeCard.WebServer.ReportDesigner
             // FirstOrDefault returns null for an unknown URL, so the ReportTemplate read below
             // throws in that case.
             var query = context.tblREPORT_XTRA_STORAGE.Where(r => r.Id.ToString().Equals(url)).FirstOrDefault();
-            // The stored template is returned as the UTF-8 bytes of the saved string, not decoded
-            // from Base64 here.
-            byte[] result = Encoding.UTF8.GetBytes(query.ReportTemplate);
+            // SetData and SetNewData store the layout as Base64; a template stored as plain XML is
+            // returned as its UTF-8 bytes, as the report pages read it.
+            byte[] result;
+            try
+            {
+                result = Convert.FromBase64String(query.ReportTemplate);
+            }
+            catch (FormatException)
+            {
+                result = Encoding.UTF8.GetBytes(query.ReportTemplate);
+            }
 			context.Dispose();
 			return result;
         }
@@ -146,7 +154,9 @@ namespace Brabenia.TimeCard.WebServer.ReportDesigner
         Brabenia.TimeCard.DbMgr.CtxTcPublic GetContext()
         {
             var context = new Brabenia.TimeCard.DbMgr.CtxTcPublic(TcCore.DbConnectionString.ConnectionStringFactory.CreateConnection(new ApplicationProperties()), false);
-            context.SetCurrentUser(user);
+            // The storage is registered once for the whole application, so each call works as the
+            // user of its own request.
+            context.SetCurrentUser((System.Web.HttpContext.Current?.Session?["Webclient"] as Webclient)?._timeCardUsername ?? user);
 			return context;
         }
     }
