@@ -55,19 +55,17 @@ namespace Brabenia.TimeCard.WebServer.Controllers
                             personId = tblUserModeB.refPerson;
 
                             // check, if this user has TOTP required
-                            tblUSER_TOTP userTotp = tblUserModeB.tblUSER_TOTP.FirstOrDefault();
-                            if (userTotp is not null && userTotp.Required is true && String.IsNullOrEmpty(userTotp.Secret) is false) timeCardLoginMode = 4; // LDAP-Authentication + TOTP
+                            tblUSER_TOTP tblUSER_TOTP = tblUserModeB.tblUSER_TOTP.FirstOrDefault();
+                            // TOTP is only enforced when it is required and a secret is stored; a
+                            // required flag without a secret leaves the user on the non-TOTP mode.
+                            // The same rule is used in every branch.
+                            if (tblUSER_TOTP is not null && tblUSER_TOTP.Required is true && String.IsNullOrEmpty(tblUSER_TOTP.Secret) is false) timeCardLoginMode = 4; // LDAP-Authentication + TOTP
                             if (winAuthActive == true)
                             {
                                 // With Windows sign-in active, modes 3 and 4 are always replaced by
-                                // 5 or 6, so LDAP modes 3 and 4 are only returned when Windows
+                                // 5 and 6, so LDAP modes 3 and 4 are only returned when Windows
                                 // sign-in is off.
-                                timeCardLoginMode = 5; // LDAP- or Windows-Authentication
-                                tblUSER_TOTP tblUSER_TOTP = tblUserModeB.tblUSER_TOTP.FirstOrDefault();
-                                // TOTP is only enforced when it is required and a secret is
-                                // stored; a required flag without a secret leaves the user on the
-                                // non-TOTP mode. The same rule is used in every branch.
-                                if (tblUSER_TOTP is not null && tblUSER_TOTP.Required is true && String.IsNullOrEmpty(tblUSER_TOTP.Secret) is false) timeCardLoginMode = 6; // LDAP-Authentication + TOTP
+                                timeCardLoginMode = timeCardLoginMode == 4 ? 6 : 5; // LDAP- or Windows-Authentication (6: + TOTP)
                             } // if (winAuthActive == true)
 
                             timeCardUsername = tblUserModeB.UserName;

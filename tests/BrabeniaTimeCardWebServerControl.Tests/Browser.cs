@@ -21,9 +21,11 @@ namespace BrabeniaTimeCardWebServerControl.Tests
 
         public Response Get(string url, bool ajax = false) => Send("GET", url, null, ajax);
 
-        public Response Post(string url, object form, bool ajax = false)
+        public Response Post(string url, object form, bool ajax = false) => Post(url, Fields(form), ajax);
+
+        private static IEnumerable<KeyValuePair<string, string>> Fields(object form)
         {
-            return Post(url, form.GetType().GetProperties().Select(p => new KeyValuePair<string, string>(p.Name, p.GetValue(form)?.ToString())), ajax);
+            return form.GetType().GetProperties().Select(p => new KeyValuePair<string, string>(p.Name, p.GetValue(form)?.ToString()));
         }
 
         /// <summary>
@@ -41,8 +43,7 @@ namespace BrabeniaTimeCardWebServerControl.Tests
         public Response PostFromPage(string page, string url, object form)
         {
             string token = Regex.Match(Get(page).Body, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value;
-            return Post(url, form.GetType().GetProperties().Select(p => new KeyValuePair<string, string>(p.Name, p.GetValue(form)?.ToString()))
-                .Concat(new[] { new KeyValuePair<string, string>("__RequestVerificationToken", token) }), true);
+            return Post(url, Fields(form).Concat(new[] { new KeyValuePair<string, string>("__RequestVerificationToken", token) }), true);
         }
 
         /// <summary>
